@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace quaviNix
+{
+    /// <summary>
+    /// A non-generic subclass so Unity can serialize it and show it in the inspector.
+    /// </summary>
+    [System.Serializable] public class UnityEventSkill : UnityEvent<Skill> {}
+}

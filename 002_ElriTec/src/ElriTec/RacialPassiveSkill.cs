@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace ElriTec
+{
+    [CreateAssetMenu(menuName="Wandering Tales Skill/Racial Passive")]
+    public sealed class RacialPassiveSkill : PassiveSkill { }
+}

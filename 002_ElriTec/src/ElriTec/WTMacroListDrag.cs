@@ -1,0 +1,17 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace ElriTec
+{
+    internal sealed class WTMacroListDrag : MonoBehaviour, IBeginDragHandler
+    {
+        public string macroId;
+
+        public void OnBeginDrag(PointerEventData eventData)
+        {
+            // A macro that fails CanDrag clears DragId to null, so no stale id from an earlier
+            // drag survives.
+            WTMacroExecutor.DragId = WTMacroStore.CanDrag(WTMacroStore.GetById(macroId)) ? macroId : null;
+        }
+    }
+}
