@@ -25,31 +25,11 @@ namespace ElriTec
         public string economyHash;
     }
 
-    public enum WTDatabaseBackupReason
-    {
-        Startup,
-        Periodic,
-        PreMigration,
-        Shutdown
-    }
-
     public enum WTEconomyAnomalyKind
     {
         Invariant,
         Heuristic,
         Evidence
-    }
-
-    /// <summary>
-    /// Ordered from least to most severe, so comparisons such as &gt;= High depend on this member
-    /// order.
-    /// </summary>
-    public enum WTEconomyAnomalySeverity
-    {
-        Info,
-        Warning,
-        High,
-        Critical
     }
 
     /// <summary>
@@ -1299,14 +1279,6 @@ namespace quaviNix
     public enum WTTakeOutFamily
     {
         None, L1, R1, L2, R2, L3, R3, L4, R4
-    }
-
-    // Shared two-tooltip layout.
-    public struct WTTooltipPairPlacement
-    {
-        public Rect hovered;
-        public Rect equipped;
-        public bool reversed;
     }
 
     public enum WTUIButtonIcon

@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using quaviNix;
-using quaviNix.Database;
 using UnityEngine.UI;
 
 namespace ElriTec
