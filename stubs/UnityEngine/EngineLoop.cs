@@ -5,13 +5,14 @@ namespace UnityEngine
 {
     public static class EngineLoop
     {
-        // Runs frames and reads console commands until `quit` or the end of input.
+        // Boots the game (its [RuntimeInitializeOnLoadMethod] methods, the first scene), then runs frames
+        // and hands each console line to the console device until it answers false (`quit`) or input ends.
         public static int Run(TextReader input)
         {
             string line;
             while ((line = input.ReadLine()) != null)
             {
-                if (line.Trim() == "quit")
+                if (!ConsoleDevice.Execute(line))
                     break;
             }
             return 0;
