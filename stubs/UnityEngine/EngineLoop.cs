@@ -148,6 +148,14 @@ namespace UnityEngine
             s_Booted = false;
         }
 
+        // For the console device: the root objects of every loaded scene, then of DontDestroyOnLoad.
+        public static GameObject[] RootObjects()
+        {
+            List<GameObject> roots = new List<GameObject>();
+            foreach (Scene scene in SceneManager.AllLoaded()) roots.AddRange(scene.GetRootGameObjects());
+            return roots.ToArray();
+        }
+
         internal static void RequestQuit() { s_QuitRequested = true; }
 
         static void Hook(Action hook)

@@ -80,6 +80,7 @@ namespace UnityEngine
             Type t = value.GetType();
             if (value is Object o) return map != null && map.TryGetValue(o, out Object mapped) ? mapped : o;
             if (t.IsPrimitive || t.IsEnum || value is string) return value;
+            if (t.IsValueType && t.Assembly == s_Engine) return value;
             if (depth > MaxDepth) return null;
             if (value is Delegate d) return RemapDelegate(d, map);
             if (value is Array array)

@@ -107,6 +107,7 @@ namespace UnityEngine
         {
             s_Registered.Clear();
             s_Loaded.Clear();
+            s_JsonTypes.Clear();
             s_Root = null;
         }
 
@@ -164,7 +165,16 @@ namespace UnityEngine
             return o;
         }
 
+        static readonly Dictionary<string, string> s_JsonTypes = new Dictionary<string, string>(StringComparer.Ordinal);
+
+        // The "type" of a JSON asset file (null for plain JSON text), read once per file.
         static string JsonTypeOf(string file)
+        {
+            if (!s_JsonTypes.TryGetValue(file, out string type)) s_JsonTypes[file] = type = ReadJsonType(file);
+            return type;
+        }
+
+        static string ReadJsonType(string file)
         {
             try
             {

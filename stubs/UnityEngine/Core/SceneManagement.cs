@@ -312,7 +312,11 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        internal static bool HasPending => s_Pending.Count > 0;
+        internal static IEnumerable<Scene> AllLoaded()
+        {
+            foreach (SceneData s in s_Loaded.ToArray()) yield return new Scene(s);
+            if (s_DontDestroy != null) yield return new Scene(s_DontDestroy);
+        }
 
         internal static void Reset()
         {
