@@ -85,6 +85,7 @@ namespace UnityEngine
             s_GameObjects.Clear();
             s_Assets.Clear();
             s_Dead = 0;
+            AssetDepth = 0;
         }
     }
 
