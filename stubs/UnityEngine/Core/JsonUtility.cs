@@ -21,7 +21,11 @@ namespace UnityEngine
             }
         }
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
+        public static T FromJson<T>(string json)
+        {
+            object obj = FromJson(json, typeof(T));
+            return obj == null ? default : (T)obj;
+        }
 
         public static object FromJson(string json, Type type)
         {
