@@ -80,7 +80,6 @@ namespace UnityEngine
                 try
                 {
                     Lifecycle.RunMessage(Messages.FixedUpdate);
-                    Coroutines.RunFixed();
                 }
                 finally
                 {

@@ -1,8 +1,7 @@
 // Stand-in for the engine: the coroutine scheduler and delayed calls (Invoke), run by the frame loop.
 // A routine runs at once up to its first yield; then `null`, WaitForSeconds, a Coroutine or an
-// AsyncOperation resume it after Update on a later frame, WaitForEndOfFrame at the end of the frame,
-// WaitForFixedUpdate after FixedUpdate; a yielded enumerator (WaitUntil, WaitWhile, nested routines)
-// runs inside it until done.
+// AsyncOperation resume it after Update on a later frame, WaitForEndOfFrame at the end of the frame; a
+// yielded enumerator (WaitUntil, WaitWhile, nested routines) runs inside it until done.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -94,7 +93,7 @@ namespace UnityEngine
             Run(co =>
             {
                 object w = co.m_Waiting;
-                if (w is WaitForEndOfFrame || w is WaitForFixedUpdate) return false;
+                if (w is WaitForEndOfFrame) return false;
                 if (w is Coroutine c) return c.m_Done;
                 if (co.m_YieldFrame >= Time.frameCount) return false;
                 if (w is WaitForSeconds) return Time.time >= co.m_ResumeAt;
@@ -104,8 +103,6 @@ namespace UnityEngine
         }
 
         internal static void RunEndOfFrame() => Run(co => co.m_Waiting is WaitForEndOfFrame);
-
-        internal static void RunFixed() => Run(co => co.m_Waiting is WaitForFixedUpdate);
 
         static void Run(Func<Coroutine, bool> ready)
         {
@@ -135,13 +132,6 @@ namespace UnityEngine
         {
             foreach (Delayed d in s_Delayed)
                 if (ReferenceEquals(d.owner, owner) && (method == null || d.method == method)) d.cancelled = true;
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            foreach (Delayed d in s_Delayed)
-                if (!d.cancelled && ReferenceEquals(d.owner, owner) && (method == null || d.method == method)) return true;
-            return false;
         }
 
         static void RunDelayed()

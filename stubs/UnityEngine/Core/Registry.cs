@@ -138,7 +138,6 @@ namespace UnityEngine
                 Vector3 parentScale = parent != null ? parent.lossyScale : Vector3.one;
                 t.localScale = new Vector3(Div(scale.x, parentScale.x), Div(scale.y, parentScale.y), Div(scale.z, parentScale.z));
             }
-            t.hasChanged = true;
             Lifecycle.OnHierarchyActiveChanged(go, wasActive);
         }
 

@@ -46,8 +46,6 @@ namespace UnityEngine.SceneManagement
         public string name => m_Data?.name;
         public string path => m_Data?.path;
         public bool isLoaded => m_Data != null && m_Data.isLoaded;
-        public int buildIndex => m_Data == null ? -1 : SceneManager.BuildIndexOf(m_Data.name);
-        public int rootCount => m_Data?.roots.Count ?? 0;
 
         public bool IsValid() => m_Data != null && (m_Data.isLoaded || m_Data.unloading);
 
@@ -216,13 +214,6 @@ namespace UnityEngine.SceneManagement
             s_DontDestroy.roots.Add(go.m_Transform);
         }
 
-        internal static int BuildIndexOf(string name)
-        {
-            for (int i = 0; i < s_Builders.Count; i++)
-                if (s_Builders[i].name == name) return i;
-            return -1;
-        }
-
         // Loads a scene now (pending loads at a frame's start).
         internal static Scene LoadNow(string nameOrPath, LoadSceneMode mode)
         {
@@ -304,7 +295,6 @@ namespace UnityEngine.SceneManagement
         {
             foreach (PendingOp p in s_Pending.ToArray())
             {
-                if (!p.op.allowSceneActivation) continue;
                 s_Pending.Remove(p);
                 if (p.unload != null) UnloadNow(p.unload);
                 else LoadNow(p.load, p.mode);

@@ -15,7 +15,6 @@ namespace UnityEngine
         public static float unscaledTime => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
         public static float realtimeSinceStartup => s_UnscaledTime;
-        public static float fixedTime => s_FixedTime;
         public static int frameCount => s_FrameCount;
         public static float fixedDeltaTime { get; set; } = 0.02f;
 

@@ -45,8 +45,6 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -73,23 +71,9 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal bool m_Done;
-        bool m_AllowSceneActivation = true;
-        internal Action m_OnActivationAllowed;
 
         public bool isDone => m_Done;
-        public float progress => m_Done ? 1f : m_AllowSceneActivation ? 0f : 0.9f;
-        public int priority { get; set; }
-
-        public bool allowSceneActivation
-        {
-            get { return m_AllowSceneActivation; }
-            set
-            {
-                bool was = m_AllowSceneActivation;
-                m_AllowSceneActivation = value;
-                if (value && !was) m_OnActivationAllowed?.Invoke();
-            }
-        }
+        public float progress => m_Done ? 1f : 0f;
 
         public event Action<AsyncOperation> completed
         {
