@@ -223,10 +223,12 @@ namespace UnityEngine
             }
         }
 
+        // The update messages go to started behaviours; OnApplicationQuit to every enabled one.
         internal static void RunMessage(string message)
         {
+            bool needsStart = message != Messages.OnApplicationQuit;
             foreach (Behaviour b in LiveSnapshot())
-                if (b.m_Live && b.m_Started && !b.m_Destroyed) Messages.Call(b, message);
+                if (b.m_Live && (b.m_Started || !needsStart) && !b.m_Destroyed) Messages.Call(b, message);
         }
 
         internal static Behaviour[] LiveSnapshot()
