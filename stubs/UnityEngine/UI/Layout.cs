@@ -7,6 +7,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
@@ -44,6 +45,7 @@ namespace UnityEngine.UI
         public int constraintCount { get; set; } = 2;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
@@ -55,6 +57,7 @@ namespace UnityEngine.UI
         public float flexibleHeight { get; set; } = -1f;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
@@ -92,6 +95,7 @@ namespace UnityEngine.UI
         }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
@@ -115,11 +119,13 @@ namespace UnityEngine.UI
         }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
         public bool showMaskGraphic { get; set; } = true;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
     }
@@ -139,10 +145,12 @@ namespace UnityEngine.UI
     {
     }
 
+    [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
     }
 
+    [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
     }
@@ -150,13 +158,41 @@ namespace UnityEngine.UI
 
 namespace UnityEngine
 {
+    [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
+        RenderMode mode;
+        float scale = 1f;
+
+        public RenderMode renderMode
+        {
+            get => mode;
+            set { mode = value; FitScreen(); }
+        }
+        public float scaleFactor
+        {
+            get => scale;
+            set { scale = value; FitScreen(); }
+        }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
-        public float scaleFactor { get; set; } = 1f;
+
+        // A root screen-space canvas covers the screen: centred on it, its size the screen's over the scale.
+        void FitScreen()
+        {
+            if (mode == RenderMode.WorldSpace || scale <= 0f || !(transform is RectTransform rt)) return;
+            for (Transform t = transform.parent; t != null; t = t.parent)
+                if (t.GetComponent<Canvas>() != null) return;
+            rt.sizeDelta = new Vector2(Screen.width, Screen.height) / scale;
+            rt.localScale = Vector3.one * scale;
+            rt.position = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+        }
+
+        void OnEnable()
+        {
+            FitScreen();
+        }
 
         // The outermost canvas above this one (itself when it has none).
         public Canvas rootCanvas
