@@ -121,9 +121,9 @@ namespace UnityEngine.AI
 
     public struct NavMeshHit
     {
-        public Vector3 position { get; set; }
-        public float distance { get; set; }
-        public bool hit { get; set; }
+        public Vector3 position { get; internal set; }
+        public float distance { get; internal set; }
+        public bool hit { get; internal set; }
     }
 
     public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }

@@ -200,9 +200,9 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            public Color colorMin { get; set; }
-            public Color colorMax { get; set; }
-            public Gradient gradient { get; set; }
+            internal Color colorMin { get; set; }
+            internal Color colorMax { get; set; }
+            internal Gradient gradient { get; set; }
 
             public MinMaxGradient(Color color) : this() { colorMin = colorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; }

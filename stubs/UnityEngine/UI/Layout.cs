@@ -146,11 +146,6 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(Canvas))]
-    public class CanvasScaler : UIBehaviour
-    {
-    }
-
-    [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
     }
