@@ -24,6 +24,31 @@ namespace UnityEngine.EventSystems
             currentSelectedGameObject = selected;
         }
 
+        // Whether the console's pointer rests on a graphic that takes pointer events in a screen-space canvas.
+        public bool IsPointerOverGameObject()
+        {
+            Vector2 pointer = Input.mousePosition;
+            foreach (UI.Graphic g in FindObjectsOfType<UI.Graphic>())
+            {
+                if (!g.raycastTarget || !g.isActiveAndEnabled || g.rectTransform == null) continue;
+                Canvas canvas = g.GetComponentInParent<Canvas>();
+                if (canvas == null || canvas.rootCanvas.renderMode == RenderMode.WorldSpace) continue;
+                if (BlocksNothing(g.transform)) continue;
+                if (RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, pointer, null)) return true;
+            }
+            return false;
+        }
+
+        static bool BlocksNothing(Transform t)
+        {
+            for (; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled && !group.blocksRaycasts) return true;
+            }
+            return false;
+        }
+
         void OnEnable()
         {
             systems.Remove(this);

@@ -29,6 +29,7 @@ namespace UnityEngine
         protected abstract Bounds LocalBounds();
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
@@ -75,11 +76,12 @@ namespace UnityEngine
         }
     }
 
-    // Not simulated: a body keeps its settings; its rotation is its transform's.
+    // Not simulated: a body keeps its settings and velocity; its rotation is its transform's.
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
+        public Vector3 linearVelocity { get; set; }
 
         public Quaternion rotation
         {
