@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using TMPro;
 using UnityEngine.EventSystems;
@@ -145,7 +146,12 @@ namespace UnityEngine
             GameObject go = Find(target);
             if (go == null)
             {
-                Output.WriteLine("no active object named " + target);
+                // A button drawn by an OnGUI pass, clicked by its label.
+                GUI.pressed = target;
+                GuiPass();
+                bool pressed = GUI.pressed == null;
+                GUI.pressed = null;
+                if (!pressed) Output.WriteLine("no active object named " + target);
                 return;
             }
             if (BlocksClicks(go))
@@ -238,8 +244,50 @@ namespace UnityEngine
                 sb.AppendLine(c.name);
                 foreach (string l in lines) sb.AppendLine("  " + l);
             }
+            List<string> gui = GuiPass();
+            if (gui.Count > 0)
+            {
+                sb.AppendLine("GUI");
+                foreach (string l in gui) sb.AppendLine("  " + OneLine(l));
+            }
             if (sb.Length == 0) sb.AppendLine("(nothing on the screen)");
             return sb.ToString();
+        }
+
+        // One OnGUI call on every active and enabled behaviour that has one, in creation order; what they
+        // draw comes back as lines.
+        static List<string> GuiPass()
+        {
+            var lines = new List<string>();
+            GUI.drawn = lines;
+            try
+            {
+                foreach (GameObject go in Registry.SceneObjects())
+                {
+                    if (!go.activeInHierarchy) continue;
+                    foreach (MonoBehaviour b in go.GetComponents<MonoBehaviour>())
+                    {
+                        if (b == null || !b.isActiveAndEnabled) continue;
+                        MethodInfo onGui = null;
+                        for (System.Type t = b.GetType(); t != null && t != typeof(MonoBehaviour) && onGui == null; t = t.BaseType)
+                            onGui = t.GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
+                        if (onGui == null) continue;
+                        try
+                        {
+                            onGui.Invoke(b, null);
+                        }
+                        catch (TargetInvocationException e)
+                        {
+                            Debug.LogException(e.InnerException ?? e);
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                GUI.drawn = null;
+            }
+            return lines;
         }
 
         static bool Hidden(Transform t)

@@ -149,12 +149,25 @@ namespace UnityEngine
         }
     }
 
-    // Immediate-mode GUI: the stand-in never runs OnGUI passes, so controls draw nothing and are never clicked.
+    // Immediate-mode GUI: the console device runs OnGUI passes for `show` (what is drawn is written down) and
+    // for a `click` on a GUI button's label (that button answers true once).
     public static class GUI
     {
-        public static void Box(Rect position, string text) { }
-        public static void Label(Rect position, string text) { }
-        public static bool Button(Rect position, string text) => false;
+        // The lines drawn in the current pass; null outside a pass.
+        internal static List<string> drawn;
+        // The label of the button the current pass presses.
+        internal static string pressed;
+
+        public static void Box(Rect position, string text) => drawn?.Add("box: \"" + text + "\"");
+        public static void Label(Rect position, string text) => drawn?.Add("\"" + text + "\"");
+
+        public static bool Button(Rect position, string text)
+        {
+            drawn?.Add("button: [" + text + "]");
+            if (pressed == null || text != pressed) return false;
+            pressed = null;
+            return true;
+        }
     }
 
     public static class GUIUtility
