@@ -293,6 +293,7 @@ namespace UnityEngine
         static bool Hidden(Transform t)
         {
             if (!t.gameObject.activeSelf) return true;
+            if (t.localScale.x == 0f || t.localScale.y == 0f) return true;
             CanvasGroup g = t.GetComponent<CanvasGroup>();
             if (g != null && g.enabled && g.alpha <= 0.001f) return true;
             Canvas c = t.GetComponent<Canvas>();
