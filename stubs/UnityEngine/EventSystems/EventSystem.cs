@@ -33,13 +33,14 @@ namespace UnityEngine.EventSystems
                 if (!g.raycastTarget || !g.isActiveAndEnabled || g.rectTransform == null) continue;
                 Canvas canvas = g.GetComponentInParent<Canvas>();
                 if (canvas == null || canvas.rootCanvas.renderMode == RenderMode.WorldSpace) continue;
-                if (BlocksNothing(g.transform)) continue;
+                if (IgnoresPointer(g.transform)) continue;
                 if (RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, pointer, null)) return true;
             }
             return false;
         }
 
-        static bool BlocksNothing(Transform t)
+        // A CanvasGroup at or above t lets the pointer through.
+        internal static bool IgnoresPointer(Transform t)
         {
             for (; t != null; t = t.parent)
             {

@@ -129,16 +129,6 @@ namespace UnityEngine
             return byEnd ?? byName;
         }
 
-        static bool BlocksClicks(GameObject go)
-        {
-            for (Transform t = go.transform; t != null; t = t.parent)
-            {
-                CanvasGroup g = t.GetComponent<CanvasGroup>();
-                if (g != null && g.enabled && !g.blocksRaycasts) return true;
-            }
-            return false;
-        }
-
         // ---- commands ----
 
         static void Click(string target)
@@ -154,7 +144,7 @@ namespace UnityEngine
                 if (!pressed) Output.WriteLine("no active object named " + target);
                 return;
             }
-            if (BlocksClicks(go))
+            if (EventSystem.IgnoresPointer(go.transform))
             {
                 Output.WriteLine(target + " does not take clicks");
                 return;
