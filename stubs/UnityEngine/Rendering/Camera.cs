@@ -175,38 +175,6 @@ namespace UnityEngine
         public static string systemCopyBuffer { get; set; } = "";
     }
 
-    public static class ColorUtility
-    {
-        // "#RGB", "#RRGGBB", "#RRGGBBAA" (and without the hash) or a colour name, as the engine reads them.
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = Color.black;
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            string s = htmlString.Trim();
-            switch (s.ToLowerInvariant())
-            {
-                case "red": color = Color.red; return true;
-                case "green": color = Color.green; return true;
-                case "blue": color = Color.blue; return true;
-                case "white": color = Color.white; return true;
-                case "black": color = Color.black; return true;
-                case "yellow": color = Color.yellow; return true;
-            }
-            if (s[0] == '#') s = s.Substring(1);
-            if (s.Length == 3 || s.Length == 4)
-            {
-                var wide = new System.Text.StringBuilder();
-                foreach (char c in s) wide.Append(c).Append(c);
-                s = wide.ToString();
-            }
-            if (s.Length != 6 && s.Length != 8) return false;
-            if (!uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
-    }
-
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
