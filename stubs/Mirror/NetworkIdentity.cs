@@ -10,8 +10,7 @@ namespace Mirror
 {
     public sealed class NetworkIdentity : MonoBehaviour
     {
-        // Set by the scene's builder for objects that belong to the scene (as the editor does);
-        // the server spawns those when it starts.
+        // Set by the editor for objects saved in a scene; only carried in spawn messages here.
         public ulong sceneId;
         // Set for prefabs (as the editor does); spawn messages and the client's prefab table use it.
         public uint assetId;
@@ -62,6 +61,16 @@ namespace Mirror
             if (NetworkClient.spawned.TryGetValue(netId, out identity) && identity != null)
                 return identity;
             return null;
+        }
+
+        // Destroyed by the engine (Object.Destroy, a scene unloading) rather than through
+        // NetworkServer.Destroy: server and client let go of it too.
+        void OnDestroy()
+        {
+            if (NetworkServer.IsSpawned(this))
+                NetworkServer.DestroyObject(this, false);
+            else if (isClient)
+                NetworkClient.RemoveSpawned(this);
         }
 
         internal void ResetState()

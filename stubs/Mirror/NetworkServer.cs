@@ -163,9 +163,9 @@ namespace Mirror
 
         // ---- spawning ----
 
-        static bool IsSpawned(NetworkIdentity identity)
+        internal static bool IsSpawned(NetworkIdentity identity)
         {
-            return identity.netId != 0 && spawned.TryGetValue(identity.netId, out NetworkIdentity known) && known == identity;
+            return identity.netId != 0 && spawned.TryGetValue(identity.netId, out NetworkIdentity known) && ReferenceEquals(known, identity);
         }
 
         public static void Spawn(GameObject obj, NetworkConnectionToClient ownerConnection = null)
@@ -201,15 +201,15 @@ namespace Mirror
             RebuildObservers(identity, true);
         }
 
-        // The scene's networked objects (those the scene builder gave a sceneId), spawned when the
-        // server starts.
+        // The networked objects of the loaded scenes (prefabs are not in a scene), spawned when the
+        // server starts; they are reset rather than destroyed when it stops.
         public static void SpawnObjects()
         {
             if (!active)
                 return;
-            foreach (NetworkIdentity identity in UnityEngine.Object.FindObjectsOfType<NetworkIdentity>().OrderBy(i => i.sceneId))
+            foreach (NetworkIdentity identity in UnityEngine.Object.FindObjectsOfType<NetworkIdentity>())
             {
-                if (identity.sceneId == 0 || IsSpawned(identity))
+                if (IsSpawned(identity))
                     continue;
                 identity.sceneObject = true;
                 Spawn(identity.gameObject);
@@ -366,7 +366,7 @@ namespace Mirror
                 DestroyObject(identity, false);
         }
 
-        static void DestroyObject(NetworkIdentity identity, bool destroy)
+        internal static void DestroyObject(NetworkIdentity identity, bool destroy)
         {
             if (IsSpawned(identity))
             {
