@@ -313,6 +313,18 @@ namespace Mirror
                 StopServer();
         }
 
+        // The manager going away (the engine reset, the program's end) ends what it started.
+        public virtual void OnDestroy()
+        {
+            if (!ReferenceEquals(singleton, this))
+                return;
+            if (NetworkClient.active)
+                StopClient();
+            if (NetworkServer.active)
+                StopServer();
+            singleton = null;
+        }
+
         // ---- start positions ----
 
         public static void RegisterStartPosition(Transform start)
