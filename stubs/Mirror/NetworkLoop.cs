@@ -1,31 +1,30 @@
-// Replacement for the networking library's hooks into the engine's frame: a hidden object that
-// survives scene loads and, each frame, lets the transport deliver what arrived (Update) and at
-// the frame's end calls the changed SyncVars' hooks and clears the dirty bits (LateUpdate).
+// Replacement for the networking library's hooks into the engine's frame. Once per frame, before
+// the game's FixedUpdate and Update, the transport delivers what arrived since the last frame; after
+// LateUpdate the changed SyncVars' hooks run and the dirty bits are cleared.
 using UnityEngine;
 
 namespace Mirror
 {
-    internal sealed class NetworkLoop : MonoBehaviour
+    internal static class NetworkLoop
     {
-        static NetworkLoop instance;
+        static bool hooked;
 
         internal static void Ensure()
         {
-            if (instance != null)
+            if (hooked)
                 return;
-            GameObject go = new GameObject("Network Loop");
-            go.hideFlags = HideFlags.HideAndDontSave;
-            DontDestroyOnLoad(go);
-            instance = go.AddComponent<NetworkLoop>();
+            hooked = true;
+            EngineLoop.earlyUpdate += EarlyUpdate;
+            EngineLoop.lateUpdate += LateUpdate;
         }
 
-        void Update()
+        static void EarlyUpdate()
         {
             NetworkServer.NetworkEarlyUpdate();
             NetworkClient.NetworkEarlyUpdate();
         }
 
-        void LateUpdate()
+        static void LateUpdate()
         {
             SyncVarHooks.Detect();
             NetworkServer.NetworkLateUpdate();
