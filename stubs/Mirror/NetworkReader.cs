@@ -222,25 +222,17 @@ namespace Mirror
             if (width < 0)
                 return null;
             int height = ReadInt();
-            if (height < 0 || (long)width * height * 4 > Remaining)
-                throw new EndOfStreamException("Texture of " + width + "x" + height + " does not fit the " + Remaining + " bytes left.");
-            Color32[] pixels = new Color32[width * height];
-            for (int i = 0; i < pixels.Length; ++i)
-                pixels[i] = ReadColor32();
-            Texture2D texture = new Texture2D(width, height);
-            texture.SetPixels32(pixels);
-            texture.Apply();
-            return texture;
+            return new Texture2D(width, height) { name = ReadString() };
         }
 
         public Sprite ReadSprite()
         {
-            Texture2D texture = ReadTexture2D();
-            if (texture == null)
+            if (!ReadBool())
                 return null;
+            Texture2D texture = ReadTexture2D();
             Rect rect = ReadRect();
-            Vector2 pivot = ReadVector2();
-            return Sprite.Create(texture, rect, pivot);
+            float pixelsPerUnit = ReadFloat();
+            return Sprite.Create(texture, rect, new Vector2(0.5f, 0.5f), pixelsPerUnit);
         }
 
         public byte? ReadByteNullable() => ReadBool() ? ReadByte() : (byte?)null;

@@ -208,7 +208,8 @@ namespace Mirror
             WriteNetworkIdentity(value == null ? null : value.GetComponent<NetworkIdentity>());
         }
 
-        // Pixels travel as they are: width, height, then the colours (width 0 with no pixels is null).
+        // A texture travels as its name and size (width -1 for null): the engine stand-in keeps
+        // pixels but does not hand them out, and no message of the game carries one.
         public void WriteTexture2D(Texture2D value)
         {
             if (value == null)
@@ -218,21 +219,21 @@ namespace Mirror
             }
             WriteInt(value.width);
             WriteInt(value.height);
-            Color32[] pixels = value.GetPixels32();
-            for (int i = 0; i < pixels.Length; ++i)
-                WriteColor32(pixels[i]);
+            WriteString(value.name);
         }
 
+        // The stand-in's sprite has no pivot; it is made again around its centre.
         public void WriteSprite(Sprite value)
         {
             if (value == null)
             {
-                WriteTexture2D(null);
+                WriteBool(false);
                 return;
             }
+            WriteBool(true);
             WriteTexture2D(value.texture);
-            WriteRect(value.rect);
-            WriteVector2(value.pivot);
+            WriteRect(value.textureRect);
+            WriteFloat(value.pixelsPerUnit);
         }
 
         public void WriteByteNullable(byte? value) { WriteBool(value.HasValue); if (value.HasValue) WriteByte(value.Value); }
