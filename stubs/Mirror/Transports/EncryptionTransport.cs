@@ -59,17 +59,14 @@ namespace Mirror.Transports.Encryption
         byte[] serverPublicKey;
         readonly Dictionary<int, Session> serverSessions = new Dictionary<int, Session>();
         Session clientSession;
-        bool hooked;
 
         // On the client: the handshake with the server is done. On the server: it is listening,
         // and every message it passes up arrived on a connection that finished the handshake.
         public bool IsEncrypted => (clientSession != null && clientSession.established) || ServerActive();
 
+        // Takes over the inner transport's events (again at each start, in case it was used alone).
         void Hook()
         {
-            if (hooked)
-                return;
-            hooked = true;
             inner.OnClientConnected = OnInnerClientConnected;
             inner.OnClientDataReceived = OnInnerClientData;
             inner.OnClientError = (error, reason) => OnClientError?.Invoke(error, reason);
