@@ -129,7 +129,7 @@ namespace ElriTec
             if (!isActiveAndEnabled) return false;
             bool inputFocused = InputFocused();
             if (WTOptionsPages.DecideEscape(page, inputFocused) ==
-                WTOptionsEscapeStep.ClearInputFocus)
+                WTOptionsEscape.ClearFocus)
             {
                 if (EventSystem.current != null)
                     EventSystem.current.SetSelectedGameObject(null);

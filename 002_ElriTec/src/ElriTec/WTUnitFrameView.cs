@@ -548,12 +548,12 @@ public sealed class WTUnitFrameView : MonoBehaviour
         // Pets appear after the player's frame has already laid out its strip.
         // Recalculate here too, because ApplyChrome is the player's common
         // layout point for social/resource/pet visibility changes.
-        if (kind == WTUnitFrameKind.PlayerSelf) LayoutPlayerAuraStrip(showResource);
+        if (kind == WTUnitFrameKind.Player) LayoutPlayerAuraStrip(showResource);
     }
 
     private void LayoutPlayerAuraStrip(bool showResource)
     {
-        if (kind != WTUnitFrameKind.PlayerSelf || auraStrip == null) return;
+        if (kind != WTUnitFrameKind.Player || auraStrip == null) return;
         if (!auraStrip.gameObject.activeSelf || auraStrip.CurrentHeight <= 0f) return;
         // The strip goes under the player frame, or under the pet frame, or under the pet commands
         // when those are visible.
@@ -706,10 +706,10 @@ public sealed class WTUnitFrameView : MonoBehaviour
         }
         if (kind == WTUnitFrameKind.Focus)
             view.auraStrip = WTUnitAuraStrip.Create(rect);
-        if (kind == WTUnitFrameKind.PlayerSelf)
+        if (kind == WTUnitFrameKind.Player)
             view.auraStrip = WTUnitAuraStrip.Create(rect);
 
-        if (kind == WTUnitFrameKind.PlayerSelf)
+        if (kind == WTUnitFrameKind.Player)
         {
             view.petFrame = CreateAttachedFrame(rect, "Pet", FrameWidth,
                 PetChromeHeight, NameHeight, HealthHeight, true);

@@ -1,0 +1,9 @@
+namespace quaviNix
+{
+    /// <summary>
+    /// Marker: a training target players may heal (WTTrainingTargetRules.IsHealingTrainingTarget).
+    /// </summary>
+    public interface IWTHealingTrainingTarget
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace quaviNix
+{
+    /// <summary>
+    /// Marker: a training target that deals damage back (WTTrainingTargetRules.IsTrainingDamageSource).
+    /// </summary>
+    public interface IWTTrainingDamageSource
+    {
+    }
+}

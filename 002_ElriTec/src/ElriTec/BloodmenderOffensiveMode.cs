@@ -1,0 +1,12 @@
+namespace ElriTec
+{
+    /// <summary>
+    /// Which offensive Bloodmender action a BloodmenderOffensiveSkill asset performs.
+    /// </summary>
+    public enum BloodmenderOffensiveMode
+    {
+        Damage,
+        Bloodburst,
+        SanguineBrand
+    }
+}

@@ -1,0 +1,12 @@
+namespace ElriTec
+{
+    /// <summary>
+    /// Element of an Elementalist burst area: Fire leaves the Pyroburst residue, any other the Static
+    /// residue.
+    /// </summary>
+    public enum ElementalistBurstElement
+    {
+        Fire,
+        Storm
+    }
+}

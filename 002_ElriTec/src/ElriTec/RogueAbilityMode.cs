@@ -1,0 +1,13 @@
+namespace ElriTec
+{
+    /// <summary>
+    /// Which Rogue action a RogueAbilitySkill asset performs.
+    /// </summary>
+    public enum RogueAbilityMode
+    {
+        Basic,
+        RakingSweep,
+        DustToss,
+        Caltrops
+    }
+}
