@@ -43,11 +43,11 @@ public static class CreationArmourCatalog
         switch (baseClass)
         {
             case PlayerBaseClass.Warrior:
-            case PlayerBaseClass.Paladin:
+            case PlayerBaseClass.Bloodbound:
                 paths = Heavy;
                 break;
-            case PlayerBaseClass.Knight:
-            case PlayerBaseClass.Marksman:
+            case PlayerBaseClass.Acolyte:
+            case PlayerBaseClass.Scout:
                 paths = Medium;
                 break;
             case PlayerBaseClass.Rogue:

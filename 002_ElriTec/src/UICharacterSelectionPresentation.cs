@@ -150,7 +150,7 @@ public sealed class UICharacterSelectionPresentation : MonoBehaviour
         // Known base classes use the gameplay display name; otherwise the inspector table, then a
         // localized unknown label.
         PlayerBaseClass baseClass = PlayerSpecializationCatalog.ResolveBaseClass(classIdentifier);
-        if (baseClass != PlayerBaseClass.None)
+        if (baseClass != PlayerBaseClass.Unknown)
             return PlayerGameplayIdentity.DisplayName(baseClass);
 
         foreach (ClassDisplayName displayName in classDisplayNames)

@@ -104,7 +104,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
         {
             WTUIPanel logoPanel = logoBackground.GetComponent<WTUIPanel>();
             if (logoPanel == null) logoPanel = logoBackground.gameObject.AddComponent<WTUIPanel>();
-            logoPanel.SetSurface(WTUIPanelSurface.Plate);
+            logoPanel.SetSurface(WTUIPanelSurface.Light);
         }
 
         Transform headerTransform = FindDescendant(loginPanel.transform, "TextHeader");
@@ -133,7 +133,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
                 title.alignment = TextAnchor.MiddleCenter;
                 WTUILegacyText headerLabel = title.GetComponent<WTUILegacyText>();
                 if (headerLabel == null) headerLabel = title.gameObject.AddComponent<WTUILegacyText>();
-                headerLabel.SetRole(WTUITextRole.PanelTitle);
+                headerLabel.SetRole(WTUITextRole.Highlight);
             }
         }
 
@@ -152,12 +152,12 @@ public sealed class WTFrontendPresentation : MonoBehaviour
         {
             WTUILegacyText status = statusTransform.GetComponent<WTUILegacyText>();
             if (status == null) status = statusTransform.gameObject.AddComponent<WTUILegacyText>();
-            status.SetRole(WTUITextRole.StatusSecondary);
+            status.SetRole(WTUITextRole.Secondary);
         }
 
         if (login.cancelButton != null)
         {
-            StyleLoginButtonVisual(login.cancelButton, "CANCEL", WTUIButtonVariant.Destructive);
+            StyleLoginButtonVisual(login.cancelButton, "CANCEL", WTUIButtonVariant.Danger);
         }
 
         // Hosting buttons and the server panel are shown only in the editor; player builds hide
@@ -203,7 +203,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
                 titleText.alignment = TextAnchor.MiddleLeft;
                 WTUILegacyText role = titleText.GetComponent<WTUILegacyText>();
                 if (role == null) role = titleText.gameObject.AddComponent<WTUILegacyText>();
-                role.SetRole(WTUITextRole.PanelTitle);
+                role.SetRole(WTUITextRole.Highlight);
                 // Anchored to the top-left corner, so the title sits 54 units right of and 24
                 // units below that corner whatever the screen size.
                 RectTransform rt = titleText.rectTransform;
@@ -247,7 +247,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
                     listTitleText.alignment = TextAnchor.MiddleCenter;
                     WTUILegacyText role = listTitleText.GetComponent<WTUILegacyText>();
                     if (role == null) role = listTitleText.gameObject.AddComponent<WTUILegacyText>();
-                    role.SetRole(WTUITextRole.PanelTitle);
+                    role.SetRole(WTUITextRole.Highlight);
                 }
             }
         }
@@ -255,7 +255,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
         // Create and Delete each take 189 units, and 52 + 189 + 12 gap = 253 puts Delete beside
         // Create, spanning the list's 390-unit width.
         StyleButton(selection.createButton, "CREATE", WTUIButtonVariant.Secondary, new Vector2(52f, 52f), new Vector2(189f, 40f), new Vector2(0f, 0f));
-        StyleButton(selection.deleteButton, "DELETE", WTUIButtonVariant.Destructive, new Vector2(253f, 52f), new Vector2(189f, 40f), new Vector2(0f, 0f));
+        StyleButton(selection.deleteButton, "DELETE", WTUIButtonVariant.Danger, new Vector2(253f, 52f), new Vector2(189f, 40f), new Vector2(0f, 0f));
         // Enter World is placed at y 102, above the Create/Delete row at y 52, and matches the
         // list width of 390.
         StyleButton(selection.startButton, "ENTER WORLD", WTUIButtonVariant.Primary, new Vector2(52f, 102f), new Vector2(390f, 46f), new Vector2(0f, 0f));
@@ -302,7 +302,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
                 if (label == null) label = texts[t].gameObject.AddComponent<WTUILegacyText>();
                 // The first Text found in each row gets the input-text role; every later one gets
                 // the secondary status role. This depends on the child order of the row prefab.
-                label.SetRole(t == 0 ? WTUITextRole.InputText : WTUITextRole.StatusSecondary);
+                label.SetRole(t == 0 ? WTUITextRole.Primary : WTUITextRole.Secondary);
             }
         }
     }
@@ -335,7 +335,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
             text.alignment = TextAnchor.MiddleRight;
             WTUILegacyText role = text.GetComponent<WTUILegacyText>();
             if (role == null) role = text.gameObject.AddComponent<WTUILegacyText>();
-            role.SetRole(WTUITextRole.StatusSecondary);
+            role.SetRole(WTUITextRole.Secondary);
         }
     }
 
@@ -358,7 +358,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
         {
             WTUILegacyText role = field.textComponent.GetComponent<WTUILegacyText>();
             if (role == null) role = field.textComponent.gameObject.AddComponent<WTUILegacyText>();
-            role.SetRole(WTUITextRole.InputText);
+            role.SetRole(WTUITextRole.Primary);
         }
 
         // Only legacy Text placeholders get a role; any other graphic type is left as is.
@@ -367,7 +367,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
         {
             WTUILegacyText role = placeholder.GetComponent<WTUILegacyText>();
             if (role == null) role = placeholder.gameObject.AddComponent<WTUILegacyText>();
-            role.SetRole(WTUITextRole.StatusSecondary);
+            role.SetRole(WTUITextRole.Secondary);
         }
     }
 
@@ -388,7 +388,7 @@ public sealed class WTFrontendPresentation : MonoBehaviour
         {
             WTUILegacyText role = dropdown.captionText.GetComponent<WTUILegacyText>();
             if (role == null) role = dropdown.captionText.gameObject.AddComponent<WTUILegacyText>();
-            role.SetRole(WTUITextRole.InputText);
+            role.SetRole(WTUITextRole.Primary);
         }
     }
 

@@ -180,7 +180,7 @@ namespace ElriTec
 
                 if (thresholds.EnableGoldVelocity && row.delta > 0 && !IsAdministrativeGold(row) &&
                     thresholds.LargeSingleGoldGain > 0 && row.delta >= thresholds.LargeSingleGoldGain)
-                    Add(report, detected, WTEconomyAnomalyType.LargeGoldGain, WTEconomyAnomalySeverity.Warning,
+                    Add(report, detected, WTEconomyAnomalyType.SuspiciousGoldVelocity, WTEconomyAnomalySeverity.Warning,
                         WTEconomyAnomalyKind.Heuristic, record.name, record.account, "",
                         thresholds.LargeSingleGoldGain.ToString(CultureInfo.InvariantCulture),
                         row.delta.ToString(CultureInfo.InvariantCulture), "goldAudit=" + row.id + " reason=" + row.reason,
@@ -212,7 +212,7 @@ namespace ElriTec
                     correlations.Add(row.correlationId);
                 }
                 if (aggregateGain < thresholds.LargeWindowGoldGain) continue;
-                Add(report, detected, WTEconomyAnomalyType.LargeGoldGain, WTEconomyAnomalySeverity.Warning,
+                Add(report, detected, WTEconomyAnomalyType.SuspiciousGoldVelocity, WTEconomyAnomalySeverity.Warning,
                     WTEconomyAnomalyKind.Heuristic, record.name, record.account, "",
                     thresholds.LargeWindowGoldGain.ToString(CultureInfo.InvariantCulture),
                     aggregateGain.ToString(CultureInfo.InvariantCulture),
@@ -487,7 +487,7 @@ namespace ElriTec
                     row.ownerBefore != owner && !IsRollbackItemReason(row.reason) && !IsSameOwnerBookkeeping(row.reason))
                 {
                     transferFound = true;
-                    Add(report, detected, WTEconomyAnomalyType.DuplicatedOwnership, WTEconomyAnomalySeverity.Warning,
+                    Add(report, detected, WTEconomyAnomalyType.MissingOwnershipTransfer, WTEconomyAnomalySeverity.Warning,
                         WTEconomyAnomalyKind.Invariant, row.ownerAfter, "", row.itemInstanceId, owner, row.ownerBefore,
                         "itemAudit=" + row.id + " reason=" + row.reason, 0, 0, row.correlationId);
                 }
@@ -573,7 +573,7 @@ namespace ElriTec
             // Levels of 6 or more on either side pick the enhancement-result type; lower levels
             // are reported as metadata drift. Both are High.
             bool exceednsSafe = current.upgradeLevel >= 6 || reconstructed >= 6;
-            Add(report, detected, exceednsSafe ? WTEconomyAnomalyType.EnhancementResultMismatch : WTEconomyAnomalyType.ValueAffectingMetadataDrift,
+            Add(report, detected, exceednsSafe ? WTEconomyAnomalyType.UnexplainedEnhancementJump : WTEconomyAnomalyType.EnhancementStateMismatch,
                 WTEconomyAnomalySeverity.High, WTEconomyAnomalyKind.Invariant, character, account, itemInstanceId,
                 "+" + reconstructed, "+" + current.upgradeLevel,
                 exceednsSafe ? "high-value enhancement is not explained by audit or rollback" : "persisted enhancement does not match audit");
@@ -681,7 +681,7 @@ namespace ElriTec
                 // The same instance id held by several characters is Critical; several places
                 // under one character is High.
                 bool cross = characters.Count > 1;
-                Add(report, detected, cross ? WTEconomyAnomalyType.SharedItemInstance : WTEconomyAnomalyType.DuplicateItemInstance,
+                Add(report, detected, cross ? WTEconomyAnomalyType.DuplicateItemInstanceCrossCharacter : WTEconomyAnomalyType.DuplicateItemInstanceSameCharacter,
                     cross ? WTEconomyAnomalySeverity.Critical : WTEconomyAnomalySeverity.High, WTEconomyAnomalyKind.Invariant,
                     string.Join(", ", characters), "", pair.Key, "1 location", pair.Value.Count + " locations",
                     DescribeLocations(pair.Value));
@@ -690,8 +690,7 @@ namespace ElriTec
 
         static bool IsAcquisition(WTItemAuditReason reason)
         {
-            return reason == WTItemAuditReason.Created || reason == WTItemAuditReason.Looted ||
-                reason == WTItemAuditReason.Crafted ||
+            return reason == WTItemAuditReason.Created || reason == WTItemAuditReason.LootGenerated ||
                 reason == WTItemAuditReason.AdminGrant || reason == WTItemAuditReason.QuestReward ||
                 reason == WTItemAuditReason.VendorPurchased || reason == WTItemAuditReason.StackSplit ||
                 reason == WTItemAuditReason.RollbackRestored;
@@ -699,7 +698,7 @@ namespace ElriTec
 
         static bool IsRemoval(WTItemAuditReason reason)
         {
-            return reason == WTItemAuditReason.Sacrificed || reason == WTItemAuditReason.Destroyed ||
+            return reason == WTItemAuditReason.Consumed || reason == WTItemAuditReason.Destroyed ||
                 reason == WTItemAuditReason.VendorSold || reason == WTItemAuditReason.RollbackRemoved;
         }
 

@@ -128,7 +128,7 @@ namespace quaviNix
             {
                 // None entries are skipped. The separator is added only after the first real name,
                 // e.g. "Warrior, Rogue".
-                if (allowed[i] == PlayerBaseClass.None)
+                if (allowed[i] == PlayerBaseClass.Unknown)
                     continue;
                 if (result.Length > 0)
                     result += ", ";

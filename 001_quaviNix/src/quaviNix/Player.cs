@@ -513,7 +513,7 @@ namespace quaviNix
                 PlayerBaseClass synced = (PlayerBaseClass)synchronizedBaseClassId;
                 // The synced id wins once the server has set it. Until then, for example on a
                 // client before sync, the base class is derived from className.
-                return synced == PlayerBaseClass.None ? PlayerSpecializationCatalog.ResolveBaseClass(className) : synced;
+                return synced == PlayerBaseClass.Unknown ? PlayerSpecializationCatalog.ResolveBaseClass(className) : synced;
             }
         }
 
@@ -537,7 +537,7 @@ namespace quaviNix
             SpecializationAttributePreset baseTemplate = PlayerSpecializationCatalog.GetBaseTemplate(baseClass);
             // Without a base class, the caller's fallback rate is used per level. Otherwise the
             // rate is the base template's value per level.
-            int baseRate = baseClass == PlayerBaseClass.None ? baseClassFallback : baseTemplate.Get(attribute);
+            int baseRate = baseClass == PlayerBaseClass.Unknown ? baseClassFallback : baseTemplate.Get(attribute);
             SpecializationId current = specialization;
             bool specialized = current != SpecializationId.None && PlayerSpecializationCatalog.IsAllowed(baseClass, current);
             // An unspecialized character, or a specialization not allowed for the base class,
@@ -563,7 +563,7 @@ namespace quaviNix
 
         public string GetSpecializationChangeDenial(SpecializationId requested) {
             // A baseClass of None rejects every specialization, even a known one.
-            if (!PlayerSpecializationCatalog.IsKnown(requested) || !PlayerSpecializationCatalog.IsAllowed(baseClass, requested) || baseClass == PlayerBaseClass.None) return "That specialization is not available.";
+            if (!PlayerSpecializationCatalog.IsKnown(requested) || !PlayerSpecializationCatalog.IsAllowed(baseClass, requested) || baseClass == PlayerBaseClass.Unknown) return "That specialization is not available.";
             // Re-selecting the current specialization is always allowed. This check comes before
             // the level, death, state and combat checks, so those only gate real changes.
             if (requested == specialization) return null;

@@ -51,7 +51,7 @@ namespace quaviNix
             PlayerBaseClass fromEnum = (PlayerBaseClass)storedBaseClass;
             // A stored number is accepted only if it is not None and the catalog allows it with no
             // specialization. Otherwise the legacy name string decides.
-            if (fromEnum != PlayerBaseClass.None && PlayerSpecializationCatalog.IsAllowed(fromEnum, SpecializationId.None))
+            if (fromEnum != PlayerBaseClass.Unknown && PlayerSpecializationCatalog.IsAllowed(fromEnum, SpecializationId.None))
                 return fromEnum;
 
             return PlayerSpecializationCatalog.ResolveBaseClass(storedClassName);

@@ -55,8 +55,8 @@ namespace quaviNix
             this.isBuff = true;
             this.stacks = 0;
             this.polarity = buff.data.isHarmful
-                ? TargetStatusPolarity.Damage
-                : TargetStatusPolarity.Healing;
+                ? TargetStatusPolarity.Negative
+                : TargetStatusPolarity.Positive;
         }
     }
 }

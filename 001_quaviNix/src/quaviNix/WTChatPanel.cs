@@ -15,7 +15,7 @@ public sealed class WTChatLog {
         while (limit>0 && entries.Count>limit) entries.RemoveAt(0);
         // Whispers count as unread only while the visible tab would not show them; General and
         // Whispers both display whispers.
-        if (message.category==WTChatCategory.Whisper && tab!=WTChatTab.General && tab!=WTChatTab.Whispers) unreadWhispers++;
+        if (message.category==WTChatCategory.Whisper && tab!=WTChatTab.All && tab!=WTChatTab.Whispers) unreadWhispers++;
     }
     public bool TryAdd(string owner,System.Collections.Generic.IReadOnlyList<string> ignored,ChatMessage message){
         if(WTChatIgnore.Hides(owner,message.sender,message.category,message.identifier,ignored))return false;
@@ -30,13 +30,13 @@ public sealed class WTChatLog {
                 // Only whispers that were counted as unread when added can be taken back off, so
                 // the same tab test as Add is used; outgoing whispers never come from an ignored
                 // name but are excluded for clarity of the count.
-                if(message.category==WTChatCategory.Whisper&&!WTChatIgnore.IsOutgoingWhisper(message.identifier)&&tab!=WTChatTab.General&&tab!=WTChatTab.Whispers)removedUnreadWhispers++;
+                if(message.category==WTChatCategory.Whisper&&!WTChatIgnore.IsOutgoingWhisper(message.identifier)&&tab!=WTChatTab.All&&tab!=WTChatTab.Whispers)removedUnreadWhispers++;
                 entries.RemoveAt(i);}}
         // Clamped because the tab may have changed since the whispers arrived, so more can match
         // than are still counted.
         unreadWhispers=Mathf.Max(0,unreadWhispers-removedUnreadWhispers);
     }
-    public void Select(WTChatTab next){tab=next;if(next==WTChatTab.General||next==WTChatTab.Whispers)unreadWhispers=0;}
+    public void Select(WTChatTab next){tab=next;if(next==WTChatTab.All||next==WTChatTab.Whispers)unreadWhispers=0;}
     public System.Collections.Generic.List<ChatMessage> Visible(){
         var view=new System.Collections.Generic.List<ChatMessage>();
         for(var i=0;i<entries.Count;i++) if(WTChatRouting.Shows(tab,entries[i].category)) view.Add(entries[i]);
@@ -131,7 +131,7 @@ public static class WTChatRouting {
     }
 
     public static bool Shows(WTChatTab tab,WTChatCategory category){
-        if(tab==WTChatTab.General)return true;
+        if(tab==WTChatTab.All)return true;
         switch(tab){
             case WTChatTab.Local:return category==WTChatCategory.Local;
             // Global excludes Info and Loot; only messages another player broadcast belong here.

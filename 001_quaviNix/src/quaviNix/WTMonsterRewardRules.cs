@@ -36,7 +36,7 @@ namespace quaviNix
         {
             // Any other grade gets a plan of zero and zero, which makes AwardKillRewards return
             // before any gold or item drop.
-            if (grade != MonsterRewardGrade.Standard && grade != MonsterRewardGrade.Elite)
+            if (grade != MonsterRewardGrade.Normal && grade != MonsterRewardGrade.Elite)
                 return new EquipmentRewardPlan(0, 0);
             if (tier == MonsterSpawnRewardTier.Giant && monsterLevel < WTMonsterVariantRules.GiantMinimumLevel)
                 tier = MonsterSpawnRewardTier.Normal;
@@ -84,7 +84,7 @@ namespace quaviNix
             // Manual XP applies when calculation is off or the grade is neither Standard nor
             // Elite, and a negative manualXP counts as zero.
             if (!metadata.useCalculatedXP ||
-                (metadata.grade != MonsterRewardGrade.Standard && metadata.grade != MonsterRewardGrade.Elite))
+                (metadata.grade != MonsterRewardGrade.Normal && metadata.grade != MonsterRewardGrade.Elite))
             {
                 baseXp = Math.Max(0L, metadata.manualXP);
             }
@@ -155,7 +155,7 @@ namespace quaviNix
             // Elites are capped only when applyNormalKillCapToElites is set, and a requirement of
             // zero or less turns the cap off.
             if (normalTier &&
-                (metadata.grade == MonsterRewardGrade.Standard || metadata.grade == MonsterRewardGrade.Elite && curve.applyNormalKillCapToElites) &&
+                (metadata.grade == MonsterRewardGrade.Normal || metadata.grade == MonsterRewardGrade.Elite && curve.applyNormalKillCapToElites) &&
                 requirement > 0)
             {
                 // For example, a requirement of 1000 with a fraction of 0.1 caps the reward at

@@ -82,8 +82,8 @@ namespace quaviNix
         private WTHolsterMountId weaponMount;
         private WTHolsterMountId offHandMount;
         private WTHolsterMountId shieldMount = WTHolsterMountId.BackShield;
-        private WTTakeOutFamily weaponFamily = WTTakeOutFamily.Unknown;
-        private WTTakeOutFamily offHandFamily = WTTakeOutFamily.Unknown;
+        private WTTakeOutFamily weaponFamily = WTTakeOutFamily.None;
+        private WTTakeOutFamily offHandFamily = WTTakeOutFamily.None;
         private WTTakeOutFamily shieldFamily = WTTakeOutFamily.L2;
 
         private EquipmentItem weaponItem;
@@ -766,7 +766,7 @@ namespace quaviNix
             transitionElapsed = 0f;
             dualTransition = ShouldPlayDual();
             AnimationClip primary = ResolveClip(weaponFamily) ?? ResolveClip(shieldFamily);
-            AnimationClip left = dualTransition ? ResolveClip(offHandFamily != WTTakeOutFamily.Unknown ? offHandFamily : shieldFamily) : null;
+            AnimationClip left = dualTransition ? ResolveClip(offHandFamily != WTTakeOutFamily.None ? offHandFamily : shieldFamily) : null;
             AnimationClip right = dualTransition ? ResolveClip(weaponFamily) : null;
             ConfigureHandoffTimes(reverse: false, primary, left, right);
             PlayTransition(reverse: false, primary, left, right);
@@ -798,7 +798,7 @@ namespace quaviNix
             transitionElapsed = 0f;
             dualTransition = ShouldPlayDual();
             AnimationClip primary = ResolveClip(weaponFamily) ?? ResolveClip(shieldFamily);
-            AnimationClip left = dualTransition ? ResolveClip(offHandFamily != WTTakeOutFamily.Unknown ? offHandFamily : shieldFamily) : null;
+            AnimationClip left = dualTransition ? ResolveClip(offHandFamily != WTTakeOutFamily.None ? offHandFamily : shieldFamily) : null;
             AnimationClip right = dualTransition ? ResolveClip(weaponFamily) : null;
             ConfigureHandoffTimes(reverse: true, primary, left, right);
             PlayTransition(reverse: true, primary, left, right);
@@ -820,7 +820,7 @@ namespace quaviNix
                 return;
             }
 
-            bool leftFamily = WTWeaponHolsterProfile.IsLeftFamily(weaponFamily != WTTakeOutFamily.Unknown ? weaponFamily : shieldFamily);
+            bool leftFamily = WTWeaponHolsterProfile.IsLeftFamily(weaponFamily != WTTakeOutFamily.None ? weaponFamily : shieldFamily);
             holsterAnimator.PlaySingle(leftFamily, primary, reverse);
         }
 
@@ -846,12 +846,12 @@ namespace quaviNix
 
         private WTTakeOutFamily ResolveLeftFamily()
         {
-            return offHandFamily != WTTakeOutFamily.Unknown ? offHandFamily : shieldFamily;
+            return offHandFamily != WTTakeOutFamily.None ? offHandFamily : shieldFamily;
         }
 
         private WTTakeOutFamily ResolvePrimaryFamily()
         {
-            return weaponFamily != WTTakeOutFamily.Unknown ? weaponFamily : shieldFamily;
+            return weaponFamily != WTTakeOutFamily.None ? weaponFamily : shieldFamily;
         }
 
         private void ConfigureHandoffTimes(bool reverse, AnimationClip primary, AnimationClip left, AnimationClip right)

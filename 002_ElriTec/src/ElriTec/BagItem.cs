@@ -14,7 +14,7 @@ namespace ElriTec
         /// Clamped again at read time, so a serialized zero or negative value still gives one slot.
         /// </summary>
         public int Capacity => Mathf.Max(1, capacity);
-        public override EquipmentBindingRule BindingRule => EquipmentBindingRule.WarningOnce;
+        public override EquipmentBindingRule BindingRule => EquipmentBindingRule.BindOnEquip;
 
         public override string ToolTip() => ToolTip(true);
 

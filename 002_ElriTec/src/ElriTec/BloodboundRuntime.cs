@@ -47,8 +47,8 @@ namespace ElriTec
         }
 
         public bool IsBloodSurgeActive => NetworkTime.time < bloodSurgeEnd;
-        bool IsBloodforged => player != null && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.BloodboundBloodforged;
-        bool IsBloodmender => player != null && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.BloodboundBloodmender;
+        bool IsBloodforged => player != null && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.Bloodforged;
+        bool IsBloodmender => player != null && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.Bloodmender;
 
         void Awake()
         {
@@ -107,7 +107,7 @@ namespace ElriTec
 
         public static float GetBloodthirstRecoveryMultiplier(Player player)
         {
-            return player != null && player.health != null && player.health.current > 0 && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.BloodboundBloodforged && IsBloodthirstEligible(player.health)
+            return player != null && player.health != null && player.health.current > 0 && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.Bloodforged && IsBloodthirstEligible(player.health)
                 ? WTAbilityEvolutionStage.BloodthirstRecoveryMultiplier(ScriptableSkill.CharacterLevel(player))
                 : 1f;
         }
@@ -450,7 +450,7 @@ namespace ElriTec
             if (target is Player targetPlayer && GetBloodthirstRecoveryMultiplier(targetPlayer) > 1f)
             {
                 ScriptableSkill mend = Resources.Load<ScriptableSkill>("Skills/Bloodbound/Bloodforged/Crimson Mend");
-                statuses.Add(new TargetStatusDisplay(mend?.image, "<b>BLOODTHIRST</b>\n\nOwned recovery is increased while critically wounded.", NetworkTime.time + 1, 1, 0, TargetStatusPolarity.Beneficial));
+                statuses.Add(new TargetStatusDisplay(mend?.image, "<b>BLOODTHIRST</b>\n\nOwned recovery is increased while critically wounded.", NetworkTime.time + 1, 1, 0, TargetStatusPolarity.Positive));
                 // Stops after Bloodthirst if it filled the last slot.
                 if (statuses.Count >= maximumCount) return;
             }
@@ -462,7 +462,7 @@ namespace ElriTec
             uint netId = target.netIdentity != null ? target.netIdentity.netId : 0;
             if (netId == 0 || !skills.bloodPlagueNetIds.Contains(netId)) return;
             ScriptableSkill plague = Resources.Load<ScriptableSkill>("Skills/Bloodbound/Bloodforged/Blood Plague");
-            statuses.Add(new TargetStatusDisplay(plague?.image, "<b>Blood Plague</b>\n\nYour infection. Nearby hostiles can be spread to while this lasts.", skills.bloodPlagueEnd, skills.bloodPlagueDuration, 0, TargetStatusPolarity.Reserved));
+            statuses.Add(new TargetStatusDisplay(plague?.image, "<b>Blood Plague</b>\n\nYour infection. Nearby hostiles can be spread to while this lasts.", skills.bloodPlagueEnd, skills.bloodPlagueDuration, 0, TargetStatusPolarity.Neutral));
         }
 
         public static void CollectLocalPlayerStatuses(Player player, List<TargetStatusDisplay> statuses, int maximumCount)
@@ -471,7 +471,7 @@ namespace ElriTec
             ScriptableSkill mend = Resources.Load<ScriptableSkill>("Skills/Bloodbound/Bloodforged/Crimson Mend");
             // Shows the bonus as a whole percent. A multiplier of 1.3 shows as 30.
             int percent = Mathf.RoundToInt((WTAbilityEvolutionStage.BloodthirstRecoveryMultiplier(ScriptableSkill.CharacterLevel(player)) - 1f) * 100f);
-            statuses.Add(new TargetStatusDisplay(mend?.image, WTLocalization.Get("skill.bloodforged.bloodthirst.status", percent), NetworkTime.time + 1, 1, 0, TargetStatusPolarity.Beneficial));
+            statuses.Add(new TargetStatusDisplay(mend?.image, WTLocalization.Get("skill.bloodforged.bloodthirst.status", percent), NetworkTime.time + 1, 1, 0, TargetStatusPolarity.Positive));
         }
     }
 }

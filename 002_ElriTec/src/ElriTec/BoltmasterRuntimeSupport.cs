@@ -224,7 +224,7 @@ namespace ElriTec
                 return;
             ScriptableSkill template = Resources.Load<ScriptableSkill>("Skills/Scout/Boltmaster/Lock-On");
             string description = "Lock-On " + skills.lockOnStacks + "/" + MaximumStacks + ". Direct damage against this target is increased.";
-            statuses.Add(new TargetStatusDisplay(template != null ? template.image : null, description, skills.lockOnEndTime, DurationSeconds, skills.lockOnStacks, TargetStatusPolarity.Beneficial));
+            statuses.Add(new TargetStatusDisplay(template != null ? template.image : null, description, skills.lockOnEndTime, DurationSeconds, skills.lockOnStacks, TargetStatusPolarity.Positive));
         }
 
         /// <summary>

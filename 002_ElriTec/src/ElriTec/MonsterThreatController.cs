@@ -438,8 +438,8 @@ namespace ElriTec
             switch (player.specialization)
             {
                 case SpecializationId.Guardian:
-                case SpecializationId.Juggernaut:
-                case SpecializationId.Warden:
+                case SpecializationId.WardKeeper:
+                case SpecializationId.Bloodforged:
                     return tankThreatMultiplier;
                 default:
                     return 1f;

@@ -292,7 +292,7 @@ namespace ElriTec
                 correlationId = correlation
             });
 
-            WTItemLifecycle.Note(item, WTItemAuditReason.EnhancementResult,
+            WTItemLifecycle.Note(item, WTItemAuditReason.EnhancementAttempt,
                 player.name, player.name, 1, 1,
                 equipped ? "Equipment" : "Inventory",
                 equipped ? "Equipment" : "Inventory",
@@ -339,7 +339,7 @@ namespace ElriTec
         void ConsumeBaseCost(EnhancementAttemptCost cost, string correlation, string itemName)
         {
             if (cost.goldFee > 0)
-                WTPlayerGold.ApplyDelta(player, -cost.goldFee, WTGoldReason.Enhancement, itemName, correlation);
+                WTPlayerGold.ApplyDelta(player, -cost.goldFee, WTGoldReason.EnhancementCost, itemName, correlation);
 
             if (cost.materialAmount > 0 && cost.material != null)
             {
@@ -362,7 +362,7 @@ namespace ElriTec
                     // For a need of 5 with stacks of 3 and 4, the log shows 3 -> 0 "Destroyed",
                     // then 4 -> 2.
                     int spent = Mathf.Min(remaining, slot.amount);
-                    WTItemLifecycle.Note(material, WTItemAuditReason.CraftingCost, player.name, "",
+                    WTItemLifecycle.Note(material, WTItemAuditReason.Consumed, player.name, "",
                         slot.amount, slot.amount - spent, "Inventory",
                         slot.amount - spent > 0 ? "Inventory" : "Destroyed",
                         "enhancement", correlation);

@@ -44,7 +44,7 @@ namespace ElriTec
             // to it.
             WTItemIdentity.Ensure(ref destroyedItem);
             slot.item = destroyedItem;
-            WTItemLifecycle.Note(destroyedItem, WTItemAuditReason.PermanentDelete, name, "", slot.amount, 0,
+            WTItemLifecycle.Note(destroyedItem, WTItemAuditReason.Destroyed, name, "", slot.amount, 0,
                 "Inventory", "Destroyed", null, null);
             // Amount zero empties the slot; the struct copy must be written back to take effect.
             slot.amount = 0;

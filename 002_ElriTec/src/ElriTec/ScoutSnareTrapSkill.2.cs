@@ -195,7 +195,7 @@ namespace ElriTec
             // delay is 1.0 × 0.45 − 0.05 = 0.40 s, never below 0.05 s.
             float releaseDelay = 0.5f;
             var clip = WTSkillClipCatalog.Load()?.Clip(
-                WTSkillClipId.ScoutSnareTrap);
+                WTSkillClipId.ItemThrow2);
             if (clip != null && clip.length > 0.05f)
                 releaseDelay = Mathf.Max(0.05f,
                     clip.length * 0.45f - 0.05f);

@@ -264,7 +264,7 @@ namespace ElriTec
             dragImage.raycastTarget = true;
             WTDraggableServiceWindow draggable = headerDragSurface.gameObject.AddComponent<WTDraggableServiceWindow>();
             draggable.window = windowRect;
-            Text title = CreateLabel(headerDragSurface, "Title", "EQUIPMENT ENHANCEMENT", new Vector2(12, 0), new Vector2(300, 38), 16, TextAnchor.MiddleLeft, WTUITextRole.Title);
+            Text title = CreateLabel(headerDragSurface, "Title", "EQUIPMENT ENHANCEMENT", new Vector2(12, 0), new Vector2(300, 38), 16, TextAnchor.MiddleLeft, WTUITextRole.Highlight);
             title.rectTransform.anchorMin = title.rectTransform.anchorMax = new Vector2(0, 0.5f);
             title.rectTransform.pivot = new Vector2(0, 0.5f);
             title.rectTransform.anchoredPosition = new Vector2(12, 0);
@@ -276,7 +276,7 @@ namespace ElriTec
             closeRect.anchoredPosition = new Vector2(-20, 0);
             closeRect.sizeDelta = new Vector2(25, 25);
 
-            RectTransform slot = CreatePanel(go.transform, "Enhancement Item Slot", WTUIPanelSurface.Slot, new Vector2(.5f, 1f), new Vector2(.5f, 1f), new Vector2(0f, -145f), new Vector2(88f, 88f));
+            RectTransform slot = CreatePanel(go.transform, "Enhancement Item Slot", WTUIPanelSurface.Section, new Vector2(.5f, 1f), new Vector2(.5f, 1f), new Vector2(0f, -145f), new Vector2(88f, 88f));
             slotRect = slot;
             WTEnhancementItemDropTarget dropTarget = slot.gameObject.AddComponent<WTEnhancementItemDropTarget>();
             dropTarget.Initialize(this);
@@ -294,26 +294,26 @@ namespace ElriTec
             slotSparks = new Image[4];
             for (int spark = 0; spark < slotSparks.Length; spark++)
                 slotSparks[spark] = CreateEffectImage(slot, "Result Spark " + spark, new Vector2(8, 8));
-            emptySlotLabel = CreateLabel(slot, "Empty Slot Text", "Drag\nequipment\nhere", Vector2.zero, Vector2.zero, 12, TextAnchor.MiddleCenter, WTUITextRole.Placeholder);
+            emptySlotLabel = CreateLabel(slot, "Empty Slot Text", "Drag\nequipment\nhere", Vector2.zero, Vector2.zero, 12, TextAnchor.MiddleCenter, WTUITextRole.Muted);
             RectTransform emptyText = emptySlotLabel.rectTransform;
             emptyText.anchorMin = Vector2.zero;
             emptyText.anchorMax = Vector2.one;
             emptyText.pivot = new Vector2(0.5f, 0.5f);
             emptyText.anchoredPosition = Vector2.zero;
             emptyText.sizeDelta = new Vector2(-12f, -12f);
-            emptyHelper = CreateLabel(go.transform, "Empty Helper", "From Inventory or equipped gear", Vector2.zero, new Vector2(300f, 30f), 12, TextAnchor.MiddleCenter, WTUITextRole.Placeholder);
+            emptyHelper = CreateLabel(go.transform, "Empty Helper", "From Inventory or equipped gear", Vector2.zero, new Vector2(300f, 30f), 12, TextAnchor.MiddleCenter, WTUITextRole.Muted);
             emptyHelperRect = emptyHelper.rectTransform;
             emptyHelperRect.anchorMin = emptyHelperRect.anchorMax = new Vector2(0.5f, 1f);
             emptyHelperRect.pivot = new Vector2(0.5f, 1f);
             emptyHelperRect.anchoredPosition = new Vector2(0f, -241f);
 
             selectedInfo = CreateRect(go.transform, "Selected Item Info", new Vector2(0, 1), new Vector2(0, 1), new Vector2(120, -56), new Vector2(278, 140));
-            itemName = CreateLabel(selectedInfo, "Selected Item Name", "", Vector2.zero, new Vector2(246, 30), 15, TextAnchor.MiddleLeft, WTUITextRole.Title);
-            itemGrade = CreateLabel(selectedInfo, "Selected Item Grade", "", new Vector2(0, -31), new Vector2(278, 24), 12, TextAnchor.MiddleLeft, WTUITextRole.Placeholder);
-            enhancementPreview = CreateLabel(selectedInfo, "Enhancement Stat Preview", "", new Vector2(0, -54), new Vector2(278, 58), 10, TextAnchor.UpperLeft, WTUITextRole.Body);
+            itemName = CreateLabel(selectedInfo, "Selected Item Name", "", Vector2.zero, new Vector2(246, 30), 15, TextAnchor.MiddleLeft, WTUITextRole.Highlight);
+            itemGrade = CreateLabel(selectedInfo, "Selected Item Grade", "", new Vector2(0, -31), new Vector2(278, 24), 12, TextAnchor.MiddleLeft, WTUITextRole.Muted);
+            enhancementPreview = CreateLabel(selectedInfo, "Enhancement Stat Preview", "", new Vector2(0, -54), new Vector2(278, 58), 10, TextAnchor.UpperLeft, WTUITextRole.Primary);
             enhancementPreview.horizontalOverflow = HorizontalWrapMode.Wrap;
             enhancementPreview.verticalOverflow = VerticalWrapMode.Truncate;
-            CreateLabel(selectedInfo, "Selected Item Source", "Inventory / Equipment", new Vector2(0, -114), new Vector2(278, 18), 11, TextAnchor.MiddleLeft, WTUITextRole.Body).name = "Selected Item Source";
+            CreateLabel(selectedInfo, "Selected Item Source", "Inventory / Equipment", new Vector2(0, -114), new Vector2(278, 18), 11, TextAnchor.MiddleLeft, WTUITextRole.Primary).name = "Selected Item Source";
             removeButton = CreateButton(selectedInfo, "Remove Selection", "X", ClearSelectionFromButton, WTUIButtonVariant.Danger);
             removeButton.GetComponent<WTUIButton>().SetIcon(WTUIButtonIcon.Close);
             RectTransform removeRect = removeButton.GetComponent<RectTransform>();
@@ -322,21 +322,21 @@ namespace ElriTec
             removeRect.anchoredPosition = new Vector2(-2, -2);
             removeRect.sizeDelta = new Vector2(25, 25);
 
-            detailPanel = CreatePanel(go.transform, "Enhancement Details", WTUIPanelSurface.Panel, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, -202), new Vector2(-40, 174));
+            detailPanel = CreatePanel(go.transform, "Enhancement Details", WTUIPanelSurface.Dark, new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, -202), new Vector2(-40, 174));
             string[] labels = { "Current Enhancement", "Target Enhancement", "Success Chance", "Cost", "Material" };
             for (int i = 0; i < labels.Length; i++)
             {
                 float y = -10 - i * 25;
-                CreateLabel(detailPanel, "Detail Label " + i, labels[i], new Vector2(12, y), new Vector2(158, 21), 12, TextAnchor.MiddleLeft, WTUITextRole.Body);
-                detailValueRows[i] = CreateLabel(detailPanel, "Detail Value " + i, "", new Vector2(176, y), new Vector2(192, 21), 12, TextAnchor.MiddleRight, WTUITextRole.Title);
+                CreateLabel(detailPanel, "Detail Label " + i, labels[i], new Vector2(12, y), new Vector2(158, 21), 12, TextAnchor.MiddleLeft, WTUITextRole.Primary);
+                detailValueRows[i] = CreateLabel(detailPanel, "Detail Value " + i, "", new Vector2(176, y), new Vector2(192, 21), 12, TextAnchor.MiddleRight, WTUITextRole.Highlight);
             }
-            failureText = CreateLabel(detailPanel, "Failure Result", "", Vector2.zero, new Vector2(0, 32), 11, TextAnchor.MiddleLeft, WTUITextRole.Placeholder);
+            failureText = CreateLabel(detailPanel, "Failure Result", "", Vector2.zero, new Vector2(0, 32), 11, TextAnchor.MiddleLeft, WTUITextRole.Muted);
             // The failure text sits 137 units below the panel top, under the five 25-unit detail
             // rows that start at -10.
             SetStretchedTopText(failureText.rectTransform, 137f, 32f, 12f);
             failureText.horizontalOverflow = HorizontalWrapMode.Wrap;
             failureText.verticalOverflow = VerticalWrapMode.Overflow;
-            resultText = CreateLabel(go.transform, "Result", "", Vector2.zero, new Vector2(380f, ResultBlockHeight), 15, TextAnchor.MiddleCenter, WTUITextRole.Title);
+            resultText = CreateLabel(go.transform, "Result", "", Vector2.zero, new Vector2(380f, ResultBlockHeight), 15, TextAnchor.MiddleCenter, WTUITextRole.Highlight);
             resultText.horizontalOverflow = HorizontalWrapMode.Wrap;
             resultText.verticalOverflow = VerticalWrapMode.Overflow;
             resultRestColor = resultText.color;
@@ -815,7 +815,7 @@ namespace ElriTec
             Text text=CreateRect(go.transform,"Text",Vector2.zero,Vector2.one,Vector2.zero,Vector2.zero).gameObject.AddComponent<Text>();
             text.font=Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
             text.fontSize=12; text.alignment=TextAnchor.MiddleCenter; text.color=new Color(.92f,.86f,.70f,1); text.text=label;
-            text.raycastTarget=false; text.gameObject.AddComponent<WTUILegacyText>().SetRole(WTUITextRole.Body);
+            text.raycastTarget=false; text.gameObject.AddComponent<WTUILegacyText>().SetRole(WTUITextRole.Primary);
             WTUIButton serviceButton = go.AddComponent<WTUIButton>();
             serviceButton.SetVariant(variant);
             serviceButton.ApplyTheme(WTUIThemeManager.Current);

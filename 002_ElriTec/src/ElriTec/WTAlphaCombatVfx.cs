@@ -250,12 +250,12 @@ namespace ElriTec
                 case "Crippling Swipe":
                     // Only the Bloodbound rogue gets claws here; every other specialization gets a
                     // physical slash.
-                    return specialization == SpecializationId.Rogue_Bloodbound ? Kind.ClawSlash : Kind.PhysicalSlash;
+                    return specialization == SpecializationId.FrenzyClaws ? Kind.ClawSlash : Kind.PhysicalSlash;
 
                 case "Rebuke":
                     // Only the Bloodmender priest gets the holy interrupt; others get a physical
                     // slash.
-                    return specialization == SpecializationId.Priest_Bloodmender ? Kind.HolyInterrupt : Kind.PhysicalSlash;
+                    return specialization == SpecializationId.WardKeeper ? Kind.HolyInterrupt : Kind.PhysicalSlash;
                 case "Normal Attack (Warrior)":
                     return Kind.None;
                 case "Hammering Blood":
@@ -382,12 +382,12 @@ namespace ElriTec
         private static Kind WeaponSlashKind(SpecializationId specialization, string weaponCategory)
         {
             // Order matters: a Bloodbound rogue always gets claws, even with a hammer equipped.
-            if (specialization == SpecializationId.Rogue_Bloodbound)
+            if (specialization == SpecializationId.FrenzyClaws)
                 return Kind.ClawSlash;
 
             // Only a Bloodforged warrior with a two-handed axe gets the heavy axe slash; other
             // specializations with that axe fall through to the checks below.
-            if (specialization == SpecializationId.Warrior_Bloodforged && weaponCategory == "WeaponWarriorTwoHandedAxe")
+            if (specialization == SpecializationId.Berserker && weaponCategory == "WeaponWarriorTwoHandedAxe")
                 return Kind.HeavyAxeSlash;
 
             // Any weapon category containing "Hammer" or "Mace" shows a hammer impact; a null

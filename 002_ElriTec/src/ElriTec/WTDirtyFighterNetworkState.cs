@@ -56,7 +56,7 @@ namespace ElriTec
                     openingIconSource = Resources.Load<ScriptableSkill>("Skills/Rogue/Dirty Fighter/Precision Strike");
                 statuses.Add(new TargetStatusDisplay(openingIconSource != null ? openingIconSource.image : null,
                     "<b>Opening</b>\n\nYour next Precision Strike consumes this opening for increased damage.",
-                    openingEnd, openingDuration, 0, TargetStatusPolarity.Supportive));
+                    openingEnd, openingDuration, 0, TargetStatusPolarity.Positive));
             }
             // Checks the count again because the Opening marker may have just filled the last
             // slot.
@@ -66,7 +66,7 @@ namespace ElriTec
                 powderChargeIconSource = Resources.Load<ScriptableSkill>("Skills/Rogue/Dirty Fighter/Powder Charge");
             statuses.Add(new TargetStatusDisplay(powderChargeIconSource != null ? powderChargeIconSource.image : null,
                 "<b>Powder Charge</b>\n\nYour charge is attached. Trigger it before it detonates automatically.",
-                powderChargeEnd, powderChargeDuration, 0, TargetStatusPolarity.Supportive));
+                powderChargeEnd, powderChargeDuration, 0, TargetStatusPolarity.Positive));
         }
     }
 }

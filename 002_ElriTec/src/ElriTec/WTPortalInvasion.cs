@@ -553,9 +553,9 @@ namespace ElriTec
             if (threatController != null)
             {
                 threatController.ConfigureSpawnHome(spawnPosition);
-                // Only the Giant uses the Perfect reward tier; Champions stay Ordinary.
+                // Only the Giant wave uses the Giant reward tier; the other waves are Champions.
                 threatController.ConfigureSpawnTier(
-                    giantWave ? MonsterSpawnRewardTier.Perfect : MonsterSpawnRewardTier.Ordinary);
+                    giantWave ? MonsterSpawnRewardTier.Giant : MonsterSpawnRewardTier.Champion);
             }
             monster.health.current = monster.health.max;
             // Never parent a generated runtime object into the system-owned portal.

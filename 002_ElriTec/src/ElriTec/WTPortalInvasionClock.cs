@@ -60,7 +60,7 @@ namespace ElriTec
             // whatever its value.
             lastCombatAt = double.NegativeInfinity;
             graceEndsAt = 0.0;
-            Phase = quaviNix.WTInvasionPhase.Base;
+            Phase = quaviNix.WTInvasionPhase.Idle;
             expired = false;
             isOpen = true;
         }
@@ -69,7 +69,7 @@ namespace ElriTec
         {
             isOpen = false;
             expired = false;
-            Phase = quaviNix.WTInvasionPhase.Base;
+            Phase = quaviNix.WTInvasionPhase.Idle;
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace ElriTec
 
                 switch (Phase)
                 {
-                    case quaviNix.WTInvasionPhase.Base:
+                    case quaviNix.WTInvasionPhase.Idle:
                         double baseEndsAt = stateTime + baseRemaining;
                         if (baseEndsAt <= now)
                         {
@@ -108,7 +108,7 @@ namespace ElriTec
                         stateTime = now;
                         return false;
 
-                    case quaviNix.WTInvasionPhase.Disengaging:
+                    case quaviNix.WTInvasionPhase.Combat:
                         double graceBeginsAt = lastCombatAt + disengageSeconds;
                         if (graceBeginsAt <= now)
                         {
@@ -128,7 +128,7 @@ namespace ElriTec
                     default:
                         if (graceEndsAt <= now)
                         {
-                            Phase = quaviNix.WTInvasionPhase.Base;
+                            Phase = quaviNix.WTInvasionPhase.Idle;
                             // Base resumes at the exact grace end, and the next pass charges only
                             // the time after that to baseRemaining.
                             stateTime = graceEndsAt;
@@ -149,7 +149,7 @@ namespace ElriTec
         {
             if (!isOpen || Advance(now)) return false;
 
-            Phase = quaviNix.WTInvasionPhase.Disengaging;
+            Phase = quaviNix.WTInvasionPhase.Combat;
             lastCombatAt = Math.Max(lastCombatAt, now);
             return true;
         }
@@ -161,7 +161,7 @@ namespace ElriTec
         public double EffectiveRemaining(double now)
         {
             double hardRemaining = Math.Max(0.0, hardDeadlineAt - now);
-            double stateRemaining = Phase == quaviNix.WTInvasionPhase.Base
+            double stateRemaining = Phase == quaviNix.WTInvasionPhase.Idle
                 ? Math.Max(0.0, baseRemaining - Math.Max(0.0, now - stateTime))
                 : baseRemaining;
             return Math.Min(hardRemaining, stateRemaining);

@@ -156,7 +156,7 @@ namespace ElriTec
             }
             else if (presentation == WTDuelPresentation.Active)
                 duelLabel.text = "DUEL: " + opponent;
-            else if (presentation == WTDuelPresentation.Incoming)
+            else if (presentation == WTDuelPresentation.PendingIncoming)
                 duelLabel.text = opponent + " challenges you to a duel";
             else
                 duelLabel.text = "DUEL CHALLENGE SENT: " + opponent;
@@ -170,11 +170,11 @@ namespace ElriTec
                 && selected.health.current > 0;
 
             duelButton.gameObject.SetActive(canDuel);
-            acceptButton.gameObject.SetActive(presentation == WTDuelPresentation.Incoming);
-            declineButton.gameObject.SetActive(presentation == WTDuelPresentation.Incoming);
+            acceptButton.gameObject.SetActive(presentation == WTDuelPresentation.PendingIncoming);
+            declineButton.gameObject.SetActive(presentation == WTDuelPresentation.PendingIncoming);
             forfeitButton.gameObject.SetActive(
                 presentation == WTDuelPresentation.Active
-                || presentation == WTDuelPresentation.OutgoingPending
+                || presentation == WTDuelPresentation.PendingOutgoing
                 || presentation == WTDuelPresentation.Countdown);
 
             // The text is rewritten every frame even while hidden; only visibility depends on the

@@ -128,7 +128,7 @@ namespace ElriTec
             }
             Item consumedScroll = slot.item;
             player.inventory.slots[scrollIndex] = slot;
-            WTItemLifecycle.Note(consumedScroll, WTItemAuditReason.ReturnScrollUse, player.name, player.name, beforeAmount, slot.amount,
+            WTItemLifecycle.Note(consumedScroll, WTItemAuditReason.Consumed, player.name, player.name, beforeAmount, slot.amount,
                 "Inventory", slot.amount > 0 ? "Inventory" : "Destroyed");
             FinishWithoutConsuming(true);
         }

@@ -65,8 +65,8 @@ namespace ElriTec
             if (data is PassiveSkill) tip.Append("  <color=#c8b57a>").Append(WTLocalization.Get("skill.passive")).Append("</color>");
             tip.Append('\n');
             // Unlearned skills show the level that unlocks them for the player's specialization.
-            // With no player, the Adventurer specialization is used.
-            if (skill.level <= 0) tip.Append("<color=#b0b0b0>").Append(WTLocalization.Get("skill.unlocks", PlayerSkills.RequiredUnlockLevel(player != null ? player.specialization : SpecializationId.Adventurer, data))).Append("</color>\n");
+            // With no player, no specialization (None) is used.
+            if (skill.level <= 0) tip.Append("<color=#b0b0b0>").Append(WTLocalization.Get("skill.unlocks", PlayerSkills.RequiredUnlockLevel(player != null ? player.specialization : SpecializationId.None, data))).Append("</color>\n");
 
             AppendCostAndTiming(tip, player, skill, showLevel, characterLevel);
             AppendCombatValues(tip, player, skill, showLevel);
@@ -458,7 +458,7 @@ namespace ElriTec
             string name = skill.name;
             // Feint's mechanic note shows only for Cutthroat. Other specializations get an empty
             // string, so no note line is added.
-            bool cutthroat = player != null && player.specialization == SpecializationId.Cutthroat;
+            bool cutthroat = player != null && player.specialization == SpecializationId.VeilMaster;
             switch (name)
             {
             case "Precision Strike": return Text("skill.cutthroat.precision_strike.mechanic", "Deals increased damage against a target with an Opening and consumes the Opening.");

@@ -62,10 +62,10 @@ namespace ElriTec
                     return type.Contains("Guardian") || name == "Persistence" || name == "Battle Frenzy";
                 case SpecializationId.Berserker:
                     return type.Contains("Berserker") || name == "Berserker Rage" || name == "Battle Frenzy";
-                case SpecializationId.DirtyFighter:
+                case SpecializationId.VeilMaster:
                     return type.Contains("DirtyFighter") || name == "Opportunist" ||
                            name == "Fight Dirty" || name == "No Rules" || name == "Raking Sweep";
-                case SpecializationId.Frenzy:
+                case SpecializationId.FrenzyClaws:
                     return type.Contains("Frenzy");
                 case SpecializationId.Archer:
                     return type.Contains("Archer") || name == "Arrow Rain" || name == "Titan Arrow" ||
@@ -74,16 +74,16 @@ namespace ElriTec
                 case SpecializationId.Boltmaster:
                     return type.Contains("Boltmaster") || name == "Lock-On" || name == "Deadeye" ||
                            name == "Rapid Reload" || name == "Calibrated Mechanism";
-                // FireMage matches on names only, with no type check, so a new skill of this spec
+                // Elementalist matches on names only, with no type check, so a new skill of this spec
                 // must be added to this list.
-                case SpecializationId.FireMage:
+                case SpecializationId.Elementalist:
                     return name == "Firebolt" || name == "Ice Bolt" || name == "Arc Lightning" ||
                            name == "Elemental Resonance" || name == "Searing Lance" || name == "Glacial Field" ||
                            name == "Ice Prison" || name == "Icicle Shower" || name == "Thunderstorm" ||
                            name == "Elemental Convergence" || name == "Static Nova" || name == "Arcane Disruption" ||
                            name == "Mage Fire Wave" || name == "Fire Wave";
-                case SpecializationId.ElementalSpellblade:
-                    // Any skill whose name contains "Stance" counts as ElementalSpellblade,
+                case SpecializationId.Battlemage:
+                    // Any skill whose name contains "Stance" counts as Battlemage,
                     // whatever its type.
                     return name.Contains("Stance") || name == "Arcane Slash" || name == "Mana Shield" ||
                            name == "Arcane Sweep" || name == "Elemental Thrust" || name == "Elemental Shock" ||
@@ -98,11 +98,11 @@ namespace ElriTec
                            name == "Ward Pulse" || name == "Mirror Burst" || name == "Rebuke" ||
                            name == "Sigil Step" || name == "Mirror Bastion" || name == "Sanctuary" ||
                            name == "Godsend";
-                case SpecializationId.BloodWarden:
-                    // BloodWarden matches the substring "Bloodforged" in either the type name or
+                case SpecializationId.Bloodforged:
+                    // Bloodforged matches the substring "Bloodforged" in either the type name or
                     // the asset name, not the spec's own name.
                     return type.Contains("Bloodforged") || name.Contains("Bloodforged");
-                case SpecializationId.Surgeon:
+                case SpecializationId.Bloodmender:
                     return type.Contains("Bloodmender") || name == "Lifebloom" || name == "Vital Infusion" || name == "Bloodbreak";
                 default:
                     return false;

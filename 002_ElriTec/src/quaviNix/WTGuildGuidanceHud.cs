@@ -102,7 +102,7 @@ namespace quaviNix
             // pass, even while paused.
             bodyText.color = Time.unscaledTime < highlightUntil ? Highlight : new Color(0.98f,0.95f,0.88f,1f);
 
-            bool contractRows = mode == WTGuildGuidanceMode.ActiveContract && active != null && active.Count > 0;
+            bool contractRows = mode == WTGuildGuidanceMode.Tracker && active != null && active.Count > 0;
             float viewportHeight = 0f;
 
             if(contractRows)
@@ -162,7 +162,7 @@ namespace quaviNix
             bool association = player.associationMember;
             bool history = WTGuildGuidance.HasAssociationContractHistory(player.quests.quests);
             WTGuildGuidanceMode mode = WTGuildGuidance.Select(association,history);
-            if(mode != WTGuildGuidanceMode.ActiveContract)
+            if(mode != WTGuildGuidanceMode.Tracker)
             {
                 Apply(mode,null);
                 return;

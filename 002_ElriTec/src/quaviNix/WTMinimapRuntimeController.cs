@@ -490,7 +490,7 @@ namespace quaviNix
             interiorImage.raycastTarget = false;
             WTUIPanel interiorPanel = interior.GetComponent<WTUIPanel>();
             if (interiorPanel == null) interiorPanel = interior.AddComponent<WTUIPanel>();
-            interiorPanel.SetSurface(WTUIPanelSurface.Window);
+            interiorPanel.SetSurface(WTUIPanelSurface.Dark);
             // Set again after SetSurface for the same reason as the root image.
             interiorImage.raycastTarget = false;
             worldMapInterior = interior.transform;
@@ -506,7 +506,7 @@ namespace quaviNix
             headerImage.color = InteriorColor;
             WTUIPanel headerPanel = header.GetComponent<WTUIPanel>();
             if (headerPanel == null) headerPanel = header.AddComponent<WTUIPanel>();
-            headerPanel.SetSurface(WTUIPanelSurface.Panel);
+            headerPanel.SetSurface(WTUIPanelSurface.Dark);
             // Only the header takes raycasts, so it alone serves as the drag handle for the
             // window.
             headerImage.raycastTarget = true;
@@ -527,14 +527,14 @@ namespace quaviNix
             worldMapBackButton = AddButton(interior.transform,
                 "World Map Back", "BACK", new Vector2(0f, 1f),
                 new Vector2(50f, -28f), new Vector2(82f, 34f),
-                WTUIButtonVariant.Choice, WTUIButtonIcon.None);
+                WTUIButtonVariant.Secondary, WTUIButtonIcon.None);
             worldMapBackButton.onClick.AddListener(ShowWorldOverview);
             UnityEngine.UI.Button respawnButton = AddButton(interior.transform,
                 "Show Respawns", WTWorldMapRespawnPresentation.ButtonLabel(showRespawns),
                 WTWorldMapRespawnPresentation.ButtonAnchor,
                 WTWorldMapRespawnPresentation.ButtonPosition,
                 WTWorldMapRespawnPresentation.ButtonSize,
-                WTUIButtonVariant.Choice, WTUIButtonIcon.None);
+                WTUIButtonVariant.Secondary, WTUIButtonIcon.None);
             respawnButton.onClick.AddListener(ToggleRespawns);
             showRespawnsLabel = respawnButton.GetComponentInChildren<Text>();
 
@@ -1546,7 +1546,7 @@ namespace quaviNix
                 .GetComponent<Text>();
             travelConfirm = AddButton(travelBar.transform, "WT Obelisk Teleport",
                 "Teleport", new Vector2(1f, 0.5f), new Vector2(-78f, 0f),
-                new Vector2(140f, 28f), WTUIButtonVariant.Commit, WTUIButtonIcon.None);
+                new Vector2(140f, 28f), WTUIButtonVariant.Primary, WTUIButtonIcon.None);
             travelConfirm.onClick.AddListener(ConfirmObeliskTravel);
         }
 

@@ -466,7 +466,7 @@ namespace quaviNix
                 // Contracts locked only for being too high a level are not greyed out; other lock
                 // reasons dim the row.
                 bool lockedAudit = data.IsAssociationContract && reason != WTGuildContractLockReason.None
-                    && reason != WTGuildContractLockReason.LevelTooHigh;
+                    && reason != WTGuildContractLockReason.AboveLevel;
                 // The selected row's highlight overrides the locked tint.
                 if (image != null) image.color = copy == selected ? new Color(.34f,.24f,.11f,1f)
                     : (lockedAudit ? new Color(.18f,.18f,.18f,.55f) : new Color(.13f,.14f,.16f,1f));

@@ -74,7 +74,7 @@ namespace quaviNix
             {
                 var panel = header.GetComponent<WTUIPanel>();
                 if (panel == null) panel = header.gameObject.AddComponent<WTUIPanel>();
-                panel.SetSurface(WTUIPanelSurface.PanelAlternate);
+                panel.SetSurface(WTUIPanelSurface.Light);
                 var headerGraphic = header.GetComponent<Image>();
                 if (headerGraphic != null) headerGraphic.raycastTarget = true;
                 if (header.GetComponent<UICharacterSheetDragHandle>() == null) header.gameObject.AddComponent<UICharacterSheetDragHandle>().target = transform as RectTransform;
@@ -83,7 +83,7 @@ namespace quaviNix
             {
                 var text = merchantName.GetComponent<WTUILegacyText>();
                 if (text == null) text = merchantName.gameObject.AddComponent<WTUILegacyText>();
-                text.SetRole(WTUITextRole.WindowTitle);
+                text.SetRole(WTUITextRole.Highlight);
             }
             if (repairButton != null)
             {
@@ -97,7 +97,7 @@ namespace quaviNix
             {
                 var button = closeButton.GetComponent<WTUIButton>();
                 if (button == null) button = closeButton.gameObject.AddComponent<WTUIButton>();
-                button.SetVariant(WTUIButtonVariant.Destructive);
+                button.SetVariant(WTUIButtonVariant.Danger);
                 button.SetIcon(WTUIButtonIcon.Close);
                 button.ApplyTheme(WTUIThemeManager.Current);
             }

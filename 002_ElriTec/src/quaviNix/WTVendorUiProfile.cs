@@ -91,7 +91,7 @@ namespace quaviNix
             if (category == WTVendorUiCategory.Medium) return equipment.armorCategory == EquipmentArmorCategory.Medium;
             if (category == WTVendorUiCategory.Heavy) return equipment.armorCategory == EquipmentArmorCategory.Heavy;
 
-            PlayerBaseClass requiredClass = PlayerBaseClass.None;
+            PlayerBaseClass requiredClass = PlayerBaseClass.Unknown;
             switch (category)
             {
                 case WTVendorUiCategory.Warrior: requiredClass = PlayerBaseClass.Warrior; break;
@@ -101,7 +101,7 @@ namespace quaviNix
                 case WTVendorUiCategory.Acolyte: requiredClass = PlayerBaseClass.Acolyte; break;
                 case WTVendorUiCategory.Bloodbound: requiredClass = PlayerBaseClass.Bloodbound; break;
             }
-            if (requiredClass == PlayerBaseClass.None || equipment.allowedBaseClasses == null) return false;
+            if (requiredClass == PlayerBaseClass.Unknown || equipment.allowedBaseClasses == null) return false;
             foreach (PlayerBaseClass allowed in equipment.allowedBaseClasses) if (allowed == requiredClass) return true;
             return false;
         }
