@@ -1,12 +1,11 @@
 namespace ElriTec
 {
     /// <summary>
-    /// Element of an Elementalist burst area: Fire leaves the Pyroburst residue, any other the Static
-    /// residue.
+    /// Element of an Elementalist burst area: Fire leaves the Pyroburst residue, any other value the
+    /// Static residue.
     /// </summary>
     public enum ElementalistBurstElement
     {
-        Fire,
-        Storm
+        Fire
     }
 }
