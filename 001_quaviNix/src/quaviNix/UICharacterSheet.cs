@@ -1174,12 +1174,12 @@ namespace quaviNix
             // Unspecialised base classes fall back to the player's className. A specialisation is
             // appended after a dash.
             string baseName = p.baseClass == BaseCavalierClass.Unspecialized ? p.className : PlayerGameplayIdentity.DisplayName(p.baseClass);
-            return p.specialization == CavalierSpecialization.None ? baseName : baseName + " — " + PlayerSpecializationCatalog.DisplayName(p.specialization);
+            return p.specialization == SpecializationId.None ? baseName : baseName + " — " + PlayerSpecializationCatalog.DisplayName(p.specialization);
         }
 
         static int MainIndex(Player p)
         {
-            SpecializationAttributePreset template = p.specialization == CavalierSpecialization.None ? PlayerSpecializationCatalog.GetBaseTemplate(p.baseClass) : PlayerSpecializationCatalog.GetTemplate(p.specialization);
+            SpecializationAttributePreset template = p.specialization == SpecializationId.None ? PlayerSpecializationCatalog.GetBaseTemplate(p.baseClass) : PlayerSpecializationCatalog.GetTemplate(p.specialization);
             int best = 0, value = template.Get(PrimaryAttributeType.Strength);
             for (int i = 1; i < 4; ++i) if (template.Get((PrimaryAttributeType)i) > value) { value = template.Get((PrimaryAttributeType)i); best = i; }
             return best;

@@ -372,7 +372,7 @@ namespace ElriTec
             // The change button appears only at level 10 or above, and only when a specialization
             // is already set.
             bool unlocked = player.level.current >= 10;
-            if (player.specialization == Specialization.None)
+            if (player.specialization == SpecializationId.None)
             {
                 specLabel.text = WTLocalization.Get("ui.specialization_none");
                 specButton.gameObject.SetActive(false);
@@ -422,7 +422,7 @@ namespace ElriTec
             string baseName = PlayerGameplayIdentity.DisplayName(player.baseClass).ToUpperInvariant();
             AddSection(player, baseName, baseActives);
 
-            if (player.specialization != Specialization.None)
+            if (player.specialization != SpecializationId.None)
             {
                 AddSection(player, PlayerSpecializationCatalog.DisplayName(player.specialization).ToUpperInvariant(), specActives);
             }
@@ -474,7 +474,7 @@ namespace ElriTec
 
                 // While no specialization is chosen, skills classified as spec are shown among the
                 // base skills, so nothing is hidden.
-                if (isSpec && player.specialization != Specialization.None)
+                if (isSpec && player.specialization != SpecializationId.None)
                 {
                     if (isPassive) { specPassives.Add(i); }
                     else { specActives.Add(i); }

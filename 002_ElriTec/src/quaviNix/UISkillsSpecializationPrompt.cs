@@ -89,7 +89,7 @@ namespace quaviNix
             Player player = Player.localPlayer;
             // Requires a local player of level 10 or more who has a base class and a
             // specialization.
-            if (player == null || player.specialization == SpecializationId.None || player.level.current < 10 || player.baseClass == ClassId.None) return;
+            if (player == null || player.specialization == SpecializationId.None || player.level.current < 10 || player.baseClass == PlayerBaseClass.Unknown) return;
             EnsureUi();
             overlay.SetAsLastSibling();
             RebuildChoices(player);
