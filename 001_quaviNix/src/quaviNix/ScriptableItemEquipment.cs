@@ -272,7 +272,7 @@ namespace quaviNix
             return Mathf.Max(0f, duration * (1f - reduction));
         }
 
-        public static string FormatLineEffect(EquipmentSecondaryStatType type, float rating, int characterLevel)
+        public static string FormatLineEffect(EquipmentSecondaryStatType type, float rating, int characterLevel = 1)
         {
             switch (type)
             {

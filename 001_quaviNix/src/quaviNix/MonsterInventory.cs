@@ -1,0 +1,9 @@
+using UnityEngine;
+using Mirror;
+
+namespace quaviNix
+{
+    public class MonsterInventory : Inventory
+    {
+    }
+}
