@@ -38,6 +38,7 @@ namespace quaviNix
         // full tooltip version will append stack info at the end
         public string ToolTip() { return ToolTip(true); }
         public string ToolTip(bool includeSellPrice) { return ToolTip(null, includeSellPrice); }
+        public string ToolTip(Player viewer) { return ToolTip(viewer, true); }
         public string ToolTip(Player viewer, bool includeSellPrice)
         {
             // Empty slots produce an empty tooltip instead of calling into the item.
