@@ -8,6 +8,7 @@ namespace quaviNix
     {
         [SyncVar] public int current = 1;
         public int max = 1;
+        public int Networkcurrent { get => current; set => current = value; }
 
         public void Setcurrent(int value)
         {

@@ -20,6 +20,7 @@ namespace quaviNix
 
         [Header("Skill Experience")]
         [SyncVar] public long skillExperience;
+        public long NetworkskillExperience { get => skillExperience; set => skillExperience = value; }
 
         [Header("Boltmaster Lock-On (owner presentation)")]
         [SyncVar] public uint lockOnTargetNetId;

@@ -12,6 +12,8 @@ namespace quaviNix
         /// </summary>
         [SyncVar, HideInInspector] public Entity target;
         [SyncVar, HideInInspector] public Entity caster;
+        public Entity Networktarget { get => target; set => target = value; }
+        public Entity Networkcaster { get => caster; set => caster = value; }
 
         /// <summary>
         /// Called for every effect as it starts on a client.

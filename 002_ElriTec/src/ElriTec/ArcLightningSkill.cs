@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using quaviNix;
 
 namespace ElriTec
 {

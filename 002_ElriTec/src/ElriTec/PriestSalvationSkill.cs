@@ -1,5 +1,6 @@
 using UnityEngine;
 using Mirror;
+using quaviNix;
 
 namespace ElriTec
 {

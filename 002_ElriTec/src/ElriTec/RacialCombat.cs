@@ -1,5 +1,6 @@
 using Mirror;
 using UnityEngine;
+using quaviNix;
 
 namespace ElriTec
 {

@@ -1,0 +1,28 @@
+using UnityEngine;
+using UnityEngine.AI;
+
+namespace quaviNix
+{
+    public static class Extensions
+    {
+        // Stops the agent at once: ResetPath alone lets it slide on with its velocity.
+        public static void ResetMovement(this NavMeshAgent agent)
+        {
+            agent.ResetPath();
+            agent.velocity = Vector3.zero;
+        }
+
+        // string.GetHashCode differs between runs and platforms, but skill and item names are
+        // hashed for lookups and saves, so they need a hash that never changes.
+        public static int GetStableHashCode(this string text)
+        {
+            unchecked
+            {
+                int hash = 23;
+                foreach (char c in text)
+                    hash = hash * 31 + c;
+                return hash;
+            }
+        }
+    }
+}
