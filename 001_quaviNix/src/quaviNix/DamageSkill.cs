@@ -97,22 +97,20 @@ namespace quaviNix
         {
             lowest = 0;
             highest = 0;
-            if (caster.equipment == null) return;
-            foreach (ItemSlot slot in caster.equipment.slots)
+            int index = caster.equipment != null ? caster.equipment.GetEquippedWeaponIndex() : -1;
+            if (index == -1) return;
+            Item weapon = caster.equipment.slots[index].item;
+            // a broken weapon adds nothing, so it has no roll either
+            if (weapon.CheckDurability() && EquipmentWeaponDamage.TryResolve(weapon, out int minDamage, out int maxDamage))
             {
-                if (slot.amount > 0 && slot.item.data is WeaponItem &&
-                    EquipmentWeaponDamage.TryResolve(slot.item, out int minDamage, out int maxDamage))
-                {
-                    int average = EquipmentWeaponDamage.GetAverage(slot.item);
-                    lowest = minDamage - average;
-                    highest = maxDamage - average;
-                    return;
-                }
+                int average = EquipmentWeaponDamage.GetAverage(weapon);
+                lowest = minDamage - average;
+                highest = maxDamage - average;
             }
         }
 
         // a share of one hit, at least 1, e.g. 0.75 of 40 is 30
-        protected int GetCoefficientDamage(Entity caster, int skillLevel, float coefficient)
+        public int GetCoefficientDamage(Entity caster, int skillLevel, float coefficient)
         {
             return Mathf.Max(1, Mathf.RoundToInt(GetTotalDamage(caster, skillLevel) * coefficient));
         }

@@ -24,6 +24,7 @@ namespace quaviNix
         public Movement movement;
         public Skills skills;
         public Animator animator;
+        public AudioSource audioSource;
 #pragma warning disable CS0108 // the engine's own Component.collider is obsolete; entities keep theirs here
         public new Collider collider;
 #pragma warning restore CS0108

@@ -97,8 +97,9 @@ namespace quaviNix
         void OnKilledEnemy(Entity victim)
         {
             Player player = GetComponent<Player>();
+            Monster monster = victim as Monster;
             // In a party that shares experience, the party hands out the reward.
-            if (!(victim is Monster monster) || (player.party.InParty() && player.party.party.shareExperience))
+            if (monster == null || (player.party.InParty() && player.party.party.shareExperience))
                 return;
             long reward = WTMonsterRewardRules.CalculatePlayerExperience(monster, level.current, max);
             current += ElriTec.RacialAbilityRules.AdjustMonsterExperience(player.race, reward);

@@ -45,6 +45,13 @@ namespace quaviNix
 
         // rewards: we can not export monster.level, .exp, etc. so let's at least
         // have the most basic reward as an export
+        public new MonsterSkills skills => (MonsterSkills)base.skills;
+
+        // the overworld sleep that freezes this monster's AI on the server, if any
+        private ElriTec.WTOverworldMonsterSleep serverSleep;
+        public void BindServerSleep(ElriTec.WTOverworldMonsterSleep sleep) { serverSleep = sleep; }
+        private bool ServerAiSleeping() { return serverSleep != null && serverSleep.IsSleeping; }
+
         [Header("Experience Reward")]
         public long rewardExperience = 10;
         public long rewardSkillExperience = 2;

@@ -216,6 +216,14 @@ namespace quaviNix
         public static Func<Player, bool> ObeliskActivityBlocked;
         public static Action<Player> PersistObeliskAttunements;
 
+        public new PlayerSkills skills => (PlayerSkills)base.skills;
+        public new PlayerEquipment equipment => (PlayerEquipment)base.equipment;
+        public AdventurerGuildRank NetworkassociationRank { get => associationRank; set => associationRank = value; }
+        public int NetworkassociationReputation { get => associationReputation; set => associationReputation = value; }
+        public bool NetworkassociationMember { get => associationMember; set => associationMember = value; }
+        public long NetworkadventurerTokens { get => adventurerTokens; set => adventurerTokens = value; }
+        public bool NetworkisGameMaster { get => isGameMaster; set => isGameMaster = value; }
+
         public void SetassociationRank(AdventurerGuildRank value) {
             associationRank = value;
         }
@@ -513,7 +521,7 @@ namespace quaviNix
                 PlayerBaseClass synced = (PlayerBaseClass)synchronizedBaseClassId;
                 // The synced id wins once the server has set it. Until then, for example on a
                 // client before sync, the base class is derived from className.
-                return synced == PlayerBaseClass.None ? PlayerSpecializationCatalog.ResolveBaseClass(className) : synced;
+                return synced == PlayerBaseClass.Unknown ? PlayerSpecializationCatalog.ResolveBaseClass(className) : synced;
             }
         }
 
@@ -537,7 +545,7 @@ namespace quaviNix
             SpecializationAttributePreset baseTemplate = PlayerSpecializationCatalog.GetBaseTemplate(baseClass);
             // Without a base class, the caller's fallback rate is used per level. Otherwise the
             // rate is the base template's value per level.
-            int baseRate = baseClass == PlayerBaseClass.None ? baseClassFallback : baseTemplate.Get(attribute);
+            int baseRate = baseClass == PlayerBaseClass.Unknown ? baseClassFallback : baseTemplate.Get(attribute);
             SpecializationId current = specialization;
             bool specialized = current != SpecializationId.None && PlayerSpecializationCatalog.IsAllowed(baseClass, current);
             // An unspecialized character, or a specialization not allowed for the base class,
@@ -563,7 +571,7 @@ namespace quaviNix
 
         public string GetSpecializationChangeDenial(SpecializationId requested) {
             // A baseClass of None rejects every specialization, even a known one.
-            if (!PlayerSpecializationCatalog.IsKnown(requested) || !PlayerSpecializationCatalog.IsAllowed(baseClass, requested) || baseClass == PlayerBaseClass.None) return "That specialization is not available.";
+            if (!PlayerSpecializationCatalog.IsKnown(requested) || !PlayerSpecializationCatalog.IsAllowed(baseClass, requested) || baseClass == PlayerBaseClass.Unknown) return "That specialization is not available.";
             // Re-selecting the current specialization is always allowed. This check comes before
             // the level, death, state and combat checks, so those only gate real changes.
             if (requested == specialization) return null;

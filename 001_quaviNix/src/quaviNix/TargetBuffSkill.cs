@@ -2,34 +2,55 @@ using UnityEngine;
 
 namespace quaviNix
 {
-    // Buffs a friendly selected target, or the caster when nothing friendly is selected.
+    // Buffs the selected target if it may be buffed (friend or, for debuffs, enemy), otherwise
+    // the caster.
     [CreateAssetMenu(menuName = "quaviNix Skill/Target Buff", order = 999)]
     public class TargetBuffSkill : BuffSkill
     {
-        static bool IsFriendly(Entity caster, Entity candidate)
+        [Header("Targets")]
+        public bool canBuffOthers = true;
+        public bool canBuffEnemies = false;
+
+        Entity ResolveTarget(Entity caster)
         {
-            return candidate != null && candidate.health.current > 0 &&
-                   !caster.CanAttack(candidate) && ElriTec.WTPvPRules.MaySupport(caster, candidate);
+            Entity target = caster.target;
+            if (target != null && target != caster && target.health.current > 0)
+            {
+                if (caster.CanAttack(target))
+                {
+                    if (canBuffEnemies) return target;
+                }
+                else if (canBuffOthers && ElriTec.WTPvPRules.MaySupport(caster, target))
+                    return target;
+            }
+            return caster;
         }
 
         public override bool CheckTarget(Entity caster)
         {
+            Entity target = ResolveTarget(caster);
+            if (target == null || target.health.current <= 0) return false;
             // Apply reads caster.target, so a self buff selects the caster.
-            if (caster.target != caster && !IsFriendly(caster, caster.target))
-                caster.SetTarget(caster);
-            return caster.target != null && caster.target.health.current > 0;
+            caster.SetTarget(target);
+            return true;
         }
 
         public override bool CheckDistance(Entity caster, int skillLevel, out Vector3 destination)
         {
-            Entity target = caster.target != null && IsFriendly(caster, caster.target) ? caster.target : caster;
+            Entity target = ResolveTarget(caster);
+            if (target == null)
+            {
+                destination = caster.transform.position;
+                return false;
+            }
             destination = Utils.ClosestPoint(target, caster.transform.position);
             return Utils.ClosestDistance(caster, target) <= castRange.Get(skillLevel);
         }
 
         public override void Apply(Entity caster, int skillLevel)
         {
-            Entity target = caster.target != null ? caster.target : caster;
+            Entity target = caster.target;
+            if (target == null || target.skills == null) return;
             // Casting again refreshes the buff instead of stacking it.
             target.skills.AddOrRefreshBuff(new Buff(this, skillLevel));
             SpawnEffect(caster, target);

@@ -2,36 +2,48 @@ using UnityEngine;
 
 namespace quaviNix
 {
-    // Heals a friendly selected target, or the caster when nothing friendly is selected.
+    // Heals the selected target if it may be healed, otherwise the caster.
     [CreateAssetMenu(menuName = "quaviNix Skill/Target Heal", order = 999)]
     public class TargetHealSkill : HealSkill
     {
-        // alive, not hostile and allowed to be supported by the caster
-        static bool IsFriendly(Entity caster, Entity candidate)
+        [Header("Targets")]
+        public bool canHealOthers = false;
+
+        // who this heal lands on: a supportable other entity, else the caster itself
+        Entity ResolveTarget(Entity caster)
         {
-            return candidate != null && candidate.health.current > 0 &&
-                   !caster.CanAttack(candidate) && ElriTec.WTPvPRules.MaySupport(caster, candidate);
+            Entity target = caster.target;
+            if (canHealOthers && target != null && target != caster && target.health.current > 0 &&
+                !caster.CanAttack(target) && ElriTec.WTPvPRules.MaySupport(caster, target))
+                return target;
+            return caster;
         }
 
         public override bool CheckTarget(Entity caster)
         {
+            Entity target = ResolveTarget(caster);
+            if (target == null || target.health.current <= 0) return false;
             // Apply reads caster.target, so a self heal selects the caster.
-            if (caster.target != caster && !IsFriendly(caster, caster.target))
-                caster.SetTarget(caster);
-            return caster.target != null && caster.target.health.current > 0;
+            caster.SetTarget(target);
+            return true;
         }
 
         public override bool CheckDistance(Entity caster, int skillLevel, out Vector3 destination)
         {
-            Entity target = caster.target != null && IsFriendly(caster, caster.target) ? caster.target : caster;
+            Entity target = ResolveTarget(caster);
+            if (target == null)
+            {
+                destination = caster.transform.position;
+                return false;
+            }
             destination = Utils.ClosestPoint(target, caster.transform.position);
             return Utils.ClosestDistance(caster, target) <= castRange.Get(skillLevel);
         }
 
         public override void Apply(Entity caster, int skillLevel)
         {
-            Entity target = caster.target != null ? caster.target : caster;
-            if (target.health.current <= 0) return;
+            Entity target = caster.target;
+            if (target == null || target.health.current <= 0) return;
             ServerHealingEvents.RestoreHealth(caster, target, GetTotalHeal(caster, skillLevel), true);
             target.mana.current += healsMana.Get(skillLevel);
         }

@@ -25,7 +25,7 @@ namespace ElriTec
         /// </summary>
         private void Awake() { player = GetComponent<quaviNix.Player>(); if (player != null && player.health != null) player.health.onEmpty.AddListener(Clear); }
         private void OnDestroy() { if (player != null && player.health != null) player.health.onEmpty.RemoveListener(Clear); Clear(); }
-        private static bool IsEligible(quaviNix.Player value) => value != null && value.baseClass == quaviNix.PlayerBaseClass.Acolyte && value.specialization == quaviNix.SpecializationId.ExemplaryAcolyte;
+        private static bool IsEligible(quaviNix.Player value) => value != null && value.baseClass == quaviNix.PlayerBaseClass.Acolyte && value.specialization == quaviNix.SpecializationId.None;
         public static bool EnsureFor(quaviNix.Player value)
         {
             if (value == null) return false; var runtime=value.GetComponent<AcolyteFaithRuntime>();

@@ -11,8 +11,8 @@ namespace ElriTec
             string category=player.equipment.GetEquippedWeaponCategory();
             // Holy Acolyte needs a holy staff, and Guardian needs a hammer plus an equipped
             // shield; other specializations cannot cast.
-            if (player.specialization == SpecializationId.HolyAcolyte) return category=="WeaponAcolyteHolyStaff";
-            if (player.specialization == SpecializationId.AcolyteGuardian) {
+            if (player.specialization == SpecializationId.Priest) return category=="WeaponAcolyteHolyStaff";
+            if (player.specialization == SpecializationId.WardKeeper) {
                 PlayerEquipment equipment=player.GetComponent<PlayerEquipment>();
                 return category=="WeaponAcolyteHammer" && equipment!=null && equipment.HasEquippedShieldItem();
             }

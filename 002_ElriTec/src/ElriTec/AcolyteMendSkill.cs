@@ -29,7 +29,7 @@ namespace ElriTec
         /// EnsureFor runs inside the check to attach the faith component before the heal resolves;
         /// Holy Acolyte also needs a triage runtime.
         /// </summary>
-        public override bool CheckSelf(Entity caster, int skillLevel) { Player player=caster as Player; return player!=null && player.baseClass==PlayerBaseClass.Acolyte && HasAcolyteWeapon(caster) && AcolyteFaithRuntime.EnsureFor(player) && (player.specialization!=SpecializationId.HolyAcolyte || PriestTriageRuntime.EnsureFor(player)!=null) && base.CheckSelf(caster, skillLevel); }
+        public override bool CheckSelf(Entity caster, int skillLevel) { Player player=caster as Player; return player!=null && player.baseClass==PlayerBaseClass.Acolyte && HasAcolyteWeapon(caster) && AcolyteFaithRuntime.EnsureFor(player) && (player.specialization!=SpecializationId.Priest || PriestTriageRuntime.EnsureFor(player)!=null) && base.CheckSelf(caster, skillLevel); }
         public override bool CheckTarget(Entity caster)
         {
             Entity target=ResolveCastTarget(caster);

@@ -26,7 +26,7 @@ namespace ElriTec
 
         public static bool HasArcherBow(Entity caster) => caster != null && caster.equipment != null && caster.equipment.GetEquippedWeaponCategory() == "WeaponScoutBow";
 
-        public override bool CheckSelf(Entity caster, int skillLevel) => caster is Player player && player.baseClass == PlayerBaseClass.Scout && player.specialization == SpecializationId.ScoutArcher && HasArcherBow(caster) && base.CheckSelf(caster, skillLevel);
+        public override bool CheckSelf(Entity caster, int skillLevel) => caster is Player player && player.baseClass == PlayerBaseClass.Scout && player.specialization == SpecializationId.Archer && HasArcherBow(caster) && base.CheckSelf(caster, skillLevel);
 
         public override bool RequiresGroundTarget => mode == ArcherAbilityMode.TitanArrow || mode == ArcherAbilityMode.StormOfArrows;
         public override float GetGroundIndicatorRadius(int skillLevel) => radius;
@@ -154,7 +154,7 @@ namespace ElriTec
             ArcherArrowRainRuntime rain = runtime.AddComponent<ArcherArrowRainRuntime>();
             GameObject visual = null;
             if ((mode == ArcherAbilityMode.TitanArrow || mode == ArcherAbilityMode.StormOfArrows) && presentationVfx != null)
-                visual = WTSkillVfx.PlayGround(presentationVfx, caster, destination, loop: true);
+                visual = WTSkillVfx.PlayGround(presentationVfx, caster, destination, persist: true);
             rain.Initialize(caster, destination, this, skillLevel, visual);
         }
     }
@@ -202,7 +202,7 @@ namespace ElriTec
     [CreateAssetMenuAttribute(menuName = "Wandering Tales Skill/Archer Self Buff")]
     public sealed class ArcherSelfBuffSkill : BuffSkill
     {
-        public override bool CheckSelf(Entity caster, int skillLevel) => caster is Player player && player.baseClass == PlayerBaseClass.Scout && player.specialization == SpecializationId.ScoutArcher && ArcherAbilitySkill.HasArcherBow(caster) && base.CheckSelf(caster, skillLevel);
+        public override bool CheckSelf(Entity caster, int skillLevel) => caster is Player player && player.baseClass == PlayerBaseClass.Scout && player.specialization == SpecializationId.Archer && ArcherAbilitySkill.HasArcherBow(caster) && base.CheckSelf(caster, skillLevel);
         public override bool CheckTarget(Entity caster) => caster != null && caster.health.current > 0;
         public override bool CheckDistance(Entity caster, int skillLevel, out Vector3 destination)
         { destination = caster != null ? caster.transform.position : UnityEngine.Vector3.zero; return caster != null; }

@@ -63,8 +63,8 @@ namespace ElriTec
         }
 
         public static bool IsEligible(Player player) =>
-            player != null && player.baseClass == PlayerBaseClass.Battlemage &&
-            player.specialization == SpecializationId.BattlemageElementalist &&
+            player != null && player.baseClass == PlayerBaseClass.Mage &&
+            player.specialization == SpecializationId.Battlemage &&
             player.equipment != null && player.equipment.GetEquippedWeaponCategory() == "WeaponMageEstoc";
 
         public static BattlemageElementalStanceRuntime GetOrAdd(Player player)

@@ -36,7 +36,7 @@ namespace ElriTec
         // preserving its existing authored melee range. It never enters an enemy.
         [Min(0.0f)] public int selfHeal = 35;
         public override bool CheckSelf(Entity caster, int skillLevel) =>
-            caster is Player player && player.specialization == SpecializationId.BerserkerInnerFury && base.CheckSelf(caster, skillLevel);
+            caster is Player player && player.specialization == SpecializationId.Berserker && base.CheckSelf(caster, skillLevel);
 
         public override bool CheckTarget(Entity caster)
         {
@@ -226,7 +226,7 @@ namespace ElriTec
                 if (mode == BerserkerAbilityMode.BloodRush)
                     ServerHealingEvents.RestoreHealth(
                         caster, caster, selfHeal + PlayerSkillPower.AttributeBonusMatchingNormalAttack(caster), false,
-                        HealImpactPresentation.HitFeedback);
+                        HealImpactPresentation.Reduced);
             }
         }
     }

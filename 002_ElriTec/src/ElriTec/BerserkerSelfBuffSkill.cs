@@ -7,7 +7,7 @@ namespace ElriTec
     public sealed class BerserkerSelfBuffSkill : BuffSkill
     {
         public override bool CheckSelf(Entity caster, int skillLevel) =>
-            caster is Player player && player.specialization == SpecializationId.BerserkerInnerFury && base.CheckSelf(caster, skillLevel);
+            caster is Player player && player.specialization == SpecializationId.Berserker && base.CheckSelf(caster, skillLevel);
         /// <summary>
         /// A self buff needs only a live caster; no other target is checked.
         /// </summary>

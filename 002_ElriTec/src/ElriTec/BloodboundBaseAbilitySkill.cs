@@ -27,9 +27,9 @@ namespace ElriTec
             // With no specialization, every mode is allowed.
             if (specialization == SpecializationId.None) return true;
             if (ability == BloodboundBaseAbilityMode.Mend)
-                return specialization == SpecializationId.BloodThorn || specialization == SpecializationId.CrimsonMender;
-            // Besides Mend, only BloodThorn can use any mode, and only Sweep or Rebuke.
-            return specialization == SpecializationId.BloodThorn && (ability == BloodboundBaseAbilityMode.Sweep || ability == BloodboundBaseAbilityMode.Rebuke);
+                return specialization == SpecializationId.Bloodforged || specialization == SpecializationId.Bloodmender;
+            // Besides Mend, only Bloodforged can use any mode, and only Sweep or Rebuke.
+            return specialization == SpecializationId.Bloodforged && (ability == BloodboundBaseAbilityMode.Sweep || ability == BloodboundBaseAbilityMode.Rebuke);
         }
 
         /// <summary>
@@ -38,8 +38,8 @@ namespace ElriTec
         /// </summary>
         public static bool BloodMendWeaponAllowed(SpecializationId specialization, string weaponCategory)
         {
-            return specialization == SpecializationId.BloodThorn && weaponCategory == "WeaponWarriorTwoHandedSword"
-                || specialization == SpecializationId.CrimsonMender && weaponCategory == "WeaponScepter"
+            return specialization == SpecializationId.Bloodforged && weaponCategory == "WeaponWarriorTwoHandedSword"
+                || specialization == SpecializationId.Bloodmender && weaponCategory == "WeaponScepter"
                 || specialization == SpecializationId.None && weaponCategory == "WeaponWarriorTwoHandedSword";
         }
 
@@ -55,7 +55,7 @@ namespace ElriTec
         }
 
         /// <summary>
-        /// Mend and Ward cost no base health, though an evolved BloodThorn Mend pays a separate 3%.
+        /// Mend and Ward cost no base health, though an evolved Bloodforged Mend pays a separate 3%.
         /// </summary>
         public static bool RequiresHealthPayment(BloodboundBaseAbilityMode ability)
             => ability != BloodboundBaseAbilityMode.Mend && ability != BloodboundBaseAbilityMode.Ward;
@@ -138,11 +138,11 @@ namespace ElriTec
 
             if (!RequiresHealthPayment(mode))
             {
-                // Evolved BloodThorn Mend needs 3% health to be affordable, matching what Apply
+                // Evolved Bloodforged Mend needs 3% health to be affordable, matching what Apply
                 // charges.
                 if (mode == BloodboundBaseAbilityMode.Mend
                     && caster is Player mendPlayer
-                    && mendPlayer.specialization == SpecializationId.BloodThorn
+                    && mendPlayer.specialization == SpecializationId.Bloodforged
                     && WTAbilityEvolutionStage.Resolve(
                         mendPlayer.specialization,
                         "Blood Mend",
@@ -203,7 +203,7 @@ namespace ElriTec
                 int healthSource = player.health != null ? player.health.costBasisMaximum : 0;
                 int intelligence = player.intelligence != null ? player.intelligence.totalValue : 0;
                 int characterLevel = CharacterLevel(caster);
-                bool crimsonFeed = player.specialization == SpecializationId.BloodThorn
+                bool crimsonFeed = player.specialization == SpecializationId.Bloodforged
                     && WTAbilityEvolutionStage.Resolve(
                            player.specialization, "Blood Mend", characterLevel)
                        >= 22;
@@ -254,12 +254,12 @@ namespace ElriTec
             {
                 // Rebuke relies on CheckTarget having required a selected target.
                 caster.target.skills.CancelCast(true, true);
-                if (player.specialization == SpecializationId.BloodThorn
+                if (player.specialization == SpecializationId.Bloodforged
                     && WTAbilityEvolutionStage.Resolve(player.specialization, "Bloodbound Blood Rebuke", CharacterLevel(caster))
                     >= 25)
                 {
                     int comboDamage = PlayerSkillPower.OffensiveCoefficientFromNormalAttack(caster, 0.3f);
-                    caster.combat.DealDamageAt(caster.target, comboDamage, stamina: 0, healthCosts: 0, coefficient: 2f, damagesOverTime: false);
+                    caster.combat.DealDamageAt(caster.target, comboDamage, stunChance: 0, stunTime: 0, threatMultiplier: 2f, damagesOverTime: false);
                 }
                 return;
             }
@@ -268,13 +268,13 @@ namespace ElriTec
             int damage = Mathf.Max(1, PlayerSkillPower.OffensivePowerMatchingNormalAttack(caster) + directDamage);
             if (mode == BloodboundBaseAbilityMode.Slash)
             {
-                caster.combat.DealDamageAt(caster.target, damage, stamina: 0, healthCosts: 0, coefficient: 1f, damagesOverTime: false);
+                caster.combat.DealDamageAt(caster.target, damage, stunChance: 0, stunTime: 0, threatMultiplier: 1f, damagesOverTime: false);
                 return;
             }
             if (mode != BloodboundBaseAbilityMode.Sweep) return;
 
             foreach (Entity victim in sweepVictims)
-                caster.combat.DealDamageAt(victim, damage, stamina: 0, healthCosts: 0, coefficient: 1f, damagesOverTime: false);
+                caster.combat.DealDamageAt(victim, damage, stunChance: 0, stunTime: 0, threatMultiplier: 1f, damagesOverTime: false);
 
             // After a sweep, auto-attack resumes only if the selected target is still alive and
             // hostile.

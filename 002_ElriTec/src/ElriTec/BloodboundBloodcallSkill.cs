@@ -10,14 +10,14 @@ namespace ElriTec
     public sealed class BloodboundBloodcallSkill : ScriptableSkill
     {
         /// <summary>
-        /// Only Bloodbound players with the BloodThorn or CrimsonMender specialization may cast
+        /// Only Bloodbound players with the Bloodforged or Bloodmender specialization may cast
         /// Bloodcall.
         /// </summary>
         private static bool Authorized(Player player)
         {
             return player != null && player.baseClass == PlayerBaseClass.Bloodbound
-                && (player.specialization == SpecializationId.BloodThorn
-                    || player.specialization == SpecializationId.CrimsonMender);
+                && (player.specialization == SpecializationId.Bloodforged
+                    || player.specialization == SpecializationId.Bloodmender);
         }
 
         public override bool CheckSelf(Entity caster, int skillLevel)

@@ -47,8 +47,8 @@ namespace ElriTec
         }
 
         public bool IsBloodSurgeActive => NetworkTime.time < bloodSurgeEnd;
-        bool IsBloodforged => player != null && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.BloodboundBloodforged;
-        bool IsBloodmender => player != null && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.BloodboundBloodmender;
+        bool IsBloodforged => player != null && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.Bloodforged;
+        bool IsBloodmender => player != null && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.Bloodmender;
 
         void Awake()
         {
@@ -107,7 +107,7 @@ namespace ElriTec
 
         public static float GetBloodthirstRecoveryMultiplier(Player player)
         {
-            return player != null && player.health != null && player.health.current > 0 && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.BloodboundBloodforged && IsBloodthirstEligible(player.health)
+            return player != null && player.health != null && player.health.current > 0 && player.baseClass == PlayerBaseClass.Bloodbound && player.specialization == SpecializationId.Bloodforged && IsBloodthirstEligible(player.health)
                 ? WTAbilityEvolutionStage.BloodthirstRecoveryMultiplier(ScriptableSkill.CharacterLevel(player))
                 : 1f;
         }

@@ -14,16 +14,16 @@ namespace ElriTec
         /// or a mismatched weapon, fails the check.
         /// </summary>
         public static bool AcceptsWeapon(SpecializationId specialization, string category) =>
-            specialization == SpecializationId.BloodboundInterrogator
+            specialization == SpecializationId.Bloodforged
                 ? category == TwoHandedSword
-                : specialization == SpecializationId.BloodOfTheCovenant && category == Scepter;
+                : specialization == SpecializationId.Bloodmender && category == Scepter;
 
         /// <summary>
-        /// The base check runs last, so it is reached only when the caster is a SpellBlade player
+        /// The base check runs last, so it is reached only when the caster is a Bloodbound player
         /// with equipment and a matching weapon.
         /// </summary>
         public override bool CheckSelf(Entity caster, int level) =>
-            caster is Player player && player.baseClass == PlayerBaseClass.SpellBlade &&
+            caster is Player player && player.baseClass == PlayerBaseClass.Bloodbound &&
             player.equipment != null && AcceptsWeapon(player.specialization, player.equipment.GetEquippedWeaponCategory()) &&
             base.CheckSelf(caster, level);
         public override bool CheckTarget(Entity caster) => caster is Player;

@@ -36,8 +36,8 @@ namespace ElriTec
         static bool Eligible(Entity caster)
         {
             Player player = caster as Player;
-            return player != null && player.baseClass == PlayerBaseClass.SpellBlade &&
-                player.specialization == SpecializationId.BloodboundInterrogator && player.equipment != null &&
+            return player != null && player.baseClass == PlayerBaseClass.Bloodbound &&
+                player.specialization == SpecializationId.Bloodforged && player.equipment != null &&
                 player.equipment.GetEquippedWeaponCategory() == SwordCategory;
         }
         public static int SanguineGroundTargetCap(int characterLevel) => WTAbilityEvolutionStage.SanguineGroundTargetCap(characterLevel);
@@ -136,7 +136,7 @@ namespace ElriTec
                 int ownLevel = CharacterLevel(caster);
                 // Once evolved, the stance uses a fixed 8 seconds and a level-based multiplier
                 // instead of the asset curves.
-                bool bulwarkEvolved = WTAbilityEvolutionStage.Resolve(SpecializationId.BloodboundInterrogator, "Crimson Bulwark", ownLevel) >= 28;
+                bool bulwarkEvolved = WTAbilityEvolutionStage.Resolve(SpecializationId.Bloodforged, "Crimson Bulwark", ownLevel) >= 28;
                 float defenseTime = bulwarkEvolved ? 8f : buffTime.Get(level);
                 float reduction = bulwarkEvolved ? WTAbilityEvolutionStage.BulwarkIncomingDamageMultiplier(ownLevel) : incomingDamageMultiplier.Get(level);
                 BloodmenderProtectionRuntime.GetOrAdd(player)?.SetDefense(defenseTime, reduction); return;

@@ -115,7 +115,7 @@ namespace ElriTec
                 caster,
                 target,
                 HealAmount(caster,level),
-                grantExperience:true);
+                canCrit:true);
             if(healedAmount > 0 &&
                (mode == BloodmenderAbilityMode.Single ||
                 mode == BloodmenderAbilityMode.EssencePurge))
@@ -191,7 +191,7 @@ namespace ElriTec
                            player,
                            member,
                            healAmount,
-                           grantExperience: true) > 0)
+                           canCrit: true) > 0)
                         WTAlphaCombatVfx.PlayBloodHeal(player, member);
                 }
                 return;

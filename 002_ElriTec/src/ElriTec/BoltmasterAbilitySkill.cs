@@ -49,14 +49,14 @@ namespace ElriTec
         public static bool ShouldGrantLockOnForShot(bool grantEverySuccessfulHit, bool alreadyGranted) { return grantEverySuccessfulHit || !alreadyGranted; }
 
         /// <summary>
-        /// Only a Wanderer player specialized as Boltmaster holding a scout crossbow qualifies; any
+        /// Only a Scout player specialized as Boltmaster holding a scout crossbow qualifies; any
         /// non-player entity fails.
         /// </summary>
         public static bool IsEligible(Entity caster)
         {
             Player player = caster as Player;
             return player != null &&
-                   player.baseClass == PlayerBaseClass.Wanderer &&
+                   player.baseClass == PlayerBaseClass.Scout &&
                    player.specialization == SpecializationId.Boltmaster &&
                    caster.equipment != null &&
                    caster.equipment.GetEquippedWeaponCategory() == "WeaponScoutCrossbow";

@@ -8,7 +8,7 @@ namespace ElriTec
         /// Requires the DirtyFighter specialization together with a weapon in the WeaponRogueDagger
         /// category.
         /// </summary>
-        internal static bool IsDirtyFighterWithDagger(quaviNix.Entity e){var p=e as quaviNix.Player;return p!=null&&(quaviNix.SpecializationId)p.specialization==quaviNix.SpecializationId.DirtyFighter&&e.equipment!=null&&e.equipment.GetEquippedWeaponCategory()=="WeaponRogueDagger";}
+        internal static bool IsDirtyFighterWithDagger(quaviNix.Entity e){var p=e as quaviNix.Player;return p!=null&&(quaviNix.SpecializationId)p.specialization==quaviNix.SpecializationId.VeilMaster&&e.equipment!=null&&e.equipment.GetEquippedWeaponCategory()=="WeaponRogueDagger";}
         public override bool CheckSelf(quaviNix.Entity e,int l)=>IsDirtyFighterWithDagger(e)&&base.CheckSelf(e,l);
         /// <summary>
         /// TriggerCharge needs a charge already on the current target. Riposte needs a stored

@@ -47,7 +47,7 @@ namespace ElriTec
         {
             // Returns null for any other class or specialization, so callers must handle a null
             // runtime.
-            if (player == null || player.baseClass != quaviNix.PlayerBaseClass.Spellcaster || player.specialization != quaviNix.SpecializationId.KindleArcanist) return null;
+            if (player == null || player.baseClass != quaviNix.PlayerBaseClass.Mage || player.specialization != quaviNix.SpecializationId.Elementalist) return null;
             ElementalistResonanceRuntime runtime = player.GetComponent<ElementalistResonanceRuntime>();
             return runtime != null ? runtime : player.gameObject.AddComponent<ElementalistResonanceRuntime>();
         }

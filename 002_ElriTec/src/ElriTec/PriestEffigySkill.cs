@@ -40,8 +40,8 @@ namespace ElriTec
         {
             Player player = caster as Player;
             return player != null
-                && player.baseClass == PlayerBaseClass.Priest
-                && player.specialization == SpecializationId.B1_BattlePriest
+                && player.baseClass == PlayerBaseClass.Acolyte
+                && player.specialization == SpecializationId.Priest
                 && caster.equipment != null
                 && caster.equipment.GetEquippedWeaponCategory() == HolyStaffCategory;
         }

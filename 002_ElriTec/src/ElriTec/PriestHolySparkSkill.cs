@@ -15,7 +15,7 @@ namespace ElriTec
         public override bool CheckSelf(Entity caster, int skillLevel)
         {
             Player player = caster as Player;
-            return player != null && player.baseClass == PlayerBaseClass.Priest && player.specialization == SpecializationId.B1_BattlePriest
+            return player != null && player.baseClass == PlayerBaseClass.Acolyte && player.specialization == SpecializationId.Priest
                 && caster.equipment != null && caster.equipment.GetEquippedWeaponCategory() == HolyStaffCategory && base.CheckSelf(caster, skillLevel);
         }
 

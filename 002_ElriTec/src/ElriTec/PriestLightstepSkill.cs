@@ -9,7 +9,7 @@ namespace ElriTec
         static bool IsPriestWithHolyStaff(Entity caster)
         {
             Player player = caster as Player;
-            return player != null && player.baseClass == PlayerBaseClass.Priest && player.specialization == SpecializationId.B1_BattlePriest
+            return player != null && player.baseClass == PlayerBaseClass.Acolyte && player.specialization == SpecializationId.Priest
                 && caster.equipment != null && caster.equipment.GetEquippedWeaponCategory() == HolyStaffCategory;
         }
         public override bool CheckSelf(Entity caster, int skillLevel) { return IsPriestWithHolyStaff(caster) && base.CheckSelf(caster, skillLevel); }

@@ -25,8 +25,8 @@ namespace ElriTec
         private static bool IsPriestWithHolyStaff(Entity caster)
         {
             return caster is Player priest
-                && priest.baseClass == PlayerBaseClass.Priest
-                && priest.specialization == SpecializationId.PriestKnight
+                && priest.baseClass == PlayerBaseClass.Acolyte
+                && priest.specialization == SpecializationId.Priest
                 && caster.equipment != null
                 && caster.equipment.GetEquippedWeaponCategory() == HolyStaffCategory;
         }

@@ -69,8 +69,8 @@ namespace ElriTec
         public static bool IsEligible(Player player)
         {
             return player != null
-                && player.baseClass == PlayerBaseClass.Priest
-                && player.specialization == SpecializationId.PriestKnight
+                && player.baseClass == PlayerBaseClass.Acolyte
+                && player.specialization == SpecializationId.Priest
                 && player.equipment != null
                 && player.equipment.GetEquippedWeaponCategory() == "WeaponAcolyteHolyStaff";
         }

@@ -18,8 +18,8 @@ namespace ElriTec
 
         public static bool IsPriest(Player value)
         {
-            return value != null && value.baseClass == PlayerBaseClass.Priest
-                && value.specialization == SpecializationId.PriestKnight;
+            return value != null && value.baseClass == PlayerBaseClass.Acolyte
+                && value.specialization == SpecializationId.Priest;
         }
 
         public static PriestTriageRuntime EnsureFor(Player value)

@@ -10,8 +10,8 @@ namespace ElriTec
         protected static bool IsPriestWithHolyStaff(Entity caster)
         {
             return caster is Player priest
-                && priest.baseClass == PlayerBaseClass.Priest
-                && priest.specialization == SpecializationId.PriestKnight
+                && priest.baseClass == PlayerBaseClass.Acolyte
+                && priest.specialization == SpecializationId.Priest
                 && caster.equipment != null
                 && caster.equipment.GetEquippedWeaponCategory() == HolyStaffCategory;
         }

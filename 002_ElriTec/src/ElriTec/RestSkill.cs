@@ -17,7 +17,7 @@ namespace ElriTec
         {
             // Resting is refused while the player is in combat.
             return caster is Player player
-                && RacialAbilityRules.IsOutOfCombat(player)
+                && RacialAbilityRules.IsOutOfCombat(player, RacialAbilityRules.CombatGraceSeconds(player))
                 && base.CheckSelf(caster, skillLevel);
         }
 

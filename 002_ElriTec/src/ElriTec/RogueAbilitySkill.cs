@@ -21,7 +21,7 @@ namespace ElriTec
             // Dirty Fighters cannot use the Basic or RakingSweep modes; every Rogue also needs the
             // weapon of the active specialization.
             return player != null && player.baseClass == PlayerBaseClass.Rogue &&
-                   (player.specialization != SpecializationId.RogueDirtyFighter ||
+                   (player.specialization != SpecializationId.FrenzyClaws ||
                     (mode != RogueAbilityMode.Basic && mode != RogueAbilityMode.RakingSweep)) &&
                    RogueNormalAttackSkill.HasCurrentSpecWeapon(caster) && base.CheckSelf(caster, skillLevel);
         }
@@ -33,7 +33,7 @@ namespace ElriTec
         {
             return mode == RogueAbilityMode.RakingSweep &&
                    caster is Player player &&
-                   player.specialization == SpecializationId.RogueCutthroat;
+                   player.specialization == SpecializationId.VeilMaster;
         }
 
         private float EffectiveRadius(Entity caster)

@@ -14,7 +14,7 @@ namespace ElriTec
         {
             Player player = caster as Player;
             return player != null && player.baseClass == PlayerBaseClass.Rogue &&
-                player.specialization != SpecializationId.RogueDirtyFighter &&
+                player.specialization != SpecializationId.FrenzyClaws &&
                 RogueNormalAttackSkill.HasCurrentSpecWeapon(caster) && CheckBaseSelf(caster, skillLevel);
         }
     }

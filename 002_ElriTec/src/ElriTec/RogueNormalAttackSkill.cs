@@ -21,9 +21,9 @@ namespace ElriTec
             Player player = caster as Player;
             if (player == null) return false;
             string category = WeaponCategory(caster);
-            if (player.specialization == SpecializationId.RogueCutthroat)
+            if (player.specialization == SpecializationId.VeilMaster)
                 return category == "WeaponRogueDagger";
-            if (player.specialization == SpecializationId.RogueDirtyFighter)
+            if (player.specialization == SpecializationId.FrenzyClaws)
                 return category == "WeaponRogueClaws";
             // With no specialization chosen, either weapon type is accepted.
             return HasRogueWeapon(caster); // unchosen/legacy: either weapon

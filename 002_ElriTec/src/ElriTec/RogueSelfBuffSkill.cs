@@ -31,7 +31,7 @@ namespace ElriTec
             if (name == "Feint")
             {
                 var player = caster as Player;
-                if (player != null && player.specialization == SpecializationId.RogueCutthroat)
+                if (player != null && player.specialization == SpecializationId.VeilMaster)
                     DirtyFighterFeintWatcher.Ensure(player);
             }
             // The buff is always applied to the caster, who is both source and target of the
@@ -78,7 +78,7 @@ namespace ElriTec
             if (!NetworkServer.active) return;
             // Buff expiry, death or a respec all end the protection.
             if (player == null || player.health.current <= 0 ||
-                player.specialization != SpecializationId.RogueCutthroat ||
+                player.specialization != SpecializationId.VeilMaster ||
                 player.skills.GetBuffIndexByName("Feint") < 0)
                 Destroy(this);
         }

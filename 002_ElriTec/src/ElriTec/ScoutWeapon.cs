@@ -24,8 +24,8 @@ namespace ElriTec
         public static bool HasRequiredCombatWeapon(
             SpecializationId specialization,
             string category) {
-            if (specialization == SpecializationId.ScoutArcher) return category == Bow;
-            if (specialization == SpecializationId.ScoutBoltmaster) return category == Crossbow;
+            if (specialization == SpecializationId.Archer) return category == Bow;
+            if (specialization == SpecializationId.Boltmaster) return category == Crossbow;
             return category == Bow || category == Crossbow;
         }
 
@@ -43,7 +43,7 @@ namespace ElriTec
         public static bool IsArcherBow(Player player) {
             return player != null &&
                    player.baseClass == PlayerBaseClass.Scout &&
-                   player.specialization == SpecializationId.ScoutArcher &&
+                   player.specialization == SpecializationId.Archer &&
                    player.equipment != null &&
                    player.equipment.GetEquippedWeaponCategory() == Bow;
         }
@@ -51,7 +51,7 @@ namespace ElriTec
         public static bool IsBoltmasterCrossbow(Player player) {
             return player != null &&
                    player.baseClass == PlayerBaseClass.Scout &&
-                   player.specialization == SpecializationId.ScoutBoltmaster &&
+                   player.specialization == SpecializationId.Boltmaster &&
                    player.equipment != null &&
                    player.equipment.GetEquippedWeaponCategory() == Crossbow;
         }

@@ -23,7 +23,7 @@ namespace ElriTec
 
         public override bool CheckSelf(Entity caster, int skillLevel) {
             Player player = caster as Player;
-            return player != null && player.baseClass == PlayerBaseClass.Mage && player.specialization == SpecializationId.ElementalistStaff && HasElementalistStaff(caster) && base.CheckSelf(caster, skillLevel);
+            return player != null && player.baseClass == PlayerBaseClass.Mage && player.specialization == SpecializationId.Elementalist && HasElementalistStaff(caster) && base.CheckSelf(caster, skillLevel);
         }
 
         public override bool CheckTarget(Entity caster) => caster != null && caster.target != null && caster.CanAttack(caster.target);

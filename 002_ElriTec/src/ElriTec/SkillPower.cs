@@ -13,8 +13,8 @@ namespace ElriTec
         public override bool CheckSelf(Entity caster, int skillLevel)
         {
             Player wc = caster as Player;
-            // Soldier and Bladelord players cannot use this; non-player casters can.
-            return (wc == null || (wc.specialization != SpecializationId.Soldier && wc.specialization != SpecializationId.Bladelord)) && CheckBaseSelf(caster, skillLevel);
+            // Guardian and Berserker players cannot use this; non-player casters can.
+            return (wc == null || (wc.specialization != SpecializationId.Guardian && wc.specialization != SpecializationId.Berserker)) && CheckBaseSelf(caster, skillLevel);
         }
         public override bool CheckTarget(Entity caster)
         {
@@ -54,7 +54,7 @@ namespace ElriTec
         public override bool CheckSelf(Entity caster, int skillLevel)
         {
             Player wc = caster as Player;
-            return (wc == null || wc.specialization != SpecializationId.Soldier) && CheckBaseSelf(caster, skillLevel);
+            return (wc == null || wc.specialization != SpecializationId.Guardian) && CheckBaseSelf(caster, skillLevel);
         }
 
         public override bool CheckTarget(Entity caster)
@@ -123,7 +123,7 @@ namespace ElriTec
         public override bool CheckSelf(Entity caster, int skillLevel)
         {
             Player wc = caster as Player;
-            return (wc == null || wc.specialization != SpecializationId.Bladelord) &&
+            return (wc == null || wc.specialization != SpecializationId.Berserker) &&
                    base.CheckSelf(caster, skillLevel);
         }
 
@@ -192,7 +192,7 @@ namespace ElriTec
     }
 
     /// <summary>
-    /// Warrior Party Burst: self-centered Active for Soldier and Bladelord players that applies
+    /// Warrior Party Burst: self-centered Active for Guardian and Berserker players that applies
     /// the shared party major effect when it can be cast.
     /// </summary>
     [CreateAssetMenu(menuName="Wandering Tales Skill/Party Burst")]
@@ -200,10 +200,10 @@ namespace ElriTec
     {
         public override bool CheckSelf(Entity caster, int skillLevel)
         {
-            // Only Soldier and Bladelord players qualify, and the shared party effect must be
+            // Only Guardian and Berserker players qualify, and the shared party effect must be
             // castable.
             return caster is Player wc &&
-                   (wc.specialization == SpecializationId.Soldier || wc.specialization == SpecializationId.Bladelord) &&
+                   (wc.specialization == SpecializationId.Guardian || wc.specialization == SpecializationId.Berserker) &&
                    SharedPartyMajor.CanCast(wc) &&
                    base.CheckSelf(caster, skillLevel);
         }

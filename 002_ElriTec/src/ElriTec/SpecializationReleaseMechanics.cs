@@ -157,7 +157,7 @@ namespace ElriTec
             if(!NetworkServer.active)return;
             // Death, a missing player or a different specialization ends tracking; the component
             // removes itself and is added again by the next Open or Attach.
-            if(player==null || player.health.current<=0 || player.specialization!=SpecializationId.DirtyFighterDualWield)
+            if(player==null || player.health.current<=0 || player.specialization!=SpecializationId.VeilMaster)
             {
                 DirtyFighterRuntime.ClearAll(player);
                 Destroy(this);
@@ -196,7 +196,7 @@ namespace ElriTec
         {
             return caster!=null&&caster.equipment!=null&&caster.equipment.GetEquippedWeaponCategory()=="WeaponMageStaff";
         }
-        public override bool CheckSelf(Entity caster,int skillLevel)=>(caster is Player p)&&p.baseClass==PlayerBaseClass.Mage&&(SpecializationId)p.specialization==SpecializationId.ElementalistArcanism&&HasElementalistStaff(caster)&&base.CheckSelf(caster,skillLevel);
+        public override bool CheckSelf(Entity caster,int skillLevel)=>(caster is Player p)&&p.baseClass==PlayerBaseClass.Mage&&(SpecializationId)p.specialization==SpecializationId.Elementalist&&HasElementalistStaff(caster)&&base.CheckSelf(caster,skillLevel);
         public override bool CheckTarget(Entity caster){ return caster!=null&&caster.health.current>0; }
         public override bool CheckDistance(Entity caster,int skillLevel,out Vector3 destination){ destination=caster!=null?caster.transform.position:Vector3.zero; return caster!=null; }
         public override void Apply(Entity caster,int skillLevel){ caster.skills.AddOrRefreshBuff(new Buff(this,skillLevel)); base.SpawnEffect(caster,caster); }
@@ -232,7 +232,7 @@ namespace ElriTec
         /// higher.
         /// </summary>
         private static readonly Collider[] hits=new Collider[32];
-        public override bool CheckSelf(Entity caster,int level) => caster is Player p && p.baseClass==PlayerBaseClass.Mage && (SpecializationId)p.specialization==SpecializationId.ElementalistArcanism && p.equipment!=null && p.equipment.GetEquippedWeaponCategory()=="WeaponMageStaff" && base.CheckSelf(caster,level);
+        public override bool CheckSelf(Entity caster,int level) => caster is Player p && p.baseClass==PlayerBaseClass.Mage && (SpecializationId)p.specialization==SpecializationId.Elementalist && p.equipment!=null && p.equipment.GetEquippedWeaponCategory()=="WeaponMageStaff" && base.CheckSelf(caster,level);
         public override bool RequiresGroundTarget => true;
         public override float GetGroundIndicatorRadius(int skillLevel)=>radius;
         public override bool CheckTarget(Entity caster)=>caster!=null&&caster.health!=null&&caster.health.current>0;

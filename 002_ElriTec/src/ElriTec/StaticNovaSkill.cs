@@ -27,11 +27,11 @@ namespace ElriTec
             Player player = caster as Player;
             // Staff requires the Staff weapon; Estoc requires the Estoc weapon.
             return player != null && player.baseClass == PlayerBaseClass.Mage &&
-                ((player.specialization == SpecializationId.ElementalistStaff &&
+                ((player.specialization == SpecializationId.Elementalist &&
                   player.equipment != null &&
                   player.equipment.GetEquippedWeaponCategory() ==
                       "WeaponMageStaff") ||
-                 (player.specialization == SpecializationId.ElementalistEstoc &&
+                 (player.specialization == SpecializationId.Battlemage &&
                   player.equipment != null &&
                   player.equipment.GetEquippedWeaponCategory() ==
                       "WeaponMageEstoc"));

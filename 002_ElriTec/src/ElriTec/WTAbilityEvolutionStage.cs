@@ -17,7 +17,7 @@ namespace ElriTec
         {
             // Levels of zero or below count as level 1, so no stage unlocks for them.
             int level = Mathf.Max(1, characterLevel);
-            if (specialization == SpecializationId.Bloodbound)
+            if (specialization == SpecializationId.Bloodforged)
             {
                 switch (canonicalSkillName)
                 {
@@ -32,7 +32,7 @@ namespace ElriTec
                     case "Blood Surge": return level >= 60 ? 60 : 0;
                 }
             }
-            if (specialization == SpecializationId.Hemomancer)
+            if (specialization == SpecializationId.Bloodmender)
             {
                 switch (canonicalSkillName)
                 {
@@ -49,14 +49,14 @@ namespace ElriTec
 
         public static int SanguineGroundTargetCap(int characterLevel)
         {
-            int stage = Resolve(SpecializationId.Bloodbound, "Sanguine Ground", characterLevel);
+            int stage = Resolve(SpecializationId.Bloodforged, "Sanguine Ground", characterLevel);
             // Stage 34 allows 8 targets, stage 19 allows 5, below level 19 the cap is 3.
             return stage >= 34 ? 8 : stage >= 19 ? 5 : 3;
         }
 
         public static float BulwarkIncomingDamageMultiplier(int characterLevel)
         {
-            return Resolve(SpecializationId.Bloodbound, "Crimson Bulwark", characterLevel) >= 28 ? .75f : .8f;
+            return Resolve(SpecializationId.Bloodforged, "Crimson Bulwark", characterLevel) >= 28 ? .75f : .8f;
         }
 
         public static int CrimsonMendAmount(int costBasisMaximumHealth, int totalIntelligence)
@@ -68,12 +68,12 @@ namespace ElriTec
 
         public static float CleaveSecondaryDamageMultiplier(int characterLevel)
         {
-            return Resolve(SpecializationId.Bloodbound, "Crimson Cleave", characterLevel) >= 46 ? .75f : .6f;
+            return Resolve(SpecializationId.Bloodforged, "Crimson Cleave", characterLevel) >= 46 ? .75f : .6f;
         }
 
         public static float BloodthirstRecoveryMultiplier(int characterLevel)
         {
-            return Resolve(SpecializationId.Bloodbound, "Bloodthirst Mastery", characterLevel) >= 42 ? 1.4f : 1.3f;
+            return Resolve(SpecializationId.Bloodforged, "Bloodthirst Mastery", characterLevel) >= 42 ? 1.4f : 1.3f;
         }
 
         /// <summary>
@@ -83,27 +83,27 @@ namespace ElriTec
         /// </summary>
         public static float BloodmenderHemocycleConversion(int characterLevel, bool bloodSurgeActive, bool isBloodbreak, float authoredBaseConversion = .3f)
         {
-            if (isBloodbreak && Resolve(SpecializationId.Hemomancer, "Bloodbreak", characterLevel) >= 25) return .60f;
-            if (!isBloodbreak && bloodSurgeActive && Resolve(SpecializationId.Hemomancer, "Blood Surge", characterLevel) >= 60) return .50f;
-            if (!isBloodbreak && Resolve(SpecializationId.Hemomancer, "Hemocycle Mastery", characterLevel) >= 46) return .36f;
+            if (isBloodbreak && Resolve(SpecializationId.Bloodmender, "Bloodbreak", characterLevel) >= 25) return .60f;
+            if (!isBloodbreak && bloodSurgeActive && Resolve(SpecializationId.Bloodmender, "Blood Surge", characterLevel) >= 60) return .50f;
+            if (!isBloodbreak && Resolve(SpecializationId.Bloodmender, "Hemocycle Mastery", characterLevel) >= 46) return .36f;
             return Mathf.Clamp01(authoredBaseConversion);
         }
 
         public static float BloodbreakDamageCoefficient(int characterLevel)
         {
-            return Resolve(SpecializationId.Hemomancer, "Bloodbreak", characterLevel) >= 25 ? .35f : .25f;
+            return Resolve(SpecializationId.Bloodmender, "Bloodbreak", characterLevel) >= 25 ? .35f : .25f;
         }
 
         public static int SanguineBrandHealingRecipientCap(int characterLevel)
         {
-            return Resolve(SpecializationId.Hemomancer, "Sanguine Brand", characterLevel) >= 55 ? 3 : 2;
+            return Resolve(SpecializationId.Bloodmender, "Sanguine Brand", characterLevel) >= 55 ? 3 : 2;
         }
 
         public static int BloodforgedPlagueFeastHealAmount(int characterLevel, int costBasisMaximumHealth, int distinctLivingTargetsDamaged)
         {
             // Needs level 55 and at least two distinct living targets damaged, otherwise heals
             // nothing.
-            if (Resolve(SpecializationId.Bloodbound, "Blood Plague", characterLevel) < 55 || distinctLivingTargetsDamaged < 2)
+            if (Resolve(SpecializationId.Bloodforged, "Blood Plague", characterLevel) < 55 || distinctLivingTargetsDamaged < 2)
                 return 0;
             // 0.3% of health, at least 1. Example: 2000 health heals 6.
             return Mathf.Max(1, Mathf.RoundToInt(Mathf.Max(0, costBasisMaximumHealth) * .003f));
@@ -113,7 +113,7 @@ namespace ElriTec
         {
             // Triage applies only below half health; exactly half does not count, and negative
             // health or a zero maximum never triggers it.
-            return Resolve(SpecializationId.Hemomancer, "Lifebloom", characterLevel) >= 19 &&
+            return Resolve(SpecializationId.Bloodmender, "Lifebloom", characterLevel) >= 19 &&
                    maximumHealth > 0 && currentHealth >= 0 && currentHealth * 2 < maximumHealth
                 ? 1.20f : 1f;
         }
@@ -128,7 +128,7 @@ namespace ElriTec
 
         public static bool BloodforgedSurgeDefenseActive(SpecializationId specialization, int characterLevel)
         {
-            return specialization == SpecializationId.Bloodbound && Resolve(specialization, "Blood Surge", characterLevel) >= 60;
+            return specialization == SpecializationId.Bloodforged && Resolve(specialization, "Blood Surge", characterLevel) >= 60;
         }
     }
 }

@@ -62,7 +62,7 @@ namespace ElriTec
                     return type.Contains("Guardian") || name == "Persistence" || name == "Battle Frenzy";
                 case SpecializationId.Berserker:
                     return type.Contains("Berserker") || name == "Berserker Rage" || name == "Battle Frenzy";
-                case SpecializationId.DirtyFighter:
+                case SpecializationId.VeilMaster:
                     return type.Contains("DirtyFighter") || name == "Opportunist" ||
                            name == "Fight Dirty" || name == "No Rules" || name == "Raking Sweep";
                 case SpecializationId.Frenzy:

@@ -51,7 +51,7 @@ namespace ElriTec
         }
         static void EnsureForVictim(Entity victim)
         {
-            if (victim is Player wc && wc.baseClass == PlayerBaseClass.WardKeeper && wc.specialization == SpecializationId.WardSentinel) GetOrAdd(wc);
+            if (victim is Player wc && wc.baseClass == PlayerBaseClass.Acolyte && wc.specialization == SpecializationId.WardKeeper) GetOrAdd(wc);
         }
         public static WardKeeperRuntime GetOrAdd(Player p)
         {
@@ -60,7 +60,7 @@ namespace ElriTec
             AcolyteSacredWardRuntime.RemoveFrom(p);
             return p.GetComponent<WardKeeperRuntime>() ?? p.gameObject.AddComponent<WardKeeperRuntime>();
         }
-        bool Active { get { return player != null && player.baseClass == PlayerBaseClass.WardKeeper && player.specialization == SpecializationId.WardSentinel; } }
+        bool Active { get { return player != null && player.baseClass == PlayerBaseClass.Acolyte && player.specialization == SpecializationId.WardKeeper; } }
         void Awake()
         {
             player = GetComponent<Player>();

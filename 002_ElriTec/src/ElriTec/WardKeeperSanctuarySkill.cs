@@ -21,7 +21,7 @@ namespace ElriTec
         static bool Eligible(Entity caster)
         {
             Player wc = caster as Player;
-            return wc != null && wc.baseClass == PlayerBaseClass.WardKeeper && wc.specialization == SpecializationId.WardSentinel &&
+            return wc != null && wc.baseClass == PlayerBaseClass.Acolyte && wc.specialization == SpecializationId.WardKeeper &&
                    wc.equipment != null && wc.GetComponent<PlayerEquipment>() != null &&
                    WardKeeperAbilitySkill.HasRequiredWeapons(wc.equipment.GetEquippedWeaponCategory(), wc.GetComponent<PlayerEquipment>().HasEquippedShieldItem());
         }
