@@ -949,7 +949,7 @@ namespace quaviNix
         [ClientRpc]
         public void RpcPriestEffigyPulseFlash() {
             if (!priestEffigyVisualActive) return;
-            WTHealImpactVfx.PlayAt(priestEffigyVisualPosition, 0.55f);
+            WTHealImpactVfx.PlayAt(priestEffigyVisualPosition, 0.55f, null);
         }
 
         void OnPriestEffigyPositionChanged(Vector3 _, Vector3 position) {
@@ -989,7 +989,7 @@ namespace quaviNix
         [ClientRpc]
         public void RpcPriestSalvationPulseFlash() {
             if (!priestSalvationVisualActive) return;
-            WTHealImpactVfx.PlayAt(priestSalvationVisualPosition, 1f);
+            WTHealImpactVfx.PlayAt(priestSalvationVisualPosition, 1f, null);
         }
 
         void OnPriestSalvationPositionChanged(Vector3 _, Vector3 position) {

@@ -199,7 +199,7 @@ namespace ElriTec
             Vector3 dest = default(Vector3);
             // The ground point is taken from the player on the server; without one the cast does
             // nothing.
-            if (player == null || !player.TryTakeServerGroundPoint(ref dest)) return;
+            if (player == null || !player.TryTakeServerGroundPoint(out dest)) return;
             WTAlphaBuiltVfxCatalog vfxCatalog = WTAlphaBuiltVfxCatalog.Load();
             WTSkillVfx.PlayGround(vfxCatalog != null ? vfxCatalog.batchBShrapnelBolt : null, caster, dest);
             foreach (Entity target in GetTargets(caster, dest, null))
