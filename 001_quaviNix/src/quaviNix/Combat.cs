@@ -16,7 +16,6 @@ namespace quaviNix
     {
         [Header("Components")]
         public Entity entity;
-        public Level level;
 
         [Header("Stats")]
         [SyncVar] public bool invincible = false; // GMs, npcs, ...
@@ -55,7 +54,7 @@ namespace quaviNix
                 int bonus = 0;
                 foreach (ICombatBonus component in GetComponents<ICombatBonus>())
                     bonus += component.GetDamageBonus();
-                return baseDamage.Get(level.current) + bonus;
+                return baseDamage.Get(entity.level.current) + bonus;
             }
         }
 
@@ -66,7 +65,7 @@ namespace quaviNix
                 int bonus = 0;
                 foreach (ICombatBonus component in GetComponents<ICombatBonus>())
                     bonus += component.GetDefenseBonus();
-                return baseDefense.Get(level.current) + bonus;
+                return baseDefense.Get(entity.level.current) + bonus;
             }
         }
 
@@ -77,7 +76,7 @@ namespace quaviNix
                 float bonus = 0;
                 foreach (ICombatBonus component in GetComponents<ICombatBonus>())
                     bonus += component.GetBlockChanceBonus();
-                return baseBlockChance.Get(level.current) + bonus;
+                return baseBlockChance.Get(entity.level.current) + bonus;
             }
         }
 
@@ -88,12 +87,12 @@ namespace quaviNix
                 float bonus = 0;
                 foreach (ICombatBonus component in GetComponents<ICombatBonus>())
                     bonus += component.GetCriticalChanceBonus();
-                return baseCriticalChance.Get(level.current) + bonus;
+                return baseCriticalChance.Get(entity.level.current) + bonus;
             }
         }
 
         // the share of a hit that armor takes off against an attacker of the same level
-        public float armorDamageReduction => WTResourceLoop.ArmorMitigation(defense, level.current);
+        public float armorDamageReduction => WTResourceLoop.ArmorMitigation(defense, entity.level.current);
 
         // combat //////////////////////////////////////////////////////////////
         /// <summary>
@@ -177,7 +176,7 @@ namespace quaviNix
 
             // Armor is weighed against the attacker's level, e.g. 1376 armor against a level 60
             // attacker takes off about 44%.
-            float mitigation = WTResourceLoop.ArmorMitigation(victim.combat.defense, level.current);
+            float mitigation = WTResourceLoop.ArmorMitigation(victim.combat.defense, entity.level.current);
             float mitigated = scaled * multiplier * (1 - mitigation);
             // A hit that lands always does at least 1 damage.
             int result = Mathf.Max(1, Mathf.RoundToInt(mitigated));

@@ -12,7 +12,6 @@ namespace quaviNix
     {
         [Header("Components")]
         public Entity entity;
-        public Level level;
 
         [SyncVar] int _current = 0;
         // Set once anything assigned current (e.g. the database on load), so spawning full does

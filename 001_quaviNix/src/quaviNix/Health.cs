@@ -21,7 +21,7 @@ namespace quaviNix
         // base health for the level plus flat bonuses (attributes, equipment, buffs)
         int GetUnmultipliedMaximum()
         {
-            int baseValue = baseHealth.Get(level.current);
+            int baseValue = baseHealth.Get(entity.level.current);
             int bonus = 0;
             foreach (IHealthBonus bonusComponent in GetComponents<IHealthBonus>())
                 bonus += bonusComponent.GetHealthBonus(baseValue);

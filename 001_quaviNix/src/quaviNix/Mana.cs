@@ -17,7 +17,7 @@ namespace quaviNix
 
         int GetBaseMana()
         {
-            int currentLevel = level.current;
+            int currentLevel = entity.level.current;
             // Players follow the stat balance: level mana plus their specialization's profile.
             PlayerStatBalance balance = entity is Player ? PlayerStatBalance.Instance : null;
             if (balance != null)
