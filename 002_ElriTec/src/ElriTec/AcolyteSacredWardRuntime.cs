@@ -26,13 +26,13 @@ namespace ElriTec
         }
 
         /// <summary>
-        /// Inquisitors never keep a ward: the component is removed and null is returned, so callers
+        /// Ward Keepers never keep a ward: the component is removed and null is returned, so callers
         /// must handle null.
         /// </summary>
         public static AcolyteSacredWardRuntime GetOrAdd(Player value)
         {
             if (value == null) return null;
-            if (value.specialization == AcolyteSpecializations.Inquisitor)
+            if (value.specialization == SpecializationId.WardKeeper)
             {
                 RemoveFrom(value);
                 return null;
@@ -60,7 +60,7 @@ namespace ElriTec
         {
             // Only the server changes ward state; clients keep whatever they hold.
             if (!NetworkServer.active) return;
-            if (player != null && player.specialization == AcolyteSpecializations.Inquisitor)
+            if (player != null && player.specialization == SpecializationId.WardKeeper)
             {
                 Object.DestroyImmediate(this);
                 return;
@@ -83,7 +83,7 @@ namespace ElriTec
         public int ModifyIncomingDamage(Entity attacker, Entity victim, int damage)
         {
             if (victim != player || damage <= 0) return damage;
-            if (player != null && player.specialization == AcolyteSpecializations.Inquisitor) return damage;
+            if (player != null && player.specialization == SpecializationId.WardKeeper) return damage;
             float current = Barrier;
             if (current <= 0f) return damage;
             float absorbed = Mathf.Min(current, damage);

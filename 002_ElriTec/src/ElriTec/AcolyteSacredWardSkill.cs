@@ -21,13 +21,13 @@ namespace ElriTec
         }
 
         /// <summary>
-        /// Inquisitors are refused here as well, matching GetOrAdd returning null for them.
+        /// Ward Keepers are refused here as well, matching GetOrAdd returning null for them.
         /// </summary>
         public override bool CheckSelf(Entity caster, int skillLevel)
         {
             return caster is Player player &&
                    player.baseClass == PlayerBaseClass.Acolyte &&
-                   player.specialization != AcolyteSpecializations.Inquisitor &&
+                   player.specialization != SpecializationId.WardKeeper &&
                    HasAcolyteWeapon(caster) &&
                    base.CheckSelf(caster, skillLevel);
         }

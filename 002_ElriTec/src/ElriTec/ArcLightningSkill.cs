@@ -22,7 +22,7 @@ namespace ElriTec
         {
             return caster is Player player &&
                    player.baseClass == PlayerBaseClass.Mage &&
-                   player.specialization == MageSpecializations.Elementalist &&
+                   player.specialization == SpecializationId.Elementalist &&
                    HasElementalistStaff(caster) &&
                    base.CheckSelf(caster, skillLevel);
         }
