@@ -1,8 +1,8 @@
 namespace ElriTec
 {
     /// <summary>
-    /// A component on the player whose activity (a trade, a craft) must finish before the player
-    /// may fast travel by obelisk or return scroll.
+    /// A player component whose activity forbids the Return Scroll and obelisk travel while
+    /// BlocksFastTravel is true.
     /// </summary>
     public interface IWTFastTravelActivityBlocker
     {

@@ -1,4 +1,5 @@
 using UnityEngine;
+using quaviNix;
 
 namespace ElriTec
 {
@@ -9,8 +10,8 @@ namespace ElriTec
         protected static bool IsPriestWithHolyStaff(Entity caster)
         {
             return caster is Player priest
-                && priest.baseClass == PlayerBaseClass.Priest
-                && priest.specialization == SpecializationId.PriestKnight
+                && priest.baseClass == PlayerBaseClass.Acolyte
+                && priest.specialization == SpecializationId.Priest
                 && caster.equipment != null
                 && caster.equipment.GetEquippedWeaponCategory() == HolyStaffCategory;
         }

@@ -1,7 +1,7 @@
 namespace quaviNix
 {
     /// <summary>
-    /// Marks a training target that players may strike wherever the training rules allow it.
+    /// Marker: a training target players may strike (WTTrainingTargetRules.IsAttackableTrainingTarget).
     /// </summary>
     public interface IWTAttackableTrainingTarget
     {

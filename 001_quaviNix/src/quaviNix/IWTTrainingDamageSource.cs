@@ -1,7 +1,7 @@
 namespace quaviNix
 {
     /// <summary>
-    /// Marks a training target that hits back at the players training on it.
+    /// Marker: a training target that deals damage back (WTTrainingTargetRules.IsTrainingDamageSource).
     /// </summary>
     public interface IWTTrainingDamageSource
     {

@@ -1,7 +1,7 @@
 namespace quaviNix
 {
     /// <summary>
-    /// Marks a training target meant for healing practice; it can never be attacked.
+    /// Marker: a training target players may heal (WTTrainingTargetRules.IsHealingTrainingTarget).
     /// </summary>
     public interface IWTHealingTrainingTarget
     {
