@@ -216,6 +216,14 @@ namespace quaviNix
         public static Func<Player, bool> ObeliskActivityBlocked;
         public static Action<Player> PersistObeliskAttunements;
 
+        public new PlayerSkills skills => (PlayerSkills)base.skills;
+        public new PlayerEquipment equipment => (PlayerEquipment)base.equipment;
+        public AdventurerGuildRank NetworkassociationRank { get => associationRank; set => associationRank = value; }
+        public int NetworkassociationReputation { get => associationReputation; set => associationReputation = value; }
+        public bool NetworkassociationMember { get => associationMember; set => associationMember = value; }
+        public long NetworkadventurerTokens { get => adventurerTokens; set => adventurerTokens = value; }
+        public bool NetworkisGameMaster { get => isGameMaster; set => isGameMaster = value; }
+
         public void SetassociationRank(AdventurerGuildRank value) {
             associationRank = value;
         }
@@ -941,7 +949,7 @@ namespace quaviNix
         [ClientRpc]
         public void RpcPriestEffigyPulseFlash() {
             if (!priestEffigyVisualActive) return;
-            WTHealImpactVfx.PlayAt(priestEffigyVisualPosition, 0.55f);
+            WTHealImpactVfx.PlayAt(priestEffigyVisualPosition, 0.55f, null);
         }
 
         void OnPriestEffigyPositionChanged(Vector3 _, Vector3 position) {
@@ -981,7 +989,7 @@ namespace quaviNix
         [ClientRpc]
         public void RpcPriestSalvationPulseFlash() {
             if (!priestSalvationVisualActive) return;
-            WTHealImpactVfx.PlayAt(priestSalvationVisualPosition, 1f);
+            WTHealImpactVfx.PlayAt(priestSalvationVisualPosition, 1f, null);
         }
 
         void OnPriestSalvationPositionChanged(Vector3 _, Vector3 position) {

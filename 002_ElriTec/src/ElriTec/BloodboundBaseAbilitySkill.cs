@@ -259,7 +259,7 @@ namespace ElriTec
                     >= 25)
                 {
                     int comboDamage = PlayerSkillPower.OffensiveCoefficientFromNormalAttack(caster, 0.3f);
-                    caster.combat.DealDamageAt(caster.target, comboDamage, stamina: 0, healthCosts: 0, coefficient: 2f, damagesOverTime: false);
+                    caster.combat.DealDamageAt(caster.target, comboDamage, stunChance: 0, stunTime: 0, threatMultiplier: 2f, damagesOverTime: false);
                 }
                 return;
             }
@@ -268,13 +268,13 @@ namespace ElriTec
             int damage = Mathf.Max(1, PlayerSkillPower.OffensivePowerMatchingNormalAttack(caster) + directDamage);
             if (mode == BloodboundBaseAbilityMode.Slash)
             {
-                caster.combat.DealDamageAt(caster.target, damage, stamina: 0, healthCosts: 0, coefficient: 1f, damagesOverTime: false);
+                caster.combat.DealDamageAt(caster.target, damage, stunChance: 0, stunTime: 0, threatMultiplier: 1f, damagesOverTime: false);
                 return;
             }
             if (mode != BloodboundBaseAbilityMode.Sweep) return;
 
             foreach (Entity victim in sweepVictims)
-                caster.combat.DealDamageAt(victim, damage, stamina: 0, healthCosts: 0, coefficient: 1f, damagesOverTime: false);
+                caster.combat.DealDamageAt(victim, damage, stunChance: 0, stunTime: 0, threatMultiplier: 1f, damagesOverTime: false);
 
             // After a sweep, auto-attack resumes only if the selected target is still alive and
             // hostile.
