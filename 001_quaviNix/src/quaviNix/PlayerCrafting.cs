@@ -63,7 +63,7 @@ namespace quaviNix
             {
                 Item used = new Item(ingredient.item);
                 player.inventory.Remove(used, ingredient.amount);
-                WTItemLifecycle.Note(used, WTItemAuditReason.CraftingCost, player.name, "", ingredient.amount, 0,
+                WTItemLifecycle.Note(used, WTItemAuditReason.Consumed, player.name, "", ingredient.amount, 0,
                     WTItemLocations.Inventory, WTItemLocations.Destroyed, recipe.name);
             }
 
@@ -71,7 +71,7 @@ namespace quaviNix
             {
                 Item result = new Item(recipe.result);
                 player.inventory.Add(result, 1);
-                WTItemLifecycle.Note(result, WTItemAuditReason.Crafted, "", player.name, 0, 1,
+                WTItemLifecycle.Note(result, WTItemAuditReason.Created, "", player.name, 0, 1,
                     WTItemLocations.None, WTItemLocations.Inventory, recipe.name);
                 TargetCraftingState(CraftingState.Success);
             }
