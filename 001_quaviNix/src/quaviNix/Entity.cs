@@ -25,9 +25,7 @@ namespace quaviNix
         public Skills skills;
         public Animator animator;
         public AudioSource audioSource;
-#pragma warning disable CS0108 // the engine's own Component.collider is obsolete; entities keep theirs here
-        public new Collider collider;
-#pragma warning restore CS0108
+        public new Collider collider; // hides the engine's obsolete Component.collider
 
         // The server's state machine state: IDLE, MOVING, CASTING, STUNNED, DEAD, TRADING,
         // CRAFTING. Clients read it to animate.

@@ -12,6 +12,8 @@ namespace quaviNix
 
         public override void OnStartServer()
         {
+            // a restarted server keeps the list it already has
+            if (skills.Count > 0) return;
             foreach (ScriptableSkill template in skillTemplates)
             {
                 Skill skill = new Skill(template);
