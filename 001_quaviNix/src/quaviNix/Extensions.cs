@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.Events;
 
 namespace quaviNix
 {
@@ -10,6 +11,13 @@ namespace quaviNix
         {
             agent.ResetPath();
             agent.velocity = Vector3.zero;
+        }
+
+        // Replaces the listeners added from code, e.g. when a reused slot gets a new click action.
+        public static void SetListener(this UnityEvent uEvent, UnityAction call)
+        {
+            uEvent.RemoveAllListeners();
+            uEvent.AddListener(call);
         }
 
         // string.GetHashCode differs between runs and platforms, but skill and item names are
