@@ -102,9 +102,16 @@ namespace quaviNix
             if (InParty()) PartySystem.SetPartyGoldShare(party.partyId, name, value);
         }
 
+        public override void OnStartServer()
+        {
+            base.OnStartServer();
+            player.combat.onKilledEnemy.AddListener(OnKilledEnemy);
+        }
+
         // A member who logs out leaves the party, so nobody waits on an offline master.
         public override void OnStopServer()
         {
+            player.combat.onKilledEnemy.RemoveListener(OnKilledEnemy);
             if (InParty()) PartySystem.LeaveParty(party.partyId, name);
             base.OnStopServer();
         }

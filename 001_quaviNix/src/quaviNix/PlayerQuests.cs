@@ -43,6 +43,18 @@ namespace quaviNix
             if (player == null) player = GetComponent<Player>();
         }
 
+        public override void OnStartServer()
+        {
+            base.OnStartServer();
+            player.combat.onKilledEnemy.AddListener(OnKilledEnemy);
+        }
+
+        public override void OnStopServer()
+        {
+            player.combat.onKilledEnemy.RemoveListener(OnKilledEnemy);
+            base.OnStopServer();
+        }
+
         // queries /////////////////////////////////////////////////////////////
         public int GetIndexByName(string questName)
         {
