@@ -10,8 +10,8 @@ namespace quaviNix
     [Serializable]
     public struct Party
     {
-        // Eight in all: the party map sends at most seven others per snapshot.
-        public const int Capacity = 8;
+        // The player and four allies: the party frames and their target keys cover four allies.
+        public const int Capacity = 5;
 
         public static readonly Party Empty = new Party();
 
