@@ -50,6 +50,7 @@ namespace quaviNix
         [SyncVar] public double lastCombatTime;
         [SyncVar] public bool inSafeZone;
         [SyncVar, SerializeField] long _gold;
+        [SyncVar(hook = nameof(OnHiddenChanged))] bool hidden;
         bool deathHandled;
 
         /// <summary>
@@ -220,17 +221,28 @@ namespace quaviNix
             health.current = Mathf.RoundToInt(health.max * healthPercentage);
         }
 
-        // Hidden entities (e.g. monsters waiting to respawn) are not sent to any client.
+        // Hidden entities (e.g. monsters waiting to respawn) stay in the world but are not shown
+        // on any client.
         [Server]
         public void Hide()
         {
-            netIdentity.visibility = Visibility.ForceHidden;
+            hidden = true;
+            ApplyHidden(true);
         }
 
         [Server]
         public void Show()
         {
-            netIdentity.visibility = Visibility.Default;
+            hidden = false;
+            ApplyHidden(false);
+        }
+
+        void OnHiddenChanged(bool _, bool value) => ApplyHidden(value);
+
+        void ApplyHidden(bool value)
+        {
+            foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
+                renderer.enabled = !value;
         }
 
         // safe zones //////////////////////////////////////////////////////////
