@@ -154,7 +154,7 @@ namespace ElriTec
             ArcherArrowRainRuntime rain = runtime.AddComponent<ArcherArrowRainRuntime>();
             GameObject visual = null;
             if ((mode == ArcherAbilityMode.TitanArrow || mode == ArcherAbilityMode.StormOfArrows) && presentationVfx != null)
-                visual = WTSkillVfx.PlayGround(presentationVfx, caster, destination, loop: true);
+                visual = WTSkillVfx.PlayGround(presentationVfx, caster, destination, persist: true);
             rain.Initialize(caster, destination, this, skillLevel, visual);
         }
     }
