@@ -48,10 +48,11 @@ namespace quaviNix
 
         void OnEquipmentChanged(SyncList<ItemSlot>.Operation operation, int index, ItemSlot oldSlot, ItemSlot newSlot)
         {
-            if (0 <= index && index < slots.Count)
+            // Removals and clears shift or drop slots, so every location is rebuilt then.
+            if (operation == SyncList<ItemSlot>.Operation.OP_SET || operation == SyncList<ItemSlot>.Operation.OP_ADD)
                 RefreshLocation(index);
             else
-                for (int i = 0; i < slots.Count; ++i)
+                for (int i = 0; i < slotInfo.Length; ++i)
                     RefreshLocation(i);
         }
 
