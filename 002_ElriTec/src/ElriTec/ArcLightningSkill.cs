@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using quaviNix;
 
 namespace ElriTec
 {
@@ -21,7 +22,7 @@ namespace ElriTec
         {
             return caster is Player player &&
                    player.baseClass == PlayerBaseClass.Mage &&
-                   player.specialization == MageSpecializations.Elementalist &&
+                   player.specialization == SpecializationId.Elementalist &&
                    HasElementalistStaff(caster) &&
                    base.CheckSelf(caster, skillLevel);
         }

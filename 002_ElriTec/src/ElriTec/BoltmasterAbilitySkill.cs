@@ -49,14 +49,14 @@ namespace ElriTec
         public static bool ShouldGrantLockOnForShot(bool grantEverySuccessfulHit, bool alreadyGranted) { return grantEverySuccessfulHit || !alreadyGranted; }
 
         /// <summary>
-        /// Only a Wanderer player specialized as Boltmaster holding a scout crossbow qualifies; any
+        /// Only a Scout player specialized as Boltmaster holding a scout crossbow qualifies; any
         /// non-player entity fails.
         /// </summary>
         public static bool IsEligible(Entity caster)
         {
             Player player = caster as Player;
             return player != null &&
-                   player.baseClass == PlayerBaseClass.Wanderer &&
+                   player.baseClass == PlayerBaseClass.Scout &&
                    player.specialization == SpecializationId.Boltmaster &&
                    caster.equipment != null &&
                    caster.equipment.GetEquippedWeaponCategory() == "WeaponScoutCrossbow";
@@ -199,7 +199,7 @@ namespace ElriTec
             Vector3 dest = default(Vector3);
             // The ground point is taken from the player on the server; without one the cast does
             // nothing.
-            if (player == null || !player.TryTakeServerGroundPoint(ref dest)) return;
+            if (player == null || !player.TryTakeServerGroundPoint(out dest)) return;
             WTAlphaBuiltVfxCatalog vfxCatalog = WTAlphaBuiltVfxCatalog.Load();
             WTSkillVfx.PlayGround(vfxCatalog != null ? vfxCatalog.batchBShrapnelBolt : null, caster, dest);
             foreach (Entity target in GetTargets(caster, dest, null))
