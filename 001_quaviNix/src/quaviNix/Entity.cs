@@ -25,9 +25,7 @@ namespace quaviNix
         public Skills skills;
         public Animator animator;
         public AudioSource audioSource;
-#pragma warning disable CS0108 // the engine's own Component.collider is obsolete; entities keep theirs here
-        public new Collider collider;
-#pragma warning restore CS0108
+        public new Collider collider; // hides the engine's obsolete Component.collider
 
         // The server's state machine state: IDLE, MOVING, CASTING, STUNNED, DEAD, TRADING,
         // CRAFTING. Clients read it to animate.
@@ -52,6 +50,7 @@ namespace quaviNix
         [SyncVar] public double lastCombatTime;
         [SyncVar] public bool inSafeZone;
         [SyncVar, SerializeField] long _gold;
+        [SyncVar(hook = nameof(OnHiddenChanged))] bool hidden;
         bool deathHandled;
 
         /// <summary>
@@ -222,17 +221,28 @@ namespace quaviNix
             health.current = Mathf.RoundToInt(health.max * healthPercentage);
         }
 
-        // Hidden entities (e.g. monsters waiting to respawn) are not sent to any client.
+        // Hidden entities (e.g. monsters waiting to respawn) stay in the world but are not shown
+        // on any client.
         [Server]
         public void Hide()
         {
-            netIdentity.visibility = Visibility.ForceHidden;
+            hidden = true;
+            ApplyHidden(true);
         }
 
         [Server]
         public void Show()
         {
-            netIdentity.visibility = Visibility.Default;
+            hidden = false;
+            ApplyHidden(false);
+        }
+
+        void OnHiddenChanged(bool _, bool value) => ApplyHidden(value);
+
+        void ApplyHidden(bool value)
+        {
+            foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
+                renderer.enabled = !value;
         }
 
         // safe zones //////////////////////////////////////////////////////////

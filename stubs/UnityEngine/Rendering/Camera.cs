@@ -149,49 +149,30 @@ namespace UnityEngine
         }
     }
 
-    // Immediate-mode GUI: the stand-in never runs OnGUI passes, so controls draw nothing and are never clicked.
+    // Immediate-mode GUI: the console device runs OnGUI passes for `show` (what is drawn is written down) and
+    // for a `click` on a GUI button's label (that button answers true once).
     public static class GUI
     {
-        public static void Box(Rect position, string text) { }
-        public static void Label(Rect position, string text) { }
-        public static bool Button(Rect position, string text) => false;
+        // The lines drawn in the current pass; null outside a pass.
+        internal static List<string> drawn;
+        // The label of the button the current pass presses.
+        internal static string pressed;
+
+        public static void Box(Rect position, string text) => drawn?.Add("box: \"" + text + "\"");
+        public static void Label(Rect position, string text) => drawn?.Add("\"" + text + "\"");
+
+        public static bool Button(Rect position, string text)
+        {
+            drawn?.Add("button: [" + text + "]");
+            if (pressed == null || text != pressed) return false;
+            pressed = null;
+            return true;
+        }
     }
 
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
-    }
-
-    public static class ColorUtility
-    {
-        // "#RGB", "#RRGGBB", "#RRGGBBAA" (and without the hash) or a colour name, as the engine reads them.
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = Color.black;
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            string s = htmlString.Trim();
-            switch (s.ToLowerInvariant())
-            {
-                case "red": color = Color.red; return true;
-                case "green": color = Color.green; return true;
-                case "blue": color = Color.blue; return true;
-                case "white": color = Color.white; return true;
-                case "black": color = Color.black; return true;
-                case "yellow": color = Color.yellow; return true;
-            }
-            if (s[0] == '#') s = s.Substring(1);
-            if (s.Length == 3 || s.Length == 4)
-            {
-                var wide = new System.Text.StringBuilder();
-                foreach (char c in s) wide.Append(c).Append(c);
-                s = wide.ToString();
-            }
-            if (s.Length != 6 && s.Length != 8) return false;
-            if (!uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
