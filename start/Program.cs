@@ -7,6 +7,8 @@ namespace Start
     {
         public static int Main(string[] args)
         {
+            SceneBuilder.Configure();
+            SceneBuilder.RegisterScenes();
             return EngineLoop.Run(System.Console.In);
         }
     }
