@@ -1,0 +1,15 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace quaviNix
+{
+    // One Clan member row: name, level, rank, online mark and the kick button.
+    public class UIGuildMemberSlot : MonoBehaviour
+    {
+        public Image onlineStatusImage;
+        public Text nameText;
+        public Text levelText;
+        public Text rankText;
+        public Button kickButton;
+    }
+}
