@@ -32,5 +32,12 @@ namespace quaviNix
                 return hash;
             }
         }
+
+        // Whole number in a string, or the fallback when it cannot be parsed.
+        public static int ToInt(this string value, int errorValue = 0)
+        {
+            int result;
+            return int.TryParse(value, out result) ? result : errorValue;
+        }
     }
 }

@@ -1173,7 +1173,7 @@ namespace quaviNix
         {
             // Unspecialised base classes fall back to the player's className. A specialisation is
             // appended after a dash.
-            string baseName = p.baseClass == BaseCavalierClass.Unspecialized ? p.className : PlayerGameplayIdentity.DisplayName(p.baseClass);
+            string baseName = p.baseClass == PlayerBaseClass.Unknown ? p.className : PlayerGameplayIdentity.DisplayName(p.baseClass);
             return p.specialization == SpecializationId.None ? baseName : baseName + " — " + PlayerSpecializationCatalog.DisplayName(p.specialization);
         }
 

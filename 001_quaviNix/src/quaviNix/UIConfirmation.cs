@@ -106,7 +106,7 @@ public class UIConfirmation : MonoBehaviour {
         return Show("Confirmation", message, "Ok", onConfirm, null);
     }
 
-    public bool Show(string title, string message, string confirmLabel, UnityAction onConfirm, UnityAction onCancel) {
+    public bool Show(string title, string message, string confirmLabel, UnityAction onConfirm, UnityAction onCancel = null) {
         ResolveOptionalControls();
         // Refusing here keeps a pending callback from being overwritten.
         if (!IsUsable() || IsShowing) return false;

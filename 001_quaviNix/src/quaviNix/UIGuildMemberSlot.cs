@@ -10,6 +10,9 @@ namespace quaviNix
         public Text nameText;
         public Text levelText;
         public Text rankText;
+        public Button promoteButton;
+        public Button demoteButton;
         public Button kickButton;
+        public Button transferButton;
     }
 }

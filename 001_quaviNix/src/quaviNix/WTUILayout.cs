@@ -111,7 +111,7 @@ namespace quaviNix
         /// </summary>
         public static bool SuppressApply;
 
-        public static void Apply(Transform scope, WTUILayout layout, string windowId, string state, bool preserveScopePosition)
+        public static void Apply(Transform scope, WTUILayout layout, string windowId, string state, bool preserveScopePosition = false)
         {
             if (SuppressApply || scope == null || layout == null || string.IsNullOrEmpty(windowId)) return;
             WTUIElementId[] markers = scope.GetComponentsInChildren<WTUIElementId>(true);

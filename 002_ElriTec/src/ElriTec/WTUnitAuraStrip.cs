@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using Mirror;
 using UnityEngine;
 using UnityEngine.UI;
 using quaviNix;

@@ -21,6 +21,8 @@ namespace quaviNix
 
         public static Bounds AlphaWorldBounds => alphaWorldBounds;
         public static IReadOnlyList<WTMapZoneDefinition> AlphaZones => alphaZones;
+        // The zone's rectangle in overview UV, e.g. City A (x 0..1500, z 0..1500) gives (0, 0.5, 0.5, 0.5).
+        public static Rect GetZoneNormalizedRect(WTMapZoneDefinition zone) { Vector3 size = alphaWorldBounds.size; return new Rect((zone.worldBounds.min.x - alphaWorldBounds.min.x) / size.x, (zone.worldBounds.min.z - alphaWorldBounds.min.z) / size.z, zone.worldBounds.size.x / size.x, zone.worldBounds.size.z / size.z); }
         /// <summary>
         /// Out-of-range indices yield a default zone and false instead of throwing.
         /// </summary>

@@ -171,6 +171,7 @@ namespace UnityEngine
         }
 
         public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public class Sprite : Object
