@@ -82,8 +82,8 @@ namespace UnityEngine
 
         internal static void Clear()
         {
-            s_GameObjects.Clear();
-            s_Assets.Clear();
+            s_GameObjects.RemoveAll(go => !Resources.IsLoadedAsset(go));
+            s_Assets.RemoveAll(a => !Resources.IsLoadedAsset(a));
             s_Dead = 0;
             AssetDepth = 0;
         }

@@ -28,6 +28,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> s_Registered = new Dictionary<string, Object>(StringComparer.Ordinal);
         static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>(StringComparer.Ordinal);
+        static readonly HashSet<Object> s_LoadedSet = new HashSet<Object>();
         static readonly Dictionary<string, Type> s_Types = new Dictionary<string, Type>(StringComparer.Ordinal);
         static string s_Root;
 
@@ -96,6 +97,7 @@ namespace UnityEngine
             T asset = (T)EngineSerializer.New(typeof(T));
             asset.name = Path.GetFileNameWithoutExtension(path);
             s_Loaded[key] = asset;
+            s_LoadedSet.Add(asset);
             return asset;
         }
 
@@ -103,13 +105,14 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             Registry.FindAll(typeof(T), true, true).Cast<T>().ToArray();
 
+        // Assets read from the data folder outlive a reset, as they outlive a scene change in the engine:
+        // the game's static caches (items, skills, profiles) keep pointing at them.
         internal static void Reset()
         {
             s_Registered.Clear();
-            s_Loaded.Clear();
-            s_JsonTypes.Clear();
-            s_Root = null;
         }
+
+        internal static bool IsLoadedAsset(Object o) => s_LoadedSet.Contains(o);
 
         static string Normalize(string path) => (path ?? "").Replace('\\', '/').Trim('/');
 
@@ -161,6 +164,7 @@ namespace UnityEngine
             if (o == null) return null;
             o.name = Path.GetFileNameWithoutExtension(file);
             s_Loaded[key] = o;
+            s_LoadedSet.Add(o);
             Finish(o, file);
             return o;
         }
