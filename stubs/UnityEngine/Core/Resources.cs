@@ -61,8 +61,16 @@ namespace UnityEngine
         public static Object Load(string path, Type systemTypeInstance)
         {
             path = Normalize(path);
-            if (s_Registered.TryGetValue(path, out Object registered) && Object.IsAlive(registered) && systemTypeInstance.IsInstanceOfType(registered))
-                return registered;
+            if (s_Registered.TryGetValue(path, out Object registered) && Object.IsAlive(registered))
+            {
+                if (systemTypeInstance.IsInstanceOfType(registered)) return registered;
+                // A prefab answers a component-typed load with its component, as in the engine.
+                if (registered is GameObject prefab && typeof(Component).IsAssignableFrom(systemTypeInstance))
+                {
+                    Component c = prefab.GetComponent(systemTypeInstance);
+                    if (c != null) return c;
+                }
+            }
             foreach (string file in FilesFor(path))
             {
                 Object asset = LoadFile(file, systemTypeInstance);
