@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using Mirror;
+using quaviNix;
+using Start;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The engine stand-in is one per process: tests that boot it run one at a time.
+    [CollectionDefinition("Engine", DisableParallelization = true)]
+    public class EngineCollection
+    {
+    }
+
+    [Collection("Engine")]
+    public class LoginTests
+    {
+        [Fact]
+        public void RegisterThenLogInRefusingAWrongPassword()
+        {
+            using (Frontend frontend = Frontend.Boot())
+            {
+                frontend.Do("click Server Only");
+                frontend.Do("click Register");
+                frontend.Do("type Username alice");
+                frontend.Do("type Password secret123");
+                frontend.Do("type \"Confirm Password\" secret123");
+                frontend.Do("wait 7.1");
+                frontend.Do("click Create Account (7)");
+                frontend.RunUntil(() => frontend.Popup.panel.activeSelf);
+                Assert.Equal("Account created. Log in to play.", frontend.Popup.messageText.text);
+                frontend.Do("click Close");
+
+                frontend.LogIn("alice", "wrongpass1");
+                frontend.RunUntil(() => frontend.Popup.panel.activeSelf);
+                Assert.Equal("invalid account", frontend.Popup.messageText.text);
+                Assert.Equal(NetworkState.Offline, frontend.Manager.state);
+                frontend.Do("click Close");
+
+                frontend.LogIn("alice", "secret123");
+                frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
+                Assert.Contains("alice", frontend.Manager.lobby.Values);
+                Assert.Empty(frontend.Manager.charactersAvailableMsg.characters);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The program as it starts, in a scratch folder (its data folder, database and preferences),
+    /// driven through the console device.
+    /// </summary>
+    sealed class Frontend : IDisposable
+    {
+        readonly string folder;
+        public readonly StringWriter screen = new StringWriter();
+
+        Frontend(string folder)
+        {
+            this.folder = folder;
+        }
+
+        public static Frontend Boot()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "wt-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("WT_APP_ROOT", folder);
+            Environment.SetEnvironmentVariable(Database.LinuxDedicatedServerDatabasePathVariable, Path.Combine(folder, "Database.sqlite"));
+            ConsoleDevice.Output = new StringWriter();
+            SceneBuilder.Boot();
+            EngineLoop.Frame();
+            return new Frontend(folder);
+        }
+
+        public NetworkManagerMMO Manager => (NetworkManagerMMO)NetworkManager.singleton;
+        public UIPopup Popup => Manager.uiPopup;
+
+        // One console line, then a frame, as the program runs them.
+        public void Do(string line)
+        {
+            Assert.True(ConsoleDevice.Execute(line));
+            EngineLoop.Frame();
+        }
+
+        public string Show()
+        {
+            StringWriter output = new StringWriter();
+            ConsoleDevice.Output = output;
+            Do("show");
+            return output.ToString();
+        }
+
+        // Frames until the condition holds; ten seconds of game time at most.
+        public void RunUntil(Func<bool> condition)
+        {
+            for (float waited = 0; !condition(); waited += EngineLoop.FrameStep)
+            {
+                Assert.True(waited < 10f, "timed out");
+                EngineLoop.Frame();
+            }
+        }
+
+        public void LogIn(string account, string password)
+        {
+            Do("type Account " + account);
+            Do("type Password " + password);
+            Do("click Login");
+        }
+
+        // An account stored as registration stores it, for tests whose job starts after the login.
+        public void SeedAccount(string account, string password)
+        {
+            Assert.Equal(WTAccountRegisterResult.Created, Database.singleton.TryRegisterAccount(account, WTPasswordVerifier.Create(password), "", 16));
+        }
+
+        public void Dispose()
+        {
+            EngineLoop.Shutdown();
+            EngineLoop.Reset();
+            ConsoleDevice.Output = Console.Out;
+            try { Directory.Delete(folder, true); }
+            catch (IOException) { }
+        }
+    }
+}
