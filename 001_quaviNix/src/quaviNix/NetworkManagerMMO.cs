@@ -372,14 +372,22 @@ namespace quaviNix
             }
 
             Player player = CreateCharacter(prefab, message, account, baseClass, race, demonSkin, hornStyle, hornLayout);
-            // Without the full starter kit the character would start half equipped, so it is not
-            // created at all.
-            if (!player.AssignCreationSpecialization((SpecializationId)message.specialization) ||
-                !WTStarterLoadout.TryApply(player, baseClass))
+            if (!player.AssignCreationSpecialization((SpecializationId)message.specialization))
             {
                 Destroy(player.gameObject);
-                ServerSendError(conn, "Character could not be created.", false);
+                ServerSendError(conn, "That specialization is not available.", false);
                 return;
+            }
+            // The starter kit is a gift on top of the character: one that cannot be given (its
+            // items or profiles missing from the data) is logged, and the character is still made.
+            try
+            {
+                if (!WTStarterLoadout.TryApply(player, baseClass))
+                    Debug.LogError("Character create: the starter kit was not given to " + message.name + ".");
+            }
+            catch (Exception exception)
+            {
+                Debug.LogError("Character create: the starter kit was not given to " + message.name + ". " + exception.Message);
             }
             onServerCharacterCreate.Invoke(message, player);
 
