@@ -79,6 +79,9 @@ namespace Game.Tests
                 Assert.Equal(GameplayWorldTransition.GameplayScenePath, hero.gameObject.scene.path);
                 Assert.Empty(frontend.Manager.lobby);
                 Assert.True(Camera.main != null && Camera.main.name == "Main Camera");
+                // the world it entered is live: its monster and merchant are spawned
+                Assert.NotEqual(0u, GameObject.Find("Wolf").GetComponent<NetworkIdentity>().netId);
+                Assert.NotEqual(0u, GameObject.Find("Merchant").GetComponent<NetworkIdentity>().netId);
             }
         }
     }
