@@ -162,11 +162,11 @@ namespace quaviNix
         {
             if (root == null || layout == null) return;
             string mode = statsExpanded ? "Expanded" : "Collapsed";
-            WTUILayoutApplicator.Apply(root, layout, "Character", mode);
+            WTUILayoutApplicator.Apply(root, layout, "Character", mode, false);
             WTUIPresentationSync.Apply(root, layout, "Character", mode);
             if (distributionWindow != null)
             {
-                WTUILayoutApplicator.Apply(distributionWindow, layout, "DistributeStats", "Default");
+                WTUILayoutApplicator.Apply(distributionWindow, layout, "DistributeStats", "Default", false);
                 WTUIPresentationSync.Apply(distributionWindow, layout, "DistributeStats", "Default");
             }
             ApplyHeaderOverflow();
@@ -1173,7 +1173,7 @@ namespace quaviNix
         {
             // Unspecialised base classes fall back to the player's className. A specialisation is
             // appended after a dash.
-            string baseName = p.baseClass == BaseCavalierClass.Unspecialized ? p.className : PlayerGameplayIdentity.DisplayName(p.baseClass);
+            string baseName = p.baseClass == PlayerBaseClass.Unknown ? p.className : PlayerGameplayIdentity.DisplayName(p.baseClass);
             return p.specialization == SpecializationId.None ? baseName : baseName + " — " + PlayerSpecializationCatalog.DisplayName(p.specialization);
         }
 

@@ -95,6 +95,10 @@ namespace quaviNix
                 string memberName = member.name;
                 slot.kickButton.gameObject.SetActive(guild.CanKick(player.name, memberName));
                 slot.kickButton.onClick.SetListener(() => clan.CmdKick(memberName));
+                // Clans have no rank changes yet (PlayerGuild offers none), so these stay hidden.
+                if (slot.promoteButton != null) slot.promoteButton.gameObject.SetActive(false);
+                if (slot.demoteButton != null) slot.demoteButton.gameObject.SetActive(false);
+                if (slot.transferButton != null) slot.transferButton.gameObject.SetActive(false);
             }
         }
     }

@@ -559,7 +559,7 @@ namespace ElriTec
                 "Bind Bag?",
                 "Equipping this Bag will bind it to your character.\n\nOnce bound, it can no longer be traded to other players.",
                 "Equip",
-                () => bags.CmdEquipBagExpected(inventoryIndex, bagSlotIndex, expectedItem));
+                () => bags.CmdEquipBagExpected(inventoryIndex, bagSlotIndex, expectedItem), null);
             // Show can refuse. In that case nothing is sent.
             if (!shown)
                 Debug.LogError("Bind-on-Equip confirmation could not be displayed; Bag was not equipped.");

@@ -145,7 +145,7 @@ namespace ElriTec
                 WTInvasionMapEntry entry = WTInvasionMapClient.Entries[i];
                 // Expiry is checked against NetworkTime so every client hides a marker at the same
                 // server-relative moment.
-                if (WTInvasionMapRules.IsExpired(ref entry, now)) continue;
+                if (WTInvasionMapRules.IsExpired(in entry, now)) continue;
                 Vector3 world = new Vector3(entry.x, 0f, entry.z);
                 WTMapNavigation.WTPartyMarkerPlacement placement = detailZoneIndex >= 0
                     ? WTMapNavigation.PlaceInZone(world, detailZoneIndex)
@@ -174,7 +174,7 @@ namespace ElriTec
         void ApplyLabel(Slot slot, WTInvasionMapEntry entry, double now)
         {
             string line1, line2;
-            WTInvasionMapRules.BuildLabel(ref entry, now, out line1, out line2);
+            WTInvasionMapRules.BuildLabel(in entry, now, out line1, out line2);
             slot.line1 = line1; slot.line2 = line2;
             builder.Length = 0;
             builder.Append(line1);
@@ -185,8 +185,8 @@ namespace ElriTec
             // tick.
             if (slot.label.text != text) slot.label.text = text;
             // Combat colour takes priority over grace, and grace over idle.
-            slot.label.color = entry.phase == WTInvasionMapRules.PhaseCombat ? CombatColor :
-                WTInvasionMapRules.IsGraceActive(ref entry, now) ? GraceColor : IdleColor;
+            slot.label.color = entry.phase == (byte)WTInvasionPhase.Combat ? CombatColor :
+                WTInvasionMapRules.IsGraceActive(in entry, now) ? GraceColor : IdleColor;
         }
 
         Slot BuildSlot(int index)

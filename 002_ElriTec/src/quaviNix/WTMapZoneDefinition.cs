@@ -14,5 +14,7 @@ namespace quaviNix
         /// Default 0/0 means no range. 5..5 counts as a range; 0..10 and 8..5 do not.
         /// </summary>
         public bool HasLevelRange { get { return minLevel > 0 && maxLevel >= minLevel; } }
+        // Inside the zone's ground rectangle; height does not matter.
+        public bool ContainsXZ(Vector3 position) { return position.x >= worldBounds.min.x && position.x <= worldBounds.max.x && position.z >= worldBounds.min.z && position.z <= worldBounds.max.z; }
     }
 }

@@ -1566,14 +1566,14 @@ namespace quaviNix
             if (hasPointer && Input.GetMouseButtonUp(0) &&
                 Vector2.Distance(pressedMousePosition, (Vector2)Input.mousePosition) <=
                     WorldMapClickDragThreshold &&
-                ElriTec.WTObeliskMapMarks.Nearest(pointerUv, out string pick) >= 0)
+                ElriTec.WTObeliskMapMarks.Nearest(pointerUv, ElriTec.WTObeliskMapMarks.PickRadius, out string pick) >= 0)
                 SelectObelisk(pick);
 
             if (worldMapInfo != null)
             {
                 worldMapInfo.text = "";
                 if (hasPointer &&
-                    ElriTec.WTObeliskMapMarks.Nearest(pointerUv,
+                    ElriTec.WTObeliskMapMarks.Nearest(pointerUv, ElriTec.WTObeliskMapMarks.PickRadius,
                         out string hover) >= 0 &&
                     WTObeliskRoutes.TryGet(hover, out var site))
                 {
