@@ -185,7 +185,7 @@ namespace ElriTec
             // tick.
             if (slot.label.text != text) slot.label.text = text;
             // Combat colour takes priority over grace, and grace over idle.
-            slot.label.color = entry.phase == (byte)WTInvasionPhase.Combat ? CombatColor :
+            slot.label.color = entry.phase == (byte)quaviNix.WTInvasionPhase.Combat ? CombatColor :
                 WTInvasionMapRules.IsGraceActive(in entry, now) ? GraceColor : IdleColor;
         }
 
