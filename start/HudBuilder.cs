@@ -160,10 +160,11 @@ namespace Start
         {
             GameObject root = Window("Skillbar", canvas);
             UISkillbar bar = root.AddComponent<UISkillbar>();
+            // The panel holds the slots itself: the action bar layout clones it for its other bars.
             GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0f), new Vector2(0f, 30f), new Vector2(480f, 48f));
-            GameObject content = Element(panel.transform, "Content", Vector2.zero, new Vector2(480f, 44f), typeof(HorizontalLayoutGroup));
+            panel.AddComponent<HorizontalLayoutGroup>();
             bar.panel = panel;
-            bar.content = content.transform;
+            bar.content = panel.transform;
             bar.visibleSlotCount = 10;
             bar.slotPrefab = EngineLoop.BuildPrefab(() =>
             {
@@ -378,7 +379,7 @@ namespace Start
             GameObject attributes = Element(panel.transform, "PanelAttributes", Vector2.zero, new Vector2(200f, 100f));
             info.panel = panel;
             info.attributesText = Label(attributes.transform, "Attributes", "", 12);
-            panel.SetActive(false);
+            // Shown in the prefab: the character sheet builds itself into it and then closes it.
             return root;
         }
 

@@ -17,7 +17,14 @@ namespace quaviNix
         UICharacterSheet sheet;
         bool hadPlayer;
 
-        // Built on first use: the panel may be assigned after this component is added.
+        // The sheet finds its parts among the shown objects, so it is built while the panel is
+        // still shown, as it comes from the prefab; the window then starts closed.
+        void Awake()
+        {
+            if (EnsureSheet() != null) sheet.HideImmediate();
+        }
+
+        // Built once there is a panel: it may be assigned after this component is added.
         UICharacterSheet EnsureSheet()
         {
             if (sheet == null && panel != null)

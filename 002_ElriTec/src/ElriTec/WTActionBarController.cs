@@ -363,7 +363,7 @@ namespace ElriTec
             overlay.sizeDelta = source.sizeDelta;
             overlay.localScale = source.localScale;
             handle.Configure(this, index, presenter.transform as RectTransform);
-            handle.GetComponentInChildren<Text>().text = "Bar " + (index + 1);
+            handle.GetComponentInChildren<Text>(true).text = "Bar " + (index + 1);
             return handle;
         }
 
