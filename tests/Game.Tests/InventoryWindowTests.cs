@@ -1,0 +1,71 @@
+using Mirror;
+using quaviNix;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    [Collection("Engine")]
+    public class InventoryWindowTests
+    {
+        [Fact]
+        public void OpenTheInventoryAndDrinkAPotionFromIt()
+        {
+            using (Frontend frontend = InWorld.Enter("bob"))
+            {
+                Player hero = Player.localPlayer;
+                int potion = InWorld.SlotOf(hero, "Minor Health Potion");
+                int potions = hero.inventory.slots[potion].amount;
+                hero.health.current = 100;
+
+                frontend.Do("key I");
+                Assert.True(UIInventory.singleton.IsLogicallyOpen);
+                Assert.Contains("Inventory", frontend.Show());
+
+                // The slot's button is named after its inventory index.
+                frontend.Do("click InventorySlot(Clone)/" + potion);
+                frontend.Do("wait 0.5");
+
+                Assert.Equal(potions - 1, hero.inventory.slots[potion].amount);
+                Assert.True(hero.health.current >= 180);
+
+                // Its cooldown refuses a second drink at once.
+                frontend.Do("click InventorySlot(Clone)/" + potion);
+                Assert.Equal(potions - 1, hero.inventory.slots[potion].amount);
+            }
+        }
+    }
+
+    // A character in the world, as a player gets there: the login, a new warrior, Enter World.
+    static class InWorld
+    {
+        public static Frontend Enter(string account)
+        {
+            Frontend frontend = Frontend.Boot();
+            frontend.Do("click Server Only");
+            frontend.SeedAccount(account, "secret123");
+            frontend.Do("type Account " + account);
+            frontend.Do("type Password secret123");
+            frontend.Do("click LoginPanel/Login");
+            frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
+            frontend.Do("click Create");
+            frontend.Do("type Name Hero");
+            frontend.Do("click Spec Card A");
+            frontend.Do("click Create Character");
+            frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == 1);
+            frontend.Do("click Enter World");
+            frontend.RunUntil(() => Player.localPlayer != null);
+            frontend.Do("wait 1");
+            return frontend;
+        }
+
+        public static int SlotOf(Player player, string itemName)
+        {
+            for (int i = 0; i < player.inventory.slots.Count; ++i)
+                if (player.inventory.slots[i].amount > 0 && player.inventory.slots[i].item.name == itemName)
+                    return i;
+            Assert.Fail(itemName + " is not in the inventory");
+            return -1;
+        }
+    }
+}
