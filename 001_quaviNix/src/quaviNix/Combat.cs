@@ -28,10 +28,10 @@ namespace quaviNix
         public GameObject damagePopup;
 
         [Header("Events")]
-        public UnityEventEntity onDamageDealtTo;
-        public UnityEventEntity onKilledEnemy;
-        public UnityEventEntityInt onServerReceivedDamage;
-        public UnityEventIntDamageType onClientReceivedDamage;
+        public UnityEventEntity onDamageDealtTo = new UnityEventEntity();
+        public UnityEventEntity onKilledEnemy = new UnityEventEntity();
+        public UnityEventEntityInt onServerReceivedDamage = new UnityEventEntityInt();
+        public UnityEventIntDamageType onClientReceivedDamage = new UnityEventIntDamageType();
 
         /// <summary>(attacker, victim, health damage dealt, threat multiplier) after every hit.</summary>
         public static Action<Entity, Entity, int, float> onServerDamageResolved;

@@ -27,7 +27,7 @@ namespace quaviNix
         double nextRecoveryTime;
 
         [Header("Events")]
-        public UnityEvent onEmpty;
+        public UnityEvent onEmpty = new UnityEvent();
 
         public abstract int max { get; }
 

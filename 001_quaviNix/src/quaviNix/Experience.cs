@@ -23,7 +23,7 @@ namespace quaviNix
         public ExponentialLong experienceMax = new ExponentialLong { multiplier = 100, baseValue = 1.1f };
 
         [Header("Events")]
-        public UnityEvent onLevelUp;
+        public UnityEvent onLevelUp = new UnityEvent();
 
         /// <summary>Called on clients when this entity levelled up (celebration effects).</summary>
         public static Action<Experience> ClientLevelUpPresented;

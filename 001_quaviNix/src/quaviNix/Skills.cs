@@ -24,8 +24,8 @@ namespace quaviNix
         [SyncVar, HideInInspector] public int currentSkill = -1;
 
         [Header("Events")]
-        public UnityEventSkill onSkillCastStarted;
-        public UnityEventSkill onSkillCastFinished;
+        public UnityEventSkill onSkillCastStarted = new UnityEventSkill();
+        public UnityEventSkill onSkillCastFinished = new UnityEventSkill();
 
         // bonuses ////////////////////////////////////////////////////////////
         // learned passives and active buffs add their health bonus
