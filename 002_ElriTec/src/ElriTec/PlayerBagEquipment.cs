@@ -2,6 +2,7 @@ using System;
 using Mirror;
 using quaviNix;
 using UnityEngine;
+using quaviNix;
 
 namespace ElriTec
 {
