@@ -194,7 +194,7 @@ namespace quaviNix
 
             float turn = allowed ? ReadTurnAxis() : 0;
             if (turn != 0)
-                transform.Rotate(0, turn * turnSpeed * deltaTime, 0);
+                transform.rotation = transform.rotation * Quaternion.Euler(0, turn * turnSpeed * deltaTime, 0);
 
             Vector3 horizontal = Vector3.zero;
             if (displacing)
