@@ -60,8 +60,13 @@ namespace quaviNix
 
         void Update()
         {
+            if (!isServer) return;
+            // A lower maximum (a buff ran out) takes the excess away for good.
+            int maximum = max;
+            if (_current > maximum) _current = maximum;
+
             // Only the server recovers, and never for the dead (revive restores them).
-            if (!isServer || NetworkTime.time < nextRecoveryTime) return;
+            if (NetworkTime.time < nextRecoveryTime) return;
             nextRecoveryTime = NetworkTime.time + recoveryInterval;
             if (entity.health.current > 0)
                 Recover();
