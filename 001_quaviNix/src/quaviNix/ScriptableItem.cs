@@ -75,5 +75,13 @@ namespace quaviNix
                 return cache;
             }
         }
+
+        // Static fields survive entering Play Mode without a domain reload; the items are loaded
+        // again so the cache never holds the assets of an earlier run.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetCache()
+        {
+            cache = null;
+        }
     }
 }
