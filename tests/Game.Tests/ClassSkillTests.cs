@@ -1,0 +1,89 @@
+using ElriTec;
+using Mirror;
+using quaviNix;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    [Collection("Engine")]
+    public class ClassSkillTests
+    {
+        // One new character of each base class, in the creation screen's class order: it enters
+        // the world with its starter weapon in hand and its normal attack first and on the action
+        // bar, and that attack, pressed on the bar, hurts a training dummy.
+        [Theory]
+        [InlineData(0, "Warrior D1 Falchion", "Normal Attack (Warrior)")]
+        [InlineData(1, "Warrior D1 Dagger", "Normal Attack (Rogue)")]
+        [InlineData(2, "Warrior D1 Bow", "Normal Attack (Scout)")]
+        [InlineData(3, "Warrior D1 Mage Staff", "Normal Attack (Mage)")]
+        [InlineData(4, "Warrior D1 Holy Staff", "Normal Attack (Acolyte)")]
+        [InlineData(5, "Warrior D1 Two-Handed Sword", "Normal Attack (Bloodbound)")]
+        public void TheNormalAttackOfANewCharacterHitsATrainingDummy(int classRow, string weapon, string normalAttack)
+        {
+            using (Frontend frontend = Frontend.Boot())
+            {
+                frontend.Do("type Account bob");
+                frontend.Do("type Password secret123");
+                frontend.Do("click Host & Play");
+                frontend.SeedAccount("bob", "secret123");
+                frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
+
+                frontend.Do("click Create");
+                for (int i = 0; i < classRow; ++i) frontend.Do("click Class Row/Right");
+                frontend.Do("type Name Hero");
+                frontend.Do("click Spec Card A");
+                frontend.Do("click Create Character");
+                frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == 1);
+                frontend.Do("click Enter World");
+                frontend.RunUntil(() => Player.localPlayer != null);
+
+                Player hero = Player.localPlayer;
+                Assert.Equal(PlayerGameplayIdentity.PlayableBaseClasses[classRow], hero.baseClass);
+                PlayerEquipment equipment = hero.equipment;
+                int weaponSlot = equipment.GetEquippedWeaponIndex();
+                Assert.True(weaponSlot >= 0, "no weapon equipped");
+                Assert.Equal(weapon, equipment.slots[weaponSlot].item.name);
+                Assert.Equal(normalAttack, hero.skills.skills[0].name);
+                Assert.Equal(1, hero.skills.skills[0].level);
+                Assert.Equal(normalAttack, hero.skillbar.slots[0].reference);
+
+                Monster dummy = SpawnTrainingDummy(hero.transform.position + hero.transform.forward * 1.2f);
+                frontend.RunUntil(() => dummy.isClient);
+                int reported = 0;
+                dummy.combat.onServerReceivedDamage.AddListener((attacker, amount) => reported += amount);
+
+                // Select the dummy, then press the first action bar key.
+                hero.CmdSetTarget(dummy.netIdentity);
+                frontend.Do("key Alpha1");
+                frontend.RunUntil(() => dummy.health.current < dummy.health.max);
+
+                Assert.True(reported > 0);
+                Assert.Equal(dummy.health.max - reported, dummy.health.current);
+            }
+        }
+
+        // The training dummy of the practice ground: a monster the target dummy keeps alive.
+        static Monster SpawnTrainingDummy(Vector3 position)
+        {
+            GameObject go = new GameObject("Target Dummy");
+            go.transform.position = position;
+            go.layer = 9;
+            go.AddComponent<NetworkIdentity>();
+            CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
+            capsule.center = new Vector3(0, 0.5f, 0);
+            capsule.height = 1;
+            capsule.radius = 0.5f;
+            go.AddComponent<Animator>();
+            go.AddComponent<AudioSource>();
+            go.AddComponent<MonsterInventory>();
+            go.AddComponent<RegularNavMeshMovement>();
+            go.AddComponent<MonsterSkills>();
+            Monster dummy = go.AddComponent<Monster>();
+            go.AddComponent<WTTargetDummy>();
+            Start.SceneBuilder.AsInEditor(go);
+            NetworkServer.Spawn(go);
+            return dummy;
+        }
+    }
+}
