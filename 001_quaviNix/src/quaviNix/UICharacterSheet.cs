@@ -162,11 +162,11 @@ namespace quaviNix
         {
             if (root == null || layout == null) return;
             string mode = statsExpanded ? "Expanded" : "Collapsed";
-            WTUILayoutApplicator.Apply(root, layout, "Character", mode);
+            WTUILayoutApplicator.Apply(root, layout, "Character", mode, false);
             WTUIPresentationSync.Apply(root, layout, "Character", mode);
             if (distributionWindow != null)
             {
-                WTUILayoutApplicator.Apply(distributionWindow, layout, "DistributeStats", "Default");
+                WTUILayoutApplicator.Apply(distributionWindow, layout, "DistributeStats", "Default", false);
                 WTUIPresentationSync.Apply(distributionWindow, layout, "DistributeStats", "Default");
             }
             ApplyHeaderOverflow();
