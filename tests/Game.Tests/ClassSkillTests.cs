@@ -23,10 +23,9 @@ namespace Game.Tests
         {
             using (Frontend frontend = Frontend.Boot())
             {
-                frontend.Do("type Account bob");
-                frontend.Do("type Password secret123");
-                frontend.Do("click Host & Play");
+                frontend.Do("click Server Only");
                 frontend.SeedAccount("bob", "secret123");
+                frontend.LogIn("bob", "secret123");
                 frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
 
                 frontend.Do("click Create");
