@@ -423,6 +423,16 @@ namespace quaviNix
             player.SetPersistedAppearance(message.gender, message.skinToneIndex, message.hairStyleIndex,
                 message.facialHairIndex, message.hairColorIndex, message.eyeColorIndex, message.bodyScale,
                 race, demonSkin, hornStyle, hornLayout);
+            // The bag at its full size and one slot per equipment slot with its default item, as
+            // loading a character grows them.
+            int inventorySize = player.inventory.size + RacialAbilityRules.BonusInventorySlots(player.race);
+            while (player.inventory.slots.Count < inventorySize)
+                player.inventory.slots.Add(new ItemSlot());
+            PlayerEquipment equipment = (PlayerEquipment)player.equipment;
+            foreach (EquipmentInfo info in equipment.slotInfo)
+                equipment.slots.Add(info.defaultItem.item != null
+                    ? new ItemSlot(new Item(info.defaultItem.item), info.defaultItem.amount)
+                    : new ItemSlot());
             player.health.current = player.health.max;
             player.mana.current = player.mana.max;
             return player;
@@ -642,8 +652,8 @@ namespace quaviNix
                 character.facialHairIndex, character.hairColorIndex, character.eyeColorIndex, character.bodyScale,
                 character.race, character.demonSkinIndex, character.hornStyleIndex, character.hornLayout);
             if (character.equipment != null)
-                for (int i = 0; i < character.equipment.Length && i < player.equipment.slots.Count; ++i)
-                    player.equipment.slots[i] = character.equipment[i];
+                foreach (ItemSlot slot in character.equipment)
+                    player.equipment.slots.Add(slot);
 
             SelectableCharacter selectable = preview.GetComponent<SelectableCharacter>();
             if (selectable == null) selectable = preview.AddComponent<SelectableCharacter>();
