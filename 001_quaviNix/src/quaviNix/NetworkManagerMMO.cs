@@ -372,14 +372,22 @@ namespace quaviNix
             }
 
             Player player = CreateCharacter(prefab, message, account, baseClass, race, demonSkin, hornStyle, hornLayout);
-            // Without the full starter kit the character would start half equipped, so it is not
-            // created at all.
-            if (!player.AssignCreationSpecialization((SpecializationId)message.specialization) ||
-                !WTStarterLoadout.TryApply(player, baseClass))
+            if (!player.AssignCreationSpecialization((SpecializationId)message.specialization))
             {
                 Destroy(player.gameObject);
-                ServerSendError(conn, "Character could not be created.", false);
+                ServerSendError(conn, "That specialization is not available.", false);
                 return;
+            }
+            // The starter kit is a gift on top of the character: one that cannot be given (its
+            // items or profiles missing from the data) is logged, and the character is still made.
+            try
+            {
+                if (!WTStarterLoadout.TryApply(player, baseClass))
+                    Debug.LogError("Character create: the starter kit was not given to " + message.name + ".");
+            }
+            catch (Exception exception)
+            {
+                Debug.LogError("Character create: the starter kit was not given to " + message.name + ". " + exception.Message);
             }
             onServerCharacterCreate.Invoke(message, player);
 
@@ -415,6 +423,16 @@ namespace quaviNix
             player.SetPersistedAppearance(message.gender, message.skinToneIndex, message.hairStyleIndex,
                 message.facialHairIndex, message.hairColorIndex, message.eyeColorIndex, message.bodyScale,
                 race, demonSkin, hornStyle, hornLayout);
+            // The bag at its full size and one slot per equipment slot with its default item, as
+            // loading a character grows them.
+            int inventorySize = player.inventory.size + RacialAbilityRules.BonusInventorySlots(player.race);
+            while (player.inventory.slots.Count < inventorySize)
+                player.inventory.slots.Add(new ItemSlot());
+            PlayerEquipment equipment = (PlayerEquipment)player.equipment;
+            foreach (EquipmentInfo info in equipment.slotInfo)
+                equipment.slots.Add(info.defaultItem.item != null
+                    ? new ItemSlot(new Item(info.defaultItem.item), info.defaultItem.amount)
+                    : new ItemSlot());
             player.health.current = player.health.max;
             player.mana.current = player.mana.max;
             return player;
@@ -634,8 +652,8 @@ namespace quaviNix
                 character.facialHairIndex, character.hairColorIndex, character.eyeColorIndex, character.bodyScale,
                 character.race, character.demonSkinIndex, character.hornStyleIndex, character.hornLayout);
             if (character.equipment != null)
-                for (int i = 0; i < character.equipment.Length && i < player.equipment.slots.Count; ++i)
-                    player.equipment.slots[i] = character.equipment[i];
+                foreach (ItemSlot slot in character.equipment)
+                    player.equipment.slots.Add(slot);
 
             SelectableCharacter selectable = preview.GetComponent<SelectableCharacter>();
             if (selectable == null) selectable = preview.AddComponent<SelectableCharacter>();

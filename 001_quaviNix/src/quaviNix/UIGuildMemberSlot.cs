@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace quaviNix
 {
-    // One Clan member row: name, level, rank, online mark and the kick button.
+    // One Clan member row: name, level, rank, online mark and the rank buttons.
     public class UIGuildMemberSlot : MonoBehaviour
     {
         public Image onlineStatusImage;
