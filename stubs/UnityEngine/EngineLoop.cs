@@ -130,8 +130,8 @@ namespace UnityEngine
             s_Booted = false;
         }
 
-        // Back to a fresh engine: every object destroyed, scenes, time, coroutines, the random seed,
-        // registered resources and the scene events cleared. Registered scene builders and the hooks stay.
+        // Back to a fresh engine: every object destroyed but the assets, scenes, time, coroutines, the random seed,
+        // and the scene events cleared. Registered scene builders, resources and the hooks stay.
         public static void Reset()
         {
             Lifecycle.Clear();

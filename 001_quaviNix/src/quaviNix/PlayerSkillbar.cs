@@ -197,12 +197,19 @@ namespace quaviNix
             PlayerPrefs.Save();
         }
 
-        // Without a save the defaults stay; a shorter save fills the first slots only.
+        // Without a save the defaults stay, with the class's normal attack (first in every class
+        // template) on the first slot; a shorter save fills the first slots only.
         [Client]
         void Load()
         {
             string json = PlayerPrefs.GetString(SaveKey(), "");
-            if (string.IsNullOrEmpty(json)) return;
+            if (string.IsNullOrEmpty(json))
+            {
+                if (player.skills.skills.Count > 0 && player.skills.skills[0].level > 0 &&
+                    CanPlaceSkillOnActionBar(player.skills.skills[0]) && string.IsNullOrEmpty(slots[0].reference))
+                    slots[0].reference = player.skills.skills[0].name;
+                return;
+            }
             SavedSkillbar saved = JsonUtility.FromJson<SavedSkillbar>(json);
             if (saved == null) return;
             if (saved.references != null)

@@ -340,9 +340,9 @@ namespace UnityEngine
         internal static void Clear()
         {
             foreach (GameObject go in Registry.AllGameObjects())
-                if (go.m_Transform.m_Parent == null && !Resources.IsLoadedAsset(go)) DestroyNow(go);
+                if (go.m_Transform.m_Parent == null && !Registry.SurvivesReset(go)) DestroyNow(go);
             foreach (Object a in Registry.AllAssets())
-                if (!Resources.IsLoadedAsset(a)) DestroyNow(a);
+                if (!Registry.SurvivesReset(a)) DestroyNow(a);
             s_Live.Clear();
             s_InLive.Clear();
             s_StartQueue.Clear();

@@ -80,10 +80,15 @@ namespace UnityEngine
                 if (type.IsInstanceOfType(a)) yield return a;
         }
 
+        // Assets outlive a reset, as they outlive a scene change in the engine: what was read from the
+        // data folder and the prefabs built in code, which the game's static caches keep pointing at.
+        internal static bool SurvivesReset(Object o) =>
+            Resources.IsLoadedAsset(o) || (o is GameObject go && go.m_IsAsset && !go.m_Destroyed);
+
         internal static void Clear()
         {
-            s_GameObjects.RemoveAll(go => !Resources.IsLoadedAsset(go));
-            s_Assets.RemoveAll(a => !Resources.IsLoadedAsset(a));
+            s_GameObjects.RemoveAll(go => !SurvivesReset(go));
+            s_Assets.RemoveAll(a => !SurvivesReset(a));
             s_Dead = 0;
             AssetDepth = 0;
         }

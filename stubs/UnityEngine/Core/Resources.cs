@@ -113,11 +113,11 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             Registry.FindAll(typeof(T), true, true).Cast<T>().ToArray();
 
-        // Assets read from the data folder outlive a reset, as they outlive a scene change in the engine:
-        // the game's static caches (items, skills, profiles) keep pointing at them.
+        // Assets (read from the data folder, or prefabs the start registered) outlive a reset.
         internal static void Reset()
         {
-            s_Registered.Clear();
+            foreach (string path in s_Registered.Where(r => !Object.IsAlive(r.Value)).Select(r => r.Key).ToList())
+                s_Registered.Remove(path);
         }
 
         internal static bool IsLoadedAsset(Object o) => s_LoadedSet.Contains(o);
