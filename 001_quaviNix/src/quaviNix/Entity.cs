@@ -134,10 +134,15 @@ namespace quaviNix
         {
             get
             {
-                float result = baseSpeed;
+                float control = 1;
                 foreach (IMovementSpeedModifier modifier in GetComponents<IMovementSpeedModifier>())
-                    result *= modifier.MovementSpeedMultiplier;
-                return result;
+                    control *= modifier.MovementSpeedMultiplier;
+                if (!(this is Player player)) return baseSpeed * control;
+                // a player's racial buffs (Rally's haste, Stone Form's weight) and Relentless
+                float buffs = 1;
+                if (skills.GetBuffIndexByName(ElriTec.RacialAbilityRules.RallySpeedBuffName) >= 0) buffs *= ElriTec.RacialAbilityRules.RallySpeedMultiplier;
+                if (ElriTec.RacialAbilityRules.HasStoneForm(this)) buffs *= ElriTec.RacialAbilityRules.StoneFormMoveMultiplier;
+                return baseSpeed * ElriTec.RacialAbilityRules.CombineMoveMultiplier(buffs, ElriTec.RacialAbilityRules.OutOfCombatMoveMultiplier(player), control);
             }
         }
 
