@@ -51,6 +51,7 @@ namespace Start
             roots.Add(NpcRevive(canvas, dragee));
             roots.Add(Confirmation(canvas));
             roots.Add(CombatWarning(canvas));
+            roots.Add(Respawn(canvas));
 
             foreach (GameObject root in roots) root.SetActive(true);
         }
@@ -600,6 +601,18 @@ namespace Start
             root.AddComponent<UICombatWarning>();
             Anchor(root, new Vector2(0.5f, 0.5f), new Vector2(0f, 120f));
             ((RectTransform)root.transform).sizeDelta = new Vector2(400f, 30f);
+            return root;
+        }
+
+        static GameObject Respawn(Transform canvas)
+        {
+            GameObject root = Window("Respawn", canvas);
+            UIRespawn respawn = root.AddComponent<UIRespawn>();
+            GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(260f, 110f));
+            Place(Label(panel.transform, "Title", "You Died!", 16).gameObject, new Vector2(0f, 24f), new Vector2(240f, 24f));
+            respawn.panel = panel;
+            respawn.button = MakeButton(panel.transform, "Respawn", "Respawn", new Vector2(0f, -24f), new Vector2(120f, 28f));
+            panel.SetActive(false);
             return root;
         }
 

@@ -279,23 +279,54 @@ namespace Game.Tests
     /// </summary>
     static class Adventure
     {
-        public static Frontend Enter(int classRow = 0, int raceRow = 0)
+        public static Frontend Enter(int classRow = 0, int raceRow = 0, bool rival = false)
         {
             Frontend frontend = Frontend.Boot();
             frontend.Do("click Server Only");
             frontend.SeedAccount("bob", "secret123");
             frontend.LogIn("bob", "secret123");
             frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
-            frontend.Do("click Create");
-            for (int i = 0; i < raceRow; ++i) frontend.Do("click Race Row/Right");
-            for (int i = 0; i < classRow; ++i) frontend.Do("click Class Row/Right");
-            frontend.Do("type Name Hero");
-            frontend.Do("click Spec Card A");
-            frontend.Do("click Create Character");
-            frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == 1);
+            Create(frontend, "Hero", classRow, raceRow);
+            // a second character of the account, brought into the world by SpawnRival
+            if (rival) Create(frontend, "Rival", 0, 0);
+            frontend.Manager.selection = Database.singleton.CharactersForAccount("bob").IndexOf("Hero");
             frontend.Do("click Enter World");
             frontend.RunUntil(() => Player.localPlayer != null);
             return frontend;
+        }
+
+        static void Create(Frontend frontend, string name, int classRow, int raceRow)
+        {
+            int count = frontend.Manager.charactersAvailableMsg.characters.Length;
+            frontend.Do("click Create");
+            for (int i = 0; i < raceRow; ++i) frontend.Do("click Race Row/Right");
+            for (int i = 0; i < classRow; ++i) frontend.Do("click Class Row/Right");
+            frontend.Do("type Name " + name);
+            frontend.Do("click Spec Card A");
+            frontend.Do("click Create Character");
+            frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == count + 1);
+        }
+
+        // The other character of the account, loaded and spawned on the server as the manager
+        // does for a player who selects it (another client's player).
+        public static Player SpawnRival(Frontend frontend, Vector3 position)
+        {
+            GameObject go = Database.singleton.CharacterLoad("Rival", frontend.Manager.playerClasses, false);
+            GameplayWorldTransition.MoveUnspawnedPlayerToGameplayScene(go);
+            go.transform.position = position;
+            NetworkServer.Spawn(go);
+            frontend.Do("wait 0.1");
+            return go.GetComponent<Player>();
+        }
+
+        // Another monster of the world's kind, as a hunting spot or a scroll spawns one.
+        public static Monster SpawnMonster(Vector3 position)
+        {
+            GameObject go = Object.Instantiate(Resources.Load<GameObject>(Start.SceneBuilder.WolfPath), position, Quaternion.identity);
+            go.name = "Wolf";
+            NetworkServer.Spawn(go);
+            EngineLoop.Frame();
+            return go.GetComponent<Monster>();
         }
 
         public static Monster Wolf => GameObject.Find("Wolf").GetComponent<Monster>();
@@ -313,14 +344,19 @@ namespace Game.Tests
             frontend.Do("click " + skill + "/" + Player.localPlayer.skills.GetSkillIndexByName(skill));
         }
 
-        // Walks up to the monster (a step in front of it, facing it), clicks it to select it and
-        // again to attack, and lets the auto-attack swing until it dies.
-        public static void Kill(Frontend frontend, Player hero, Monster monster)
+        // A step in front of the monster, facing it, and a click to select it.
+        public static void Approach(Frontend frontend, Player hero, Monster monster)
         {
-            Vector3 spot = monster.transform.position - monster.transform.forward * 1.5f;
-            hero.movement.Warp(spot);
+            hero.movement.Warp(monster.transform.position - monster.transform.forward * 1.5f);
             hero.transform.LookAt(monster.transform.position);
             frontend.Do("click " + monster.name);
+        }
+
+        // Walks up to the monster, clicks it to select it and again to attack, and lets the
+        // auto-attack swing until it dies.
+        public static void Kill(Frontend frontend, Player hero, Monster monster)
+        {
+            Approach(frontend, hero, monster);
             frontend.Do("click " + monster.name);
             for (float waited = 0; monster.health.current > 0; waited += 1)
             {
