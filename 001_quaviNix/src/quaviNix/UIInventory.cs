@@ -146,10 +146,12 @@ namespace quaviNix
             string hovered = slot.ToolTip(player);
             if (WTEquipmentTooltipComparison.TryGetEquippedComparison(player, slot, out ItemSlot equipped, out bool conflict, out ItemSlot additional))
             {
+                // The note heads the conflicting partner, whether it stands in for the slot or is
+                // shown below the slot's item.
                 tooltip.SetComparison(hovered,
                     conflict ? "Replaces" : "Currently Equipped",
                     equipped.ToolTip(player, false),
-                    conflict ? "Equipping this also takes off the item above." : null,
+                    conflict || additional.amount > 0 ? "A two-handed weapon and a shield are not held together." : null,
                     additional.amount > 0 ? additional.ToolTip(player, false) : null);
             }
             else tooltip.SetText(hovered);

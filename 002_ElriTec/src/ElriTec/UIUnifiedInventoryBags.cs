@@ -122,6 +122,20 @@ namespace ElriTec
             }
         }
 
+        // A host switches the gameplay canvas off until a character enters, which ends the bind
+        // loop that Start began; it begins again when the row is switched back on.
+        void OnEnable()
+        {
+            if (row != null) StartCoroutine(BindWhenLocalPlayerIsReady());
+        }
+
+        void OnDisable()
+        {
+            if (bags != null)
+                bags.slots.Callback -= OnBagSlotsChanged;
+            bags = null;
+        }
+
         void OnDestroy()
         {
             if (bags != null)

@@ -1,0 +1,53 @@
+using quaviNix;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    [Collection("Engine")]
+    public class ItemDestroyTests
+    {
+        [Fact]
+        public void DragAStackOutOfTheInventoryAndConfirmToDestroyIt()
+        {
+            using (Frontend frontend = InWorld.Enter("bob"))
+            {
+                Player hero = Player.localPlayer;
+                int potion = InWorld.SlotOf(hero, "Minor Health Potion");
+                frontend.Do("key I");
+
+                // Let go over the inventory window: nothing is asked.
+                Pointer.Drag(Pointer.InventorySlot(potion), null, UIInventory.singleton.panel.transform.position);
+                frontend.Do("wait 0.1");
+                Assert.False(UIConfirmation.singleton.IsShowing);
+
+                // Let go outside it: the whole stack goes once the player confirms.
+                Pointer.Drag(Pointer.InventorySlot(potion), null, new Vector2(20f, 20f));
+                frontend.Do("wait 0.1");
+                Assert.Contains("Destroy Minor Health Potion x5?", frontend.Show());
+                frontend.Do("click Confirmation/Panel/Confirm");
+                frontend.Do("wait 0.1");
+                Assert.Equal(0, hero.inventory.slots[potion].amount);
+            }
+        }
+
+        [Fact]
+        public void AStackThatChangedBeforeTheConfirmationStays()
+        {
+            using (Frontend frontend = InWorld.Enter("bob"))
+            {
+                Player hero = Player.localPlayer;
+                int potion = InWorld.SlotOf(hero, "Minor Health Potion");
+                frontend.Do("key I");
+
+                Pointer.Drag(Pointer.InventorySlot(potion), null, new Vector2(20f, 20f));
+                hero.health.current = 100;
+                UIInventory.TryUseInventoryItem(hero, potion);
+                frontend.Do("wait 0.1");
+                frontend.Do("click Confirmation/Panel/Confirm");
+                frontend.Do("wait 0.1");
+                Assert.Equal(4, hero.inventory.slots[potion].amount);
+            }
+        }
+    }
+}
