@@ -1,3 +1,4 @@
+using System.Linq;
 using ElriTec;
 using quaviNix;
 using UnityEngine;
@@ -41,6 +42,10 @@ namespace Game.Tests
                 frontend.Do("wait 0.3");
                 Assert.Equal(1, hero.inventory.slots[axe].item.UpgradeLevel);
                 Assert.Contains("Enhancement succeeded: Warrior D1 Two-Handed Axe is now +1.", frontend.Show());
+                wt_enhancement_audit row = Database.singleton.connection.Table<wt_enhancement_audit>().Single();
+                Assert.Equal(hero.inventory.slots[axe].item.itemInstanceId, row.itemInstanceId);
+                Assert.Equal("Success", row.outcome);
+                Assert.Equal(1, row.enhancementAfter);
 
                 // The worn falchion dropped on the window's slot, enhanced, hits harder.
                 frontend.Do("key C");

@@ -1,3 +1,5 @@
+using System.Linq;
+using ElriTec;
 using quaviNix;
 using UnityEngine;
 using Xunit;
@@ -28,6 +30,12 @@ namespace Game.Tests
                 frontend.Do("click Confirmation/Panel/Confirm");
                 frontend.Do("wait 0.1");
                 Assert.Equal(0, hero.inventory.slots[potion].amount);
+
+                // The economy audit keeps the destruction of the stack.
+                wt_item_audit row = Database.singleton.connection.Table<wt_item_audit>().Where(r => r.reason == "Destroyed").Single();
+                Assert.Equal("Minor Health Potion", row.templateName);
+                Assert.Equal(5, row.quantityBefore);
+                Assert.Equal(0, row.quantityAfter);
             }
         }
 
