@@ -389,6 +389,9 @@ namespace quaviNix
             {
                 Debug.LogError("Character create: the starter kit was not given to " + message.name + ". " + exception.Message);
             }
+            // Full health and mana once the specialization and the starter kit set the maxima.
+            player.health.current = player.health.max;
+            player.mana.current = player.mana.max;
             onServerCharacterCreate.Invoke(message, player);
 
             try
@@ -433,8 +436,6 @@ namespace quaviNix
                 equipment.slots.Add(info.defaultItem.item != null
                     ? new ItemSlot(new Item(info.defaultItem.item), info.defaultItem.amount)
                     : new ItemSlot());
-            player.health.current = player.health.max;
-            player.mana.current = player.mana.max;
             return player;
         }
 

@@ -1,8 +1,8 @@
 // Replacement for the kcp2k UDP transport (kcp2k.KcpTransport): same name and port, but the
 // "network" is this process. A server listens on its port; a client connecting to that port
 // (whatever the host part of the address) reaches it, and with nothing listening there the
-// attempt is refused. Every message is copied and queued, and handed over at the receiver's
-// next early update, in order.
+// attempt times out after `timeout` milliseconds, as a UDP client hears nothing. Every message
+// is copied and queued, and handed over at the receiver's next early update, in order.
 using System;
 using System.Collections.Generic;
 using Mirror;
@@ -13,6 +13,8 @@ namespace kcp2k
     public class KcpTransport : Transport
     {
         public ushort port = 7777;
+        // Milliseconds a client waits for an answer before it gives up.
+        public int timeout = 10000;
 
         enum EventKind { Connected, Data, Disconnected, Error }
 
@@ -42,6 +44,8 @@ namespace kcp2k
         KcpTransport server;
         int connectionIdOnServer;
         readonly Queue<Event> clientInbox = new Queue<Event>();
+        // When the unanswered connection attempt gives up.
+        float connectTimeoutAt = float.NegativeInfinity;
 
         static byte[] Copy(ArraySegment<byte> segment)
         {
@@ -71,8 +75,9 @@ namespace kcp2k
             }
             else
             {
-                clientInbox.Enqueue(new Event { kind = EventKind.Error, reason = "Connection to " + address + ":" + port + " refused: no server is listening there." });
+                clientInbox.Enqueue(new Event { kind = EventKind.Error, reason = "Connection to " + address + ":" + port + " timed out: no server is listening there." });
                 clientInbox.Enqueue(new Event { kind = EventKind.Disconnected });
+                connectTimeoutAt = Time.unscaledTime + timeout / 1000f;
             }
         }
 
@@ -95,11 +100,14 @@ namespace kcp2k
             server = null;
             clientState = ClientState.Disconnected;
             clientInbox.Clear();
+            connectTimeoutAt = float.NegativeInfinity;
             OnClientDisconnected?.Invoke();
         }
 
         public override void ClientEarlyUpdate()
         {
+            if (Time.unscaledTime < connectTimeoutAt) return;
+            connectTimeoutAt = float.NegativeInfinity;
             while (clientInbox.Count > 0)
             {
                 Event e = clientInbox.Dequeue();
