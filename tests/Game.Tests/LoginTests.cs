@@ -73,6 +73,17 @@ namespace Game.Tests
             return new Frontend(folder);
         }
 
+        // The program quits and starts again on the same folder (its database and preferences);
+        // beforeFirstFrame sees the new scene before it runs.
+        public void Restart(Action beforeFirstFrame = null)
+        {
+            EngineLoop.Shutdown();
+            EngineLoop.Reset();
+            SceneBuilder.Boot();
+            beforeFirstFrame?.Invoke();
+            EngineLoop.Frame();
+        }
+
         public NetworkManagerMMO Manager => (NetworkManagerMMO)NetworkManager.singleton;
         public UIPopup Popup => Manager.uiPopup;
 
