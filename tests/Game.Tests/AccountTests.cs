@@ -203,6 +203,35 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ATakenNameAndAFourthRegistrationWithinTenMinutesAreRefused()
+        {
+            using (Frontend frontend = Frontend.Boot())
+            {
+                frontend.Do("click Server Only");
+                frontend.SeedAccount("bob", "secret123");
+                Assert.Equal("That username is not available.", Register(frontend, "BOB"));
+                Assert.Equal("Account created. Log in to play.", Register(frontend, "carol"));
+                Assert.Equal("Account created. Log in to play.", Register(frontend, "dave"));
+                Assert.Equal("Please wait before creating another account.", Register(frontend, "erin"));
+                Assert.False(Database.singleton.AccountExists("erin"));
+            }
+        }
+
+        static string Register(Frontend frontend, string account)
+        {
+            if (GameObject.Find("WT Registration") == null) frontend.Do("click Register");
+            frontend.Do("type Username " + account);
+            frontend.Do("type Password secret123");
+            frontend.Do("type \"Confirm Password\" secret123");
+            frontend.RunUntil(() => GameObject.Find("Create Account (7)").GetComponent<Button>().interactable);
+            frontend.Do("click Create Account (7)");
+            frontend.RunUntil(() => frontend.Popup.panel.activeSelf);
+            string message = frontend.Popup.messageText.text;
+            frontend.Do("click Close");
+            return message;
+        }
+
+        [Fact]
         public void TheAccountsGameMasterFlagIsAppliedOnEveryLoad()
         {
             using (Frontend frontend = Frontend.Boot())
