@@ -136,6 +136,7 @@ namespace UnityEngine
         {
             Lifecycle.Clear();
             Coroutines.Clear();
+            ConsoleDevice.Reset();
             SceneManager.Reset();
             Registry.Clear();
             Resources.Reset();

@@ -103,6 +103,15 @@ namespace UnityEngine
 
         public static void EndFrame() { }
 
+        // Called when the engine resets: every key lets go, as on a fresh start.
+        public static void Reset()
+        {
+            foreach (List<KeyCode> keys in new[] { toPress, toRelease, tapped, tapping }) keys.Clear();
+            held.Clear();
+            down.Clear();
+            up.Clear();
+        }
+
         // ---- finding objects ----
 
         static string PathOf(Transform t)
