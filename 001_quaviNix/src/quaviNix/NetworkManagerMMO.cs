@@ -389,7 +389,7 @@ namespace quaviNix
             {
                 Debug.LogError("Character create: the starter kit was not given to " + message.name + ". " + exception.Message);
             }
-            // full health and mana of the finished character (its specialization and kit)
+            // Full health and mana once the specialization and the starter kit set the maxima.
             player.health.current = player.health.max;
             player.mana.current = player.mana.max;
             onServerCharacterCreate.Invoke(message, player);
