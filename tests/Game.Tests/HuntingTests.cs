@@ -23,10 +23,6 @@ namespace Game.Tests
                 frontend.Do("click Wolf");
                 Assert.Equal(wolf, hero.target);
 
-                // the first Escape closes the note shown on a first entry, the next one is the
-                // world's
-                frontend.Do("key Escape");
-                Assert.Equal(wolf, hero.target);
                 frontend.Do("key Escape");
                 Assert.Null(hero.target);
                 Assert.Contains("Game Menu", frontend.Show());

@@ -292,6 +292,8 @@ namespace Game.Tests
             frontend.Manager.selection = Database.singleton.CharactersForAccount("bob").IndexOf("Hero");
             frontend.Do("click Enter World");
             frontend.RunUntil(() => Player.localPlayer != null);
+            // the note shown on a first entry, in the middle of the screen
+            frontend.Do("click ui.continue");
             return frontend;
         }
 

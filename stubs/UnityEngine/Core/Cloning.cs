@@ -72,6 +72,14 @@ namespace UnityEngine
             go.hideFlags = s.hideFlags;
             Transform t = go.m_Transform;
             t.m_LocalPosition = src.m_LocalPosition;
+            if (src is RectTransform srcRect && t is RectTransform rect)
+            {
+                rect.anchorMin = srcRect.anchorMin;
+                rect.anchorMax = srcRect.anchorMax;
+                rect.pivot = srcRect.pivot;
+                rect.sizeDelta = srcRect.sizeDelta;
+                rect.anchoredPosition = srcRect.anchoredPosition;
+            }
             t.m_LocalRotation = src.m_LocalRotation;
             t.m_LocalScale = src.m_LocalScale;
             if (parent != null)

@@ -70,10 +70,10 @@ namespace UnityEngine
             if (old is RectTransform existing) return existing;
             RectTransform rt = new RectTransform();
             rt.m_GameObject = go;
-            rt.m_LocalPosition = old.m_LocalPosition;
             rt.m_LocalRotation = old.m_LocalRotation;
             rt.m_LocalScale = old.m_LocalScale;
             rt.m_Parent = old.m_Parent;
+            rt.LocalPosition = old.m_LocalPosition;
             List<Transform> siblings = TransformTree.Siblings(old);
             int index = siblings.IndexOf(old);
             if (index >= 0) siblings[index] = rt;

@@ -15,14 +15,16 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
+        public Vector3 localPosition { get { return LocalPosition; } set { LocalPosition = value; } }
+        // A rect transform's place follows its anchors in the parent's rectangle.
+        internal virtual Vector3 LocalPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
         public Quaternion localRotation { get { return m_LocalRotation; } set { m_LocalRotation = Quaternion.Normalize(value); } }
         public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
         public Vector3 localEulerAngles { get { return m_LocalRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
-            get { return m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition); }
+            get { return m_Parent == null ? LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(LocalPosition); }
             set { localPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value); }
         }
 
@@ -44,7 +46,7 @@ namespace UnityEngine
         {
             get
             {
-                Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+                Matrix4x4 local = Matrix4x4.TRS(LocalPosition, m_LocalRotation, m_LocalScale);
                 return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
             }
         }
@@ -148,6 +150,33 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+
+        // The pivot sits at anchoredPosition from the point the anchors mark in the parent's
+        // rectangle (between its anchor corners, as far along as the pivot); a root has no such point.
+        Vector2 AnchorReference
+        {
+            get
+            {
+                if (!(m_Parent is RectTransform p)) return Vector2.zero;
+                Rect r = p.rect;
+                Vector2 anchor = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot);
+                return r.position + Vector2.Scale(r.size, anchor);
+            }
+        }
+
+        internal override Vector3 LocalPosition
+        {
+            get
+            {
+                Vector2 place = AnchorReference + anchoredPosition;
+                return new Vector3(place.x, place.y, m_LocalPosition.z);
+            }
+            set
+            {
+                anchoredPosition = (Vector2)value - AnchorReference;
+                m_LocalPosition = new Vector3(0f, 0f, value.z);
+            }
+        }
 
         public Vector2 offsetMin
         {
