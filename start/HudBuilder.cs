@@ -48,7 +48,7 @@ namespace Start
             roots.Add(NpcDialogue(canvas));
             roots.Add(NpcTrading(canvas, tooltip));
             roots.Add(NpcQuests(canvas));
-            roots.Add(NpcRevive(canvas, dragee));
+            roots.Add(NpcRevive(canvas, tooltip, dragee));
             roots.Add(Confirmation(canvas));
             roots.Add(CombatWarning(canvas));
             roots.Add(Respawn(canvas));
@@ -554,7 +554,7 @@ namespace Start
             return root;
         }
 
-        static GameObject NpcRevive(Transform canvas, GameObject dragee)
+        static GameObject NpcRevive(Transform canvas, GameObject tooltip, GameObject dragee)
         {
             GameObject root = Window("NpcRevive", canvas);
             UINpcRevive revive = root.AddComponent<UINpcRevive>();
@@ -562,8 +562,9 @@ namespace Start
             panel.AddComponent<UICancelPanel>();
             Title(panel.transform, "Revive");
             revive.panel = panel;
-            GameObject slot = Element(panel.transform, "ItemSlot", new Vector2(0f, 20f), new Vector2(44f, 44f), typeof(Image), typeof(UIDragAndDropable));
+            GameObject slot = Element(panel.transform, "ItemSlot", new Vector2(0f, 20f), new Vector2(44f, 44f), typeof(Image), typeof(UIShowToolTip), typeof(UIDragAndDropable));
             slot.tag = "NpcReviveSlot";
+            slot.GetComponent<UIShowToolTip>().tooltipPrefab = tooltip;
             slot.GetComponent<Image>().color = SlotColor;
             revive.itemSlot = slot.GetComponent<UIDragAndDropable>();
             revive.itemSlot.drageePrefab = dragee;

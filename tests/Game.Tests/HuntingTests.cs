@@ -167,5 +167,152 @@ namespace Game.Tests
                 Assert.DoesNotContain("You Died!", frontend.Show());
             }
         }
+
+        // D6: the pet item in the bag calls up the pet, which fights what its owner fights; a pet
+        // that died stays in its item until the revive Npc restores it for the item's price.
+        [Fact]
+        public void SummonAPetThatFightsAndReviveIt()
+        {
+            using (Frontend frontend = Adventure.Enter())
+            {
+                Player hero = Player.localPlayer;
+                int slot = Adventure.Give(hero, "Items/Summons/Wolf Pup");
+                Monster wolf = Adventure.Wolf;
+                hero.movement.Warp(wolf.transform.position - new Vector3(0, 0, 4));
+                frontend.Do("key I");
+                frontend.Do("click InventorySlot(Clone)/" + slot);
+                frontend.Wait(0.1f);
+                Pet pet = hero.petControl.activePet;
+                Assert.NotNull(pet);
+                Assert.Equal(hero, pet.owner);
+                Assert.True(Vector3.Distance(pet.transform.position, hero.transform.position) < 3);
+
+                int bites = 0;
+                wolf.combat.onServerReceivedDamage.AddListener((attacker, amount) => { if (attacker == pet) ++bites; });
+                Adventure.Kill(frontend, hero, wolf);
+                Assert.True(bites > 0);
+
+                // a dead pet cannot be called up again
+                pet.health.current = 0;
+                frontend.Wait(3);
+                Assert.True(hero.petControl.activePet == null);
+                Assert.Equal(0, hero.inventory.slots[slot].item.summonedHealth);
+                Assert.False(((PetItem)hero.inventory.slots[slot].item.data).CanUse(hero, slot));
+
+                // the merchant revives it: select, talk, the Revive offer, the item, the button
+                hero.gold = 100;
+                Npc merchant = GameObject.Find("Merchant").GetComponent<Npc>();
+                hero.movement.Warp(merchant.transform.position - new Vector3(0, 0, 2));
+                frontend.Do("click Merchant");
+                frontend.Do("click Merchant");
+                Adventure.ClickButtonLabelled(frontend, "Revive");
+                UINpcRevive.singleton.itemIndex = slot;
+                frontend.Wait(0.1f);
+                frontend.Do("click NpcRevive/Panel/Revive");
+                long price = ((PetItem)hero.inventory.slots[slot].item.data).revivePrice;
+                Assert.Equal(100 - price, hero.gold);
+                Assert.Equal(pet.health.max, hero.inventory.slots[slot].item.summonedHealth);
+            }
+        }
+
+        // D6: the mount item calls up a mount that carries its rider (its speed is the rider's);
+        // using the item again sends it away.
+        [Fact]
+        public void RideAMountAndDismissIt()
+        {
+            using (Frontend frontend = Adventure.Enter())
+            {
+                Player hero = Player.localPlayer;
+                int slot = Adventure.Give(hero, "Items/Summons/Horse");
+                frontend.Do("key I");
+                frontend.Do("click InventorySlot(Clone)/" + slot);
+                frontend.Wait(0.1f);
+                Mount horse = hero.mountControl.activeMount;
+                Assert.NotNull(horse);
+                Assert.True(hero.mountControl.IsMounted());
+                Assert.Equal(horse.speed, hero.speed);
+                hero.movement.Warp(new Vector3(5, 0, 5));
+                frontend.Wait(0.1f);
+                Assert.Equal(hero.transform.position, horse.transform.position);
+
+                frontend.Do("click InventorySlot(Clone)/" + slot);
+                frontend.Wait(0.1f);
+                Assert.True(hero.mountControl.activeMount == null);
+                Assert.False(hero.mountControl.IsMounted());
+            }
+        }
+
+        // D7: reading a monster scroll spawns its monsters around the reader and uses it up.
+        [Fact]
+        public void AMonsterScrollSpawnsMonsters()
+        {
+            using (Frontend frontend = Adventure.Enter())
+            {
+                Player hero = Player.localPlayer;
+                int slot = Adventure.Give(hero, "Items/Summons/Wolf Scroll");
+                int wolves = Object.FindObjectsByType<Monster>(FindObjectsInactive.Exclude).Length;
+                frontend.Do("key I");
+                frontend.Do("click InventorySlot(Clone)/" + slot);
+                frontend.Wait(0.1f);
+
+                Monster[] monsters = Object.FindObjectsByType<Monster>(FindObjectsInactive.Exclude);
+                Assert.Equal(wolves + 2, monsters.Length);
+                foreach (Monster monster in monsters)
+                {
+                    if (monster == Adventure.Wolf) continue;
+                    Assert.Equal("Wolf", monster.name);
+                    Assert.NotEqual(0u, monster.netId);
+                    Assert.True(Vector3.Distance(monster.transform.position, hero.transform.position) <= 3.01f);
+                }
+                Assert.Equal(0, hero.inventory.slots[slot].amount);
+            }
+        }
+
+        // D5: an Acolyte's Mend heals itself with nothing selected and the selected player
+        // otherwise; a player in the PvP zone may not be helped from outside a fight.
+        [Fact]
+        public void HealYourselfAndAnotherPlayerButNotAcrossAFight()
+        {
+            using (Frontend frontend = Adventure.Enter(4, rival: true))
+            {
+                Player hero = Player.localPlayer;
+                Player rival = Adventure.SpawnRival(frontend, hero.transform.position + new Vector3(0, 0, 3));
+                int mend = hero.skills.GetSkillIndexByName("Mend");
+                int expected = ((HealSkill)hero.skills.skills[mend].data).GetTotalHeal(hero, 1);
+                Assert.True(expected > 0);
+                Entity healed = null;
+                int restored = 0;
+                ServerHealingEvents.onEffectiveHealthRestored += Note;
+                void Note(Entity healer, Entity target, int amount) { healed = target; restored = amount; }
+                try
+                {
+                    hero.health.current = 100;
+                    Adventure.CastFromSkillBook(frontend, "Mend");
+                    frontend.Wait(0.5f);
+                    Assert.Equal(hero, healed);
+                    Assert.True(restored >= expected);
+
+                    rival.health.current = 100;
+                    frontend.Do("click Rival");
+                    frontend.Wait(1.1f);
+                    healed = null;
+                    frontend.Do("click Mend/" + mend);
+                    frontend.Wait(0.5f);
+                    Assert.Equal(rival, healed);
+                    Assert.True(rival.health.current >= 100 + expected);
+
+                    // the rival fights in the PvP zone, the healer stands outside
+                    rival.movement.Warp(new Vector3(-21, 0, 0));
+                    hero.movement.Warp(new Vector3(-18, 0, 0));
+                    frontend.Wait(1.1f);
+                    Assert.True(rival.InPvPZone);
+                    healed = null;
+                    frontend.Do("click Mend/" + mend);
+                    frontend.Wait(0.5f);
+                    Assert.Null(healed);
+                }
+                finally { ServerHealingEvents.onEffectiveHealthRestored -= Note; }
+            }
+        }
     }
 }

@@ -321,6 +321,29 @@ namespace Game.Tests
             return go.GetComponent<Player>();
         }
 
+        // A click on the shown button with this caption (the Npc offers are alike by name).
+        public static void ClickButtonLabelled(Frontend frontend, string caption)
+        {
+            foreach (UnityEngine.UI.Button button in Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsInactive.Exclude))
+            {
+                UnityEngine.UI.Text text = button.GetComponentInChildren<UnityEngine.UI.Text>();
+                if (text == null || text.text != caption) continue;
+                button.onClick.Invoke();
+                EngineLoop.Frame();
+                return;
+            }
+            Assert.Fail("no button " + caption);
+        }
+
+        // An item of the data put into the bag (as bought or found); its slot.
+        public static int Give(Player hero, string path)
+        {
+            Assert.True(hero.inventory.Add(new Item(Resources.Load<ScriptableItem>(path)), 1));
+            for (int i = 0; i < hero.inventory.slots.Count; ++i)
+                if (hero.inventory.slots[i].amount > 0 && hero.inventory.slots[i].item.name == System.IO.Path.GetFileName(path)) return i;
+            return -1;
+        }
+
         // Another monster of the world's kind, as a hunting spot or a scroll spawns one.
         public static Monster SpawnMonster(Vector3 position)
         {
