@@ -158,7 +158,11 @@ namespace UnityEngine
             if (typeof(Object).IsAssignableFrom(t))
             {
                 if (json.ValueKind == JsonValueKind.String && json.GetString().StartsWith("@", StringComparison.Ordinal))
-                    return Resources.Load(json.GetString().Substring(1), t);
+                {
+                    Object found = Resources.Load(json.GetString().Substring(1), t);
+                    if (found == null) Resources.NoteUnanswered(json.GetString().Substring(1));
+                    return found;
+                }
                 return null;
             }
             if (t == typeof(string)) return json.ValueKind == JsonValueKind.String ? json.GetString() : json.GetRawText();

@@ -1,7 +1,8 @@
 // Stand-in for the engine: Resources, reading the game's data folder `Resources/` at the repository root
 // (or where WT_RESOURCES_PATH points). A text file is a TextAsset; a JSON file {"type": "<full class name>",
 // ...fields...} is an asset of that class (asset references written "@<resource path>"); an asset's name is
-// its file name. The start can register objects it builds in code (prefabs) under a resource path.
+// its file name. The start can register objects it builds in code (prefabs) under a resource path; a
+// reference to such a path read before it was registered is filled in when it is.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,7 +52,29 @@ namespace UnityEngine
         // For the start: an object built in code (a prefab, a placeholder) answers Load at that path.
         public static void Register(string path, Object asset)
         {
-            s_Registered[Normalize(path)] = asset;
+            path = Normalize(path);
+            s_Registered[path] = asset;
+            // Assets read before this path was answered get their references now.
+            if (s_Waiting.TryGetValue(path, out List<KeyValuePair<Object, string>> waiting))
+            {
+                s_Waiting.Remove(path);
+                foreach (KeyValuePair<Object, string> entry in waiting)
+                    if (Object.IsAlive(entry.Key)) Fill(entry.Key, entry.Value);
+            }
+        }
+
+        // Assets whose "@path" references named a path nothing answered yet (e.g. a prefab the start
+        // registers after the data was read), by that path.
+        static readonly Dictionary<string, List<KeyValuePair<Object, string>>> s_Waiting = new Dictionary<string, List<KeyValuePair<Object, string>>>(StringComparer.Ordinal);
+        static KeyValuePair<Object, string> s_Filling;
+
+        internal static void NoteUnanswered(string path)
+        {
+            if (s_Filling.Key == null) return;
+            path = Normalize(path);
+            if (!s_Waiting.TryGetValue(path, out List<KeyValuePair<Object, string>> waiting))
+                s_Waiting[path] = waiting = new List<KeyValuePair<Object, string>>();
+            if (!waiting.Exists(e => ReferenceEquals(e.Key, s_Filling.Key))) waiting.Add(s_Filling);
         }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
@@ -216,6 +239,14 @@ namespace UnityEngine
         static void Finish(Object asset, string file)
         {
             if (!s_Unfilled.Remove(asset)) return;
+            Fill(asset, file);
+            if (asset is ScriptableObject so) Messages.AwakeAsset(so);
+        }
+
+        static void Fill(Object asset, string file)
+        {
+            KeyValuePair<Object, string> outer = s_Filling;
+            s_Filling = new KeyValuePair<Object, string>(asset, file);
             try
             {
                 using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(file)))
@@ -225,7 +256,7 @@ namespace UnityEngine
             {
                 Debug.LogError("Resources: " + file + ": " + e.Message);
             }
-            if (asset is ScriptableObject so) Messages.AwakeAsset(so);
+            finally { s_Filling = outer; }
         }
 
         static Type FindType(string fullName)
