@@ -250,19 +250,17 @@ namespace Game.Tests
             {
                 Player hero = Player.localPlayer;
                 int slot = Adventure.Give(hero, "Items/Summons/Wolf Scroll");
-                int wolves = Object.FindObjectsByType<Monster>(FindObjectsInactive.Exclude).Length;
+                Assert.Empty(Adventure.MonstersNear(hero.transform.position, 3.01f));
                 frontend.Do("key I");
                 frontend.Do("click InventorySlot(Clone)/" + slot);
                 frontend.Wait(0.1f);
 
-                Monster[] monsters = Object.FindObjectsByType<Monster>(FindObjectsInactive.Exclude);
-                Assert.Equal(wolves + 2, monsters.Length);
-                foreach (Monster monster in monsters)
+                System.Collections.Generic.List<Monster> spawned = Adventure.MonstersNear(hero.transform.position, 3.01f);
+                Assert.Equal(2, spawned.Count);
+                foreach (Monster monster in spawned)
                 {
-                    if (monster == Adventure.Wolf) continue;
                     Assert.Equal("Wolf", monster.name);
                     Assert.NotEqual(0u, monster.netId);
-                    Assert.True(Vector3.Distance(monster.transform.position, hero.transform.position) <= 3.01f);
                 }
                 Assert.Equal(0, hero.inventory.slots[slot].amount);
             }

@@ -344,6 +344,14 @@ namespace Game.Tests
             return -1;
         }
 
+        public static System.Collections.Generic.List<Monster> MonstersNear(Vector3 position, float radius)
+        {
+            var near = new System.Collections.Generic.List<Monster>();
+            foreach (Monster monster in Object.FindObjectsByType<Monster>(FindObjectsInactive.Exclude))
+                if (Vector3.Distance(monster.transform.position, position) <= radius) near.Add(monster);
+            return near;
+        }
+
         // Another monster of the world's kind, as a hunting spot or a scroll spawns one.
         public static Monster SpawnMonster(Vector3 position)
         {
@@ -369,20 +377,21 @@ namespace Game.Tests
             frontend.Do("click " + skill + "/" + Player.localPlayer.skills.GetSkillIndexByName(skill));
         }
 
-        // A step in front of the monster, facing it, and a click to select it.
+        // A step in front of the monster, facing it, and Tab to select it (the nearest).
         public static void Approach(Frontend frontend, Player hero, Monster monster)
         {
             hero.movement.Warp(monster.transform.position - monster.transform.forward * 1.5f);
             hero.transform.LookAt(monster.transform.position);
-            frontend.Do("click " + monster.name);
+            frontend.Do("key Tab");
+            Assert.Equal(monster, hero.target);
         }
 
-        // Walks up to the monster, clicks it to select it and again to attack, and lets the
-        // auto-attack swing until it dies.
+        // Walks up to the monster, selects it, presses the attack key (the normal attack on the
+        // first action slot) and lets the auto-attack swing until it dies.
         public static void Kill(Frontend frontend, Player hero, Monster monster)
         {
             Approach(frontend, hero, monster);
-            frontend.Do("click " + monster.name);
+            frontend.Do("key Alpha1");
             for (float waited = 0; monster.health.current > 0; waited += 1)
             {
                 Assert.True(waited < 120, "the monster did not die");
