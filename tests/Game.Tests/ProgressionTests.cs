@@ -279,16 +279,16 @@ namespace Game.Tests
     /// </summary>
     static class Adventure
     {
-        public static Frontend Enter(int classRow = 0, int raceRow = 0, bool rival = false)
+        public static Frontend Enter(int classRow = 0, int raceRow = 0, bool rival = false, string spec = "A")
         {
             Frontend frontend = Frontend.Boot();
             frontend.Do("click Server Only");
             frontend.SeedAccount("bob", "secret123");
             frontend.LogIn("bob", "secret123");
             frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
-            Create(frontend, "Hero", classRow, raceRow);
+            Create(frontend, "Hero", classRow, raceRow, spec);
             // a second character of the account, brought into the world by SpawnRival
-            if (rival) Create(frontend, "Rival", 0, 0);
+            if (rival) Create(frontend, "Rival", 0, 0, "A");
             frontend.Manager.selection = Database.singleton.CharactersForAccount("bob").IndexOf("Hero");
             frontend.Do("click Enter World");
             frontend.RunUntil(() => Player.localPlayer != null);
@@ -297,14 +297,14 @@ namespace Game.Tests
             return frontend;
         }
 
-        static void Create(Frontend frontend, string name, int classRow, int raceRow)
+        static void Create(Frontend frontend, string name, int classRow, int raceRow, string spec)
         {
             int count = frontend.Manager.charactersAvailableMsg.characters.Length;
             frontend.Do("click Create");
             for (int i = 0; i < raceRow; ++i) frontend.Do("click Race Row/Right");
             for (int i = 0; i < classRow; ++i) frontend.Do("click Class Row/Right");
             frontend.Do("type Name " + name);
-            frontend.Do("click Spec Card A");
+            frontend.Do("click Spec Card " + spec);
             frontend.Do("click Create Character");
             frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == count + 1);
         }
@@ -372,8 +372,7 @@ namespace Game.Tests
         // The skill book (R) open, a click on the skill's icon.
         public static void CastFromSkillBook(Frontend frontend, string skill)
         {
-            if (!Object.FindAnyObjectByType<UISkills>().panel.activeSelf) frontend.Do("key R");
-            frontend.Do("wait 0.3");
+            OpenSkillBook(frontend);
             frontend.Do("click " + skill + "/" + Player.localPlayer.skills.GetSkillIndexByName(skill));
         }
 
@@ -384,6 +383,12 @@ namespace Game.Tests
             hero.transform.LookAt(monster.transform.position);
             frontend.Do("key Tab");
             Assert.Equal(monster, hero.target);
+        }
+
+        public static void OpenSkillBook(Frontend frontend)
+        {
+            if (!Object.FindAnyObjectByType<UISkills>().panel.activeSelf) frontend.Do("key R");
+            frontend.Do("wait 0.3");
         }
 
         // Walks up to the monster, selects it, presses the attack key (the normal attack on the
