@@ -47,6 +47,7 @@ namespace Start
             roots.Add(Guild(canvas));
             roots.Add(NpcDialogue(canvas));
             roots.Add(NpcTrading(canvas, tooltip));
+            Vendor(canvas, tooltip);
             roots.Add(NpcQuests(canvas));
             roots.Add(NpcRevive(canvas, dragee));
             roots.Add(Confirmation(canvas));
@@ -526,6 +527,62 @@ namespace Start
             trading.repairButton = MakeButton(panel.transform, "Repair", "Repair", new Vector2(40f, -160f), new Vector2(70f, 22f));
             trading.closeButton = MakeButton(panel.transform, "Close", "Close", new Vector2(120f, -160f), new Vector2(60f, 22f));
             panel.SetActive(false);
+            return root;
+        }
+
+        /// <summary>
+        /// The City A merchant window: a second trading host whose vendor presentation takes over
+        /// when a merchant opens (buy, buy back, quantity, repair). It stays hidden until then.
+        /// </summary>
+        static GameObject Vendor(Transform canvas, GameObject tooltip)
+        {
+            GameObject root = Panel("Vendor", canvas, new Vector2(0.5f, 0.5f), new Vector2(-180f, 0f), new Vector2(360f, 440f));
+            root.SetActive(false);
+            UINpcTrading host = root.AddComponent<UINpcTrading>();
+            host.panel = root;
+            WTNpcTradingPresentation vendor = root.AddComponent<WTNpcTradingPresentation>();
+            vendor.merchantName = Label(root.transform, "Merchant Name", "", 15);
+            Place(vendor.merchantName.gameObject, new Vector2(0f, 200f), new Vector2(300f, 24f));
+            vendor.buyModeButton = MakeButton(root.transform, "Buy Mode", "Buy", new Vector2(-60f, 172f), new Vector2(100f, 24f));
+            vendor.buybackModeButton = MakeButton(root.transform, "Buy Back Mode", "Buy Back", new Vector2(60f, 172f), new Vector2(100f, 24f));
+            vendor.categoryBar = Element(root.transform, "Category Bar", new Vector2(0f, 140f), new Vector2(340f, 28f));
+            vendor.categoryContent = Element(vendor.categoryBar.transform, "Content", Vector2.zero, new Vector2(340f, 28f), typeof(HorizontalLayoutGroup)).transform;
+            GameObject scroll = Element(root.transform, "Items", new Vector2(0f, 20f), new Vector2(340f, 220f), typeof(Image), typeof(ScrollRect));
+            scroll.GetComponent<Image>().color = SlotColor;
+            vendor.itemViewport = (RectTransform)Element(scroll.transform, "Viewport", Vector2.zero, new Vector2(340f, 220f), typeof(RectMask2D)).transform;
+            GameObject grid = Element(vendor.itemViewport, "Grid", Vector2.zero, new Vector2(340f, 220f), typeof(GridLayoutGroup));
+            grid.GetComponent<GridLayoutGroup>().cellSize = new Vector2(48f, 48f);
+            vendor.itemGrid = grid.transform;
+            scroll.GetComponent<ScrollRect>().viewport = vendor.itemViewport;
+            scroll.GetComponent<ScrollRect>().content = (RectTransform)grid.transform;
+            vendor.slotTemplate = EngineLoop.BuildPrefab(() =>
+            {
+                GameObject go = Element(null, "Slot", Vector2.zero, new Vector2(48f, 48f), typeof(Image), typeof(Button), typeof(UIShowToolTip), typeof(WTNpcTradingSlot));
+                go.GetComponent<Image>().color = SlotColor;
+                WTNpcTradingSlot slot = go.GetComponent<WTNpcTradingSlot>();
+                slot.button = go.GetComponent<Button>();
+                slot.tooltip = go.GetComponent<UIShowToolTip>();
+                slot.tooltip.tooltipPrefab = tooltip;
+                slot.icon = Element(go.transform, "Icon", Vector2.zero, new Vector2(40f, 40f), typeof(Image)).GetComponent<Image>();
+                slot.icon.raycastTarget = false;
+                slot.selectionHighlight = Element(go.transform, "Selected", Vector2.zero, new Vector2(48f, 48f), typeof(Image)).GetComponent<Image>();
+                slot.selectionHighlight.raycastTarget = false;
+                slot.amountOverlay = Element(go.transform, "Amount", new Vector2(14f, -14f), new Vector2(20f, 16f));
+                slot.amountText = Label(slot.amountOverlay.transform, "Text", "", 10);
+                return slot;
+            });
+            vendor.hint = Label(root.transform, "Hint", "", 11);
+            Place(vendor.hint.gameObject, new Vector2(0f, -100f), new Vector2(340f, 20f));
+            vendor.purchaseControls = Element(root.transform, "Purchase Controls", new Vector2(0f, -134f), new Vector2(340f, 40f));
+            vendor.quantityMinusButton = MakeButton(vendor.purchaseControls.transform, "Less", "-", new Vector2(-150f, 0f), new Vector2(24f, 24f));
+            vendor.quantityText = Label(vendor.purchaseControls.transform, "Quantity", "1", 12);
+            Place(vendor.quantityText.gameObject, new Vector2(-118f, 0f), new Vector2(36f, 24f));
+            vendor.quantityPlusButton = MakeButton(vendor.purchaseControls.transform, "More", "+", new Vector2(-86f, 0f), new Vector2(24f, 24f));
+            vendor.totalPrice = Label(vendor.purchaseControls.transform, "Total", "", 12);
+            Place(vendor.totalPrice.gameObject, new Vector2(10f, 0f), new Vector2(150f, 24f));
+            vendor.purchaseButton = MakeButton(vendor.purchaseControls.transform, "Purchase", "Purchase", new Vector2(130f, 0f), new Vector2(80f, 26f));
+            vendor.repairButton = MakeButton(root.transform, "Repair All", "Repair All", new Vector2(-60f, -190f), new Vector2(100f, 26f));
+            vendor.closeButton = MakeButton(root.transform, "Close", "Close", new Vector2(60f, -190f), new Vector2(100f, 26f));
             return root;
         }
 

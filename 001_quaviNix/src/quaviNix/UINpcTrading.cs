@@ -102,6 +102,9 @@ namespace quaviNix
         void Update()
         {
             if (panel == null || !panel.activeSelf || (transition != null && transition.IsClosing)) return;
+            // A vendor presentation on this object fills the window and closes it itself.
+            foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
+                if (behaviour is INpcTradingPresentationOverride && behaviour.isActiveAndEnabled) return;
             Player player = Player.localPlayer;
             // The window closes once the player walks off, changes target or the merchant dies.
             if (player == null || !IsValidMerchantTarget(player, npc))

@@ -1,0 +1,93 @@
+using ElriTec;
+using quaviNix;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+namespace Game.Tests
+{
+    [Collection("Engine")]
+    public class NpcTradingTests
+    {
+        const string Helmet = "D1_Heavy_Helmet";
+
+        // A click on the merchant selects it, a second click opens its shop beside the bag.
+        static Player AtMerchant(Frontend frontend, long gold)
+        {
+            Player hero = Player.localPlayer;
+            hero.gold = gold;
+            frontend.Do("click Merchant");
+            frontend.Do("click Merchant");
+            Assert.True(UINpcTrading.IsMerchantOpen(hero));
+            return hero;
+        }
+
+        // The engine's right click on the bag slot of an inventory index.
+        static void RightClickInventorySlot(int index)
+        {
+            UIInventorySlot slot = System.Array.Find(Object.FindObjectsOfType<UIInventorySlot>(), s => s.inventoryIndex == index);
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right };
+            ExecuteEvents.ExecuteHierarchy(slot.gameObject, data, ExecuteEvents.pointerClickHandler);
+            EngineLoop.Frame();
+        }
+
+        [Fact]
+        public void BuyFromTheMerchantSellItBackAndBuyItBack()
+        {
+            using (Frontend frontend = InWorld.Enter("bob"))
+            {
+                Player hero = AtMerchant(frontend, 5000);
+                long price = RacialAbilityRules.NpcBuyPrice(hero, new Item(hero.target.GetComponent<NpcTrading>().saleItems[0]));
+                Assert.Equal(360, price);
+
+                // The helmet is the shop's first slot: select it and purchase one.
+                frontend.Do("click Slot(Clone)");
+                frontend.Do("click Purchase");
+                Assert.Equal(5000 - price, hero.gold);
+                int slot = InWorld.SlotOf(hero, Helmet);
+
+                // A right click in the bag sells the stack back for the resale price.
+                Item helmet = hero.inventory.slots[slot].item;
+                long sellPrice = RacialAbilityRules.NpcSellPrice(hero, helmet);
+                Assert.InRange(sellPrice, 1, price - 1);
+                RightClickInventorySlot(slot);
+                Assert.Equal(0, hero.inventory.Count(helmet));
+                Assert.Equal(5000 - price + sellPrice, hero.gold);
+                Assert.Single(hero.npcTrading.buyback);
+
+                // The buy-back page offers it again at the price it fetched.
+                frontend.Do("click Buy Back Mode");
+                frontend.Do("click Slot(Clone)");
+                frontend.Do("click Purchase");
+                Assert.Equal(5000 - price, hero.gold);
+                Assert.Equal(1, hero.inventory.Count(helmet));
+                Assert.Empty(hero.npcTrading.buyback);
+            }
+        }
+
+        [Fact]
+        public void TheMerchantRefusesTooLittleGoldAndACustomerWhoWalkedOff()
+        {
+            using (Frontend frontend = InWorld.Enter("bob"))
+            {
+                Player hero = AtMerchant(frontend, 359);
+                ScriptableItem helmet = hero.target.GetComponent<NpcTrading>().saleItems[0];
+
+                // One bronze short of the price: the window refuses, and so does the server.
+                frontend.Do("click Slot(Clone)");
+                Assert.False(GameObject.Find("Purchase").GetComponent<UnityEngine.UI.Button>().interactable);
+                hero.npcTrading.CmdBuyItem(0, 1);
+                Assert.Equal(359, hero.gold);
+                Assert.Equal(0, hero.inventory.Count(new Item(helmet)));
+
+                // Out of reach the window closes and a purchase is refused.
+                hero.gold = 5000;
+                hero.transform.position = new Vector3(-20, 0, 0);
+                frontend.Do("wait 0.2");
+                Assert.False(UINpcTrading.IsMerchantOpen(hero));
+                hero.npcTrading.CmdBuyItem(0, 1);
+                Assert.Equal(5000, hero.gold);
+            }
+        }
+    }
+}
