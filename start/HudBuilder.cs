@@ -590,9 +590,8 @@ namespace Start
         {
             GameObject root = Window("NpcQuests", canvas);
             UINpcQuests quests = root.AddComponent<UINpcQuests>();
-            GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 0f), new Vector2(360f, 380f));
+            GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 0f), new Vector2(760f, 470f));
             panel.AddComponent<UICancelPanel>();
-            Title(panel.transform, "Quests");
             GameObject content = Element(panel.transform, "Content", Vector2.zero, new Vector2(340f, 320f), typeof(VerticalLayoutGroup));
             quests.panel = panel;
             quests.content = content.transform;
@@ -606,8 +605,71 @@ namespace Start
                 slot.actionButton = MakeButton(go.transform, "Action", "", new Vector2(130f, 0f), new Vector2(70f, 24f));
                 return slot;
             });
+            GuildContracts(root, panel);
             panel.SetActive(false);
             return root;
+        }
+
+        /// <summary>
+        /// The City A guild window inside the quests panel: the contract board (status bar, the
+        /// list in level bands, the details with Accept) and the reception (greeting, report,
+        /// status). Its presentation takes over the quests window's refresh.
+        /// </summary>
+        static void GuildContracts(GameObject root, GameObject panel)
+        {
+            WTNpcQuestPresentation guild = root.AddComponent<WTNpcQuestPresentation>();
+            guild.contextTitle = Label(panel.transform, "Context", "", 15);
+            Place(guild.contextTitle.gameObject, new Vector2(0f, 205f), new Vector2(400f, 24f));
+            guild.closeButton = MakeButton(panel.transform, "Close", "X", new Vector2(360f, 205f), new Vector2(24f, 24f));
+
+            guild.boardStatusBar = Element(panel.transform, "Status Bar", new Vector2(0f, 178f), new Vector2(740f, 24f), typeof(HorizontalLayoutGroup));
+            guild.rank = Label(guild.boardStatusBar.transform, "Rank", "", 12);
+            guild.reputation = Label(guild.boardStatusBar.transform, "Reputation", "", 12);
+            guild.tokens = Label(guild.boardStatusBar.transform, "Tokens", "", 12);
+            guild.refreshGroup = Element(guild.boardStatusBar.transform, "Refresh", Vector2.zero, new Vector2(160f, 24f));
+            guild.refreshTimer = Label(guild.refreshGroup.transform, "Timer", "", 12);
+
+            guild.boardMain = Element(panel.transform, "Board", new Vector2(0f, -20f), new Vector2(740f, 360f));
+            guild.contractList = Element(guild.boardMain.transform, "Contract List", new Vector2(-190f, 0f), new Vector2(340f, 360f), typeof(VerticalLayoutGroup));
+            guild.listContent = guild.contractList.transform;
+            guild.entryTemplate = EngineLoop.BuildPrefab(() =>
+            {
+                GameObject go = Element(null, "Entry", Vector2.zero, new Vector2(340f, 28f), typeof(Image), typeof(Button), typeof(WTNpcQuestEntry));
+                go.GetComponent<Image>().color = SlotColor;
+                WTNpcQuestEntry entry = go.GetComponent<WTNpcQuestEntry>();
+                entry.button = go.GetComponent<Button>();
+                entry.title = Label(go.transform, "Title", "", 12);
+                Place(entry.title.gameObject, new Vector2(-50f, 0f), new Vector2(230f, 26f));
+                entry.state = Label(go.transform, "State", "", 11);
+                Place(entry.state.gameObject, new Vector2(115f, 0f), new Vector2(100f, 26f));
+                return entry;
+            });
+            GameObject details = Element(guild.boardMain.transform, "Contract Details", new Vector2(180f, 0f), new Vector2(380f, 360f));
+            guild.contractDetails = (RectTransform)details.transform;
+            guild.contractTitle = Label(details.transform, "Title", "", 14);
+            Place(guild.contractTitle.gameObject, new Vector2(0f, 160f), new Vector2(360f, 24f));
+            guild.description = Label(details.transform, "Description", "", 11);
+            Place(guild.description.gameObject, new Vector2(0f, 30f), new Vector2(360f, 230f));
+            guild.status = Label(details.transform, "State", "", 12);
+            Place(guild.status.gameObject, new Vector2(0f, -110f), new Vector2(360f, 22f));
+            guild.actionButton = MakeButton(details.transform, "Contract Action", "", new Vector2(0f, -150f), new Vector2(180f, 28f));
+            guild.actionLabel = guild.actionButton.GetComponentInChildren<Text>(true);
+
+            guild.receptionPanel = Element(panel.transform, "Reception", new Vector2(0f, 20f), new Vector2(560f, 200f));
+            guild.receptionBody = Label(guild.receptionPanel.transform, "Body", "", 13);
+            Place(guild.receptionBody.gameObject, new Vector2(0f, 60f), new Vector2(540f, 60f));
+            guild.receptionHome = Element(guild.receptionPanel.transform, "Home", new Vector2(0f, -20f), new Vector2(540f, 40f));
+            guild.reportButton = MakeButton(guild.receptionHome.transform, "Report", "Report a Contract", new Vector2(-100f, 0f), new Vector2(180f, 28f));
+            guild.statusButton = MakeButton(guild.receptionHome.transform, "Guild Status", "Guild Status", new Vector2(100f, 0f), new Vector2(180f, 28f));
+            guild.receptionStatusPanel = Element(guild.receptionPanel.transform, "Standing", Vector2.zero, new Vector2(540f, 160f), typeof(VerticalLayoutGroup));
+            guild.statusRank = Label(guild.receptionStatusPanel.transform, "Rank", "", 12);
+            guild.statusReputation = Label(guild.receptionStatusPanel.transform, "Reputation", "", 12);
+            guild.statusTokens = Label(guild.receptionStatusPanel.transform, "Tokens", "", 12);
+            guild.statusActive = Label(guild.receptionStatusPanel.transform, "Active", "", 12);
+            guild.statusReady = Label(guild.receptionStatusPanel.transform, "Ready", "", 12);
+            GameObject navigation = Element(panel.transform, "Navigation", new Vector2(0f, -200f), new Vector2(560f, 40f));
+            guild.backButton = MakeButton(navigation.transform, "Back", "Back", new Vector2(-100f, 0f), new Vector2(160f, 28f));
+            guild.goodbyeButton = MakeButton(navigation.transform, "Goodbye", "Goodbye", new Vector2(100f, 0f), new Vector2(160f, 28f));
         }
 
         static GameObject NpcRevive(Transform canvas, GameObject dragee)
