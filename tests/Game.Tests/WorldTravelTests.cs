@@ -94,5 +94,41 @@ namespace Game.Tests
                 Assert.Equal(1, hero.inventory.Count(scroll));
             });
         }
+
+        [Fact]
+        public void AnAdminStartedPortalInvasionIsMarkedOnTheWorldMapAndEndsAfterThreeChampionWaves()
+        {
+            InCityA((frontend, hero) =>
+            {
+                // The admin's "Start Portal Invasion (Server Only)": the portal opens at the wolf
+                // den with its first wave of four champions.
+                WTPortalInvasion invasion = UnityEngine.Object.FindObjectOfType<WTPortalInvasion>();
+                invasion.StartInvasionNow();
+                frontend.Do("wait 0.5");
+                Assert.True(invasion.PortalOpen);
+                Assert.Equal(1, invasion.CurrentWave);
+
+                // I3: the world map asks for the invasions and marks this one with its countdown.
+                frontend.Do("click WorldMapButton");
+                frontend.Do("wait 1.5");
+                WTInvasionMapEntry marker = Assert.Single(WTInvasionMapClient.Entries);
+                Vector3 den = GameObject.Find("Wolf Den").transform.position;
+                Assert.Equal(den.x, marker.x, 1);
+                Assert.Equal(den.z, marker.z, 1);
+                Assert.Contains("\"14:5", frontend.Show());
+
+                // Each cleared wave brings the next; the third ends the event and its marker.
+                for (int wave = 1; wave <= 3; ++wave)
+                {
+                    Assert.Equal(wave, invasion.CurrentWave);
+                    foreach (Monster monster in UnityEngine.Object.FindObjectsOfType<Monster>())
+                        if (monster.health.current > 0) hero.combat.DealDamageAt(monster, 100000);
+                    frontend.Do("wait " + (invasion.gapBetweenWavesSeconds + 1));
+                }
+                Assert.False(invasion.PortalOpen);
+                frontend.Do("wait 1.5");
+                Assert.Empty(WTInvasionMapClient.Entries);
+            });
+        }
     }
 }
