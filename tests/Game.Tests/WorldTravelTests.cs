@@ -67,7 +67,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AReturnScrollChannelsOnTheCastBarThenTakesTheHeroToCityAUnlessHeMoves()
+        public void AReturnScrollChannelsOnTheCastBarThenTakesTheHeroToCityAUnlessHeMovesOrIsHit()
         {
             InCityA((frontend, hero) =>
             {
@@ -91,6 +91,15 @@ namespace Game.Tests
                 frontend.Do("click InventorySlot(Clone)/" + InWorld.SlotOf(hero, "Return Scroll"));
                 frontend.Do("wait " + (WTReturnScrollRules.ChannelDurationForRace(hero.race) + 0.5f));
                 Assert.Equal(SceneBuilder.CityAStart, hero.transform.position);
+                Assert.Equal(1, hero.inventory.Count(scroll));
+
+                // A hit during the channel breaks it too.
+                frontend.Do("click InventorySlot(Clone)/" + InWorld.SlotOf(hero, "Return Scroll"));
+                frontend.Do("wait 1");
+                GameObject.Find("Wolf").GetComponent<Monster>().combat.DealDamageAt(hero, 1);
+                frontend.Do("wait 0.5");
+                Assert.Contains("Return Rune interrupted", frontend.Show());
+                Assert.False(hero.WTTryGetReturnRuneProgress(out _, out _));
                 Assert.Equal(1, hero.inventory.Count(scroll));
             });
         }
