@@ -199,12 +199,13 @@ namespace Game.Tests
                 Assert.Equal(0, hero.inventory.slots[slot].item.summonedHealth);
                 Assert.False(((PetItem)hero.inventory.slots[slot].item.data).CanUse(hero, slot));
 
-                // the merchant revives it: select, talk, the Revive offer, the item, the button
+                // the stable keeper revives it: select, talk, the Revive offer, the item (dropped
+                // on the window's slot), the button
                 hero.gold = 100;
-                Npc merchant = GameObject.Find("Merchant").GetComponent<Npc>();
-                hero.movement.Warp(merchant.transform.position - new Vector3(0, 0, 2));
-                frontend.Do("click Merchant");
-                frontend.Do("click Merchant");
+                Npc keeper = GameObject.Find("Stable Keeper").GetComponent<Npc>();
+                hero.movement.Warp(keeper.transform.position - new Vector3(0, 0, 2));
+                frontend.Do("click Stable Keeper");
+                frontend.Do("click Stable Keeper");
                 Adventure.ClickButtonLabelled(frontend, "Revive");
                 UINpcRevive.singleton.itemIndex = slot;
                 frontend.Wait(0.1f);

@@ -108,7 +108,7 @@ namespace Game.Tests
             }
         }
 
-        // The wolf den keeps three wolves alive in its area; a killed one comes back after its
+        // The wolf hollow keeps three wolves alive in its area; a killed one comes back after its
         // corpse time and respawn delay.
         [Fact]
         public void TheHuntingSpotKeepsItsPopulation()
@@ -116,7 +116,7 @@ namespace Game.Tests
             using (Frontend frontend = Adventure.Enter())
             {
                 Player hero = Player.localPlayer;
-                Vector3 den = GameObject.Find("Wolf Den").transform.position;
+                Vector3 den = GameObject.Find("Wolf Hollow").transform.position;
                 List<Monster> wolves = Adventure.MonstersNear(den, 15);
                 Assert.Equal(3, wolves.Count);
                 foreach (Monster wolf in wolves)
