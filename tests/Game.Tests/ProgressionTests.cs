@@ -113,6 +113,9 @@ namespace Game.Tests
                 ChooseInSkillBook(frontend, "Berserker");
                 frontend.Do("wait 0.1");
                 Assert.Equal(SpecializationId.Berserker, hero.specialization);
+                // the starter axe from the bag replaces sword and shield
+                Assert.Equal("Warrior D1 Two-Handed Axe", hero.equipment.slots[hero.equipment.GetEquippedWeaponIndex()].item.name);
+                Assert.False(hero.equipment.HasEquippedShieldItem());
                 Assert.True(hero.skills.HasLearned("Skullbreaker"));
                 Assert.Equal(-1, hero.skills.GetSkillIndexByName("Shield Bash"));
                 Assert.Equal(0, hero.strength.value);
