@@ -220,9 +220,9 @@ namespace ElriTec
             y -= 36;
             // Logout and quit are not localized, because RefreshLogoutLabels rewrites their text
             // every frame with the countdown prefix.
-            logoutLabel = MenuButton(menuRoot.transform, "ui.logout", y, Logout, false).GetComponentInChildren<Text>();
+            logoutLabel = MenuButton(menuRoot.transform, "ui.logout", y, Logout, false).GetComponentInChildren<Text>(true);
             y -= 36;
-            quitLabel = MenuButton(menuRoot.transform, "ui.quit", y, Quit, false).GetComponentInChildren<Text>();
+            quitLabel = MenuButton(menuRoot.transform, "ui.quit", y, Quit, false).GetComponentInChildren<Text>(true);
         }
 
         public void OpenOptions()
