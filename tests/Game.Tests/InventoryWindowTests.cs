@@ -59,6 +59,21 @@ namespace Game.Tests
             return frontend;
         }
 
+        // Logout from the game menu, then the login and Enter World with the same character.
+        public static void Relog(Frontend frontend, string account)
+        {
+            // The server counts its first seconds as combat time.
+            frontend.RunUntil(() => Player.localPlayer.remainingLogoutTime == 0);
+            frontend.Do("click GameMenuButton");
+            frontend.Do("click ui.logout");
+            frontend.RunUntil(() => Player.localPlayer == null);
+            frontend.LogIn(account, "secret123");
+            frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
+            frontend.Do("click Enter World");
+            frontend.RunUntil(() => Player.localPlayer != null);
+            frontend.Do("wait 1");
+        }
+
         public static int SlotOf(Player player, string itemName)
         {
             for (int i = 0; i < player.inventory.slots.Count; ++i)

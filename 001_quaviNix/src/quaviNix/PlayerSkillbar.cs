@@ -138,6 +138,45 @@ namespace quaviNix
                 UIInventory.TryUseInventoryItem(player, inventoryIndex);
         }
 
+        // drag and drop (UIDragAndDropable sends these) ////////////////////////
+        // A learned skill from the skills window onto an action slot: {skill index, slot index}.
+        [Client]
+        void OnDragAndDrop_SkillsSlot_SkillbarSlot(int[] slotIndices)
+        {
+            Skill skill = player.skills.skills[slotIndices[0]];
+            if (skill.level <= 0 || !CanPlaceSkillOnActionBar(skill)) return;
+            slots[slotIndices[1]].reference = skill.name;
+            PersistSlots();
+        }
+
+        // An item the player can use, from the bag onto an action slot.
+        [Client]
+        void OnDragAndDrop_InventorySlot_SkillbarSlot(int[] slotIndices)
+        {
+            ItemSlot slot = player.inventory.slots[slotIndices[0]];
+            if (slot.amount <= 0 || !(slot.item.data is UsableItem)) return;
+            slots[slotIndices[1]].reference = slot.item.name;
+            PersistSlots();
+        }
+
+        // One action slot onto another swaps their contents; each slot keeps its own key.
+        [Client]
+        void OnDragAndDrop_SkillbarSlot_SkillbarSlot(int[] slotIndices)
+        {
+            string from = slots[slotIndices[0]].reference;
+            slots[slotIndices[0]].reference = slots[slotIndices[1]].reference;
+            slots[slotIndices[1]].reference = from;
+            PersistSlots();
+        }
+
+        // An action slot dragged off the bars is emptied.
+        [Client]
+        void OnDragAndClear_SkillbarSlot(int slotIndex)
+        {
+            slots[slotIndex].reference = "";
+            PersistSlots();
+        }
+
         // After a specialization change some skills are gone; their slots are emptied.
         [Client]
         public void PruneUnresolvedSkillSlots()

@@ -81,9 +81,12 @@ namespace quaviNix
             if (source == null)
             {
                 // Something that is not a slot (a macro row) dropped on an action slot: the
-                // action bar's own hook places it.
+                // action bar's own hook places it, and the bar is kept as any other placement.
                 if (CompareTag("SkillbarSlot") && PlayerSkillbar.assignCustomSlotFromDrag != null)
+                {
                     PlayerSkillbar.assignCustomSlotFromDrag(to);
+                    player.skillbar.PersistSlots();
+                }
                 return;
             }
             if (source == this || !source.dragable || !int.TryParse(source.name, out int from)) return;
