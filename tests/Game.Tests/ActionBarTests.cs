@@ -46,7 +46,7 @@ namespace Game.Tests
         }
 
         // The shown slot of a kind ("SkillbarSlot", "SkillsSlot", "InventorySlot") by its index.
-        public static GameObject Slot(string tag, int index)
+        internal static GameObject Slot(string tag, int index)
         {
             foreach (UIDragAndDropable slot in Object.FindObjectsOfType<UIDragAndDropable>())
                 if (slot.isActiveAndEnabled && slot.CompareTag(tag) && slot.name == index.ToString())
@@ -56,7 +56,7 @@ namespace Game.Tests
         }
 
         // A mouse drag from one object onto another, or onto nothing.
-        public static void Drag(GameObject from, GameObject to)
+        internal static void Drag(GameObject from, GameObject to)
         {
             var drag = new PointerEventData(EventSystem.current) { pointerDrag = from };
             ExecuteEvents.Execute<IBeginDragHandler>(from, drag, (h, d) => h.OnBeginDrag((PointerEventData)d));

@@ -63,7 +63,7 @@ namespace Game.Tests
         }
 
         // The training dummy of the practice ground: a monster the target dummy keeps alive.
-        static Monster SpawnTrainingDummy(Vector3 position)
+        internal static Monster SpawnTrainingDummy(Vector3 position)
         {
             GameObject go = new GameObject("Target Dummy");
             go.transform.position = position;
