@@ -15,6 +15,7 @@ namespace Game.Tests
         public void TargetFocusCastAndCastSequenceMacros()
         {
             using (Frontend frontend = InWorld.Enter("fern"))
+            try
             {
                 frontend.Do("click ui.continue");
                 Player hero = Player.localPlayer;
@@ -49,6 +50,11 @@ namespace Game.Tests
                 Assert.DoesNotContain("Rally", cast);
                 Run(frontend, "/target Wolf");
                 Assert.Equal(0, Step(sequence, hero));
+            }
+            finally
+            {
+                // The store is the process's own: the macros go, as a player would delete them.
+                while (WTMacroStore.Macros.Count > 0) WTMacroStore.Delete(WTMacroStore.Macros[0].id);
             }
         }
 
