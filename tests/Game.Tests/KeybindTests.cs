@@ -30,7 +30,7 @@ namespace Game.Tests
                     string screen = frontend.Show();
                     Assert.Contains("target.focus.set\n                \"Set Focus\"\n                button F: [F]", screen);
                     Assert.Contains("target.focus.clear\n                \"Clear Focus\"\n                button Unbound: [Unbound]", screen);
-                    Assert.Contains("\\u0022target.focus.set\\u0022,\\u0022key\\u0022:102", PlayerPrefsJson());
+                    Assert.Contains("\"id\":\"target.focus.set\",\"key\":102", PlayerPrefs.GetString("WT_Keybinds_v1", ""));
                     frontend.Do("click Bottom Close");
 
                     frontend.Do("key Tab");
@@ -51,12 +51,6 @@ namespace Game.Tests
                     WTKeybinds.ResetDefaults();
                 }
             }
-        }
-
-        static string PlayerPrefsJson()
-        {
-            PlayerPrefs.Save();
-            return System.IO.File.ReadAllText(System.IO.Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"));
         }
     }
 }
