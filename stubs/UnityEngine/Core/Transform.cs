@@ -15,7 +15,7 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
+        public Vector3 localPosition { get { return m_LocalPosition; } set { Moved(value - m_LocalPosition); m_LocalPosition = value; } }
         public Quaternion localRotation { get { return m_LocalRotation; } set { m_LocalRotation = Quaternion.Normalize(value); } }
         public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
         public Vector3 localEulerAngles { get { return m_LocalRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
@@ -137,6 +137,9 @@ namespace UnityEngine
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
+
+        // A rect transform's anchored position follows its moves.
+        internal virtual void Moved(Vector3 delta) { }
     }
 
     public sealed class RectTransform : Transform
@@ -145,7 +148,16 @@ namespace UnityEngine
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchoredPosition { get; set; }
+        // The anchored position and the local position move together (the anchors' reference
+        // point itself is not laid out here), so a window placed by either is found by the other.
+        Vector2 m_AnchoredPosition;
+        public Vector2 anchoredPosition
+        {
+            get { return m_AnchoredPosition; }
+            set { m_LocalPosition += (Vector3)(value - m_AnchoredPosition); m_AnchoredPosition = value; }
+        }
+
+        internal override void Moved(Vector3 delta) => m_AnchoredPosition += (Vector2)delta;
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
