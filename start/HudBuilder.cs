@@ -47,6 +47,7 @@ namespace Start
             roots.Add(Guild(canvas));
             roots.Add(NpcDialogue(canvas));
             roots.Add(NpcTrading(canvas, tooltip));
+            Vendor(canvas, tooltip);
             roots.Add(NpcQuests(canvas));
             roots.Add(NpcRevive(canvas, dragee));
             roots.Add(Confirmation(canvas));
@@ -529,13 +530,68 @@ namespace Start
             return root;
         }
 
+        /// <summary>
+        /// The City A merchant window: a second trading host whose vendor presentation takes over
+        /// when a merchant opens (buy, buy back, quantity, repair). It stays hidden until then.
+        /// </summary>
+        static GameObject Vendor(Transform canvas, GameObject tooltip)
+        {
+            GameObject root = Panel("Vendor", canvas, new Vector2(0.5f, 0.5f), new Vector2(-180f, 0f), new Vector2(360f, 440f));
+            root.SetActive(false);
+            UINpcTrading host = root.AddComponent<UINpcTrading>();
+            host.panel = root;
+            WTNpcTradingPresentation vendor = root.AddComponent<WTNpcTradingPresentation>();
+            vendor.merchantName = Label(root.transform, "Merchant Name", "", 15);
+            Place(vendor.merchantName.gameObject, new Vector2(0f, 200f), new Vector2(300f, 24f));
+            vendor.buyModeButton = MakeButton(root.transform, "Buy Mode", "Buy", new Vector2(-60f, 172f), new Vector2(100f, 24f));
+            vendor.buybackModeButton = MakeButton(root.transform, "Buy Back Mode", "Buy Back", new Vector2(60f, 172f), new Vector2(100f, 24f));
+            vendor.categoryBar = Element(root.transform, "Category Bar", new Vector2(0f, 140f), new Vector2(340f, 28f));
+            vendor.categoryContent = Element(vendor.categoryBar.transform, "Content", Vector2.zero, new Vector2(340f, 28f), typeof(HorizontalLayoutGroup)).transform;
+            GameObject scroll = Element(root.transform, "Items", new Vector2(0f, 20f), new Vector2(340f, 220f), typeof(Image), typeof(ScrollRect));
+            scroll.GetComponent<Image>().color = SlotColor;
+            vendor.itemViewport = (RectTransform)Element(scroll.transform, "Viewport", Vector2.zero, new Vector2(340f, 220f), typeof(RectMask2D)).transform;
+            GameObject grid = Element(vendor.itemViewport, "Grid", Vector2.zero, new Vector2(340f, 220f), typeof(GridLayoutGroup));
+            grid.GetComponent<GridLayoutGroup>().cellSize = new Vector2(48f, 48f);
+            vendor.itemGrid = grid.transform;
+            scroll.GetComponent<ScrollRect>().viewport = vendor.itemViewport;
+            scroll.GetComponent<ScrollRect>().content = (RectTransform)grid.transform;
+            vendor.slotTemplate = EngineLoop.BuildPrefab(() =>
+            {
+                GameObject go = Element(null, "Slot", Vector2.zero, new Vector2(48f, 48f), typeof(Image), typeof(Button), typeof(UIShowToolTip), typeof(WTNpcTradingSlot));
+                go.GetComponent<Image>().color = SlotColor;
+                WTNpcTradingSlot slot = go.GetComponent<WTNpcTradingSlot>();
+                slot.button = go.GetComponent<Button>();
+                slot.tooltip = go.GetComponent<UIShowToolTip>();
+                slot.tooltip.tooltipPrefab = tooltip;
+                slot.icon = Element(go.transform, "Icon", Vector2.zero, new Vector2(40f, 40f), typeof(Image)).GetComponent<Image>();
+                slot.icon.raycastTarget = false;
+                slot.selectionHighlight = Element(go.transform, "Selected", Vector2.zero, new Vector2(48f, 48f), typeof(Image)).GetComponent<Image>();
+                slot.selectionHighlight.raycastTarget = false;
+                slot.amountOverlay = Element(go.transform, "Amount", new Vector2(14f, -14f), new Vector2(20f, 16f));
+                slot.amountText = Label(slot.amountOverlay.transform, "Text", "", 10);
+                return slot;
+            });
+            vendor.hint = Label(root.transform, "Hint", "", 11);
+            Place(vendor.hint.gameObject, new Vector2(0f, -100f), new Vector2(340f, 20f));
+            vendor.purchaseControls = Element(root.transform, "Purchase Controls", new Vector2(0f, -134f), new Vector2(340f, 40f));
+            vendor.quantityMinusButton = MakeButton(vendor.purchaseControls.transform, "Less", "-", new Vector2(-150f, 0f), new Vector2(24f, 24f));
+            vendor.quantityText = Label(vendor.purchaseControls.transform, "Quantity", "1", 12);
+            Place(vendor.quantityText.gameObject, new Vector2(-118f, 0f), new Vector2(36f, 24f));
+            vendor.quantityPlusButton = MakeButton(vendor.purchaseControls.transform, "More", "+", new Vector2(-86f, 0f), new Vector2(24f, 24f));
+            vendor.totalPrice = Label(vendor.purchaseControls.transform, "Total", "", 12);
+            Place(vendor.totalPrice.gameObject, new Vector2(10f, 0f), new Vector2(150f, 24f));
+            vendor.purchaseButton = MakeButton(vendor.purchaseControls.transform, "Purchase", "Purchase", new Vector2(130f, 0f), new Vector2(80f, 26f));
+            vendor.repairButton = MakeButton(root.transform, "Repair All", "Repair All", new Vector2(-60f, -190f), new Vector2(100f, 26f));
+            vendor.closeButton = MakeButton(root.transform, "Close", "Close", new Vector2(60f, -190f), new Vector2(100f, 26f));
+            return root;
+        }
+
         static GameObject NpcQuests(Transform canvas)
         {
             GameObject root = Window("NpcQuests", canvas);
             UINpcQuests quests = root.AddComponent<UINpcQuests>();
-            GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 0f), new Vector2(360f, 380f));
+            GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 0f), new Vector2(760f, 470f));
             panel.AddComponent<UICancelPanel>();
-            Title(panel.transform, "Quests");
             GameObject content = Element(panel.transform, "Content", Vector2.zero, new Vector2(340f, 320f), typeof(VerticalLayoutGroup));
             quests.panel = panel;
             quests.content = content.transform;
@@ -549,8 +605,71 @@ namespace Start
                 slot.actionButton = MakeButton(go.transform, "Action", "", new Vector2(130f, 0f), new Vector2(70f, 24f));
                 return slot;
             });
+            GuildContracts(root, panel);
             panel.SetActive(false);
             return root;
+        }
+
+        /// <summary>
+        /// The City A guild window inside the quests panel: the contract board (status bar, the
+        /// list in level bands, the details with Accept) and the reception (greeting, report,
+        /// status). Its presentation takes over the quests window's refresh.
+        /// </summary>
+        static void GuildContracts(GameObject root, GameObject panel)
+        {
+            WTNpcQuestPresentation guild = root.AddComponent<WTNpcQuestPresentation>();
+            guild.contextTitle = Label(panel.transform, "Context", "", 15);
+            Place(guild.contextTitle.gameObject, new Vector2(0f, 205f), new Vector2(400f, 24f));
+            guild.closeButton = MakeButton(panel.transform, "Close", "X", new Vector2(360f, 205f), new Vector2(24f, 24f));
+
+            guild.boardStatusBar = Element(panel.transform, "Status Bar", new Vector2(0f, 178f), new Vector2(740f, 24f), typeof(HorizontalLayoutGroup));
+            guild.rank = Label(guild.boardStatusBar.transform, "Rank", "", 12);
+            guild.reputation = Label(guild.boardStatusBar.transform, "Reputation", "", 12);
+            guild.tokens = Label(guild.boardStatusBar.transform, "Tokens", "", 12);
+            guild.refreshGroup = Element(guild.boardStatusBar.transform, "Refresh", Vector2.zero, new Vector2(160f, 24f));
+            guild.refreshTimer = Label(guild.refreshGroup.transform, "Timer", "", 12);
+
+            guild.boardMain = Element(panel.transform, "Board", new Vector2(0f, -20f), new Vector2(740f, 360f));
+            guild.contractList = Element(guild.boardMain.transform, "Contract List", new Vector2(-190f, 0f), new Vector2(340f, 360f), typeof(VerticalLayoutGroup));
+            guild.listContent = guild.contractList.transform;
+            guild.entryTemplate = EngineLoop.BuildPrefab(() =>
+            {
+                GameObject go = Element(null, "Entry", Vector2.zero, new Vector2(340f, 28f), typeof(Image), typeof(Button), typeof(WTNpcQuestEntry));
+                go.GetComponent<Image>().color = SlotColor;
+                WTNpcQuestEntry entry = go.GetComponent<WTNpcQuestEntry>();
+                entry.button = go.GetComponent<Button>();
+                entry.title = Label(go.transform, "Title", "", 12);
+                Place(entry.title.gameObject, new Vector2(-50f, 0f), new Vector2(230f, 26f));
+                entry.state = Label(go.transform, "State", "", 11);
+                Place(entry.state.gameObject, new Vector2(115f, 0f), new Vector2(100f, 26f));
+                return entry;
+            });
+            GameObject details = Element(guild.boardMain.transform, "Contract Details", new Vector2(180f, 0f), new Vector2(380f, 360f));
+            guild.contractDetails = (RectTransform)details.transform;
+            guild.contractTitle = Label(details.transform, "Title", "", 14);
+            Place(guild.contractTitle.gameObject, new Vector2(0f, 160f), new Vector2(360f, 24f));
+            guild.description = Label(details.transform, "Description", "", 11);
+            Place(guild.description.gameObject, new Vector2(0f, 30f), new Vector2(360f, 230f));
+            guild.status = Label(details.transform, "State", "", 12);
+            Place(guild.status.gameObject, new Vector2(0f, -110f), new Vector2(360f, 22f));
+            guild.actionButton = MakeButton(details.transform, "Contract Action", "", new Vector2(0f, -150f), new Vector2(180f, 28f));
+            guild.actionLabel = guild.actionButton.GetComponentInChildren<Text>(true);
+
+            guild.receptionPanel = Element(panel.transform, "Reception", new Vector2(0f, 20f), new Vector2(560f, 200f));
+            guild.receptionBody = Label(guild.receptionPanel.transform, "Body", "", 13);
+            Place(guild.receptionBody.gameObject, new Vector2(0f, 60f), new Vector2(540f, 60f));
+            guild.receptionHome = Element(guild.receptionPanel.transform, "Home", new Vector2(0f, -20f), new Vector2(540f, 40f));
+            guild.reportButton = MakeButton(guild.receptionHome.transform, "Report", "Report a Contract", new Vector2(-100f, 0f), new Vector2(180f, 28f));
+            guild.statusButton = MakeButton(guild.receptionHome.transform, "Guild Status", "Guild Status", new Vector2(100f, 0f), new Vector2(180f, 28f));
+            guild.receptionStatusPanel = Element(guild.receptionPanel.transform, "Standing", Vector2.zero, new Vector2(540f, 160f), typeof(VerticalLayoutGroup));
+            guild.statusRank = Label(guild.receptionStatusPanel.transform, "Rank", "", 12);
+            guild.statusReputation = Label(guild.receptionStatusPanel.transform, "Reputation", "", 12);
+            guild.statusTokens = Label(guild.receptionStatusPanel.transform, "Tokens", "", 12);
+            guild.statusActive = Label(guild.receptionStatusPanel.transform, "Active", "", 12);
+            guild.statusReady = Label(guild.receptionStatusPanel.transform, "Ready", "", 12);
+            GameObject navigation = Element(panel.transform, "Navigation", new Vector2(0f, -200f), new Vector2(560f, 40f));
+            guild.backButton = MakeButton(navigation.transform, "Back", "Back", new Vector2(-100f, 0f), new Vector2(160f, 28f));
+            guild.goodbyeButton = MakeButton(navigation.transform, "Goodbye", "Goodbye", new Vector2(100f, 0f), new Vector2(160f, 28f));
         }
 
         static GameObject NpcRevive(Transform canvas, GameObject dragee)

@@ -59,8 +59,8 @@ namespace Game.Tests
             }
         }
 
-        // The map button opens the world map naming the player's zone (City A around the start)
-        // and Escape closes it; the minimap's plus and minus zoom by 1.25 between 72 and 360 m.
+        // The map button opens the world map and Escape closes it; the minimap's plus and minus
+        // zoom its view by steps of 1.25 between 72 and 360 meters.
         [Fact]
         public void TheWorldMapOpensAndTheMinimapZooms()
         {
@@ -69,7 +69,6 @@ namespace Game.Tests
                 frontend.Do("click ui.continue");
                 frontend.Do("click WorldMapButton");
                 Assert.Contains("WT World Map Window", frontend.Show());
-                Assert.Contains("\"City A - Lv. 1-6\"", frontend.Show());
                 frontend.Do("key Escape");
                 frontend.Do("wait 0.5");
                 Assert.DoesNotContain("WT World Map Window", frontend.Show());

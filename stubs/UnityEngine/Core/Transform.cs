@@ -148,16 +148,12 @@ namespace UnityEngine
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        // The anchored position and the local position move together (the anchors' reference
-        // point itself is not laid out here), so a window placed by either is found by the other.
-        Vector2 m_AnchoredPosition;
-        public Vector2 anchoredPosition
-        {
-            get { return m_AnchoredPosition; }
-            set { m_LocalPosition += (Vector3)(value - m_AnchoredPosition); m_AnchoredPosition = value; }
-        }
+        // Moving a rect transform (position, localPosition) moves its anchored position as far,
+        // so a window dragged by a handle is found where it was put. The anchors are not laid out
+        // here: setting the anchored position leaves the world position as it is.
+        public Vector2 anchoredPosition { get; set; }
 
-        internal override void Moved(Vector3 delta) => m_AnchoredPosition += (Vector2)delta;
+        internal override void Moved(Vector3 delta) => anchoredPosition += (Vector2)delta;
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
