@@ -59,8 +59,9 @@ namespace Game.Tests
             return frontend;
         }
 
-        // Logout from the game menu, then the login and Enter World with the same character.
-        public static void Relog(Frontend frontend, string account)
+        // Logout from the game menu, then the login and Enter World with the same character (or
+        // the one of the given name, picked in the list).
+        public static void Relog(Frontend frontend, string account, string character = null)
         {
             // The server counts its first seconds as combat time.
             frontend.RunUntil(() => Player.localPlayer.remainingLogoutTime == 0);
@@ -69,6 +70,9 @@ namespace Game.Tests
             frontend.RunUntil(() => Player.localPlayer == null);
             frontend.LogIn(account, "secret123");
             frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
+            if (character != null)
+                System.Array.Find(Object.FindObjectsOfType<UnityEngine.UI.Text>(), t => t.name == "Name" && t.text == character)
+                    .GetComponentInParent<UnityEngine.UI.Button>().onClick.Invoke();
             frontend.Do("click Enter World");
             frontend.RunUntil(() => Player.localPlayer != null);
             frontend.Do("wait 1");

@@ -491,9 +491,10 @@ namespace ElriTec
                         WTEconomyAnomalyKind.Invariant, row.ownerAfter, "", row.itemInstanceId, owner, row.ownerBefore,
                         "itemAudit=" + row.id + " reason=" + row.reason, 0, 0, row.correlationId);
                 }
-                // A removal clears the owner and opens a destroyed state that only an acquisition,
-                // backfill or rollback row closes again.
-                if (IsRemoval(row.reason)) { destroyedOpen = true; owner = ""; continue; }
+                // A removal that leaves nothing of the stack clears the owner and opens a destroyed
+                // state that only an acquisition, backfill or rollback row closes again; a partial
+                // use or sale leaves the rest of the stack where it was.
+                if (IsRemoval(row.reason) && row.quantityAfter <= 0) { destroyedOpen = true; owner = ""; continue; }
                 if (IsAcquisition(row.reason) || row.reason == WTItemAuditReason.LegacyBackfill ||
                     IsRollbackItemReason(row.reason))
                 {
