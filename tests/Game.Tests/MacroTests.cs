@@ -37,6 +37,7 @@ namespace Game.Tests
                 ExecuteEvents.Execute<IBeginDragHandler>(row, drag, (h, d) => h.OnBeginDrag((PointerEventData)d));
                 ExecuteEvents.Execute<IDropHandler>(slot, drag, (h, d) => h.OnDrop((PointerEventData)d));
                 Assert.Equal("macro:" + WTMacroStore.Macros[0].id, hero.skillbar.slots[0].reference);
+                Assert.Contains("macro:" + WTMacroStore.Macros[0].id, PlayerPrefs.GetString(hero.name + "_WT_Skillbar_v1"));
 
                 frontend.Do("key Alpha1");
                 frontend.Do("wait 0.5");
