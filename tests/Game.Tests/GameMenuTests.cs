@@ -9,8 +9,8 @@ namespace Game.Tests
     public class GameMenuTests
     {
         // The first Escape in the world closes the visual effects note (a cancel panel, as every
-        // window); the next opens the game menu. Resume closes it; Logout waits out the combat
-        // countdown, then leaves the world for the login screen.
+        // window); the next opens the game menu. Resume closes it; Logout and Quit wait out the
+        // combat countdown, then Logout leaves the world for the login screen.
         [Fact]
         public void EscapeOpensTheGameMenuAndLogoutWaitsForTheCombatCountdown()
         {
@@ -32,7 +32,9 @@ namespace Game.Tests
                 frontend.Do("wait 0.1");
                 Assert.Contains("[(5) Logout]", frontend.Show());
                 frontend.Do("click ui.logout");
+                frontend.Do("click ui.quit");
                 Assert.NotNull(Player.localPlayer);
+                Assert.False(EngineLoop.QuitRequested);
 
                 frontend.Do("wait 5");
                 Assert.Contains("[Logout]", frontend.Show());
