@@ -7,7 +7,7 @@ namespace Mirror
 {
     public class GUIConsole : MonoBehaviour
     {
-        public int kept = 12;
+        const int Kept = 12;
 
         readonly Queue<string> lines = new Queue<string>();
 
@@ -24,7 +24,7 @@ namespace Mirror
         void OnLog(string message, string stackTrace, LogType type)
         {
             lines.Enqueue(type == LogType.Log ? message : type + ": " + message);
-            while (lines.Count > kept) lines.Dequeue();
+            while (lines.Count > Kept) lines.Dequeue();
         }
 
         void OnGUI()

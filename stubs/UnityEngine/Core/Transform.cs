@@ -154,6 +154,7 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get; set; }
 
         internal override void Moved(Vector3 delta) => anchoredPosition += (Vector2)delta;
+
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
