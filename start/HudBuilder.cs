@@ -680,7 +680,7 @@ namespace Start
             panel.AddComponent<UICancelPanel>();
             Title(panel.transform, "Revive");
             revive.panel = panel;
-            GameObject slot = Element(panel.transform, "ItemSlot", new Vector2(0f, 20f), new Vector2(44f, 44f), typeof(Image), typeof(UIDragAndDropable));
+            GameObject slot = Element(panel.transform, "ItemSlot", new Vector2(0f, 20f), new Vector2(44f, 44f), typeof(Image), typeof(UIShowToolTip), typeof(UIDragAndDropable));
             slot.tag = "NpcReviveSlot";
             slot.GetComponent<Image>().color = SlotColor;
             revive.itemSlot = slot.GetComponent<UIDragAndDropable>();
