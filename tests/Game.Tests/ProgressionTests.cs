@@ -289,10 +289,11 @@ namespace Game.Tests
             frontend.SeedAccount("bob", "secret123");
             frontend.LogIn("bob", "secret123");
             frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
-            Create(frontend, "Hero", classRow, raceRow, spec);
+            // a name of its own: the skill book keeps its new-skill marks by character name
+            Create(frontend, "Wren", classRow, raceRow, spec);
             // a second character of the account, brought into the world by SpawnRival
             if (rival) Create(frontend, "Rival", 0, 0, "A");
-            frontend.Manager.selection = Database.singleton.CharactersForAccount("bob").IndexOf("Hero");
+            frontend.Manager.selection = Database.singleton.CharactersForAccount("bob").IndexOf("Wren");
             frontend.Do("click Enter World");
             frontend.RunUntil(() => Player.localPlayer != null);
             // the note shown on a first entry, in the middle of the screen

@@ -147,7 +147,10 @@ namespace UnityEngine
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        // Moving a rect transform (position, localPosition) moves its anchored position as far,
+        // so a window dragged by a handle is found where it was put (see LocalPosition).
         public Vector2 anchoredPosition { get; set; }
+
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
