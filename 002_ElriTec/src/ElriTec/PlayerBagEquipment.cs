@@ -2,7 +2,6 @@ using System;
 using Mirror;
 using quaviNix;
 using UnityEngine;
-using quaviNix;
 
 namespace ElriTec
 {
