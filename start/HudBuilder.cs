@@ -79,8 +79,7 @@ namespace Start
             GameObject panel = Panel("Panel", root.transform, new Vector2(0f, 1f), new Vector2(30f, -80f), new Vector2(56f, 70f));
             portrait.panel = panel;
             portrait.image = Element(panel.transform, "Image", new Vector2(0f, 6f), new Vector2(48f, 48f), typeof(Image)).GetComponent<Image>();
-            portrait.levelText = Label(panel.transform, "Level", "", 12);
-            Place(portrait.levelText.gameObject, new Vector2(0f, -26f), new Vector2(48f, 16f));
+            portrait.levelText = Label(panel.transform, "Level", "", 12, new Vector2(0f, -26f), new Vector2(48f, 16f));
             return root;
         }
 
@@ -90,10 +89,8 @@ namespace Start
             UITarget target = root.AddComponent<UITarget>();
             GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 1f), new Vector2(0f, -40f), new Vector2(240f, 60f));
             target.panel = panel;
-            target.nameText = Label(panel.transform, "Name", "", 14);
-            Place(target.nameText.gameObject, new Vector2(-20f, 16f), new Vector2(180f, 20f));
-            target.levelText = Label(panel.transform, "Level", "", 12);
-            Place(target.levelText.gameObject, new Vector2(100f, 16f), new Vector2(30f, 20f));
+            target.nameText = Label(panel.transform, "Name", "", 14, new Vector2(-20f, 16f), new Vector2(180f, 20f));
+            target.levelText = Label(panel.transform, "Level", "", 12, new Vector2(100f, 16f), new Vector2(30f, 20f));
             target.healthSlider = Bar(panel.transform, "Health", new Vector2(0f, -8f), new Color(0.7f, 0.12f, 0.1f, 1f));
             GameObject buffs = Element(panel.transform, "Statuses", new Vector2(0f, -44f), new Vector2(240f, 28f), typeof(HorizontalLayoutGroup));
             target.buffsContent = buffs.transform;
@@ -108,10 +105,8 @@ namespace Start
             UIPetStatus pet = root.AddComponent<UIPetStatus>();
             GameObject panel = Panel("Panel", root.transform, new Vector2(0f, 1f), new Vector2(110f, -150f), new Vector2(220f, 90f));
             pet.panel = panel;
-            pet.nameText = Label(panel.transform, "Name", "", 13);
-            Place(pet.nameText.gameObject, new Vector2(-30f, 32f), new Vector2(150f, 20f));
-            pet.levelText = Label(panel.transform, "Level", "", 12);
-            Place(pet.levelText.gameObject, new Vector2(80f, 32f), new Vector2(40f, 20f));
+            pet.nameText = Label(panel.transform, "Name", "", 13, new Vector2(-30f, 32f), new Vector2(150f, 20f));
+            pet.levelText = Label(panel.transform, "Level", "", 12, new Vector2(80f, 32f), new Vector2(40f, 20f));
             pet.healthSlider = Bar(panel.transform, "Health", new Vector2(0f, 12f), new Color(0.7f, 0.12f, 0.1f, 1f));
             pet.experienceSlider = Bar(panel.transform, "Experience", new Vector2(0f, -4f), new Color(0.6f, 0.5f, 0.2f, 1f));
             pet.autoAttackButton = MakeButton(panel.transform, "AutoAttack", "Attack", new Vector2(-70f, -30f), new Vector2(66f, 22f));
@@ -136,10 +131,8 @@ namespace Start
                 go.GetComponent<Image>().color = PanelColor;
                 UIPartyHUDMemberSlot slot = go.GetComponent<UIPartyHUDMemberSlot>();
                 slot.group = go.GetComponent<CanvasGroup>();
-                slot.nameText = Label(go.transform, "Name", "", 12);
-                Place(slot.nameText.gameObject, new Vector2(-20f, 12f), new Vector2(150f, 18f));
-                slot.levelText = Label(go.transform, "Level", "", 12);
-                Place(slot.levelText.gameObject, new Vector2(80f, 12f), new Vector2(30f, 18f));
+                slot.nameText = Label(go.transform, "Name", "", 12, new Vector2(-20f, 12f), new Vector2(150f, 18f));
+                slot.levelText = Label(go.transform, "Level", "", 12, new Vector2(80f, 12f), new Vector2(30f, 18f));
                 slot.healthSlider = Bar(go.transform, "Health", new Vector2(0f, -4f), new Color(0.7f, 0.12f, 0.1f, 1f));
                 slot.manaSlider = Bar(go.transform, "Mana", new Vector2(0f, -16f), new Color(0.15f, 0.3f, 0.8f, 1f));
                 return slot;
@@ -202,8 +195,7 @@ namespace Start
             UICastBar cast = root.AddComponent<UICastBar>();
             GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0f), new Vector2(0f, 110f), new Vector2(240f, 40f));
             cast.panel = panel;
-            cast.skillNameText = Label(panel.transform, "SkillName", "", 12);
-            Place(cast.skillNameText.gameObject, new Vector2(0f, 10f), new Vector2(220f, 16f));
+            cast.skillNameText = Label(panel.transform, "SkillName", "", 12, new Vector2(0f, 10f), new Vector2(220f, 16f));
             cast.slider = Bar(panel.transform, "Progress", new Vector2(0f, -8f), new Color(0.85f, 0.7f, 0.25f, 1f));
             cast.progressText = Label(cast.slider.transform, "Text", "", 11);
             panel.SetActive(false);
@@ -216,8 +208,7 @@ namespace Start
             UIMinimap minimap = root.AddComponent<UIMinimap>();
             GameObject panel = Panel("Panel", root.transform, new Vector2(1f, 1f), new Vector2(-100f, -100f), new Vector2(180f, 180f));
             minimap.panel = panel;
-            minimap.sceneText = Label(panel.transform, "SceneText", "", 11);
-            Place(minimap.sceneText.gameObject, new Vector2(0f, -100f), new Vector2(180f, 16f));
+            minimap.sceneText = Label(panel.transform, "SceneText", "", 11, new Vector2(0f, -100f), new Vector2(180f, 16f));
             minimap.plusButton = MakeButton(panel.transform, "Plus", "+", new Vector2(78f, 78f), new Vector2(22f, 22f));
             minimap.minusButton = MakeButton(panel.transform, "Minus", "-", new Vector2(78f, 52f), new Vector2(22f, 22f));
             // The map presentation and the guild marks live on the minimap, as on its prefab.
@@ -265,8 +256,7 @@ namespace Start
             chat.scrollRect = scroll;
             chat.content = content.transform;
 
-            chat.channelText = Label(panel.transform, "Channel", "", 12);
-            Place(chat.channelText.gameObject, new Vector2(-135f, -86f), new Vector2(64f, 24f));
+            chat.channelText = Label(panel.transform, "Channel", "", 12, new Vector2(-135f, -86f), new Vector2(64f, 24f));
             chat.messageInput = Field(panel.transform, "MessageInput", "Press Enter to chat", new Vector2(35f, -86f), new Vector2(266f, 24f));
 
             chat.textPrefab = EngineLoop.BuildPrefab(() =>
@@ -282,8 +272,7 @@ namespace Start
 
             GameObject menu = Panel("NameMenu", panel.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(130f, 80f));
             chat.nameMenu = menu;
-            chat.nameMenuTitle = Label(menu.transform, "Title", "", 12);
-            Place(chat.nameMenuTitle.gameObject, new Vector2(0f, 26f), new Vector2(120f, 18f));
+            chat.nameMenuTitle = Label(menu.transform, "Title", "", 12, new Vector2(0f, 26f), new Vector2(120f, 18f));
             chat.nameMenuWhisperButton = MakeButton(menu.transform, "Whisper", "Whisper", new Vector2(0f, 2f), new Vector2(120f, 22f));
             chat.nameMenuIgnoreButton = MakeButton(menu.transform, "Ignore", "Ignore Player", new Vector2(0f, -24f), new Vector2(120f, 22f));
             menu.SetActive(false);
@@ -305,8 +294,7 @@ namespace Start
             grid.spacing = new Vector2(4f, 4f);
             inventory.panel = panel;
             inventory.content = content.transform;
-            inventory.goldText = Label(panel.transform, "Gold", "", 12);
-            Place(inventory.goldText.gameObject, new Vector2(0f, -170f), new Vector2(280f, 18f));
+            inventory.goldText = Label(panel.transform, "Gold", "", 12, new Vector2(0f, -170f), new Vector2(280f, 18f));
             inventory.slotPrefab = EngineLoop.BuildPrefab(() =>
             {
                 GameObject go = Element(null, "InventorySlot", Vector2.zero, new Vector2(40f, 40f), typeof(Image), typeof(UIInventorySlot));
@@ -395,8 +383,7 @@ namespace Start
             GameObject content = Element(panel.transform, "Content", Vector2.zero, new Vector2(340f, 340f), typeof(VerticalLayoutGroup));
             skills.panel = panel;
             skills.content = content.transform;
-            skills.skillExperienceText = Label(panel.transform, "SkillExperience", "", 12);
-            Place(skills.skillExperienceText.gameObject, new Vector2(0f, -190f), new Vector2(340f, 18f));
+            skills.skillExperienceText = Label(panel.transform, "SkillExperience", "", 12, new Vector2(0f, -190f), new Vector2(340f, 18f));
             skills.slotPrefab = EngineLoop.BuildPrefab(() =>
             {
                 GameObject go = Element(null, "SkillSlot", Vector2.zero, new Vector2(340f, 44f), typeof(Image), typeof(UISkillSlot));
@@ -418,8 +405,7 @@ namespace Start
                 slot.cooldownCircle.type = Image.Type.Filled;
                 slot.cooldownText = Label(slot.cooldownOverlay.transform, "CooldownText", "", 11);
                 slot.cooldownOverlay.SetActive(false);
-                slot.descriptionText = Label(go.transform, "Description", "", 11);
-                Place(slot.descriptionText.gameObject, new Vector2(10f, 0f), new Vector2(230f, 40f));
+                slot.descriptionText = Label(go.transform, "Description", "", 11, new Vector2(10f, 0f), new Vector2(230f, 40f));
                 slot.upgradeButton = MakeButton(go.transform, "Upgrade", "Upgrade", new Vector2(140f, 0f), new Vector2(60f, 24f));
                 return slot;
             });
@@ -435,10 +421,8 @@ namespace Start
             panel.AddComponent<UICancelPanel>();
             Title(panel.transform, "Clan");
             guild.panel = panel;
-            guild.nameText = Label(panel.transform, "Name", "", 14);
-            Place(guild.nameText.gameObject, new Vector2(0f, 150f), new Vector2(300f, 20f));
-            guild.capacityText = Label(panel.transform, "Capacity", "", 12);
-            Place(guild.capacityText.gameObject, new Vector2(0f, 130f), new Vector2(300f, 18f));
+            guild.nameText = Label(panel.transform, "Name", "", 14, new Vector2(0f, 150f), new Vector2(300f, 20f));
+            guild.capacityText = Label(panel.transform, "Capacity", "", 12, new Vector2(0f, 130f), new Vector2(300f, 18f));
             GameObject members = Element(panel.transform, "Members", new Vector2(0f, 10f), new Vector2(320f, 220f), typeof(VerticalLayoutGroup));
             guild.memberContent = members.transform;
             guild.leaveButton = MakeButton(panel.transform, "Leave", "Leave", new Vector2(0f, -170f), new Vector2(100f, 24f));
@@ -447,12 +431,9 @@ namespace Start
                 GameObject go = Element(null, "Member", Vector2.zero, new Vector2(320f, 24f), typeof(UIGuildMemberSlot));
                 UIGuildMemberSlot slot = go.GetComponent<UIGuildMemberSlot>();
                 slot.onlineStatusImage = Element(go.transform, "Online", new Vector2(-150f, 0f), new Vector2(10f, 10f), typeof(Image)).GetComponent<Image>();
-                slot.nameText = Label(go.transform, "Name", "", 12);
-                Place(slot.nameText.gameObject, new Vector2(-80f, 0f), new Vector2(120f, 20f));
-                slot.levelText = Label(go.transform, "Level", "", 12);
-                Place(slot.levelText.gameObject, new Vector2(0f, 0f), new Vector2(30f, 20f));
-                slot.rankText = Label(go.transform, "Rank", "", 12);
-                Place(slot.rankText.gameObject, new Vector2(50f, 0f), new Vector2(60f, 20f));
+                slot.nameText = Label(go.transform, "Name", "", 12, new Vector2(-80f, 0f), new Vector2(120f, 20f));
+                slot.levelText = Label(go.transform, "Level", "", 12, new Vector2(0f, 0f), new Vector2(30f, 20f));
+                slot.rankText = Label(go.transform, "Rank", "", 12, new Vector2(50f, 0f), new Vector2(60f, 20f));
                 slot.kickButton = MakeButton(go.transform, "Kick", "Kick", new Vector2(130f, 0f), new Vector2(50f, 20f));
                 return slot;
             });
@@ -461,14 +442,12 @@ namespace Start
             guild.createPanel = create;
             guild.createNameInput = Field(create.transform, "ClanName", "Clan name", new Vector2(-50f, 12f), new Vector2(200f, 24f));
             guild.createButton = MakeButton(create.transform, "CreateClan", "Found", new Vector2(110f, 12f), new Vector2(80f, 24f));
-            guild.createPriceText = Label(create.transform, "Price", "", 11);
-            Place(guild.createPriceText.gameObject, new Vector2(0f, -14f), new Vector2(300f, 18f));
+            guild.createPriceText = Label(create.transform, "Price", "", 11, new Vector2(0f, -14f), new Vector2(300f, 18f));
 
             GameObject invite = Element(panel.transform, "Invitation", new Vector2(0f, 80f), new Vector2(320f, 56f), typeof(Image));
             invite.GetComponent<Image>().color = SlotColor;
             guild.invitePanel = invite;
-            guild.inviteText = Label(invite.transform, "Text", "", 12);
-            Place(guild.inviteText.gameObject, new Vector2(0f, 12f), new Vector2(300f, 18f));
+            guild.inviteText = Label(invite.transform, "Text", "", 12, new Vector2(0f, 12f), new Vector2(300f, 18f));
             guild.acceptButton = MakeButton(invite.transform, "Accept", "Accept", new Vector2(-50f, -14f), new Vector2(80f, 22f));
             guild.declineButton = MakeButton(invite.transform, "Decline", "Decline", new Vector2(50f, -14f), new Vector2(80f, 22f));
             invite.SetActive(false);
@@ -482,8 +461,7 @@ namespace Start
             UINpcDialogue dialogue = root.AddComponent<UINpcDialogue>();
             GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 60f), new Vector2(320f, 240f));
             dialogue.panel = panel;
-            dialogue.welcomeText = Label(panel.transform, "Welcome", "", 13);
-            Place(dialogue.welcomeText.gameObject, new Vector2(0f, 70f), new Vector2(300f, 80f));
+            dialogue.welcomeText = Label(panel.transform, "Welcome", "", 13, new Vector2(0f, 70f), new Vector2(300f, 80f));
             GameObject offers = Element(panel.transform, "Offers", new Vector2(0f, -50f), new Vector2(300f, 120f), typeof(VerticalLayoutGroup));
             dialogue.offerPanel = offers.transform;
             dialogue.offerButtonPrefab = EngineLoop.BuildPrefab(() => MakeButton(null, "Offer", "", Vector2.zero, new Vector2(280f, 26f)).gameObject);
@@ -510,21 +488,16 @@ namespace Start
                 slot.tooltip = go.GetComponent<UIShowToolTip>();
                 slot.tooltip.tooltipPrefab = tooltip;
                 slot.image = Element(go.transform, "Icon", new Vector2(-134f, 0f), new Vector2(26f, 26f), typeof(Image)).GetComponent<Image>();
-                slot.nameText = Label(go.transform, "Name", "", 12);
-                Place(slot.nameText.gameObject, new Vector2(-30f, 0f), new Vector2(170f, 26f));
-                slot.priceText = Label(go.transform, "Price", "", 11);
-                Place(slot.priceText.gameObject, new Vector2(100f, 0f), new Vector2(90f, 26f));
+                slot.nameText = Label(go.transform, "Name", "", 12, new Vector2(-30f, 0f), new Vector2(170f, 26f));
+                slot.priceText = Label(go.transform, "Price", "", 11, new Vector2(100f, 0f), new Vector2(90f, 26f));
                 return slot;
             });
-            trading.selectedText = Label(panel.transform, "Selected", "", 12);
-            Place(trading.selectedText.gameObject, new Vector2(-60f, -100f), new Vector2(170f, 20f));
+            trading.selectedText = Label(panel.transform, "Selected", "", 12, new Vector2(-60f, -100f), new Vector2(170f, 20f));
             trading.amountInput = Field(panel.transform, "Amount", "1", new Vector2(60f, -100f), new Vector2(50f, 22f));
             trading.amountInput.contentType = InputField.ContentType.IntegerNumber;
-            trading.totalText = Label(panel.transform, "Total", "", 12);
-            Place(trading.totalText.gameObject, new Vector2(-60f, -126f), new Vector2(170f, 20f));
+            trading.totalText = Label(panel.transform, "Total", "", 12, new Vector2(-60f, -126f), new Vector2(170f, 20f));
             trading.buyButton = MakeButton(panel.transform, "Buy", "Buy", new Vector2(90f, -126f), new Vector2(80f, 22f));
-            trading.goldText = Label(panel.transform, "Gold", "", 12);
-            Place(trading.goldText.gameObject, new Vector2(-60f, -160f), new Vector2(170f, 20f));
+            trading.goldText = Label(panel.transform, "Gold", "", 12, new Vector2(-60f, -160f), new Vector2(170f, 20f));
             trading.repairButton = MakeButton(panel.transform, "Repair", "Repair", new Vector2(40f, -160f), new Vector2(70f, 22f));
             trading.closeButton = MakeButton(panel.transform, "Close", "Close", new Vector2(120f, -160f), new Vector2(60f, 22f));
             panel.SetActive(false);
@@ -542,8 +515,7 @@ namespace Start
             UINpcTrading host = root.AddComponent<UINpcTrading>();
             host.panel = root;
             WTNpcTradingPresentation vendor = root.AddComponent<WTNpcTradingPresentation>();
-            vendor.merchantName = Label(root.transform, "Merchant Name", "", 15);
-            Place(vendor.merchantName.gameObject, new Vector2(0f, 200f), new Vector2(300f, 24f));
+            vendor.merchantName = Label(root.transform, "Merchant Name", "", 15, new Vector2(0f, 200f), new Vector2(300f, 24f));
             vendor.buyModeButton = MakeButton(root.transform, "Buy Mode", "Buy", new Vector2(-60f, 172f), new Vector2(100f, 24f));
             vendor.buybackModeButton = MakeButton(root.transform, "Buy Back Mode", "Buy Back", new Vector2(60f, 172f), new Vector2(100f, 24f));
             vendor.categoryBar = Element(root.transform, "Category Bar", new Vector2(0f, 140f), new Vector2(340f, 28f));
@@ -572,15 +544,12 @@ namespace Start
                 slot.amountText = Label(slot.amountOverlay.transform, "Text", "", 10);
                 return slot;
             });
-            vendor.hint = Label(root.transform, "Hint", "", 11);
-            Place(vendor.hint.gameObject, new Vector2(0f, -100f), new Vector2(340f, 20f));
+            vendor.hint = Label(root.transform, "Hint", "", 11, new Vector2(0f, -100f), new Vector2(340f, 20f));
             vendor.purchaseControls = Element(root.transform, "Purchase Controls", new Vector2(0f, -134f), new Vector2(340f, 40f));
             vendor.quantityMinusButton = MakeButton(vendor.purchaseControls.transform, "Less", "-", new Vector2(-150f, 0f), new Vector2(24f, 24f));
-            vendor.quantityText = Label(vendor.purchaseControls.transform, "Quantity", "1", 12);
-            Place(vendor.quantityText.gameObject, new Vector2(-118f, 0f), new Vector2(36f, 24f));
+            vendor.quantityText = Label(vendor.purchaseControls.transform, "Quantity", "1", 12, new Vector2(-118f, 0f), new Vector2(36f, 24f));
             vendor.quantityPlusButton = MakeButton(vendor.purchaseControls.transform, "More", "+", new Vector2(-86f, 0f), new Vector2(24f, 24f));
-            vendor.totalPrice = Label(vendor.purchaseControls.transform, "Total", "", 12);
-            Place(vendor.totalPrice.gameObject, new Vector2(10f, 0f), new Vector2(150f, 24f));
+            vendor.totalPrice = Label(vendor.purchaseControls.transform, "Total", "", 12, new Vector2(10f, 0f), new Vector2(150f, 24f));
             vendor.purchaseButton = MakeButton(vendor.purchaseControls.transform, "Purchase", "Purchase", new Vector2(130f, 0f), new Vector2(80f, 26f));
             vendor.repairButton = MakeButton(root.transform, "Repair All", "Repair All", new Vector2(-60f, -190f), new Vector2(100f, 26f));
             vendor.closeButton = MakeButton(root.transform, "Close", "Close", new Vector2(60f, -190f), new Vector2(100f, 26f));
@@ -601,8 +570,7 @@ namespace Start
                 GameObject go = Element(null, "Quest", Vector2.zero, new Vector2(340f, 80f), typeof(Image), typeof(UINpcQuestSlot));
                 go.GetComponent<Image>().color = SlotColor;
                 UINpcQuestSlot slot = go.GetComponent<UINpcQuestSlot>();
-                slot.descriptionText = Label(go.transform, "Description", "", 11);
-                Place(slot.descriptionText.gameObject, new Vector2(-40f, 0f), new Vector2(250f, 76f));
+                slot.descriptionText = Label(go.transform, "Description", "", 11, new Vector2(-40f, 0f), new Vector2(250f, 76f));
                 slot.actionButton = MakeButton(go.transform, "Action", "", new Vector2(130f, 0f), new Vector2(70f, 24f));
                 return slot;
             });
@@ -619,8 +587,7 @@ namespace Start
         static void GuildContracts(GameObject root, GameObject panel)
         {
             WTNpcQuestPresentation guild = root.AddComponent<WTNpcQuestPresentation>();
-            guild.contextTitle = Label(panel.transform, "Context", "", 15);
-            Place(guild.contextTitle.gameObject, new Vector2(0f, 205f), new Vector2(400f, 24f));
+            guild.contextTitle = Label(panel.transform, "Context", "", 15, new Vector2(0f, 205f), new Vector2(400f, 24f));
             guild.closeButton = MakeButton(panel.transform, "Close", "X", new Vector2(360f, 205f), new Vector2(24f, 24f));
 
             guild.boardStatusBar = Element(panel.transform, "Status Bar", new Vector2(0f, 178f), new Vector2(740f, 24f), typeof(HorizontalLayoutGroup));
@@ -639,26 +606,20 @@ namespace Start
                 go.GetComponent<Image>().color = SlotColor;
                 WTNpcQuestEntry entry = go.GetComponent<WTNpcQuestEntry>();
                 entry.button = go.GetComponent<Button>();
-                entry.title = Label(go.transform, "Title", "", 12);
-                Place(entry.title.gameObject, new Vector2(-50f, 0f), new Vector2(230f, 26f));
-                entry.state = Label(go.transform, "State", "", 11);
-                Place(entry.state.gameObject, new Vector2(115f, 0f), new Vector2(100f, 26f));
+                entry.title = Label(go.transform, "Title", "", 12, new Vector2(-50f, 0f), new Vector2(230f, 26f));
+                entry.state = Label(go.transform, "State", "", 11, new Vector2(115f, 0f), new Vector2(100f, 26f));
                 return entry;
             });
             GameObject details = Element(guild.boardMain.transform, "Contract Details", new Vector2(180f, 0f), new Vector2(380f, 360f));
             guild.contractDetails = (RectTransform)details.transform;
-            guild.contractTitle = Label(details.transform, "Title", "", 14);
-            Place(guild.contractTitle.gameObject, new Vector2(0f, 160f), new Vector2(360f, 24f));
-            guild.description = Label(details.transform, "Description", "", 11);
-            Place(guild.description.gameObject, new Vector2(0f, 30f), new Vector2(360f, 230f));
-            guild.status = Label(details.transform, "State", "", 12);
-            Place(guild.status.gameObject, new Vector2(0f, -110f), new Vector2(360f, 22f));
+            guild.contractTitle = Label(details.transform, "Title", "", 14, new Vector2(0f, 160f), new Vector2(360f, 24f));
+            guild.description = Label(details.transform, "Description", "", 11, new Vector2(0f, 30f), new Vector2(360f, 230f));
+            guild.status = Label(details.transform, "State", "", 12, new Vector2(0f, -110f), new Vector2(360f, 22f));
             guild.actionButton = MakeButton(details.transform, "Contract Action", "", new Vector2(0f, -150f), new Vector2(180f, 28f));
             guild.actionLabel = guild.actionButton.GetComponentInChildren<Text>(true);
 
             guild.receptionPanel = Element(panel.transform, "Reception", new Vector2(0f, 20f), new Vector2(560f, 200f));
-            guild.receptionBody = Label(guild.receptionPanel.transform, "Body", "", 13);
-            Place(guild.receptionBody.gameObject, new Vector2(0f, 60f), new Vector2(540f, 60f));
+            guild.receptionBody = Label(guild.receptionPanel.transform, "Body", "", 13, new Vector2(0f, 60f), new Vector2(540f, 60f));
             guild.receptionHome = Element(guild.receptionPanel.transform, "Home", new Vector2(0f, -20f), new Vector2(540f, 40f));
             guild.reportButton = MakeButton(guild.receptionHome.transform, "Report", "Report a Contract", new Vector2(-100f, 0f), new Vector2(180f, 28f));
             guild.statusButton = MakeButton(guild.receptionHome.transform, "Guild Status", "Guild Status", new Vector2(100f, 0f), new Vector2(180f, 28f));
@@ -687,8 +648,7 @@ namespace Start
             slot.GetComponent<Image>().color = SlotColor;
             revive.itemSlot = slot.GetComponent<UIDragAndDropable>();
             revive.itemSlot.drageePrefab = dragee;
-            revive.costsText = Label(panel.transform, "Costs", "", 12);
-            Place(revive.costsText.gameObject, new Vector2(0f, -22f), new Vector2(220f, 18f));
+            revive.costsText = Label(panel.transform, "Costs", "", 12, new Vector2(0f, -22f), new Vector2(220f, 18f));
             revive.reviveButton = MakeButton(panel.transform, "Revive", "Revive", new Vector2(0f, -54f), new Vector2(100f, 24f));
             panel.SetActive(false);
             return root;
@@ -700,10 +660,8 @@ namespace Start
             UIConfirmation confirmation = root.AddComponent<UIConfirmation>();
             GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(320f, 170f));
             confirmation.panel = panel;
-            confirmation.titleText = Label(panel.transform, "Title", "", 14);
-            Place(confirmation.titleText.gameObject, new Vector2(0f, 62f), new Vector2(300f, 22f));
-            confirmation.messageText = Label(panel.transform, "Message", "", 12);
-            Place(confirmation.messageText.gameObject, new Vector2(0f, 10f), new Vector2(300f, 70f));
+            confirmation.titleText = Label(panel.transform, "Title", "", 14, new Vector2(0f, 62f), new Vector2(300f, 22f));
+            confirmation.messageText = Label(panel.transform, "Message", "", 12, new Vector2(0f, 10f), new Vector2(300f, 70f));
             confirmation.confirmButton = MakeButton(panel.transform, "Confirm", "Ok", new Vector2(-60f, -60f), new Vector2(100f, 26f));
             confirmation.cancelButton = MakeButton(panel.transform, "Cancel", "Cancel", new Vector2(60f, -60f), new Vector2(100f, 26f));
             panel.SetActive(false);
@@ -729,7 +687,7 @@ namespace Start
             GameObject root = Window("Respawn", canvas);
             UIRespawn respawn = root.AddComponent<UIRespawn>();
             GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(260f, 110f));
-            Place(Label(panel.transform, "Title", "You Died!", 16).gameObject, new Vector2(0f, 24f), new Vector2(240f, 24f));
+            Label(panel.transform, "Title", "You Died!", 16, new Vector2(0f, 24f), new Vector2(240f, 24f));
             respawn.panel = panel;
             respawn.button = MakeButton(panel.transform, "Respawn", "Respawn", new Vector2(0f, -24f), new Vector2(120f, 28f));
             panel.SetActive(false);
@@ -843,6 +801,14 @@ namespace Start
             rect.anchorMax = Vector2.one;
             rect.offsetMin = Vector2.zero;
             rect.offsetMax = Vector2.zero;
+            return text;
+        }
+
+        // A label placed at position with its own size.
+        static Text Label(Transform parent, string name, string value, int size, Vector2 position, Vector2 extent)
+        {
+            Text text = Label(parent, name, value, size);
+            Place(text.gameObject, position, extent);
             return text;
         }
 

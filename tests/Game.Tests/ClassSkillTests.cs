@@ -65,24 +65,9 @@ namespace Game.Tests
         // The training dummy of the practice ground: a monster the target dummy keeps alive.
         internal static Monster SpawnTrainingDummy(Vector3 position)
         {
-            GameObject go = new GameObject("Target Dummy");
-            go.transform.position = position;
-            go.layer = 9;
-            go.AddComponent<NetworkIdentity>();
-            CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
-            capsule.center = new Vector3(0, 0.5f, 0);
-            capsule.height = 1;
-            capsule.radius = 0.5f;
-            go.AddComponent<Animator>();
-            go.AddComponent<AudioSource>();
-            go.AddComponent<MonsterInventory>();
-            go.AddComponent<RegularNavMeshMovement>();
-            go.AddComponent<MonsterSkills>();
-            Monster dummy = go.AddComponent<Monster>();
-            go.AddComponent<WTTargetDummy>();
-            Start.SceneBuilder.AsInEditor(go);
-            NetworkServer.Spawn(go);
-            return dummy;
+            WTTargetDummy dummy = Start.SceneBuilder.BuildDummy<WTTargetDummy>("Target Dummy", position);
+            NetworkServer.Spawn(dummy.gameObject);
+            return dummy.GetComponent<Monster>();
         }
     }
 }

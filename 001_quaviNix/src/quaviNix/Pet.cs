@@ -104,6 +104,33 @@ namespace quaviNix
             movement.Navigate(destination, skill.castRange * attackToMoveRangeRatio);
         }
 
+        // What IDLE and MOVING do alike when the owner is left far behind or the target is out of
+        // reach; null when neither applies.
+        [Server]
+        string KeepUpWithOwnerAndTarget()
+        {
+            if (EventNeedTeleportToOwner())
+            {
+                target = null;
+                skills.CancelCast();
+                movement.Warp(OwnerSpot);
+                return "IDLE";
+            }
+            if (EventTargetTooFarToFollow())
+            {
+                target = null;
+                skills.CancelCast();
+                movement.Navigate(OwnerSpot, 0);
+                return "MOVING";
+            }
+            if (EventTargetTooFarToAttack())
+            {
+                ApproachTarget();
+                return "MOVING";
+            }
+            return null;
+        }
+
         // finite state machine ////////////////////////////////////////////////
         [Server]
         protected override string UpdateServer()
@@ -138,25 +165,8 @@ namespace quaviNix
                 skills.CancelCast();
                 return "IDLE";
             }
-            if (EventNeedTeleportToOwner())
-            {
-                target = null;
-                skills.CancelCast();
-                movement.Warp(OwnerSpot);
-                return "IDLE";
-            }
-            if (EventTargetTooFarToFollow())
-            {
-                target = null;
-                skills.CancelCast();
-                movement.Navigate(OwnerSpot, 0);
-                return "MOVING";
-            }
-            if (EventTargetTooFarToAttack())
-            {
-                ApproachTarget();
-                return "MOVING";
-            }
+            string keepUp = KeepUpWithOwnerAndTarget();
+            if (keepUp != null) return keepUp;
             if (EventSkillRequest())
             {
                 Skill skill = skills.skills[skills.currentSkill];
@@ -204,25 +214,8 @@ namespace quaviNix
                 movement.Reset();
                 return "IDLE";
             }
-            if (EventNeedTeleportToOwner())
-            {
-                target = null;
-                skills.CancelCast();
-                movement.Warp(OwnerSpot);
-                return "IDLE";
-            }
-            if (EventTargetTooFarToFollow())
-            {
-                target = null;
-                skills.CancelCast();
-                movement.Navigate(OwnerSpot, 0);
-                return "MOVING";
-            }
-            if (EventTargetTooFarToAttack())
-            {
-                ApproachTarget();
-                return "MOVING";
-            }
+            string keepUp = KeepUpWithOwnerAndTarget();
+            if (keepUp != null) return keepUp;
             // In range of the target: stop and let IDLE start the cast.
             if (EventAggro() && EventSkillRequest())
             {

@@ -89,6 +89,19 @@ namespace quaviNix
         // 3rd check: is the target in range? destination is where to walk if it is not
         public abstract bool CheckDistance(Entity caster, int skillLevel, out Vector3 destination);
 
+        // CheckDistance for a skill cast at one entity: within cast range of it, else the point of
+        // it to walk to; without one, nowhere.
+        protected bool CheckDistanceTo(Entity caster, Entity target, int skillLevel, out Vector3 destination)
+        {
+            if (target == null)
+            {
+                destination = caster.transform.position;
+                return false;
+            }
+            destination = Utils.ClosestPoint(target, caster.transform.position);
+            return Utils.ClosestDistance(caster, target) <= castRange.Get(skillLevel);
+        }
+
         // the effect, on the server, once the cast finished
         public abstract void Apply(Entity caster, int skillLevel);
 

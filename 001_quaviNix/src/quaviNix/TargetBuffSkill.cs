@@ -37,14 +37,7 @@ namespace quaviNix
 
         public override bool CheckDistance(Entity caster, int skillLevel, out Vector3 destination)
         {
-            Entity target = ResolveTarget(caster);
-            if (target == null)
-            {
-                destination = caster.transform.position;
-                return false;
-            }
-            destination = Utils.ClosestPoint(target, caster.transform.position);
-            return Utils.ClosestDistance(caster, target) <= castRange.Get(skillLevel);
+            return CheckDistanceTo(caster, ResolveTarget(caster), skillLevel, out destination);
         }
 
         public override void Apply(Entity caster, int skillLevel)

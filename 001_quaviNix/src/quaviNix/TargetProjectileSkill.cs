@@ -17,13 +17,7 @@ namespace quaviNix
 
         public override bool CheckDistance(Entity caster, int skillLevel, out Vector3 destination)
         {
-            if (caster.target != null)
-            {
-                destination = Utils.ClosestPoint(caster.target, caster.transform.position);
-                return Utils.ClosestDistance(caster, caster.target) <= castRange.Get(skillLevel);
-            }
-            destination = caster.transform.position;
-            return false;
+            return CheckDistanceTo(caster, caster.target, skillLevel, out destination);
         }
 
         public override void Apply(Entity caster, int skillLevel)

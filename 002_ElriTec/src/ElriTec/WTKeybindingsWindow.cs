@@ -356,7 +356,7 @@ namespace ElriTec
             return id;
         }
 
-        private static Text MakeText(Transform parent, string value, int size, TextAnchor align)
+        internal static Text MakeText(Transform parent, string value, int size, TextAnchor align)
         {
             var go = new GameObject("Text", typeof(RectTransform), typeof(Text))
             {
@@ -374,7 +374,7 @@ namespace ElriTec
             return text;
         }
 
-        private static Button MakeButton(Transform parent, string label, UnityEngine.Events.UnityAction action, float width)
+        internal static Button MakeButton(Transform parent, string label, UnityEngine.Events.UnityAction action, float width)
         {
             var go = new GameObject(label, typeof(RectTransform), typeof(Image), typeof(Button))
             {
