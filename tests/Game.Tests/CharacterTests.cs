@@ -61,6 +61,71 @@ namespace Game.Tests
             }
         }
 
+        // For every race each looks row names its choice and its arrow steps to another; the looks
+        // a character is created with are its looks in the world, and again after a restart.
+        [Fact]
+        public void ChosenLooksShowInTheWorldAndAfterARestart()
+        {
+            using (Frontend frontend = LoggedIn())
+            {
+                frontend.Do("click Create");
+                for (int race = 0; race < 5; ++race)
+                {
+                    frontend.Do("click Character Tab");
+                    frontend.Do("click Race Row/Right");
+                    Steps(frontend, "Skin Row");
+                    frontend.Do("click Head Tab");
+                    foreach (string row in new[] { "Hair Style Row", "Hair Colour Row", "Facial Hair Row", "Eye Colour Row", "Horn Style Row", "Horn Layout Row" })
+                        if (GameObject.Find(row) != null) Steps(frontend, row);
+                }
+                string[] looks = { null, Value("Hair Style Row"), Value("Hair Colour Row"), Value("Facial Hair Row"), Value("Eye Colour Row") };
+                frontend.Do("click Character Tab");
+                // back at the human
+                Assert.Equal("Human", Value("Race Row"));
+                looks[0] = Value("Skin Row");
+                frontend.Do("type Name Hero");
+                frontend.Do("click Spec Card A");
+                frontend.Do("click Create Character");
+                frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == 1);
+
+                frontend.Do("click Enter World");
+                frontend.RunUntil(() => Player.localPlayer != null);
+                Assert.Equal(looks, Looks(Player.localPlayer));
+                frontend.Restart();
+                Play.LogIn(frontend, "bob", false);
+                Play.EnterWorld(frontend);
+                Assert.Equal(looks, Looks(Player.localPlayer));
+            }
+        }
+
+        static string Value(string row) => GameObject.Find(row).transform.Find("Value").GetComponent<Text>().text;
+
+        static void Steps(Frontend frontend, string row)
+        {
+            string shown = Value(row);
+            Assert.NotEqual("Unavailable", shown);
+            frontend.Do("click " + row + "/Right");
+            Assert.NotEqual(shown, Value(row));
+        }
+
+        // The names of the looks the player's appearance wears, as the creator's rows name them.
+        static string[] Looks(Player player)
+        {
+            PlayerAppearance looks = player.GetComponent<PlayerAppearance>();
+            CanonicalEyePalette eyes = Resources.Load<CanonicalEyePalette>("Characters/CanonicalEyePalette");
+            CanonicalFacialHairPalette beards = Resources.Load<CanonicalFacialHairPalette>("Characters/CanonicalFacialHairPalette");
+            CanonicalSkinPalette skins = Resources.Load<CanonicalSkinPalette>("Characters/CanonicalSkinPalette");
+            CanonicalHairPalette hair = Resources.Load<CanonicalHairPalette>("Characters/CanonicalHairPalette");
+            Assert.Equal(skins.tones[looks.SkinToneIndex].skinColor, looks.CurrentSkinColor);
+            Assert.Equal(hair.colours[looks.HairColorIndex].color, looks.CurrentHairColor);
+            Assert.Equal(eyes.colours[looks.EyeColorIndex].displayName, looks.CurrentEyeTexture.name);
+            return new[]
+            {
+                skins.tones[looks.SkinToneIndex].displayName, looks.HairStylePalette.styles[looks.HairStyleIndex].displayName,
+                hair.colours[looks.HairColorIndex].displayName, beards.styles[looks.FacialHairIndex].displayName, eyes.colours[looks.EyeColorIndex].displayName
+            };
+        }
+
         [Fact]
         public void SelectACharacterAndEnterTheWorld()
         {
