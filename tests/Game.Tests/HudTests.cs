@@ -74,11 +74,16 @@ namespace Game.Tests
                 Assert.DoesNotContain("WT World Map Window", frontend.Show());
 
                 WTMinimapRuntimeController minimap = Object.FindAnyObjectByType<WTMinimapRuntimeController>();
-                float coverage = minimap.CoverageMeters;
+                // the view draws the part of the world overview around the player that it covers
+                UnityEngine.UI.RawImage view = GameObject.Find("WT Minimap View").GetComponent<UnityEngine.UI.RawImage>();
+                Assert.Equal("WT_World_Overview", view.texture.name);
+                float coverage = minimap.CoverageMeters, shown = view.uvRect.width;
                 frontend.Do("click Minimap/Panel/Plus");
                 Assert.Equal(coverage * 0.8f, minimap.CoverageMeters, 3);
+                Assert.Equal(shown * 0.8f, view.uvRect.width, 3);
                 for (int i = 0; i < 6; ++i) frontend.Do("click Minimap/Panel/Minus");
                 Assert.Equal(WTMinimapRuntimeController.MaxZoomCoverage, minimap.CoverageMeters);
+                Assert.Equal(shown * WTMinimapRuntimeController.MaxZoomCoverage / coverage, view.uvRect.width, 3);
             }
         }
 

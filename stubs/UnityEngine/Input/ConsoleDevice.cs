@@ -376,6 +376,11 @@ namespace UnityEngine
             if (button != null && button.isActiveAndEnabled)
                 return "button " + t.name + ": [" + (Label(t) ?? t.name) + "]" + Disabled(button);
             control = false;
+            // A drawn texture (a map) shows by name with the part of it in view: x, y, width x height.
+            RawImage raw = t.GetComponent<RawImage>();
+            if (Visible(raw) && raw.texture != null)
+                return "image " + t.name + ": " + raw.texture.name + " (" + string.Format(CultureInfo.InvariantCulture,
+                    "{0:0.###}, {1:0.###}, {2:0.###} x {3:0.###}", raw.uvRect.x, raw.uvRect.y, raw.uvRect.width, raw.uvRect.height) + ")";
             Text text = t.GetComponent<Text>();
             if (Visible(text) && !string.IsNullOrWhiteSpace(text.text)) return "\"" + OneLine(text.text) + "\"";
             TMP_Text tmp = t.GetComponent<TMP_Text>();
