@@ -29,6 +29,13 @@ namespace Game.Tests
                 frontend.Do("type \"Macro Body\" /use Minor Health Potion");
                 frontend.Do("click Save");
                 Assert.Contains("Saved.", frontend.Show());
+                // The icon picker lists the game's icons; the one chosen is kept with the macro.
+                frontend.Do("click Choose Icon");
+                Assert.Equal(8, GameObject.Find("Macro Icon Picker").transform.Find("Viewport/Grid").childCount);
+                frontend.Do("click Icon");
+                frontend.Do("click X");
+                Assert.Equal("Sword", WTMacroExecutor.ResolveIcon(WTMacroStore.Macros[0]).name);
+                Assert.Contains("\"iconId\":\"sword\"", PlayerPrefs.GetString(WTMacroStore.PersistenceKey(hero.name)));
 
                 // The macro's row dragged onto the first action slot.
                 GameObject row = GameObject.Find("Macro 1");
