@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Mirror;
 using quaviNix;
 using UnityEngine;
@@ -124,6 +127,44 @@ namespace Game.Tests
                 skins.tones[looks.SkinToneIndex].displayName, looks.HairStylePalette.styles[looks.HairStyleIndex].displayName,
                 hair.colours[looks.HairColorIndex].displayName, beards.styles[looks.FacialHairIndex].displayName, eyes.colours[looks.EyeColorIndex].displayName
             };
+        }
+
+        // The README's session, then the character and skills windows: the game asks for no text
+        // without an English entry, and no screen or tooltip shows a text key.
+        [Fact]
+        public void TheReadmeSessionShowsEveryTextInEnglish()
+        {
+            List<string> missing = new List<string>();
+            Application.LogCallback note = (message, stack, type) => { if (message.Contains("no English entry")) missing.Add(message); };
+            Application.logMessageReceived += note;
+            try
+            {
+                using (Frontend frontend = Frontend.Boot())
+                {
+                    foreach (string line in new[]
+                    {
+                        "click Server Only", "click Register", "type Username alice", "type Password secret123",
+                        "type \"Confirm Password\" secret123", "wait 7", "click Create Account (7)", "wait 1", "click Close",
+                        "type Account alice", "type Password secret123", "click LoginPanel/Login", "wait 2", "click Create",
+                        "type Name Hero", "click Spec Card A", "click Create Character", "wait 1", "click Enter World", "wait 3"
+                    })
+                        frontend.Do(line);
+                    Assert.Contains("turn them off under Options > Display", frontend.Show());
+                    frontend.Do("click CharacterButton");
+                    frontend.Do("click SkillsButton");
+
+                    Regex key = new Regex(@"^[a-z]+(\.[a-z0-9_]+)+$");
+                    IEnumerable<string> texts = Object.FindObjectsOfType<Text>().Select(t => t.text)
+                        .Concat(Object.FindObjectsOfType<TMPro.TMP_Text>().Select(t => t.text))
+                        .Concat(Object.FindObjectsOfType<UIShowToolTip>(true).Select(t => t.text));
+                    Assert.Empty(texts.SelectMany(t => (t ?? "").Split('\n')).Where(line => key.IsMatch(line.Trim())));
+                }
+            }
+            finally
+            {
+                Application.logMessageReceived -= note;
+            }
+            Assert.Empty(missing);
         }
 
         [Fact]
