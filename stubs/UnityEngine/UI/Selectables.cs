@@ -128,8 +128,19 @@ namespace UnityEngine.UI
         public RectTransform template { get; set; }
         public Text captionText { get; set; }
         public Text itemText { get; set; }
-        public List<OptionData> options { get; set; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+
+        // New options show at once in the caption, as the engine's dropdown does.
+        List<OptionData> optionList = new List<OptionData>();
+        public List<OptionData> options
+        {
+            get => optionList;
+            set
+            {
+                optionList = value;
+                RefreshShownValue();
+            }
+        }
 
         int current;
         public int value
@@ -152,7 +163,7 @@ namespace UnityEngine.UI
         public void RefreshShownValue()
         {
             if (captionText != null)
-                captionText.text = current < options.Count ? options[current].text : "";
+                captionText.text = options.Count > 0 ? options[Mathf.Min(current, options.Count - 1)].text : "";
         }
     }
 
