@@ -3,7 +3,7 @@ using UnityEngine.EventSystems;
 
 namespace ElriTec
 {
-    internal sealed class WTMacroListDrag : MonoBehaviour, IBeginDragHandler
+    internal sealed class WTMacroListDrag : MonoBehaviour, IBeginDragHandler, IDragHandler
     {
         public string macroId;
 
@@ -13,5 +13,8 @@ namespace ElriTec
             // drag survives.
             WTMacroExecutor.DragId = WTMacroStore.CanDrag(WTMacroStore.GetById(macroId)) ? macroId : null;
         }
+
+        // The event system starts a drag only on an object that takes its moves; the row has nothing to move.
+        public void OnDrag(PointerEventData eventData) { }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the engine: the UI event system. The console device is the only pointer; its clicks reach
-// the handlers through ExecuteEvents, bubbling up the hierarchy as the engine's do.
+// Stand-in for the engine: the UI event system. The console device is the only pointer; its clicks, hovers
+// and drags reach the handlers through ExecuteEvents, as the engine's do.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -104,6 +104,12 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick((PointerEventData)d);
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown((PointerEventData)d);
         public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp((PointerEventData)d);
+        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter((PointerEventData)d);
+        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit((PointerEventData)d);
+        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag((PointerEventData)d);
+        public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag((PointerEventData)d);
+        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag((PointerEventData)d);
+        public static EventFunction<IDropHandler> dropHandler { get; } = (h, d) => h.OnDrop((PointerEventData)d);
 
         // Calls the handler on every enabled component of the target that implements it.
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -118,6 +124,15 @@ namespace UnityEngine.EventSystems
                 handled = true;
             }
             return handled;
+        }
+
+        // The first object from the target up to the root with an enabled handler of the event.
+        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        {
+            for (Transform t = root != null && root.activeInHierarchy ? root.transform : null; t != null; t = t.parent)
+                foreach (Component c in t.GetComponents<Component>())
+                    if (c is T && (!(c is Behaviour b) || b.isActiveAndEnabled)) return t.gameObject;
+            return null;
         }
 
         // The first object from the target up to the root that handles the event gets it.

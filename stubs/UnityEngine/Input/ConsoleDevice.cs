@@ -1,6 +1,8 @@
 // Stand-in for the engine: the console device (screen, keyboard and mouse) read from standard input.
-// Commands: click <object>, type <field> <text>, key <KeyCode>, hold <KeyCode>, release <KeyCode>,
-// wait <seconds>, show, quit. Objects are found among active objects by hierarchy path or by name.
+// Commands: click <object>, rightclick <object>, hover <object>, drag <object> <object or x,y>,
+// type <field> <text>, set <slider> <value>, choose <dropdown> <option>, key <KeyCode>, hold <KeyCode>,
+// release <KeyCode>, wait <seconds>, show, quit. Objects are found among active objects by hierarchy path
+// or by name.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,8 +26,10 @@ namespace UnityEngine
         static readonly List<KeyCode> tapped = new List<KeyCode>();
         static readonly List<KeyCode> tapping = new List<KeyCode>();
 
-        // Where the pointer last was: the screen point of the last object clicked.
+        // Where the pointer last was: the screen point of the last object clicked, hovered or dropped on.
         internal static Vector3 mousePosition;
+        // What the pointer is over since the last hover: the object and its parents, as the engine keeps them.
+        static readonly List<GameObject> hovered = new List<GameObject>();
 
         // What `show` and the error lines write to; the program's standard output unless a test sets it.
         public static System.IO.TextWriter Output { get; set; } = Console.Out;
@@ -52,6 +56,21 @@ namespace UnityEngine
                 case "type":
                     Type(rest);
                     break;
+                case "rightclick":
+                    Click(rest, PointerEventData.InputButton.Right);
+                    break;
+                case "hover":
+                    Hover(rest);
+                    break;
+                case "drag":
+                    Drag(rest);
+                    break;
+                case "set":
+                    Set(rest);
+                    break;
+                case "choose":
+                    Choose(rest);
+                    break;
                 case "key":
                 case "hold":
                 case "release":
@@ -76,7 +95,7 @@ namespace UnityEngine
                     Output.Write(Show());
                     break;
                 default:
-                    Output.WriteLine("unknown command: " + command + " (click, type, key, hold, release, wait, show, quit)");
+                    Output.WriteLine("unknown command: " + command + " (click, rightclick, hover, drag, type, set, choose, key, hold, release, wait, show, quit)");
                     break;
             }
             return true;
@@ -110,6 +129,7 @@ namespace UnityEngine
             held.Clear();
             down.Clear();
             up.Clear();
+            hovered.Clear();
         }
 
         // ---- finding objects ----
@@ -121,28 +141,151 @@ namespace UnityEngine
             return path;
         }
 
-        // An active object whose hierarchy path is the given one, else whose path ends with it, else whose
-        // name it is; the first in creation order.
-        static GameObject Find(string pathOrName)
+        // Active objects whose hierarchy path is the given one, else whose path ends with it, else whose
+        // name it is. Of several, "name: [label]" picks the one show prints with that label and "name#n" the
+        // n-th as show lists them; else the first in creation order that takes the command, else the first.
+        static GameObject Find(string target, Func<GameObject, bool> takes = null)
         {
-            if (string.IsNullOrEmpty(pathOrName)) return null;
-            GameObject byEnd = null, byName = null;
+            string pathOrName = Unquote(target), label = null;
+            int index = 0, open = pathOrName.LastIndexOf(": [", StringComparison.Ordinal), hash = pathOrName.LastIndexOf('#');
+            if (open > 0 && pathOrName.EndsWith("]"))
+            {
+                label = pathOrName.Substring(open + 3, pathOrName.Length - open - 4);
+                pathOrName = pathOrName.Substring(0, open);
+            }
+            else if (hash > 0 && int.TryParse(pathOrName.Substring(hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out index) && index > 0)
+                pathOrName = pathOrName.Substring(0, hash);
+            pathOrName = Unquote(pathOrName);
+            if (pathOrName.Length == 0) return null;
+            var exact = new List<GameObject>();
+            var byEnd = new List<GameObject>();
+            var byName = new List<GameObject>();
             foreach (GameObject go in Registry.SceneObjects())
             {
                 if (!go.activeInHierarchy) continue;
                 string path = PathOf(go.transform);
-                if (path == pathOrName) return go;
-                if (byEnd == null && path.EndsWith("/" + pathOrName, StringComparison.Ordinal)) byEnd = go;
-                if (byName == null && go.name == pathOrName) byName = go;
+                if (path == pathOrName) exact.Add(go);
+                else if (path.EndsWith("/" + pathOrName, StringComparison.Ordinal)) byEnd.Add(go);
+                else if (go.name == pathOrName) byName.Add(go);
             }
-            return byEnd ?? byName;
+            List<GameObject> found = exact.Count > 0 ? exact : byEnd.Count > 0 ? byEnd : byName;
+            if (label != null) found = found.FindAll(go => (Label(go.transform) ?? go.name) == label);
+            if (index > 0)
+            {
+                var order = new List<GameObject>(Registry.SceneObjects());
+                found.Sort((a, b) => CompareKeys(HierarchyKey(a.transform, order), HierarchyKey(b.transform, order)));
+                return index <= found.Count ? found[index - 1] : null;
+            }
+            if (takes != null)
+                foreach (GameObject go in found)
+                    if (takes(go)) return go;
+            return found.Count > 0 ? found[0] : null;
+        }
+
+        static string Unquote(string s)
+        {
+            s = s.Trim();
+            return s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"' ? s.Substring(1, s.Length - 2) : s;
+        }
+
+        // The first object named on a command line (quoted when it holds spaces, with its ": [label]" or
+        // "#n"), and in after what follows it.
+        static string NextTarget(string line, out string after)
+        {
+            after = "";
+            if (line.Length == 0) return line;
+            int end = line.StartsWith("\"") ? line.IndexOf('"', 1) + 1 : line.IndexOf(' ');
+            if (end <= 0) end = line.Length;
+            string tail = line.Substring(end);
+            if (tail.StartsWith(": [") || (line[end - 1] == ':' && tail.StartsWith(" [")))
+                end = tail.IndexOf(']') < 0 ? line.Length : end + tail.IndexOf(']') + 1;
+            else if (tail.StartsWith("#"))
+                end = tail.IndexOf(' ') < 0 ? line.Length : end + tail.IndexOf(' ');
+            after = line.Substring(end).Trim();
+            return line.Substring(0, end);
+        }
+
+        // Where t stands in a walk of the hierarchy: its sibling index at each level, its root's creation.
+        static List<int> HierarchyKey(Transform t, List<GameObject> order)
+        {
+            var key = new List<int>();
+            for (; t.parent != null; t = t.parent) key.Insert(0, TransformTree.Siblings(t).IndexOf(t));
+            key.Insert(0, order.IndexOf(t.gameObject));
+            return key;
+        }
+
+        static int CompareKeys(List<int> a, List<int> b)
+        {
+            for (int i = 0; i < a.Count && i < b.Count; ++i)
+                if (a[i] != b[i]) return a[i].CompareTo(b[i]);
+            return a.Count.CompareTo(b.Count);
+        }
+
+        // Where an object is on the screen: a UI object's place, else its world place seen by the main camera.
+        static Vector2 ScreenPoint(GameObject go)
+        {
+            Vector3 screen = go.transform.position;
+            Canvas canvas = go.GetComponentInParent<Canvas>();
+            if ((canvas == null || canvas.renderMode == RenderMode.WorldSpace) && Camera.main != null)
+                screen = Camera.main.WorldToScreenPoint(go.transform.position);
+            return new Vector2(screen.x, screen.y);
+        }
+
+        // The UI object at a screen point, as the engine's raycast finds it: of the graphics that take the
+        // pointer in screen-space canvases, the one drawn in front (higher canvas order, then later in the
+        // hierarchy); null over the world.
+        static GameObject ObjectAt(Vector2 point)
+        {
+            GameObject front = null;
+            int frontOrder = 0;
+            List<int> frontKey = null;
+            var order = new List<GameObject>(Registry.SceneObjects());
+            foreach (Graphic g in Object.FindObjectsOfType<Graphic>())
+            {
+                if (!g.raycastTarget || !g.isActiveAndEnabled || g.rectTransform == null) continue;
+                Canvas canvas = g.GetComponentInParent<Canvas>();
+                if (canvas == null || canvas.rootCanvas.renderMode == RenderMode.WorldSpace) continue;
+                if (EventSystem.IgnoresPointer(g.transform)) continue;
+                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, point, null)) continue;
+                int sorting = canvas.overrideSorting ? canvas.sortingOrder : canvas.rootCanvas.sortingOrder;
+                List<int> key = HierarchyKey(g.transform, order);
+                if (front != null && (sorting < frontOrder || (sorting == frontOrder && CompareKeys(key, frontKey) < 0))) continue;
+                front = g.gameObject;
+                frontOrder = sorting;
+                frontKey = key;
+            }
+            return front;
+        }
+
+        // Where a command points: a screen point "x,y" and the UI object there, or an object (see Find)
+        // that takes the command, at its place on the screen.
+        static bool Aim(string target, Func<GameObject, bool> takes, out GameObject go, out Vector2 point)
+        {
+            string[] xy = target.Split(',');
+            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            {
+                point = new Vector2(x, y);
+                go = ObjectAt(point);
+                return true;
+            }
+            go = Find(target, takes);
+            point = go != null ? ScreenPoint(go) : Vector2.zero;
+            if (go == null) Output.WriteLine("no active object named " + Unquote(target));
+            return go != null;
         }
 
         // ---- commands ----
 
-        static void Click(string target)
+        static void Click(string target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
-            GameObject go = Find(target);
+            GameObject go = Find(target, o => ExecuteEvents.GetEventHandler<IPointerClickHandler>(o) != null || o.GetComponentInParent<Collider>() != null);
+            target = Unquote(target);
+            if (go == null && button != PointerEventData.InputButton.Left)
+            {
+                Output.WriteLine("no active object named " + target);
+                return;
+            }
             if (go == null)
             {
                 // A button drawn by an OnGUI pass, clicked by its label.
@@ -158,15 +301,12 @@ namespace UnityEngine
                 Output.WriteLine(target + " does not take clicks");
                 return;
             }
-            Vector3 screen = go.transform.position;
-            Canvas canvas = go.GetComponentInParent<Canvas>();
-            if ((canvas == null || canvas.renderMode == RenderMode.WorldSpace) && Camera.main != null)
-                screen = Camera.main.WorldToScreenPoint(go.transform.position);
+            Vector2 screen = ScreenPoint(go);
             mousePosition = new Vector3(screen.x, screen.y, 0f);
 
             var data = new PointerEventData(EventSystem.current)
             {
-                button = PointerEventData.InputButton.Left,
+                button = button,
                 position = mousePosition,
                 pointerPressRaycast = new RaycastResult { gameObject = go }
             };
@@ -176,12 +316,14 @@ namespace UnityEngine
             if (clicked != null)
             {
                 Selectable selectable = clicked.GetComponent<Selectable>();
-                if (selectable != null && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(clicked);
+                if (selectable != null && EventSystem.current != null && button == PointerEventData.InputButton.Left)
+                    EventSystem.current.SetSelectedGameObject(clicked);
                 return;
             }
-            // Not a UI control: an object with a collider gets the mouse messages, as the engine sends them.
+            // Not a UI control: an object with a collider gets the mouse messages, as the engine sends them
+            // for the left button.
             Collider collider = go.GetComponentInParent<Collider>();
-            if (collider != null && collider.enabled)
+            if (collider != null && collider.enabled && button == PointerEventData.InputButton.Left)
             {
                 collider.gameObject.SendMessage("OnMouseDown", SendMessageOptions.DontRequireReceiver);
                 collider.gameObject.SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
@@ -194,21 +336,9 @@ namespace UnityEngine
         // type <field> <text>: the field name may be quoted when it holds spaces.
         static void Type(string rest)
         {
-            string field, text;
-            if (rest.StartsWith("\""))
-            {
-                int close = rest.IndexOf('"', 1);
-                if (close < 0) close = rest.Length;
-                field = rest.Substring(1, Math.Max(0, close - 1));
-                text = close + 1 < rest.Length ? rest.Substring(close + 1).TrimStart() : "";
-            }
-            else
-            {
-                int space = rest.IndexOf(' ');
-                field = space < 0 ? rest : rest.Substring(0, space);
-                text = space < 0 ? "" : rest.Substring(space + 1);
-            }
-            GameObject go = Find(field);
+            string field = NextTarget(rest, out string text);
+            GameObject go = Find(field, o => o.GetComponentInChildren<InputField>() != null || o.GetComponentInChildren<TMP_InputField>() != null);
+            field = Unquote(field);
             if (go == null)
             {
                 Output.WriteLine("no active object named " + field);
@@ -219,6 +349,95 @@ namespace UnityEngine
             if (legacy != null && legacy.isActiveAndEnabled && legacy.IsInteractable()) legacy.Type(text);
             else if (tmp != null && tmp.isActiveAndEnabled && tmp.IsInteractable()) tmp.Type(text);
             else Output.WriteLine(field + " is not an input field that takes text");
+        }
+
+        // hover <object or x,y>: the pointer moves there. The objects it leaves get pointer exit, those it
+        // comes over pointer enter, as the engine sends them; the parents it stays over get neither.
+        // Without a target the pointer leaves every object.
+        static void Hover(string target)
+        {
+            GameObject go = null;
+            Vector2 point = mousePosition;
+            if (target.Length > 0 && !Aim(target, o => ExecuteEvents.GetEventHandler<IPointerEnterHandler>(o) != null, out go, out point)) return;
+            mousePosition = new Vector3(point.x, point.y, 0f);
+            var data = new PointerEventData(EventSystem.current) { position = point };
+            var over = new List<GameObject>();
+            for (Transform t = go != null ? go.transform : null; t != null; t = t.parent) over.Add(t.gameObject);
+            foreach (GameObject left in hovered.ToArray())
+                if (left != null && !over.Contains(left)) ExecuteEvents.Execute(left, data, ExecuteEvents.pointerExitHandler);
+            foreach (GameObject entered in over)
+                if (!hovered.Contains(entered)) ExecuteEvents.Execute(entered, data, ExecuteEvents.pointerEnterHandler);
+            hovered.Clear();
+            hovered.AddRange(over);
+        }
+
+        // drag <object> <object or x,y>: the press on the first object and the move to the second, or to the
+        // screen point, where the pointer lets go. The engine's drag goes to the first object up from the
+        // pressed one that takes drag moves; the drop to what is under the pointer, bubbling up; then the drag ends.
+        static void Drag(string rest)
+        {
+            string source = NextTarget(rest, out string target);
+            GameObject pressed = Find(source, o => ExecuteEvents.GetEventHandler<IDragHandler>(o) != null);
+            if (pressed == null)
+            {
+                Output.WriteLine("no active object named " + Unquote(source));
+                return;
+            }
+            GameObject dragged = ExecuteEvents.GetEventHandler<IDragHandler>(pressed);
+            if (dragged == null || EventSystem.IgnoresPointer(pressed.transform))
+            {
+                Output.WriteLine(Unquote(source) + " cannot be dragged");
+                return;
+            }
+            if (target.Length == 0)
+            {
+                Output.WriteLine("drag needs where to let go: an object or a screen point x,y");
+                return;
+            }
+            if (!Aim(target, o => ExecuteEvents.GetEventHandler<IDropHandler>(o) != null, out GameObject over, out Vector2 point)) return;
+            var data = new PointerEventData(EventSystem.current)
+            {
+                button = PointerEventData.InputButton.Left,
+                position = ScreenPoint(pressed),
+                pointerDrag = dragged,
+                pointerPressRaycast = new RaycastResult { gameObject = pressed }
+            };
+            ExecuteEvents.Execute(dragged, data, ExecuteEvents.beginDragHandler);
+            data.position = point;
+            mousePosition = new Vector3(point.x, point.y, 0f);
+            ExecuteEvents.Execute(dragged, data, ExecuteEvents.dragHandler);
+            if (over != null) ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.dropHandler);
+            ExecuteEvents.Execute(dragged, data, ExecuteEvents.endDragHandler);
+        }
+
+        // set <slider> <value>: the slider's handle moved to that value.
+        static void Set(string rest)
+        {
+            string name = NextTarget(rest, out string text);
+            GameObject go = Find(name, o => o.GetComponent<Slider>() != null);
+            Slider slider = go != null ? go.GetComponent<Slider>() : null;
+            if (slider == null || !slider.isActiveAndEnabled || !slider.IsInteractable())
+                Output.WriteLine(Unquote(name) + " is not a slider that can be moved");
+            else if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+                Output.WriteLine("set needs a number: " + text);
+            else
+                slider.value = value;
+        }
+
+        // choose <dropdown> <option>: the dropdown opened and the option of that text clicked.
+        static void Choose(string rest)
+        {
+            string name = NextTarget(rest, out string text);
+            GameObject go = Find(name, o => o.GetComponent<Dropdown>() != null);
+            Dropdown dropdown = go != null ? go.GetComponent<Dropdown>() : null;
+            if (dropdown == null || !dropdown.isActiveAndEnabled || !dropdown.IsInteractable())
+            {
+                Output.WriteLine(Unquote(name) + " is not a dropdown that can be opened");
+                return;
+            }
+            int index = dropdown.options.FindIndex(o => o.text == text);
+            if (index < 0) Output.WriteLine(Unquote(name) + " has no option " + text + " (" + string.Join(", ", dropdown.options.ConvertAll(o => o.text)) + ")");
+            else dropdown.value = index;
         }
 
         // ---- show: the screen ----
