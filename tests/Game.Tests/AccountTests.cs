@@ -86,20 +86,21 @@ namespace Game.Tests
 
         static string WTLocalizationText(string key) => ElriTec.WTLocalization.Get(key);
 
+        // The only server is saved by its name; another one chosen in the list is offered again.
         [Fact]
         public void TheChosenServerIsRememberedAfterQuitting()
         {
             using (Frontend frontend = Frontend.Boot())
             {
-                UILogin login = UnityEngine.Object.FindObjectOfType<UILogin>();
-                ListSecondServer(frontend, login);
-                frontend.Do("wait 0.1");
-                login.serverDropdown.value = 1;
+                frontend.Do("click Quit");
+                frontend.Restart(() => ListSecondServer(frontend, UnityEngine.Object.FindObjectOfType<UILogin>()));
+                Assert.Equal("Local", PlayerPrefs.GetString("LastServer", ""));
+                frontend.Do("choose Server Backup");
                 frontend.Do("click Quit");
                 Assert.True(EngineLoop.QuitRequested);
 
                 frontend.Restart(() => ListSecondServer(frontend, UnityEngine.Object.FindObjectOfType<UILogin>()));
-                login = UnityEngine.Object.FindObjectOfType<UILogin>();
+                UILogin login = UnityEngine.Object.FindObjectOfType<UILogin>();
                 Assert.Equal(1, login.serverDropdown.value);
                 Assert.Equal("Backup", login.serverDropdown.captionText.text);
             }
@@ -280,7 +281,7 @@ namespace Game.Tests
 
                 // The connection drops: the character stays, and so does its account's login.
                 NetworkClient.Disconnect();
-                frontend.RunUntil(() => frontend.Manager.state == NetworkState.Offline);
+                frontend.RunUntil(() => frontend.Manager.state == NetworkState.Offline && GameObject.Find("Account") != null);
                 Assert.True(Player.onlinePlayers.ContainsKey("Hero"));
                 Assert.Equal("already logged in", RefusedLogIn(frontend, "bob", "secret123"));
 

@@ -1,7 +1,6 @@
 using Mirror;
 using quaviNix;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Game.Tests
@@ -23,11 +22,15 @@ namespace Game.Tests
                 frontend.Do("click SkillsButton");
                 frontend.Do("key I");
 
-                Drag(Slot("SkillsSlot", hero.skills.GetSkillIndexByName("Iron Guard")), Slot("SkillbarSlot", 1));
-                Drag(Slot("SkillsSlot", hero.skills.GetSkillIndexByName("Battle Hardened")), Slot("SkillbarSlot", 3));
-                Drag(Slot("InventorySlot", InWorld.SlotOf(hero, "Minor Health Potion")), Slot("SkillbarSlot", 2));
-                Drag(Slot("SkillbarSlot", 0), Slot("SkillbarSlot", 13));
-                Drag(Slot("SkillbarSlot", 1), null);
+                // A skill from the book on the second slot is cast with that slot's key.
+                frontend.Do("drag \"Iron Guard/" + hero.skills.GetSkillIndexByName("Iron Guard") + "\" Skillbar/Panel/1");
+                frontend.Do("key Alpha2");
+                frontend.Do("wait 0.2");
+                Assert.True(hero.skills.GetBuffIndexByName("Iron Guard") >= 0);
+                frontend.Do("drag \"Battle Hardened/" + hero.skills.GetSkillIndexByName("Battle Hardened") + "\" Skillbar/Panel/3");
+                frontend.Do("drag InventorySlot(Clone)/" + InWorld.SlotOf(hero, "Minor Health Potion") + " Skillbar/Panel/2");
+                frontend.Do("drag Skillbar/Panel/0 \"WT Action Bar 2/Panel/13\"");
+                frontend.Do("drag Skillbar/Panel/1 960,540");
 
                 Assert.Equal(new[] { "", "", "Minor Health Potion", "" }, References(hero, 0, 4));
                 Assert.Equal(attack, hero.skillbar.slots[13].reference);
@@ -43,26 +46,6 @@ namespace Game.Tests
             string[] references = new string[count];
             for (int i = 0; i < count; ++i) references[i] = player.skillbar.slots[first + i].reference;
             return references;
-        }
-
-        // The shown slot of a kind ("SkillbarSlot", "SkillsSlot", "InventorySlot") by its index.
-        internal static GameObject Slot(string tag, int index)
-        {
-            foreach (UIDragAndDropable slot in Object.FindObjectsOfType<UIDragAndDropable>())
-                if (slot.isActiveAndEnabled && slot.CompareTag(tag) && slot.name == index.ToString())
-                    return slot.gameObject;
-            Assert.Fail("no " + tag + " " + index + " on screen");
-            return null;
-        }
-
-        // A mouse drag from one object onto another, or onto nothing.
-        internal static void Drag(GameObject from, GameObject to)
-        {
-            var drag = new PointerEventData(EventSystem.current) { pointerDrag = from };
-            ExecuteEvents.Execute<IBeginDragHandler>(from, drag, (h, d) => h.OnBeginDrag((PointerEventData)d));
-            if (to != null) ExecuteEvents.Execute<IDropHandler>(to, drag, (h, d) => h.OnDrop((PointerEventData)d));
-            ExecuteEvents.Execute<IEndDragHandler>(from, drag, (h, d) => h.OnEndDrag((PointerEventData)d));
-            EngineLoop.Frame();
         }
     }
 }

@@ -1,8 +1,6 @@
-using System;
 using Mirror;
 using quaviNix;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -35,7 +33,6 @@ namespace Game.Tests
             {
                 Database.singleton.connection.Execute("UPDATE accounts SET isGameMaster=1 WHERE name=?", "warden");
                 InWorld.Relog(frontend, "warden", "Hero");
-                frontend.Do("click ui.continue");
                 Player hero = Player.localPlayer;
 
                 frontend.Do("key I");
@@ -46,8 +43,7 @@ namespace Game.Tests
                 frontend.Do("click Merchant");
                 int axe = InWorld.SlotOf(hero, "Warrior D1 Two-Handed Axe");
                 string axeId = hero.inventory.slots[axe].item.itemInstanceId;
-                UIInventorySlot slot = Array.Find(UnityEngine.Object.FindObjectsOfType<UIInventorySlot>(), s => s.inventoryIndex == axe);
-                ExecuteEvents.ExecuteHierarchy(slot.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right }, ExecuteEvents.pointerClickHandler);
+                frontend.Do("rightclick InventorySlot(Clone)/" + axe);
                 frontend.Do("wait 0.2");
                 Assert.Equal(176, hero.gold);
                 Assert.Contains(" +176 0->176 VendorSell Warrior D1 Two-Handed Axe", Chat(frontend, "/wtgold Hero"));

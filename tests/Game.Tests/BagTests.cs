@@ -27,7 +27,7 @@ namespace Game.Tests
                 frontend.Do("key I");
 
                 // A right click on the bag asks first, since wearing it binds it.
-                Pointer.RightClick(Pointer.InventorySlot(bag));
+                frontend.Do("rightclick InventorySlot(Clone)/" + bag);
                 frontend.Do("wait 0.1");
                 Assert.Contains("Bind Bag?", frontend.Show());
                 frontend.Do("click Confirmation/Panel/Confirm");
@@ -57,12 +57,9 @@ namespace Game.Tests
                 PlayerBagEquipment bags = hero.GetComponent<PlayerBagEquipment>();
                 int bag = GiveBag(hero);
                 frontend.Do("key I");
-                Transform row = UIInventory.singleton.panel.transform.Find("Bag Slots");
-                GameObject secondSlot = row.Find("Bag Slot 2").gameObject;
-                GameObject firstIcon = row.Find("Bag Slot 1/100000").gameObject;
 
                 // The second slot opens at level 5: a drop there, or a request for it, does nothing.
-                Pointer.Drag(Pointer.InventorySlot(bag), secondSlot, Vector2.zero);
+                frontend.Do("drag InventorySlot(Clone)/" + bag + " \"Bag Slot 2\"");
                 bags.CmdEquipBag(bag, 1);
                 frontend.Do("wait 0.1");
                 Assert.False(bags.IsSlotUnlocked(1));
@@ -74,17 +71,17 @@ namespace Game.Tests
                 Item bound = hero.inventory.slots[bag].item;
                 bound.isBound = true;
                 hero.inventory.slots[bag] = new ItemSlot(bound, 1);
-                Pointer.Drag(Pointer.InventorySlot(bag), firstIcon.transform.parent.gameObject, Vector2.zero);
+                frontend.Do("drag InventorySlot(Clone)/" + bag + " \"Bag Slot 1\"");
                 frontend.Do("wait 0.1");
                 int last = hero.inventory.slots.Count - 1;
                 hero.inventory.slots[last] = new ItemSlot(new Item(ScriptableItem.All["Minor Mana Potion".GetStableHashCode()]), 1);
-                Pointer.RightClick(firstIcon);
+                frontend.Do("rightclick \"Bag Slot 1/100000\"");
                 frontend.Do("wait 0.1");
                 Assert.Equal("Small Bag", bags.slots[0].bagItemName);
 
                 // Emptied, the bag dragged back onto the inventory comes off and the bag shrinks.
                 hero.inventory.slots[last] = new ItemSlot();
-                Pointer.Drag(firstIcon, Pointer.InventorySlot(0), Vector2.zero);
+                frontend.Do("drag \"Bag Slot 1/100000\" InventorySlot(Clone)/0");
                 frontend.Do("wait 0.1");
                 Assert.Equal("", bags.slots[0].bagItemName);
                 Assert.Equal(last + 1 - 8, hero.inventory.slots.Count);

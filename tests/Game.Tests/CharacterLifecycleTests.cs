@@ -42,7 +42,7 @@ namespace Game.Tests
                 Assert.Equal(1, frontend.Manager.selection);
                 Assert.Equal("Aria", PreviewShown());
 
-                rows[0].GetComponent<Button>().onClick.Invoke();
+                frontend.Do("click Character Entry(Clone): [Hero]");
                 frontend.Do("wait 0.1");
                 Assert.Equal(0, frontend.Manager.selection);
                 Assert.Equal("Hero", PreviewShown());
@@ -141,7 +141,7 @@ namespace Game.Tests
         // Select the row, Delete, and confirm.
         static void Delete(Frontend frontend, int row)
         {
-            Rows()[row].GetComponent<Button>().onClick.Invoke();
+            frontend.Do("click Character Entry(Clone)#" + (row + 1));
             frontend.Do("click Delete");
             frontend.Do("click Confirm");
         }

@@ -32,7 +32,7 @@ namespace Game.Tests
                 OpenAtTheEnchanter(frontend);
 
                 // A right click picks the axe: the window states the chance, the cost and what +1 gives.
-                Pointer.RightClick(Pointer.InventorySlot(axe));
+                frontend.Do("rightclick InventorySlot(Clone)/" + axe);
                 frontend.Do("wait 0.3");
                 string screen = frontend.Show();
                 Assert.Contains("Warrior D1 Two-Handed Axe +0", screen);
@@ -51,7 +51,7 @@ namespace Game.Tests
                 frontend.Do("key C");
                 frontend.Do("wait 0.1");
                 int damage = hero.combat.damage;
-                Pointer.Drag(Pointer.EquipmentSlot(6), Object.FindAnyObjectByType<WTEnhancementItemDropTarget>().gameObject, Vector2.zero);
+                frontend.Do("drag EquipmentSlot(Clone)/6 \"Enhancement Item Slot\"");
                 frontend.Do("wait 0.3");
                 Assert.Contains("\"Equipped\"", frontend.Show());
                 frontend.Do("click Enhance");

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using quaviNix;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -25,39 +24,50 @@ namespace Game.Tests
                 frontend.Do("key C");
                 int axe = InWorld.SlotOf(hero, "Warrior D1 Two-Handed Axe");
 
-                // Hovering the axe near the right edge of the 1920 x 1080 screen: the worn falchion
-                // and the shield it cannot be held with show in a second panel, left of the axe's.
-                Pointer.Hover(Pointer.InventorySlot(axe), new Vector2(1900f, 540f));
+                // Hovering the axe in the bag on the right of the screen: the worn falchion and the
+                // shield it cannot be held with show in a second panel, left of the axe's.
+                frontend.Do("hover InventorySlot(Clone)/" + axe);
                 frontend.Do("wait 0.3");
-                RectTransform hovered = Pointer.Tooltip("Two-Handed Axe");
-                RectTransform worn = Pointer.Tooltip("Currently Equipped");
-                string wornText = worn.GetComponentInChildren<Text>().text;
-                Assert.Contains("Warrior D1 Falchion", wornText);
-                Assert.Contains("not held together.</color>\n<b>D1 Shield</b>", wornText);
-                float wornRight = worn.anchoredPosition.x + worn.rect.width;
-                Assert.True(wornRight < hovered.anchoredPosition.x);
+                string screen = frontend.Show();
+                Assert.Contains("<b>Warrior D1 Two-Handed Axe</b> / Two-Handed Axe", screen);
+                Assert.Contains("<b>Currently Equipped</b> / <b>Warrior D1 Falchion</b>", screen);
+                Assert.Contains("not held together.</color> / <b>D1 Shield</b>", screen);
+                RectTransform hovered = Tooltip("Two-Handed Axe");
+                RectTransform worn = Tooltip("Currently Equipped");
+                Assert.True(worn.anchoredPosition.x + worn.rect.width < hovered.anchoredPosition.x);
                 Assert.True(hovered.anchoredPosition.x + hovered.rect.width <= 960f - 12f);
-                Pointer.Exit(Pointer.InventorySlot(axe));
+                frontend.Do("hover");
+                Assert.DoesNotContain("Currently Equipped", frontend.Show());
 
                 // A right click on the shield on the paper doll takes it off into the first free slot.
                 int free = inventory.slots.FindIndex(slot => slot.amount == 0);
-                Pointer.RightClick(Pointer.EquipmentSlot(ShieldSlot));
+                frontend.Do("rightclick EquipmentSlot(Clone)/" + ShieldSlot);
                 frontend.Do("wait 0.1");
                 Assert.Equal(0, equipment.slots[ShieldSlot].amount);
                 Assert.Equal("D1 Shield", inventory.slots[free].item.name);
 
                 // The axe dragged onto the weapon slot goes on; the falchion takes its bag slot.
-                Pointer.Drag(Pointer.InventorySlot(axe), Pointer.EquipmentSlot(WeaponSlot), Vector2.zero);
+                frontend.Do("drag InventorySlot(Clone)/" + axe + " EquipmentSlot(Clone)/" + WeaponSlot);
                 frontend.Do("wait 0.1");
                 Assert.Equal("Warrior D1 Two-Handed Axe", equipment.slots[WeaponSlot].item.name);
                 Assert.Equal("Warrior D1 Falchion", inventory.slots[axe].item.name);
 
                 // A right click on the falchion in the bag puts it back on.
-                Pointer.RightClick(Pointer.InventorySlot(axe));
+                frontend.Do("rightclick InventorySlot(Clone)/" + axe);
                 frontend.Do("wait 0.1");
                 Assert.Equal("Warrior D1 Falchion", equipment.slots[WeaponSlot].item.name);
                 Assert.Equal("Warrior D1 Two-Handed Axe", inventory.slots[axe].item.name);
             }
+        }
+
+        // The tooltip panel on the canvas whose text holds the given words.
+        static RectTransform Tooltip(string words)
+        {
+            foreach (Text text in GameObject.Find("Canvas").GetComponentsInChildren<Text>())
+                if (text.transform.parent.name == "ToolTip(Clone)" && text.text.Contains(words))
+                    return (RectTransform)text.transform.parent;
+            Assert.Fail("no tooltip shows " + words);
+            return null;
         }
 
         [Fact]
@@ -71,56 +81,11 @@ namespace Game.Tests
                 Item potion = new Item(ScriptableItem.All["Minor Mana Potion".GetStableHashCode()]);
                 while (hero.inventory.SlotsFree() > 0) hero.inventory.Add(potion, potion.maxStack);
 
-                Pointer.RightClick(Pointer.EquipmentSlot(WeaponSlot));
+                frontend.Do("rightclick EquipmentSlot(Clone)/" + WeaponSlot);
                 frontend.Do("wait 0.1");
                 Assert.Equal("Warrior D1 Falchion", hero.equipment.slots[WeaponSlot].item.name);
                 Assert.Equal(0, hero.inventory.SlotsFree());
             }
-        }
-    }
-
-    // The mouse on the game's own UI handlers, as the engine's event system calls them.
-    static class Pointer
-    {
-        static PointerEventData Data(Vector2 position, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
-        {
-            return new PointerEventData(EventSystem.current) { button = button, position = position };
-        }
-
-        public static GameObject InventorySlot(int index) =>
-            UIInventory.singleton.content.GetChild(index).GetComponent<UIInventorySlot>().button.gameObject;
-
-        public static GameObject EquipmentSlot(int index) =>
-            Object.FindAnyObjectByType<UIEquipment>().content.GetChild(index).GetComponent<UIEquipmentSlot>().image.gameObject;
-
-        // The tooltip panel on the canvas whose text holds the given words.
-        public static RectTransform Tooltip(string words)
-        {
-            foreach (Text text in GameObject.Find("Canvas").GetComponentsInChildren<Text>())
-                if (text.transform.parent.name == "ToolTip(Clone)" && text.text.Contains(words))
-                    return (RectTransform)text.transform.parent;
-            Assert.Fail("no tooltip shows " + words);
-            return null;
-        }
-
-        public static void RightClick(GameObject target) =>
-            ExecuteEvents.ExecuteHierarchy<IPointerClickHandler>(target, Data(Vector2.zero, PointerEventData.InputButton.Right),
-                (handler, data) => handler.OnPointerClick((PointerEventData)data));
-
-        public static void Hover(GameObject target, Vector2 position) =>
-            ExecuteEvents.Execute<IPointerEnterHandler>(target, Data(position), (handler, data) => handler.OnPointerEnter((PointerEventData)data));
-
-        public static void Exit(GameObject target) =>
-            ExecuteEvents.Execute<IPointerExitHandler>(target, Data(Vector2.zero), (handler, data) => handler.OnPointerExit((PointerEventData)data));
-
-        // Press on one object, move, and let go over another (or over nothing) at the screen point.
-        public static void Drag(GameObject from, GameObject to, Vector2 position)
-        {
-            PointerEventData data = Data(position);
-            data.pointerDrag = from;
-            ExecuteEvents.Execute<IBeginDragHandler>(from, data, (handler, d) => handler.OnBeginDrag((PointerEventData)d));
-            if (to != null) ExecuteEvents.ExecuteHierarchy<IDropHandler>(to, data, (handler, d) => handler.OnDrop((PointerEventData)d));
-            ExecuteEvents.Execute<IEndDragHandler>(from, data, (handler, d) => handler.OnEndDrag((PointerEventData)d));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using Mirror;
 using quaviNix;
 using Start;
@@ -17,15 +16,6 @@ namespace Game.Tests
         {
             frontend.Do("click " + npc);
             frontend.Do("click " + npc);
-        }
-
-        // Clicks the row of the guild window whose title ends with text.
-        static void ClickRow(Frontend frontend, string text)
-        {
-            WTNpcQuestEntry row = Array.Find(UnityEngine.Object.FindObjectsOfType<WTNpcQuestEntry>(), e => e.title.text.EndsWith(text));
-            Assert.NotNull(row);
-            row.button.onClick.Invoke();
-            EngineLoop.Frame();
         }
 
         // Wolves from the wolf prefab, each killed by the hero.
@@ -58,7 +48,7 @@ namespace Game.Tests
 
                 // G2: the board, started by the server, lists the contract; accept it.
                 Talk(frontend, "Contract Board");
-                ClickRow(frontend, "Lv 1 · " + Contract);
+                frontend.Do("click Entry(Clone): [Lv 1 · " + Contract + "]");
                 frontend.Do("click Contract Action");
                 Assert.True(hero.quests.HasActive(Contract));
 
@@ -94,7 +84,7 @@ namespace Game.Tests
                 Player hero = Player.localPlayer;
                 hero.associationMember = false;
                 Talk(frontend, "Contract Board");
-                ClickRow(frontend, Contract);
+                frontend.Do("click Entry(Clone): [Lv 1 · " + Contract + "]");
                 Assert.Contains("Register first", frontend.Show());
                 hero.quests.CmdAcceptByIdentity(Contract);
                 Assert.Empty(hero.quests.quests);

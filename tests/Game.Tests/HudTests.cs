@@ -124,7 +124,7 @@ namespace Game.Tests
         }
 
         // The character window dragged by its header stays where it was put: closed and opened
-        // again, and after a logout and login.
+        // again, and after the program restarts.
         [Fact]
         public void AMovedWindowKeepsItsPlace()
         {
@@ -135,11 +135,8 @@ namespace Game.Tests
                 frontend.Do("wait 0.5");
                 RectTransform window = (RectTransform)Object.FindAnyObjectByType<UICharacterInfo>().panel.transform;
                 Vector2 start = window.anchoredPosition;
-                GameObject header = window.Find("CharacterSheet/Header").gameObject;
-                var drag = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = header.transform.position };
-                UnityEngine.EventSystems.ExecuteEvents.Execute<UnityEngine.EventSystems.IBeginDragHandler>(header, drag, (h, d) => h.OnBeginDrag((UnityEngine.EventSystems.PointerEventData)d));
-                drag.position += new Vector2(120, 40);
-                UnityEngine.EventSystems.ExecuteEvents.Execute<UnityEngine.EventSystems.IDragHandler>(header, drag, (h, d) => h.OnDrag((UnityEngine.EventSystems.PointerEventData)d));
+                Vector3 header = window.Find("CharacterSheet/Header").position;
+                frontend.Do(System.FormattableString.Invariant($"drag CharacterSheet/Header {header.x + 120},{header.y + 40}"));
                 frontend.Do("wait 0.1");
                 Vector2 moved = window.anchoredPosition;
                 Assert.Equal(start + new Vector2(120, 40), moved);
@@ -147,8 +144,11 @@ namespace Game.Tests
                 frontend.Do("click CharacterButton");
                 frontend.Do("click CharacterButton");
                 Assert.Equal(moved, window.anchoredPosition);
-                InWorld.Relog(frontend, "olga");
+                frontend.Restart();
+                Play.LogIn(frontend, "olga", false);
+                Play.EnterWorld(frontend);
                 frontend.Do("click CharacterButton");
+                frontend.Do("wait 0.5");
                 Assert.Equal(moved, ((RectTransform)Object.FindAnyObjectByType<UICharacterInfo>().panel.transform).anchoredPosition);
             }
         }

@@ -139,7 +139,8 @@ namespace Game.Tests
         }
 
         // D4: killed by a monster, the equipment loses durability; the "You Died!" window's
-        // Respawn brings the player back at the nearest start position with half health.
+        // Respawn brings the player back at the nearest start position with half health, and the
+        // merchant repairs the gear.
         [Fact]
         public void DieToAMonsterAndRespawn()
         {
@@ -159,12 +160,24 @@ namespace Game.Tests
 
                 Assert.Equal(durability - loss, equipment.slots[weapon].item.durability);
                 Assert.Contains("You Died!", frontend.Show());
-                frontend.Do("click Respawn/Panel/Respawn");
+                frontend.Do("click Respawn");
                 frontend.Wait(0.1f);
                 Assert.Equal("IDLE", hero.state);
                 Assert.Equal(Vector3.zero, hero.transform.position);
                 Assert.Equal(Mathf.RoundToInt(hero.health.max * 0.5f), hero.health.current);
                 Assert.DoesNotContain("You Died!", frontend.Show());
+
+                // The merchant mends every worn piece for its rate per missing point.
+                hero.gold = 1000;
+                int missing = equipment.GetTotalMissingDurability();
+                Assert.True(missing >= loss);
+                frontend.Do("click Merchant");
+                frontend.Do("click Merchant");
+                frontend.Do("click Repair All");
+                frontend.Do("click Confirmation/Panel/Confirm");
+                frontend.Wait(0.1f);
+                Assert.Equal(1000 - missing * GameObject.Find("Merchant").GetComponent<NpcTrading>().repairCostPerDurabilityPoint, hero.gold);
+                Assert.Equal(durability, equipment.slots[weapon].item.durability);
             }
         }
 
@@ -206,7 +219,7 @@ namespace Game.Tests
                 hero.movement.Warp(keeper.transform.position - new Vector3(0, 0, 2));
                 frontend.Do("click Stable Keeper");
                 frontend.Do("click Stable Keeper");
-                Adventure.ClickButtonLabelled(frontend, "Revive");
+                frontend.Do("click Offer(Clone): [Revive]");
                 UINpcRevive.singleton.itemIndex = slot;
                 frontend.Wait(0.1f);
                 frontend.Do("click NpcRevive/Panel/Revive");

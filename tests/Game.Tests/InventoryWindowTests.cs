@@ -70,9 +70,7 @@ namespace Game.Tests
             frontend.RunUntil(() => Player.localPlayer == null);
             frontend.LogIn(account, "secret123");
             frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
-            if (character != null)
-                System.Array.Find(Object.FindObjectsOfType<UnityEngine.UI.Text>(), t => t.name == "Name" && t.text == character)
-                    .GetComponentInParent<UnityEngine.UI.Button>().onClick.Invoke();
+            if (character != null) frontend.Do("click Character Entry(Clone): [" + character + "]");
             frontend.Do("click Enter World");
             frontend.RunUntil(() => Player.localPlayer != null);
             frontend.Do("wait 1");

@@ -19,12 +19,12 @@ namespace Game.Tests
                 frontend.Do("key I");
 
                 // Let go over the inventory window: nothing is asked.
-                Pointer.Drag(Pointer.InventorySlot(potion), null, UIInventory.singleton.panel.transform.position);
+                frontend.Do("drag InventorySlot(Clone)/" + potion + " Inventory/Panel");
                 frontend.Do("wait 0.1");
                 Assert.False(UIConfirmation.singleton.IsShowing);
 
-                // Let go outside it: the whole stack goes once the player confirms.
-                Pointer.Drag(Pointer.InventorySlot(potion), null, new Vector2(20f, 20f));
+                // Let go outside it, over no window: the whole stack goes once the player confirms.
+                frontend.Do("drag InventorySlot(Clone)/" + potion + " 960,540");
                 frontend.Do("wait 0.1");
                 Assert.Contains("Destroy Minor Health Potion x5?", frontend.Show());
                 frontend.Do("click Confirmation/Panel/Confirm");
@@ -48,7 +48,7 @@ namespace Game.Tests
                 int potion = InWorld.SlotOf(hero, "Minor Health Potion");
                 frontend.Do("key I");
 
-                Pointer.Drag(Pointer.InventorySlot(potion), null, new Vector2(20f, 20f));
+                frontend.Do("drag InventorySlot(Clone)/" + potion + " 960,540");
                 hero.health.current = 100;
                 UIInventory.TryUseInventoryItem(hero, potion);
                 frontend.Do("wait 0.1");

@@ -87,18 +87,21 @@ namespace Game.Tests
         public NetworkManagerMMO Manager => (NetworkManagerMMO)NetworkManager.singleton;
         public UIPopup Popup => Manager.uiPopup;
 
-        // One console line, then a frame, as the program runs them.
+        // One console line, then a frame, as the program runs them; the device answers nothing (no
+        // object missing or refusing the command).
         public void Do(string line)
         {
-            Assert.True(ConsoleDevice.Execute(line));
-            EngineLoop.Frame();
+            Assert.Equal("", Say(line));
         }
 
-        public string Show()
+        public string Show() => Say("show");
+
+        string Say(string line)
         {
             StringWriter output = new StringWriter();
             ConsoleDevice.Output = output;
-            Do("show");
+            Assert.True(ConsoleDevice.Execute(line));
+            EngineLoop.Frame();
             return output.ToString();
         }
 

@@ -1,7 +1,6 @@
 using ElriTec;
 using quaviNix;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Game.Tests
@@ -31,11 +30,7 @@ namespace Game.Tests
                 Assert.Contains("Saved.", frontend.Show());
 
                 // The macro's row dragged onto the first action slot.
-                GameObject row = GameObject.Find("Macro 1");
-                GameObject slot = Object.FindAnyObjectByType<UISkillbar>().content.GetChild(0).gameObject;
-                var drag = new PointerEventData(EventSystem.current) { pointerDrag = row };
-                ExecuteEvents.Execute<IBeginDragHandler>(row, drag, (h, d) => h.OnBeginDrag((PointerEventData)d));
-                ExecuteEvents.Execute<IDropHandler>(slot, drag, (h, d) => h.OnDrop((PointerEventData)d));
+                frontend.Do("drag \"Macro 1\" Skillbar/Panel/0");
                 Assert.Equal("macro:" + WTMacroStore.Macros[0].id, hero.skillbar.slots[0].reference);
                 Assert.Contains("macro:" + WTMacroStore.Macros[0].id, PlayerPrefs.GetString(hero.name + "_WT_Skillbar_v1"));
 

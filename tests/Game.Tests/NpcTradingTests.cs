@@ -1,7 +1,6 @@
 using ElriTec;
 using quaviNix;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Game.Tests
@@ -20,15 +19,6 @@ namespace Game.Tests
             frontend.Do("click Merchant");
             Assert.True(UINpcTrading.IsMerchantOpen(hero));
             return hero;
-        }
-
-        // The engine's right click on the bag slot of an inventory index.
-        static void RightClickInventorySlot(int index)
-        {
-            UIInventorySlot slot = System.Array.Find(Object.FindObjectsOfType<UIInventorySlot>(), s => s.inventoryIndex == index);
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right };
-            ExecuteEvents.ExecuteHierarchy(slot.gameObject, data, ExecuteEvents.pointerClickHandler);
-            EngineLoop.Frame();
         }
 
         [Fact]
@@ -50,7 +40,7 @@ namespace Game.Tests
                 Item helmet = hero.inventory.slots[slot].item;
                 long sellPrice = RacialAbilityRules.NpcSellPrice(hero, helmet);
                 Assert.InRange(sellPrice, 1, price - 1);
-                RightClickInventorySlot(slot);
+                frontend.Do("rightclick InventorySlot(Clone)/" + slot);
                 Assert.Equal(0, hero.inventory.Count(helmet));
                 Assert.Equal(5000 - price + sellPrice, hero.gold);
                 Assert.Single(hero.npcTrading.buyback);

@@ -1,7 +1,6 @@
 using ElriTec;
 using quaviNix;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -49,17 +48,17 @@ namespace Game.Tests
             using (Frontend frontend = OpenOptions("ines"))
             {
                 frontend.Do("click ui.options_sound");
-                Control<Slider>("ui.master_volume Slider").value = 0.4f;
-                Control<Slider>("ui.effects_volume Slider").value = 0.25f;
+                frontend.Do("set \"ui.master_volume Slider\" 0.4");
+                frontend.Do("set \"ui.music_volume Slider\" 0.25");
                 frontend.Do("wait 0.1");
                 Assert.Equal(0.4f, AudioListener.volume);
                 Assert.Contains("\"Master Volume\"\n              \"40%\"", frontend.Show());
-                Assert.Equal(0.25f, PlayerPrefs.GetFloat(WTAlphaAudioMix.EffectsKey, 1f));
+                Assert.Equal(0.25f, PlayerPrefs.GetFloat(WTAlphaAudioMix.MusicKey, 1f));
 
                 frontend.Do("click ui.options_text");
                 try
                 {
-                    Control<Dropdown>("Language").value = 2;
+                    frontend.Do("choose Language Deutsch");
                     frontend.Do("wait 0.1");
                     Assert.Equal(WTLocalization.German, WTLocalization.Current);
                     Assert.Equal("de", PlayerPrefs.GetString(WTLocalization.PreferenceKey, ""));
@@ -96,14 +95,6 @@ namespace Game.Tests
             frontend.Do("key Escape");
             frontend.Do("click ui.options");
             return frontend;
-        }
-
-        static T Control<T>(string name) where T : Component
-        {
-            foreach (T control in Object.FindObjectsOfType<T>())
-                if (control.name == name && control.gameObject.activeInHierarchy) return control;
-            Assert.Fail("no " + name + " on screen");
-            return null;
         }
     }
 }

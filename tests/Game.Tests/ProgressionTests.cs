@@ -325,20 +325,6 @@ namespace Game.Tests
             return go.GetComponent<Player>();
         }
 
-        // A click on the shown button with this caption (the Npc offers are alike by name).
-        public static void ClickButtonLabelled(Frontend frontend, string caption)
-        {
-            foreach (UnityEngine.UI.Button button in Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsInactive.Exclude))
-            {
-                UnityEngine.UI.Text text = button.GetComponentInChildren<UnityEngine.UI.Text>();
-                if (text == null || text.text != caption) continue;
-                button.onClick.Invoke();
-                EngineLoop.Frame();
-                return;
-            }
-            Assert.Fail("no button " + caption);
-        }
-
         // An item of the data put into the bag (as bought or found); its slot.
         public static int Give(Player hero, string path)
         {

@@ -47,7 +47,7 @@ namespace Game.Tests
                 hero.movement.Warp(new Vector3(0, 0, -30));
                 frontend.Wait(1.5f);
                 Adventure.CastFromSkillBook(frontend, "Snare Trap");
-                frontend.Do("click Start Position");
+                frontend.Do("hover Start Position");
                 frontend.Do("key Mouse0");
                 Assert.True(WTGroundTargetingController.IsActive);
                 Assert.Equal(snare, WTGroundTargetingController.ActiveSkillIndex);

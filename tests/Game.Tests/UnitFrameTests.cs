@@ -2,7 +2,6 @@ using ElriTec;
 using Mirror;
 using quaviNix;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Game.Tests
@@ -26,7 +25,7 @@ namespace Game.Tests
                 Assert.Contains("WT Target Frame\n    Inner\n      \"Ally\"", screen);
                 Assert.Contains("button ToT: [Wolf]", screen);
 
-                RightClick(Frame(WTUnitFrameKind.Target));
+                frontend.Do("rightclick \"WT Target Frame\"");
                 frontend.Do("click Set Focus");
                 frontend.Do("wait 0.2");
                 Assert.Contains("WT Focus Frame\n    Inner\n      \"Ally\"", frontend.Show());
@@ -68,11 +67,11 @@ namespace Game.Tests
                 Monster dummy = ClassSkillTests.SpawnTrainingDummy(hero.transform.position + hero.transform.forward * 1.2f);
                 frontend.RunUntil(() => dummy.isClient);
                 frontend.Do("key Tab");
-                RightClick(Frame(WTUnitFrameKind.Target));
+                frontend.Do("rightclick \"WT Target Frame\"");
                 frontend.Do("click Set Focus");
                 frontend.Do("click Wolf");
                 hero.skillbar.slots[1].reference = "Shield Crush";
-                Hover(Frame(WTUnitFrameKind.Focus));
+                frontend.Do("hover \"WT Focus Frame\"");
                 frontend.Do("key Alpha2");
                 frontend.Do("wait 1");
                 Assert.Equal(dummy.health.max, dummy.health.current);
@@ -86,31 +85,11 @@ namespace Game.Tests
                 frontend.Do("key Escape");
                 frontend.Do("key Escape");
                 frontend.Do("click Wolf");
-                Hover(Frame(WTUnitFrameKind.Focus));
+                frontend.Do("hover \"WT Focus Frame\"");
                 frontend.Do("key Alpha2");
                 frontend.RunUntil(() => dummy.health.current < dummy.health.max);
                 Assert.Equal("Wolf", hero.DisplayedTarget.name);
             }
-        }
-
-        static void Hover(GameObject target)
-        {
-            ExecuteEvents.Execute<IPointerEnterHandler>(target, new PointerEventData(EventSystem.current), (h, d) => h.OnPointerEnter((PointerEventData)d));
-        }
-
-        static GameObject Frame(WTUnitFrameKind kind)
-        {
-            foreach (WTUnitFrameView view in Object.FindObjectsOfType<WTUnitFrameView>())
-                if (view.kind == kind) return view.gameObject;
-            Assert.Fail("no " + kind + " frame");
-            return null;
-        }
-
-        static void RightClick(GameObject target)
-        {
-            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right, position = target.transform.position };
-            ExecuteEvents.ExecuteHierarchy(target, click, ExecuteEvents.pointerClickHandler);
-            EngineLoop.Frame();
         }
     }
 }
