@@ -45,6 +45,8 @@ namespace Start
             roots.Add(CharacterInfo(canvas));
             roots.Add(Skills(canvas, tooltip, dragee));
             roots.Add(Guild(canvas));
+            roots.Add(PlayerTrading(canvas, tooltip, dragee));
+            roots.Add(Party(canvas));
             roots.Add(NpcDialogue(canvas));
             roots.Add(NpcTrading(canvas, tooltip));
             Vendor(canvas, tooltip);
@@ -452,6 +454,88 @@ namespace Start
             guild.declineButton = MakeButton(invite.transform, "Decline", "Decline", new Vector2(50f, -14f), new Vector2(80f, 22f));
             invite.SetActive(false);
             panel.SetActive(false);
+            return root;
+        }
+
+        /// <summary>
+        /// The trade with another player: the request's prompt, and the window with both offers
+        /// (six slots each, the other's read only), the gold, Lock, Accept and Cancel.
+        /// </summary>
+        static GameObject PlayerTrading(Transform canvas, GameObject tooltip, GameObject dragee)
+        {
+            GameObject root = Window("PlayerTrading", canvas);
+            UIPlayerTrading trading = root.AddComponent<UIPlayerTrading>();
+
+            GameObject request = Panel("Request", root.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 170f), new Vector2(300f, 110f));
+            Title(request.transform, "Player Trade Request");
+            trading.requestPanel = request;
+            trading.requestNameText = Label(request.transform, "Name", "", 13, new Vector2(0f, 14f), new Vector2(280f, 20f));
+            Label(request.transform, "Text", "Wants to trade with you!", 12, new Vector2(0f, -6f), new Vector2(280f, 18f));
+            trading.requestAcceptButton = MakeButton(request.transform, "Accept", "Accept", new Vector2(-55f, -34f), new Vector2(90f, 24f));
+            trading.requestDeclineButton = MakeButton(request.transform, "Decline", "Decline", new Vector2(55f, -34f), new Vector2(90f, 24f));
+            request.SetActive(false);
+
+            GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 0f), new Vector2(440f, 330f));
+            Title(panel.transform, "Player Trading");
+            trading.panel = panel;
+            trading.slotPrefab = EngineLoop.BuildPrefab(() =>
+            {
+                GameObject go = Element(null, "TradingSlot", Vector2.zero, new Vector2(200f, 22f), typeof(Image), typeof(UIPlayerTradingSlot));
+                go.GetComponent<Image>().color = SlotColor;
+                UIPlayerTradingSlot slot = go.GetComponent<UIPlayerTradingSlot>();
+                // The icon is the drag source and drop target, named after its offer slot when shown.
+                GameObject icon = Element(go.transform, "Icon", new Vector2(-88f, 0f), new Vector2(20f, 20f),
+                    typeof(Image), typeof(UIShowToolTip), typeof(UIDragAndDropable));
+                icon.tag = "PlayerTradingSlot";
+                slot.image = icon.GetComponent<Image>();
+                slot.tooltip = icon.GetComponent<UIShowToolTip>();
+                slot.tooltip.tooltipPrefab = tooltip;
+                slot.dragAndDropable = icon.GetComponent<UIDragAndDropable>();
+                slot.dragAndDropable.drageePrefab = dragee;
+                slot.nameText = Label(go.transform, "Name", "", 11, new Vector2(0f, 0f), new Vector2(140f, 20f));
+                slot.amountText = Label(go.transform, "Amount", "", 11, new Vector2(84f, 0f), new Vector2(28f, 20f));
+                return slot;
+            });
+
+            GameObject other = Element(panel.transform, "Other", new Vector2(-110f, 10f), new Vector2(200f, 240f));
+            Label(other.transform, "Title", "Player's Offer:", 12, new Vector2(0f, 108f), new Vector2(200f, 18f));
+            trading.otherNameText = Label(other.transform, "Name", "", 13, new Vector2(0f, 88f), new Vector2(200f, 20f));
+            trading.otherContent = Element(other.transform, "Content", new Vector2(0f, 8f), new Vector2(200f, 140f), typeof(VerticalLayoutGroup)).transform;
+            trading.otherGoldText = Label(other.transform, "Gold", "", 12, new Vector2(0f, -76f), new Vector2(200f, 20f));
+            trading.otherStatusText = Label(other.transform, "Status", "", 12, new Vector2(0f, -98f), new Vector2(200f, 20f));
+
+            GameObject own = Element(panel.transform, "Own", new Vector2(110f, 10f), new Vector2(200f, 240f));
+            Label(own.transform, "Title", "My Offer:", 12, new Vector2(0f, 108f), new Vector2(200f, 18f));
+            trading.myContent = Element(own.transform, "Content", new Vector2(0f, 8f), new Vector2(200f, 140f), typeof(VerticalLayoutGroup)).transform;
+            trading.myGoldInput = Field(own.transform, "OfferGold", "0", new Vector2(0f, -76f), new Vector2(120f, 22f));
+            trading.myGoldInput.contentType = InputField.ContentType.IntegerNumber;
+            trading.myStatusText = Label(own.transform, "Status", "", 12, new Vector2(0f, -98f), new Vector2(200f, 20f));
+
+            trading.lockButton = MakeButton(panel.transform, "Lock", "Lock", new Vector2(-110f, -138f), new Vector2(90f, 24f));
+            trading.acceptButton = MakeButton(panel.transform, "Accept", "Accept", new Vector2(0f, -138f), new Vector2(90f, 24f));
+            trading.cancelButton = MakeButton(panel.transform, "Cancel", "Cancel", new Vector2(110f, -138f), new Vector2(90f, 24f));
+            panel.SetActive(false);
+            return root;
+        }
+
+        /// <summary>
+        /// The party's controls beside its frames: the invitation prompt and the Leave button.
+        /// </summary>
+        static GameObject Party(Transform canvas)
+        {
+            GameObject root = Window("Party", canvas);
+            UIParty party = root.AddComponent<UIParty>();
+            GameObject invite = Panel("Invitation", root.transform, new Vector2(0.5f, 0.5f), new Vector2(0f, 170f), new Vector2(300f, 110f));
+            Title(invite.transform, "Party Invitation");
+            party.invitePanel = invite;
+            party.inviteNameText = Label(invite.transform, "Name", "", 13, new Vector2(0f, 14f), new Vector2(280f, 20f));
+            Label(invite.transform, "Text", "Has invited you to their Party.", 12, new Vector2(0f, -6f), new Vector2(280f, 18f));
+            party.acceptButton = MakeButton(invite.transform, "Accept", "Accept", new Vector2(-55f, -34f), new Vector2(90f, 24f));
+            party.declineButton = MakeButton(invite.transform, "Decline", "Decline", new Vector2(55f, -34f), new Vector2(90f, 24f));
+            invite.SetActive(false);
+            party.leaveButton = MakeButton(root.transform, "LeaveParty", "Leave Party", Vector2.zero, new Vector2(100f, 22f));
+            Anchor(party.leaveButton.gameObject, new Vector2(0f, 0.5f), new Vector2(60f, -180f));
+            party.leaveButton.gameObject.SetActive(false);
             return root;
         }
 

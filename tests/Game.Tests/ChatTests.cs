@@ -20,7 +20,8 @@ namespace Game.Tests
         {
             using (Frontend frontend = Company.Enter("bob", "Ally"))
             {
-                Player ally = Company.Join(frontend, "Ally", new Vector3(1.5f, 0, 0));
+                frontend.Do("join Ally");
+                Player ally = Player.onlinePlayers["Ally"];
                 // Plain lines go to the local channel; the input row takes 70 characters.
                 Say(frontend, "hello there");
                 Say(frontend, new string('x', 80));
@@ -53,15 +54,16 @@ namespace Game.Tests
         {
             using (Frontend frontend = Company.Enter("bob", "Ally"))
             {
-                Player ally = Company.Join(frontend, "Ally", new Vector3(1.5f, 0, 0));
+                frontend.Do("join Ally");
+                Player ally = Player.onlinePlayers["Ally"];
                 Say(frontend, "/ignore Ally");
-                ally.chat.OnSubmit("buy my stuff");
+                frontend.Do("as Ally CmdMsgLocal buy my stuff");
                 frontend.Do("wait 0.1");
                 Assert.DoesNotContain("buy my stuff", frontend.Show());
                 Assert.Contains("Ally", Player.localPlayer.chat.IgnoredPlayers);
 
                 Say(frontend, "/unignore Ally");
-                ally.chat.OnSubmit("sorry");
+                frontend.Do("as Ally CmdMsgLocal sorry");
                 frontend.Do("wait 0.1");
                 Assert.Contains("<b>Ally:</b> sorry", frontend.Show());
             }

@@ -13,7 +13,8 @@ namespace Game.Tests
             using (Frontend frontend = Company.Enter("bob", "Ally"))
             {
                 Player hero = Player.localPlayer;
-                Player ally = Company.Join(frontend, "Ally", new Vector3(1.5f, 0, 0));
+                frontend.Do("join Ally");
+                Player ally = Player.onlinePlayers["Ally"];
                 long price = hero.guild.creationPrice;
                 hero.gold = price + 500;
 
@@ -29,7 +30,7 @@ namespace Game.Tests
                 frontend.Do("click Ally");
                 frontend.Do("click Social/Clan");
                 Assert.Equal("Hero", ally.guild.inviteFrom);
-                ally.guild.CmdInviteAccept();
+                frontend.Do("as Ally CmdInviteAccept");
                 frontend.Do("wait 0.2");
                 Assert.Equal(2, hero.guild.guild.members.Length);
                 Assert.Equal("Wolves", ally.guild.guild.name);
@@ -49,7 +50,8 @@ namespace Game.Tests
             using (Frontend frontend = Company.Enter("bob", "Ally"))
             {
                 Player hero = Player.localPlayer;
-                Player ally = Company.Join(frontend, "Ally", new Vector3(1.5f, 0, 0));
+                frontend.Do("join Ally");
+                Player ally = Player.onlinePlayers["Ally"];
                 long price = hero.guild.creationPrice;
 
                 // One bronze short, then a name with spaces: nothing is founded, nothing paid.

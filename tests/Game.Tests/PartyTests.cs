@@ -15,13 +15,14 @@ namespace Game.Tests
             using (Frontend frontend = Company.Enter("bob", "Ally"))
             {
                 Player hero = Player.localPlayer;
-                Player ally = Company.Join(frontend, "Ally", new Vector3(1.5f, 0, 0));
+                frontend.Do("join Ally");
+                Player ally = Player.onlinePlayers["Ally"];
 
                 // Select the ally, press Party on its target frame; the ally accepts.
                 frontend.Do("click Ally");
                 frontend.Do("click Social/Party");
                 Assert.Equal("Hero", ally.party.inviteFrom);
-                ally.party.CmdAcceptInvite();
+                frontend.Do("as Ally CmdAcceptInvite");
                 frontend.Do("wait 0.2");
                 Assert.Equal(new[] { "Hero", "Ally" }, hero.party.party.members);
                 Assert.Equal(hero.party.party.partyId, ally.party.party.partyId);
@@ -40,6 +41,14 @@ namespace Game.Tests
                 WTPartyMapMember marker = Assert.Single(hero.party.clientMapMembers);
                 Assert.Equal("Ally", marker.name);
                 Assert.Equal(1.5f, marker.x, 2);
+
+                // The hero leaves; the ally's invitation back is answered on the hero's prompt.
+                frontend.Do("click LeaveParty");
+                Assert.False(ally.party.InParty());
+                frontend.Do("as Ally CmdInvite Hero");
+                Assert.Contains("\"Ally\"\n      \"Has invited you to their Party.\"", frontend.Show());
+                frontend.Do("click Invitation/Accept");
+                Assert.Equal(new[] { "Ally", "Hero" }, hero.party.party.members);
             }
         }
     }
@@ -55,8 +64,11 @@ namespace Game.Tests
             {
                 Player hero = Player.localPlayer;
                 var p = new Dictionary<string, Player>();
-                for (int i = 0; i < names.Length; ++i)
-                    p[names[i]] = Company.Join(frontend, names[i], new Vector3(1 + 0.5f * i, 0, 1));
+                foreach (string name in names)
+                {
+                    frontend.Do("join " + name);
+                    p[name] = Player.onlinePlayers[name];
+                }
 
                 // Four accepted invitations fill the party (the inviter waits between them).
                 foreach (string name in new[] { "Anna", "Bert", "Cleo", "Dora" })
@@ -91,8 +103,8 @@ namespace Game.Tests
         }
     }
 
-    // Several characters of one account: the local player enters the world through the program,
-    // the others join as the server loads a character for another connection.
+    // Several characters of one account: the local player enters the world through the program;
+    // the console's join brings the others in.
     static class Company
     {
         public static Frontend Enter(string account, params string[] others)
@@ -120,16 +132,6 @@ namespace Game.Tests
             // the first-visit note covers the middle of the screen
             frontend.Do("click ui.continue");
             return frontend;
-        }
-
-        public static Player Join(Frontend frontend, string name, Vector3 position)
-        {
-            GameObject go = Database.singleton.CharacterLoad(name, frontend.Manager.playerClasses, false);
-            GameplayWorldTransition.MoveUnspawnedPlayerToGameplayScene(go);
-            go.transform.position = position;
-            NetworkServer.Spawn(go);
-            frontend.Do("wait 0.2");
-            return go.GetComponent<Player>();
         }
     }
 }

@@ -313,16 +313,14 @@ namespace Game.Tests
             frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == count + 1);
         }
 
-        // The other character of the account, loaded and spawned on the server as the manager
-        // does for a player who selects it (another client's player).
+        // The other character of the account, brought in by the console's join, standing there.
         public static Player SpawnRival(Frontend frontend, Vector3 position)
         {
-            GameObject go = Database.singleton.CharacterLoad("Rival", frontend.Manager.playerClasses, false);
-            GameplayWorldTransition.MoveUnspawnedPlayerToGameplayScene(go);
-            go.transform.position = position;
-            NetworkServer.Spawn(go);
+            frontend.Do("join Rival");
+            Player rival = Player.onlinePlayers["Rival"];
+            rival.movement.Warp(position);
             frontend.Do("wait 0.1");
-            return go.GetComponent<Player>();
+            return rival;
         }
 
         // A click on the shown button with this caption (the Npc offers are alike by name).

@@ -24,7 +24,7 @@ namespace Game.Tests
                 frontend.Do("click Rival");
                 frontend.Do("click Duel");
                 Assert.Equal(WTDuelPresentation.PendingIncoming, rival.DuelPresentation);
-                rival.CmdRespondToDuel(true);
+                frontend.Do("as Rival CmdRespondToDuel true");
                 frontend.Wait(0.1f);
                 Assert.Contains("DUEL STARTING: 3", frontend.Show());
                 Assert.False(hero.CanAttack(rival));

@@ -14,18 +14,21 @@ namespace Game.Tests
         static Player StartTrade(Frontend frontend)
         {
             Player hero = Player.localPlayer;
-            Player ally = Company.Join(frontend, "Ally", new Vector3(1.5f, 0, 0));
+            frontend.Do("join Ally");
+            Player ally = Player.onlinePlayers["Ally"];
             frontend.Do("click Ally");
             frontend.Do("click Social/Trade");
             Assert.Equal("Hero", ally.trading.requestFrom);
-            ally.CmdSetTarget(hero.netIdentity);
-            ally.trading.CmdAcceptRequest();
+            frontend.Do("as Ally CmdAcceptRequest");
             frontend.Do("wait 0.2");
             Assert.Equal("TRADING", hero.state);
             Assert.Equal("TRADING", ally.state);
             return ally;
         }
 
+        // Through the trade window: the hero drops a potion on an offer slot, the ally offers
+        // gold, both lock and accept. Then the ally asks again, the hero accepts the request's
+        // prompt, offers gold and cancels: nothing moves.
         [Fact]
         public void TwoPlayersOfferLockAcceptAndExchangePotionsForGold()
         {
@@ -39,15 +42,19 @@ namespace Game.Tests
                 Item item = hero.inventory.slots[potion].item;
                 int allyPotions = ally.inventory.Count(item);
 
-                hero.trading.CmdOfferItem(potion, 0);
-                ally.trading.CmdOfferGold(500);
-                hero.trading.CmdLockOffer();
+                frontend.Do("key I");
+                UIPlayerTrading window = Object.FindAnyObjectByType<UIPlayerTrading>();
+                Pointer.Drag(Pointer.InventorySlot(potion), window.myContent.GetChild(0).GetComponent<UIPlayerTradingSlot>().dragAndDropable.gameObject, Vector2.zero);
+                frontend.Do("as Ally CmdOfferGold 500");
+                frontend.Do("click Lock");
                 // Accepting before the other side has locked does nothing.
-                hero.trading.CmdAcceptOffer();
-                Assert.Equal(TradingState.Locked, hero.trading.state);
-                ally.trading.CmdLockOffer();
-                hero.trading.CmdAcceptOffer();
-                ally.trading.CmdAcceptOffer();
+                Assert.Contains("button Accept: [Accept] (not interactable)", frontend.Show());
+                frontend.Do("as Ally CmdLockOffer");
+                string screen = frontend.Show();
+                Assert.Contains("\"Player's Offer:\"\n        \"Ally\"\n        \"5s 0b\"\n        \"Locked\"", screen);
+                Assert.Contains("TradingSlot(Clone)\n          \"" + item.displayName + "\"\n          \"" + potions + "\"", screen);
+                frontend.Do("click PlayerTrading/Panel/Accept");
+                frontend.Do("as Ally CmdAcceptOffer");
                 frontend.Do("wait 0.2");
 
                 Assert.Equal(500, hero.gold);
@@ -57,6 +64,20 @@ namespace Game.Tests
                 Assert.Equal("IDLE", hero.state);
                 Assert.Equal("IDLE", ally.state);
                 Assert.Equal(TradingState.Free, ally.trading.state);
+                Assert.DoesNotContain("Player Trading", frontend.Show());
+
+                frontend.Do("as Ally CmdSendRequest");
+                Assert.Contains("\"Ally\"\n      \"Wants to trade with you!\"", frontend.Show());
+                frontend.Do("click Request/Accept");
+                frontend.Do("wait 0.2");
+                frontend.Do("type OfferGold 300");
+                Assert.Equal(300, hero.trading.offerGold);
+                frontend.Do("click PlayerTrading/Panel/Cancel");
+                frontend.Do("wait 0.2");
+                Assert.Equal("IDLE", hero.state);
+                Assert.Equal("IDLE", ally.state);
+                Assert.Equal(500, hero.gold);
+                Assert.Equal(200, ally.gold);
             }
         }
 

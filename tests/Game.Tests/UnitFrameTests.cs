@@ -17,9 +17,10 @@ namespace Game.Tests
         {
             using (Frontend frontend = Company.Enter("pia", "Ally"))
             {
-                Player ally = Company.Join(frontend, "Ally", new Vector3(1.5f, 0, 0));
+                frontend.Do("join Ally");
+                Player ally = Player.onlinePlayers["Ally"];
                 Monster wolf = GameObject.Find("Wolf").GetComponent<Monster>();
-                ally.CmdSetTarget(wolf.netIdentity);
+                frontend.Do("as Ally CmdSetTarget Wolf");
                 frontend.Do("click Ally");
                 frontend.Do("wait 0.2");
                 string screen = frontend.Show();
@@ -53,9 +54,10 @@ namespace Game.Tests
             using (Frontend frontend = Company.Enter("quin", "Ally"))
             {
                 Player hero = Player.localPlayer;
-                Player ally = Company.Join(frontend, "Ally", new Vector3(1.5f, 0, 0));
+                frontend.Do("join Ally");
+                Player ally = Player.onlinePlayers["Ally"];
                 hero.party.CmdInvite("Ally");
-                ally.party.CmdAcceptInvite();
+                frontend.Do("as Ally CmdAcceptInvite");
                 frontend.Do("wait 0.3");
                 GameObject frame = GameObject.Find("WT Party 1");
                 Assert.Equal(new[] { "1", "Ally", "550 / 550" }, System.Array.ConvertAll(frame.GetComponentsInChildren<UnityEngine.UI.Text>(), t => t.text));

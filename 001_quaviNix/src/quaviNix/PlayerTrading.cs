@@ -163,6 +163,22 @@ namespace quaviNix
             }
         }
 
+        // drag and drop ///////////////////////////////////////////////////////
+        // A bag item dropped on an offer slot of the trade window goes on offer there.
+        [Client]
+        void OnDragAndDrop_InventorySlot_PlayerTradingSlot(int[] slotIndices)
+        {
+            // slotIndices[0] = inventory index, slotIndices[1] = offer slot
+            CmdOfferItem(slotIndices[0], slotIndices[1]);
+        }
+
+        // An offer slot dragged off the window is emptied.
+        [Client]
+        void OnDragAndClear_PlayerTradingSlot(int offerIndex)
+        {
+            CmdClearOfferItem(offerIndex);
+        }
+
         // exchange ////////////////////////////////////////////////////////////
         [Server]
         List<int> OfferedIndices()

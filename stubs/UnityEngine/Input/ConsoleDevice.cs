@@ -30,6 +30,10 @@ namespace UnityEngine
         // What `show` and the error lines write to; the program's standard output unless a test sets it.
         public static System.IO.TextWriter Output { get; set; } = Console.Out;
 
+        // Commands the program adds beside the device's own, by name; the start registers them.
+        // Each gets the rest of the line.
+        public static readonly Dictionary<string, Action<string>> Commands = new Dictionary<string, Action<string>>();
+
         internal static bool IsHeld(KeyCode key) => held.Contains(key);
         internal static bool WentDown(KeyCode key) => down.Contains(key);
         internal static bool WentUp(KeyCode key) => up.Contains(key);
@@ -76,6 +80,11 @@ namespace UnityEngine
                     Output.Write(Show());
                     break;
                 default:
+                    if (Commands.TryGetValue(command, out Action<string> added))
+                    {
+                        added(rest);
+                        break;
+                    }
                     Output.WriteLine("unknown command: " + command + " (click, type, key, hold, release, wait, show, quit)");
                     break;
             }
