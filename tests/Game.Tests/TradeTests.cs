@@ -1,6 +1,7 @@
 using ElriTec;
 using quaviNix;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace Game.Tests
@@ -43,8 +44,11 @@ namespace Game.Tests
                 int allyPotions = ally.inventory.Count(item);
 
                 frontend.Do("key I");
-                UIPlayerTrading window = Object.FindAnyObjectByType<UIPlayerTrading>();
-                Pointer.Drag(Pointer.InventorySlot(potion), window.myContent.GetChild(0).GetComponent<UIPlayerTradingSlot>().dragAndDropable.gameObject, Vector2.zero);
+                // the bag's potion dragged onto the first offer slot (the console's drag, once it has one)
+                GameObject bagSlot = UIInventory.singleton.content.GetChild(potion).GetComponent<UIInventorySlot>().button.gameObject;
+                var drag = new PointerEventData(EventSystem.current) { pointerDrag = bagSlot };
+                GameObject offerSlot = Object.FindAnyObjectByType<UIPlayerTrading>().myContent.GetChild(0).GetComponent<UIPlayerTradingSlot>().dragAndDropable.gameObject;
+                ExecuteEvents.Execute<IDropHandler>(offerSlot, drag, (h, d) => h.OnDrop((PointerEventData)d));
                 frontend.Do("as Ally CmdOfferGold 500");
                 frontend.Do("click Lock");
                 // Accepting before the other side has locked does nothing.
