@@ -215,8 +215,11 @@ namespace quaviNix
             if (index < 0 || index >= slotInfo.Length) return;
             if (slotModels.Length != slotInfo.Length)
                 Array.Resize(ref slotModels, slotInfo.Length);
+            // the holster moves a slot's visuals to hands and mounts, and binds the new model
+            WTWeaponHolsterPresentation holster = GetComponent<WTWeaponHolsterPresentation>();
             if (slotModels[index] != null)
             {
+                if (holster != null) holster.ClearTrackedVisuals(slotInfo[index]);
                 Destroy(slotModels[index]);
                 slotModels[index] = null;
             }
@@ -237,6 +240,7 @@ namespace quaviNix
             string slotCategory = slotInfo[index].requiredCategory;
             presentEquipmentSparks?.Invoke(model, item.grade, level, item is WeaponItem, slotCategory);
             presentEnhancementGlow?.Invoke(model, level, slotCategory);
+            if (holster != null) holster.OnEquipmentVisualsRefreshed(index);
         }
 
         // Character creation shows class armour on the preview without putting items in slots.
