@@ -39,7 +39,7 @@ namespace Game.Tests
                 Assert.Contains("<b>Hero (Clan):</b> well met", frontend.Show());
                 // Others read the clan from the public name, which the name plate shows.
                 Assert.Equal("Wolves", ally.guild.PublicClanName());
-                Assert.Equal("<Wolves>", ally.transform.Find("WT_GuildLine").GetComponent<TMPro.TextMeshPro>().text);
+                Assert.Equal("<Wolves>", ally.transform.Find("NameOverlayPosition/WT_GuildLine").GetComponent<TMPro.TextMeshPro>().text);
             }
         }
 

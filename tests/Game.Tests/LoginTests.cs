@@ -22,6 +22,10 @@ namespace Game.Tests
         {
             using (Frontend frontend = Frontend.Boot())
             {
+                // the restyled login keeps the hosting buttons of the editor's play mode
+                string login = frontend.Show();
+                Assert.Contains("button Server & Play: [SERVER & PLAY]", login);
+                Assert.Contains("button Server Only: [SERVER ONLY]", login);
                 frontend.Do("click Server Only");
                 frontend.Do("click Register");
                 frontend.Do("type Username alice");

@@ -17,7 +17,7 @@ namespace Game.Tests
         {
             using (Frontend frontend = OpenOptions("hana"))
             {
-                GameObject bar = Player.localPlayer.transform.Find("WT_PlayerHealth").gameObject;
+                GameObject bar = Player.localPlayer.transform.Find("NameOverlayPosition/WT_PlayerHealth").gameObject;
                 Assert.False(bar.activeSelf);
                 frontend.Do("click ui.options_display");
                 frontend.Do("click Display/Row/Overhead");
@@ -32,11 +32,11 @@ namespace Game.Tests
                 Assert.Contains("\"Visual Effects: Off\"", frontend.Show());
                 Assert.Equal(0, PlayerPrefs.GetInt(WTVisualEffects.PrefsKey, 1));
 
-                Assert.DoesNotContain("Alpha music set is missing", frontend.Show());
+                Assert.DoesNotContain("login successful: hana", frontend.Show());
                 frontend.Do("click ui.options_general");
                 frontend.Do("click General/Row/Checkbox");
                 Assert.Contains("\"Technical Messages: On\"", frontend.Show());
-                Assert.Contains("Alpha music set is missing", frontend.Show());
+                Assert.Contains("login successful: hana", frontend.Show());
             }
         }
 

@@ -45,6 +45,9 @@ namespace Game.Tests
                 foreach (string region in SceneBuilder.AlphaRegions.Keys)
                     Assert.True(SceneManager.GetSceneByPath(region).isLoaded, region);
                 Assert.Equal(SceneBuilder.CityAStart, hero.transform.position);
+                // the city's music zone: the village track plays, looping
+                frontend.Do("wait 1");
+                Assert.True(PresentationTests.Music("Autumn Village").isPlaying);
                 hero.gold = 5000;
 
                 // I1: City A's obelisk opens the travel map; Plains is still locked.

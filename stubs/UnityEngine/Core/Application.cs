@@ -24,7 +24,8 @@ namespace UnityEngine
         public static event Action quitting;
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
+        // The program builds the editor's scenes and plays them as its play mode does.
+        public static bool isEditor => true;
         // As the engine: true when the program was started with -batchmode.
         public static bool isBatchMode => Array.IndexOf(Environment.GetCommandLineArgs(), "-batchmode") >= 0;
         public static string version => "1.0";
