@@ -62,6 +62,31 @@ namespace Game.Tests
             }
         }
 
+        // A skill costs the mana its category is priced at for the character's level; without
+        // that much, its cast is refused and the screen says why.
+        [Fact]
+        public void ASkillCostsTheManaOfItsCategoryAndIsRefusedWithoutIt()
+        {
+            using (Frontend frontend = Adventure.Enter(4))
+            {
+                Player hero = Player.localPlayer;
+                hero.health.current = 100;
+                int mana = hero.mana.current;
+                Adventure.CastFromSkillBook(frontend, "Mend");
+                frontend.Do("wait 0.1");
+                Assert.Equal(mana - WTManaCostBalance.Cost(WTManaCostCategory.Basic, hero.level.current), hero.mana.current);
+                Assert.True(hero.health.current > 100);
+
+                frontend.Do("wait 1.5");
+                hero.mana.current = 0;
+                int health = hero.health.current;
+                frontend.Do("click Mend/" + hero.skills.GetSkillIndexByName("Mend"));
+                frontend.Do("wait 0.2");
+                Assert.InRange(hero.health.current, health, health + 2);
+                Assert.Contains("Not enough mana", frontend.Show());
+            }
+        }
+
         // The training dummy of the practice ground: a monster the target dummy keeps alive.
         internal static Monster SpawnTrainingDummy(Vector3 position)
         {
