@@ -10,15 +10,14 @@ namespace Game.Tests
     [Collection("Engine")]
     public class EnhancementTests
     {
-        // What the enchanter's offer does when a player picks it (NpcEnchanterEnhancementOffer,
-        // which is built only with UNITY_EDITOR or ELRITEC_ACCOUNT_TOOLS).
+        // Beside the enchanter: select him, talk to him and pick his offer, which opens the
+        // window beside the bag.
         static void OpenAtTheEnchanter(Frontend frontend)
         {
-            UIInventory inventory = UIInventory.singleton;
-            inventory.ShowAnimated();
-            UIEquipmentEnhancementWindow window = inventory.gameObject.AddComponent<UIEquipmentEnhancementWindow>();
-            window.Initialize(inventory);
-            window.Show();
+            Player.localPlayer.movement.Warp(GameObject.Find("Enchanter").transform.position - new Vector3(0, 0, 2));
+            frontend.Do("click Enchanter");
+            frontend.Do("click Enchanter");
+            frontend.Do("click Offer(Clone)");
             frontend.Do("wait 0.3");
         }
 
@@ -29,6 +28,7 @@ namespace Game.Tests
             {
                 Player hero = Player.localPlayer;
                 int axe = InWorld.SlotOf(hero, "Warrior D1 Two-Handed Axe");
+                hero.gold = 1000;
                 OpenAtTheEnchanter(frontend);
 
                 // A right click picks the axe: the window states the chance, the cost and what +1 gives.
@@ -38,13 +38,16 @@ namespace Game.Tests
                 Assert.Contains("Warrior D1 Two-Handed Axe +0", screen);
                 Assert.Contains("At +1: Main attribute 6 to 6; Vitality 3 to 3; Damage 42-56 to 45-60", screen);
                 Assert.Contains("\"100%\"", screen);
+                Assert.Contains("\"100 Bronze\"", screen);
                 frontend.Do("click Enhance");
                 frontend.Do("wait 0.3");
                 Assert.Equal(1, hero.inventory.slots[axe].item.UpgradeLevel);
+                Assert.Equal(900, hero.gold);
                 Assert.Contains("Enhancement succeeded: Warrior D1 Two-Handed Axe is now +1.", frontend.Show());
                 wt_enhancement_audit row = Database.singleton.connection.Table<wt_enhancement_audit>().Single();
                 Assert.Equal(hero.inventory.slots[axe].item.itemInstanceId, row.itemInstanceId);
                 Assert.Equal("Success", row.outcome);
+                Assert.Equal(100, row.goldCost);
                 Assert.Equal(1, row.enhancementAfter);
 
                 // The worn falchion dropped on the window's slot, enhanced, hits harder.
@@ -75,6 +78,7 @@ namespace Game.Tests
                 PlayerEquipmentEnhancement enhancement = hero.GetComponent<PlayerEquipmentEnhancement>();
                 int axe = InWorld.SlotOf(hero, "Warrior D1 Two-Handed Axe");
                 Item stale = hero.inventory.slots[axe].item;
+                hero.gold = 1000000;
 
                 // Tried again from the same level until an attempt does not succeed.
                 for (int tries = 0; tries < 100 && enhancement.lastOutcome != outcome; ++tries)

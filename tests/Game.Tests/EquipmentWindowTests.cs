@@ -25,6 +25,11 @@ namespace Game.Tests
                 frontend.Do("key C");
                 int axe = InWorld.SlotOf(hero, "Warrior D1 Two-Handed Axe");
 
+                // A click on the axe cannot put it on beside the shield, and says why.
+                frontend.Do("click InventorySlot(Clone)/" + axe);
+                Assert.Contains("A two-handed weapon and a shield are not held together.", frontend.Show());
+                Assert.Equal("Warrior D1 Two-Handed Axe", inventory.slots[axe].item.name);
+
                 // Hovering the axe near the right edge of the 1920 x 1080 screen: the worn falchion
                 // and the shield it cannot be held with show in a second panel, left of the axe's.
                 Pointer.Hover(Pointer.InventorySlot(axe), new Vector2(1900f, 540f));

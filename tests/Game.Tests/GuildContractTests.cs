@@ -35,6 +35,7 @@ namespace Game.Tests
             {
                 GameObject wolf = UnityEngine.Object.Instantiate(Resources.Load<GameObject>(SceneBuilder.WolfPath), new Vector3(2, 0, 2), Quaternion.identity);
                 // no gold dropped beside the hero: the purse counts the contract's pay only
+                wolf.GetComponent<WTMonsterRewardMetadata>().lootProfile = null;
                 wolf.GetComponent<WTMonsterRewardMetadata>().goldChance = 0;
                 NetworkServer.Spawn(wolf);
                 frontend.Do("wait 0.1");
@@ -59,6 +60,10 @@ namespace Game.Tests
                 // G2: the board, started by the server, lists the contract; accept it.
                 Talk(frontend, "Contract Board");
                 ClickRow(frontend, "Lv 1 · " + Contract);
+                // its details show what each tier pays, and no reward it does not pay
+                string details = frontend.Show();
+                Assert.Contains("Goal (recommended): 60 XP, 600 bronze, 40 reputation", details);
+                Assert.DoesNotContain("Rewards:", details);
                 frontend.Do("click Contract Action");
                 Assert.True(hero.quests.HasActive(Contract));
 

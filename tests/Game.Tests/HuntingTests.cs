@@ -89,6 +89,8 @@ namespace Game.Tests
                 Player hero = Player.localPlayer;
                 Monster wolf = Adventure.Wolf;
                 WTMonsterRewardMetadata reward = wolf.GetComponent<WTMonsterRewardMetadata>();
+                // the metadata's own chances, not the overworld profile's
+                reward.lootProfile = null;
                 reward.goldChance = 1;
                 reward.healthPotion = Resources.Load<ScriptableItem>("Items/Consumables/Minor Health Potion");
                 reward.healthPotionChance = 1;
@@ -125,6 +127,7 @@ namespace Game.Tests
             {
                 Player hero = Player.localPlayer;
                 Monster wolf = Adventure.Wolf;
+                wolf.GetComponent<WTMonsterRewardMetadata>().lootProfile = null;
                 wolf.GetComponent<WTMonsterRewardMetadata>().goldChance = 1;
                 Adventure.Kill(frontend, hero, wolf);
                 hero.movement.Warp(hero.transform.position + new Vector3(10, 0, 0));

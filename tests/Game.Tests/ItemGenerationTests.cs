@@ -1,3 +1,4 @@
+using ElriTec;
 using Mirror;
 using quaviNix;
 using UnityEngine;
@@ -66,6 +67,38 @@ namespace Game.Tests
                 Assert.Equal(EquipmentSecondaryStatType.None, item.GetEquipmentSecondaryStat(1));
                 Assert.False(string.IsNullOrEmpty(item.itemInstanceId));
                 Assert.False(item.starterGift);
+            }
+        }
+
+        // The world's wolves roll their loot from the overworld profile; an old one come back a
+        // giant is sure to drop equipment from its catalogue. A click puts it in the bag, where
+        // its tooltip shows the stats it rolled.
+        [Fact]
+        public void AGiantWolfDropsEquipmentTheOverworldProfileRolls()
+        {
+            using (Frontend frontend = Adventure.Enter())
+            {
+                Player hero = Player.localPlayer;
+                Monster wolf = Adventure.SpawnMonster(hero.transform.position + new Vector3(0, 0, 2));
+                WTMonsterLootProfile profile = wolf.GetComponent<WTMonsterRewardMetadata>().lootProfile;
+                Assert.Equal("WT_Overworld_Normal", profile.name);
+                wolf.level.WTSetCurrentForSpawn(WTMonsterVariantRules.GiantMinimumLevel);
+                wolf.GetComponent<MonsterThreatController>().ConfigureSpawnTier(MonsterSpawnRewardTier.Giant);
+                hero.combat.DealDamageAt(wolf, 1000000);
+                frontend.Do("wait 0.5");
+
+                GroundLoot drop = System.Array.Find(Object.FindObjectsOfType<GroundLoot>(),
+                    loot => loot.kind == GroundLootKind.Item && loot.item.data is EquipmentItem);
+                Assert.Contains((EquipmentItem)drop.item.data, profile.equipmentCatalog);
+                string id = drop.item.itemInstanceId;
+                drop.SendMessage("OnMouseDown");
+                frontend.Do("wait 0.1");
+                int slot = hero.inventory.slots.FindIndex(s => s.amount > 0 && s.item.itemInstanceId == id);
+                Assert.True(EquipmentStatProfile.TryGet(hero.inventory.slots[slot].item.statProfileHash, out _));
+                frontend.Do("key I");
+                Pointer.Hover(Pointer.InventorySlot(slot), new Vector2(960f, 540f));
+                frontend.Do("wait 0.3");
+                Assert.Contains("main attribute", Pointer.Tooltip(drop.item.name).GetComponentInChildren<UnityEngine.UI.Text>().text);
             }
         }
     }

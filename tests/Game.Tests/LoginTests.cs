@@ -38,6 +38,11 @@ namespace Game.Tests
                 Assert.Equal("invalid account", frontend.Popup.messageText.text);
                 Assert.Equal(NetworkState.Offline, frontend.Manager.state);
                 frontend.Do("click Close");
+                // The server runs here: a client still logs in to it, no second server starts.
+                UILogin login = UnityEngine.Object.FindAnyObjectByType<UILogin>();
+                Assert.True(login.loginButton.interactable);
+                Assert.False(login.hostButton.interactable);
+                Assert.False(login.dedicatedButton.interactable);
 
                 frontend.LogIn("alice", "secret123");
                 frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);

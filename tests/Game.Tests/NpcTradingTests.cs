@@ -1,3 +1,4 @@
+using System.Linq;
 using ElriTec;
 using quaviNix;
 using UnityEngine;
@@ -62,8 +63,31 @@ namespace Game.Tests
                 Assert.Equal(5000 - price, hero.gold);
                 Assert.Equal(1, hero.inventory.Count(helmet));
                 Assert.Empty(hero.npcTrading.buyback);
+                Assert.Equal(hero.inventory.slots[InWorld.SlotOf(hero, Helmet)].item.itemInstanceId, LastPurchaseAudit().itemInstanceId);
             }
         }
+
+        // Beside the armour the merchant sells a bag, the return scroll, a pet, a mount and a
+        // monster scroll; each purchase's audit row names the stack it made.
+        [Fact]
+        public void TheMerchantSellsABagTheReturnScrollAPetAMountAndAMonsterScroll()
+        {
+            using (Frontend frontend = InWorld.Enter("bob"))
+            {
+                Player hero = AtMerchant(frontend, 5000);
+                foreach (string name in new[] { "Small Bag", "Return Scroll", "Wolf Pup", "Horse", "Wolf Scroll" })
+                {
+                    System.Array.Find(Object.FindObjectsOfType<WTNpcTradingSlot>(), s => s.item != null && s.item.name == name).button.onClick.Invoke();
+                    frontend.Do("wait 0.1");
+                    frontend.Do("click Purchase");
+                    Item bought = hero.inventory.slots[InWorld.SlotOf(hero, name)].item;
+                    Assert.Equal(bought.itemInstanceId, LastPurchaseAudit().itemInstanceId);
+                }
+            }
+        }
+
+        static wt_item_audit LastPurchaseAudit() =>
+            Database.singleton.connection.Table<wt_item_audit>().Where(row => row.reason == "VendorPurchased").OrderByDescending(row => row.id).First();
 
         [Fact]
         public void TheMerchantRefusesTooLittleGoldAndACustomerWhoWalkedOff()

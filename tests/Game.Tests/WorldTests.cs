@@ -119,10 +119,11 @@ namespace Game.Tests
                 Vector3 den = GameObject.Find("Wolf Hollow").transform.position;
                 List<Monster> wolves = Adventure.MonstersNear(den, 15);
                 Assert.Equal(3, wolves.Count);
+                // young wolves and, now and then, an old one that may come back a giant
                 foreach (Monster wolf in wolves)
-                    Assert.Equal(2, wolf.level.current);
+                    Assert.Contains(wolf.level.current, new[] { 2, WTMonsterVariantRules.GiantMinimumLevel });
 
-                Monster prey = wolves[0];
+                Monster prey = wolves.Find(wolf => wolf.level.current == 2);
                 Adventure.Kill(frontend, hero, prey);
                 hero.movement.Warp(Vector3.zero);
                 frontend.Wait(3);
@@ -130,6 +131,31 @@ namespace Game.Tests
                 frontend.Wait(19);
                 Assert.Equal(3, AliveFromTheDen());
                 Assert.True(prey == null);
+            }
+        }
+
+        // The hollow's wolves are awake while a player is near; he goes far away and they sleep,
+        // he comes back and they wake and can be targeted.
+        [Fact]
+        public void HollowWolvesSleepFarFromEveryPlayerAndWakeWhenOneComesNear()
+        {
+            using (Frontend frontend = Adventure.Enter())
+            {
+                Player hero = Player.localPlayer;
+                Monster wolf = Adventure.MonstersNear(GameObject.Find("Wolf Hollow").transform.position, 15)[0];
+                WTOverworldMonsterSleep sleep = wolf.GetComponent<WTOverworldMonsterSleep>();
+                frontend.Wait(3.1f);
+                Assert.False(sleep.IsSleeping);
+
+                hero.movement.Warp(new Vector3(-150, 0, -150));
+                frontend.Wait(3.1f);
+                Assert.True(sleep.IsSleeping);
+                Assert.False(wolf.enabled);
+
+                hero.movement.Warp(wolf.transform.position - new Vector3(0, 0, 20));
+                frontend.Wait(3.1f);
+                Assert.False(sleep.IsSleeping);
+                Adventure.Approach(frontend, hero, wolf);
             }
         }
 

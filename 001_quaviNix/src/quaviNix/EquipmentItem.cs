@@ -153,6 +153,22 @@ namespace quaviNix
                    FindEquipableSlotFor(player) != -1;
         }
 
+        // No slot took it: the class or specialization may not wear it, or the shield or
+        // two-handed weapon worn keeps it off; level and cooldown as any usable item.
+        public override void OnUseRejected(Player player, int inventoryIndex)
+        {
+            if (player == null || !player.isLocalPlayer || player.chat == null) return;
+            EquipmentIdentityDenial denial = EquipmentIdentityRestriction.GetDenial(this, player.baseClass, player.specialization);
+            if (!base.CanUse(player, inventoryIndex))
+                base.OnUseRejected(player, inventoryIndex);
+            else if (denial != EquipmentIdentityDenial.None)
+                player.chat.AddMsgInfo(EquipmentIdentityRestriction.PlayerMessage(denial));
+            else if (player.equipment is PlayerEquipment worn &&
+                     WTEquipmentTooltipComparison.TryFindHandednessConflict(this, worn.slots, out ItemSlot _))
+                player.chat.AddMsgInfo("A two-handed weapon and a shield are not held together.");
+            else base.OnUseRejected(player, inventoryIndex);
+        }
+
         public override void Use(Player player, int inventoryIndex)
         {
             base.Use(player, inventoryIndex);

@@ -64,6 +64,8 @@ namespace quaviNix
             if (player.gold < price || !player.inventory.CanAdd(item, amount)) return;
 
             player.ApplyDelta(-price, WTGoldReason.VendorBuy, data.name);
+            // the new stack and its audit row carry one id
+            WTItemIdentity.Ensure(ref item);
             player.inventory.Add(item, amount);
             WTItemLifecycle.Note(item, WTItemAuditReason.VendorPurchased, "", player.name, 0, amount,
                 WTItemLocations.Vendor, WTItemLocations.Inventory, merchant.name);
@@ -100,6 +102,7 @@ namespace quaviNix
 
             buyback.RemoveAt(index);
             player.ApplyDelta(-entry.price, WTGoldReason.VendorBuyback, entry.item.name);
+            WTItemIdentity.Ensure(ref entry.item);
             player.inventory.Add(entry.item, entry.amount);
             WTItemLifecycle.Note(entry.item, WTItemAuditReason.VendorPurchased, "", player.name, 0, entry.amount,
                 WTItemLocations.Vendor, WTItemLocations.Inventory, "buyback");

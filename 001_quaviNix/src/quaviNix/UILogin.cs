@@ -116,9 +116,10 @@ namespace quaviNix {
                 loginButton.interactable = !manager.isNetworkActive && auth.IsAllowedAccountName(accountInput.text);
                 loginButton.onClick.SetListener(() => Login());
 
+                // A server running here already takes no second one; only a client joins it.
                 hostButton.interactable = !WTPublicServer.IsPublicClient &&
                     Application.platform != RuntimePlatform.WebGLPlayer &&
-                    !manager.isNetworkActive && auth.IsAllowedAccountName(accountInput.text);
+                    !manager.isNetworkActive && !NetworkServer.active && auth.IsAllowedAccountName(accountInput.text);
                 hostButton.onClick.SetListener(() => Host());
 
                 cancelButton.gameObject.SetActive(NetworkClient.isConnecting);
@@ -126,7 +127,7 @@ namespace quaviNix {
 
                 dedicatedButton.interactable = !WTPublicServer.IsPublicClient &&
                     Application.platform != RuntimePlatform.WebGLPlayer &&
-                    !manager.isNetworkActive;
+                    !manager.isNetworkActive && !NetworkServer.active;
                 dedicatedButton.onClick.SetListener(() => {
                     // Starting a dedicated server must not carry over a pending registration.
                     auth.registerPending = false;
