@@ -119,7 +119,7 @@ namespace Game.Tests
                 Vector3 den = GameObject.Find("Wolf Hollow").transform.position;
                 List<Monster> wolves = Adventure.MonstersNear(den, 15);
                 Assert.Equal(3, wolves.Count);
-                // young wolves and, now and then, an old one that may come back a giant
+                // young wolves and old ones, which may come back giants
                 foreach (Monster wolf in wolves)
                     Assert.Contains(wolf.level.current, new[] { 2, WTMonsterVariantRules.GiantMinimumLevel });
 
