@@ -42,6 +42,11 @@ namespace Game.Tests
                 Assert.Equal("invalid account", frontend.Popup.messageText.text);
                 Assert.Equal(NetworkState.Offline, frontend.Manager.state);
                 frontend.Do("click Close");
+                // The server runs here: a client still logs in to it, no second server starts.
+                UILogin window = UnityEngine.Object.FindAnyObjectByType<UILogin>();
+                Assert.True(window.loginButton.interactable);
+                Assert.False(window.hostButton.interactable);
+                Assert.False(window.dedicatedButton.interactable);
 
                 frontend.LogIn("alice", "secret123");
                 frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
