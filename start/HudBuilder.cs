@@ -287,7 +287,8 @@ namespace Start
         {
             GameObject root = Window("Inventory", canvas);
             UIInventory inventory = root.AddComponent<UIInventory>();
-            GameObject panel = Panel("Panel", root.transform, new Vector2(1f, 0.5f), new Vector2(-170f, 0f), new Vector2(300f, 380f));
+            // anchored at the centre: the window placement sets its place from the canvas's centre
+            GameObject panel = Panel("Panel", root.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(300f, 380f));
             panel.AddComponent<UICancelPanel>();
             Title(panel.transform, "Inventory");
             GameObject content = Element(panel.transform, "Content", new Vector2(0f, 0f), new Vector2(280f, 300f), typeof(GridLayoutGroup));
