@@ -627,6 +627,8 @@ namespace Start
                 slot.selectionHighlight.raycastTarget = false;
                 slot.amountOverlay = Element(go.transform, "Amount", new Vector2(14f, -14f), new Vector2(20f, 16f));
                 slot.amountText = Label(slot.amountOverlay.transform, "Text", "", 10);
+                // a right click buys at once ("Right-click to buy")
+                go.AddComponent<WTNpcTradingPointerRelay>().Bind(slot);
                 return slot;
             });
             vendor.hint = Label(root.transform, "Hint", "", 11, new Vector2(0f, -100f), new Vector2(340f, 20f));

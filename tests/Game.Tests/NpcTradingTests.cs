@@ -65,11 +65,12 @@ namespace Game.Tests
             using (Frontend frontend = InWorld.Enter("bob"))
             {
                 Player hero = AtMerchant(frontend, 5000);
-                foreach (string name in new[] { "Small Bag", "Return Scroll", "Wolf Pup", "Horse", "Wolf Scroll" })
+                string[] goods = { "Small Bag", "Return Scroll", "Wolf Pup", "Horse", "Wolf Scroll" };
+                for (int i = 0; i < goods.Length; ++i)
                 {
-                    System.Array.Find(Object.FindObjectsOfType<WTNpcTradingSlot>(), s => s.item != null && s.item.name == name).button.onClick.Invoke();
-                    frontend.Do("wait 0.1");
-                    frontend.Do("click Purchase");
+                    // after the helmet, the chest and the falchion; a right click buys at once
+                    string name = goods[i];
+                    frontend.Do("rightclick Slot(Clone)#" + (4 + i));
                     Item bought = hero.inventory.slots[InWorld.SlotOf(hero, name)].item;
                     Assert.Equal(bought.itemInstanceId, LastPurchaseAudit().itemInstanceId);
                 }
