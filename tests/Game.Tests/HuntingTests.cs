@@ -241,6 +241,7 @@ namespace Game.Tests
             {
                 Player hero = Player.localPlayer;
                 int slot = Adventure.Give(hero, "Items/Summons/Horse");
+                float walk = hero.speed;
                 frontend.Do("key I");
                 frontend.Do("click InventorySlot(Clone)/" + slot);
                 frontend.Wait(0.1f);
@@ -248,6 +249,7 @@ namespace Game.Tests
                 Assert.NotNull(horse);
                 Assert.True(hero.mountControl.IsMounted());
                 Assert.Equal(horse.speed, hero.speed);
+                Assert.True(hero.speed > walk, "the horse is no faster than walking");
                 hero.movement.Warp(new Vector3(5, 0, 5));
                 frontend.Wait(0.1f);
                 Assert.Equal(hero.transform.position, horse.transform.position);
