@@ -77,6 +77,21 @@ namespace Game.Tests
             }
         }
 
+        // A bought helmet is rolled as vendor gear: it carries one of its armour's stat profiles.
+        [Fact]
+        public void ABoughtHelmetCarriesAStatProfile()
+        {
+            using (Frontend frontend = InWorld.Enter("bob"))
+            {
+                Player hero = AtMerchant(frontend, 5000);
+                frontend.Do("rightclick Slot(Clone)#1");
+                EquipmentItem helmet = (EquipmentItem)hero.target.GetComponent<NpcTrading>().saleItems[0];
+                Item bought = hero.inventory.slots[InWorld.SlotOf(hero, Helmet)].item;
+                Assert.True(EquipmentStatProfile.TryGet(bought.statProfileHash, out EquipmentStatProfile profile));
+                Assert.True(EquipmentStatProfileRegistry.Instance.IsAllowed(helmet, profile));
+            }
+        }
+
         static wt_item_audit LastPurchaseAudit() =>
             Database.singleton.connection.Table<wt_item_audit>().Where(row => row.reason == "VendorPurchased").OrderByDescending(row => row.id).First();
 

@@ -59,7 +59,8 @@ namespace quaviNix
             ScriptableItem data = merchant.saleItems[index];
             if (data == null || amount < 1 || amount > data.maxStack) return;
 
-            Item item = new Item(data);
+            // bought equipment is rolled as the vendor policy says: a profile, no natural stats
+            Item item = EquipmentStatProfileRoller.CreateFreshGameplayItem(data, EquipmentItemCreationPolicy.Vendor);
             long price = Total(RacialAbilityRules.NpcBuyPrice(player, item), amount);
             if (player.gold < price || !player.inventory.CanAdd(item, amount)) return;
 
