@@ -107,6 +107,32 @@ namespace Game.Tests
             });
         }
 
+        // City A's wolf den finds a home for each of its wolves, with no placement warning.
+        [Fact]
+        public void CityAsWolfDenHoldsItsWolves()
+        {
+            int warnings = 0;
+            Application.LogCallback note = (message, stack, type) => { if (message.Contains("'Wolf Den' could not find")) ++warnings; };
+            Application.logMessageReceived += note;
+            try
+            {
+                InCityA((frontend, hero) =>
+                {
+                    HuntingSpot den = GameObject.Find("Wolf Den").GetComponent<HuntingSpot>();
+                    frontend.Do("wait 1");
+                    int wolves = 0;
+                    foreach (HuntingSpotSpawnedMonster spawned in UnityEngine.Object.FindObjectsOfType<HuntingSpotSpawnedMonster>())
+                        if (spawned.sourceSpot == den) ++wolves;
+                    Assert.Equal(den.desiredAlivePopulation, wolves);
+                });
+            }
+            finally
+            {
+                Application.logMessageReceived -= note;
+            }
+            Assert.Equal(0, warnings);
+        }
+
         [Fact]
         public void AnAdminStartedPortalInvasionIsMarkedOnTheWorldMapAndEndsAfterThreeChampionWaves()
         {
