@@ -39,6 +39,20 @@ namespace Game.Tests
             }
         }
 
+        // The derived stats' tips show on hover through the sheet's tooltip, as the attributes' do.
+        [Fact]
+        public void ADerivedStatShowsItsTipOnHover()
+        {
+            using (Frontend frontend = InWorld.Enter("bob"))
+            {
+                frontend.Do("key C");
+                frontend.Do("click StatsToggle");
+                frontend.Do("hover OFFENSERow2/Text");
+                frontend.Do("wait 0.3");
+                Assert.Contains("\"The chance that a hit strikes critically.", frontend.Show());
+            }
+        }
+
         // C1 refusals: more points than the pool, negative parts, nothing at all, or a dead
         // character change nothing and tell the client why.
         [Fact]

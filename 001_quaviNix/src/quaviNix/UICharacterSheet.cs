@@ -758,6 +758,8 @@ namespace quaviNix
                 if (attributeNameTooltips[i] != null) attributeNameTooltips[i].tooltipPrefab = tooltipPrefab;
                 if (attributeValueTooltips[i] != null) attributeValueTooltips[i].tooltipPrefab = tooltipPrefab;
             }
+            // The derived stats' tips (tracked for relocalisation) show through the same prefab.
+            foreach (UIShowToolTip tip in localizedTips) if (tip != null) tip.tooltipPrefab = tooltipPrefab;
         }
 
         void LayoutEquipmentSlots(Player current)
