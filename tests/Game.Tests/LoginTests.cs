@@ -26,6 +26,7 @@ namespace Game.Tests
                 string login = frontend.Show();
                 Assert.Contains("button Server & Play: [SERVER & PLAY]", login);
                 Assert.Contains("button Server Only: [SERVER ONLY]", login);
+                Assert.NotNull(GameObject.Find("WT Static Frontend Artwork"));
                 frontend.Do("click Server Only");
                 frontend.Do("click Register");
                 frontend.Do("type Username alice");
