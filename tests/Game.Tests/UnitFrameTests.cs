@@ -24,7 +24,7 @@ namespace Game.Tests
                 frontend.Do("wait 0.2");
                 string screen = frontend.Show();
                 Assert.Contains("WT Target Frame\n    Inner\n      \"Ally\"", screen);
-                Assert.Contains("button ToT: [Wolf]", screen);
+                Assert.Contains("button ToT: [Wolf | 100 / 100]", screen);
 
                 frontend.Do("rightclick \"WT Target Frame\"");
                 frontend.Do("click Set Focus");

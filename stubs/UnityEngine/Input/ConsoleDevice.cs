@@ -179,7 +179,7 @@ namespace UnityEngine
                 else if (go.name == pathOrName) byName.Add(go);
             }
             List<GameObject> found = exact.Count > 0 ? exact : byEnd.Count > 0 ? byEnd : byName;
-            if (label != null) found = found.FindAll(go => (Label(go.transform) ?? go.name) == label);
+            if (label != null) found = found.FindAll(go => (Label(go.transform) ?? go.name) == label || Texts(go.transform).Contains(label));
             if (index > 0)
             {
                 var order = new List<GameObject>(Registry.SceneObjects());
@@ -556,14 +556,22 @@ namespace UnityEngine
 
         static bool Visible(Graphic g) => g != null && g.isActiveAndEnabled && g.color.a > 0.001f;
 
-        // The label of a control: its first visible text below it.
+        // The label of a control: its visible texts below it, in order ("1 | Ally | 90 / 100").
         static string Label(Transform t)
         {
-            foreach (Text text in t.GetComponentsInChildren<Text>())
-                if (Visible(text) && !string.IsNullOrWhiteSpace(text.text)) return OneLine(text.text);
-            foreach (TMP_Text text in t.GetComponentsInChildren<TMP_Text>())
-                if (Visible(text) && !string.IsNullOrWhiteSpace(text.text)) return OneLine(text.text);
-            return null;
+            List<string> texts = Texts(t);
+            return texts.Count > 0 ? string.Join(" | ", texts) : null;
+        }
+
+        static List<string> Texts(Transform t)
+        {
+            var texts = new List<string>();
+            foreach (Graphic g in t.GetComponentsInChildren<Graphic>())
+            {
+                string s = g is Text text ? text.text : g is TMP_Text tmp ? tmp.text : null;
+                if (Visible(g) && !string.IsNullOrWhiteSpace(s)) texts.Add(OneLine(s));
+            }
+            return texts;
         }
 
         static string OneLine(string s) => s.Replace("\r", "").Replace("\n", " / ").Trim();
