@@ -21,22 +21,8 @@ namespace Game.Tests
         [InlineData(5, "Warrior D1 Two-Handed Sword", "Normal Attack (Bloodbound)")]
         public void TheNormalAttackOfANewCharacterHitsATrainingDummy(int classRow, string weapon, string normalAttack)
         {
-            using (Frontend frontend = Frontend.Boot())
+            using (Frontend frontend = InWorld.Enter("bob", classRow))
             {
-                frontend.Do("click Server Only");
-                frontend.SeedAccount("bob", "secret123");
-                frontend.LogIn("bob", "secret123");
-                frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
-
-                frontend.Do("click Create");
-                for (int i = 0; i < classRow; ++i) frontend.Do("click Class Row/Right");
-                frontend.Do("type Name Hero");
-                frontend.Do("click Spec Card A");
-                frontend.Do("click Create Character");
-                frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == 1);
-                frontend.Do("click Enter World");
-                frontend.RunUntil(() => Player.localPlayer != null);
-
                 Player hero = Player.localPlayer;
                 Assert.Equal(PlayerGameplayIdentity.PlayableBaseClasses[classRow], hero.baseClass);
                 PlayerEquipment equipment = hero.equipment;

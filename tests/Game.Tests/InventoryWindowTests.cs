@@ -36,10 +36,11 @@ namespace Game.Tests
         }
     }
 
-    // A character in the world, as a player gets there: the login, a new warrior, Enter World.
+    // A character in the world, as a player gets there: the login, a new character (a warrior, or the class that
+    // many steps along the class row), Enter World.
     static class InWorld
     {
-        public static Frontend Enter(string account)
+        public static Frontend Enter(string account, int classRow = 0)
         {
             Frontend frontend = Frontend.Boot();
             frontend.Do("click Server Only");
@@ -48,11 +49,7 @@ namespace Game.Tests
             frontend.Do("type Password secret123");
             frontend.Do("click LoginPanel/Login");
             frontend.RunUntil(() => frontend.Manager.state == NetworkState.Lobby);
-            frontend.Do("click Create");
-            frontend.Do("type Name Hero");
-            frontend.Do("click Spec Card A");
-            frontend.Do("click Create Character");
-            frontend.RunUntil(() => frontend.Manager.charactersAvailableMsg.characters.Length == 1);
+            Adventure.Create(frontend, "Hero", classRow, 0, "A");
             frontend.Do("click Enter World");
             frontend.RunUntil(() => Player.localPlayer != null);
             frontend.Do("wait 1");

@@ -315,7 +315,7 @@ namespace Game.Tests
             return frontend;
         }
 
-        static void Create(Frontend frontend, string name, int classRow, int raceRow, string spec)
+        public static void Create(Frontend frontend, string name, int classRow, int raceRow, string spec)
         {
             int count = frontend.Manager.charactersAvailableMsg.characters.Length;
             frontend.Do("click Create");
