@@ -404,17 +404,22 @@ namespace ElriTec
             List<WTItemAuditEvent> history, long afterExclusive, long untilInclusive, int upgradeLevel)
         {
             // The last enhancement row inside the window sets the expected level. A rollback row
-            // whose context names a snapshot holding the item then overrides it, so history order
-            // decides which one wins.
+            // whose context names a snapshot holding the item overrides it only when stamped at or
+            // after that enhancement row, so the later event decides which one wins.
             int? afterValue = null;
+            long afterAt = long.MinValue;
             foreach (var row in WTEconomyAudit.GetEnhancementHistory(itemInstanceId))
                 if (row.timestampUnixMs > afterExclusive && row.timestampUnixMs <= untilInclusive)
+                {
                     afterValue = row.enhancementAfter;
+                    afterAt = row.timestampUnixMs;
+                }
 
             foreach (var row in history)
             {
                 if (row.timestampUnixMs <= afterExclusive || row.timestampUnixMs > untilInclusive) continue;
-                if (!IsRollbackItemReason(row.reason) || !TrySnapshotUpgrade(connection, row.context, itemInstanceId, out int restored)) continue;
+                if (!IsRollbackItemReason(row.reason) || row.timestampUnixMs < afterAt ||
+                    !TrySnapshotUpgrade(connection, row.context, itemInstanceId, out int restored)) continue;
                 afterValue = restored;
             }
             return afterValue.HasValue && afterValue.Value == upgradeLevel;
