@@ -161,7 +161,8 @@ namespace ElriTec
             SettleNameHeight();
             // A guild line in its own container is scaled separately.
             if (guildLine != null && guildLine.transform.parent != null
-                && guildLine.transform.parent != nameGroup)
+                && guildLine.transform.parent != nameGroup
+                && guildLine.transform.parent != transform)
                 guildLine.transform.parent.localScale = Vector3.one * scale;
         }
 
@@ -242,7 +243,7 @@ namespace ElriTec
                 rt.anchoredPosition = player.nameOverlay.rectTransform.anchoredPosition
                     + new Vector2(0f, -0.34f);
             }
-            else if (guildLine.transform.parent != null)
+            else if (guildLine.transform.parent != null && guildLine.transform.parent != transform)
             {
                 // Own overlay container directly below the name group.
                 Vector3 pp = player.nameOverlay.transform.parent.localPosition;
