@@ -57,6 +57,17 @@ namespace Game.Tests
                 Assert.Equal(healthBefore + 80, hero.health.current);
                 Assert.Equal(potionsBefore - 1, inventory.slots[potionIndex].amount);
                 Assert.True(hero.GetItemCooldown("Minor Health Potion") > 0);
+
+                // A mana potion as well: both cooldowns outlast saving and loading the character.
+                Assert.True(inventory.Add(Template("Minor Mana Potion"), 1));
+                hero.mana.current = 0;
+                UIInventory.TryUseInventoryItem(hero, inventory.GetItemIndexByName("Minor Mana Potion"));
+                frontend.Do("wait 0.1");
+                Database.singleton.CharacterSave(hero, false);
+                UnityEngine.GameObject loaded = Database.singleton.CharacterLoad(hero.name, Start.SceneBuilder.PlayerPrefabs, true);
+                Assert.True(loaded.GetComponent<Player>().GetItemCooldown("Minor Health Potion") > 0);
+                Assert.True(loaded.GetComponent<Player>().GetItemCooldown("Minor Mana Potion") > 0);
+                UnityEngine.Object.Destroy(loaded);
             }
         }
 

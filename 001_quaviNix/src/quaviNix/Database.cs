@@ -1023,7 +1023,7 @@ namespace quaviNix
         // note: no foreign key to character's name so we can load them both
         class character_itemcooldowns
         {
-            [PrimaryKey] public string character { get; set; }
+            public string character { get; set; }
             public string category { get; set; } // can't store dict<string,float>
             /// <summary>
             /// Seconds remaining at save time. Load adds the current NetworkTime.time to make it an
