@@ -89,6 +89,8 @@ namespace Game.Tests
                 Item bought = hero.inventory.slots[InWorld.SlotOf(hero, Helmet)].item;
                 Assert.True(EquipmentStatProfile.TryGet(bought.statProfileHash, out EquipmentStatProfile profile));
                 Assert.True(EquipmentStatProfileRegistry.Instance.IsAllowed(helmet, profile));
+                // a heavy helmet guards more than nothing
+                Assert.True(EquipmentArmorRating.Resolve(bought) > 0);
             }
         }
 

@@ -104,7 +104,13 @@ namespace quaviNix
             if (category.StartsWith("Legs") || category.StartsWith("Pants")) return D1HeavyLegsArmor;
             if (category.StartsWith("Shoulders")) return D1HeavyShouldersArmor;
             if (category.StartsWith("Feet") || category.StartsWith("Boots")) return D1HeavyFeetArmor;
-            // Head has no fixed D1 heavy value, so a D1 Heavy helmet gets 0 armor.
+            // Head has no fixed D1 heavy value, so a D1 Heavy helmet uses the scaled light-chest table.
+            if (category.StartsWith("Head") || category.StartsWith("Helmet"))
+                return ApplyPercent(
+                    ApplyPercent(
+                        GetLightChestBaseArmor(1),
+                        GetCategoryPercent(EquipmentArmorCategory.Heavy)),
+                    GetSlotPercent(category));
             if (category.StartsWith("Hands") || category.StartsWith("Gloves")) return D1HeavyHandsArmor;
             return 0;
         }
