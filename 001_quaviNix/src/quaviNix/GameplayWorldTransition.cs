@@ -245,6 +245,8 @@ namespace quaviNix
                     !TryGetLoadedGameplayScene(out Scene gameplayScene))
                 {
                     Debug.LogError("Unable to enter world because " + GameplaySceneName + " or a required region scene is not loaded.");
+                    SetGameplayPresentation(false);
+                    SetFrontendPresentation(true);
                     yield break;
                 }
                 if (!NetworkClient.active || !NetworkClient.isConnected) yield break;
@@ -403,6 +405,29 @@ namespace quaviNix
                 manager.charactersAvailableMsg = new CharactersAvailableMsg();
                 manager.selection = -1;
                 manager.ClearPreviews();
+            }
+
+            // Unloads the selected gameplay scene and the regions it lists, never the login scene.
+            if (TryGetLoadedGameplayScene(out Scene selectedGameplayScene) && selectedGameplayScene != frontend)
+            {
+                WTRegionWorldSet regionSet = FindComponentInScene<WTRegionWorldSet>(selectedGameplayScene);
+                string[] regionPaths = UsableAdditiveRegionPaths(GameplayScenePath,
+                    regionSet != null ? regionSet.additiveScenePaths : null);
+                for (int i = 0; i < regionPaths.Length; ++i)
+                {
+                    Scene region = SceneManager.GetSceneByPath(regionPaths[i]);
+                    if (region.IsValid() && region.isLoaded && region != frontend)
+                    {
+                        AsyncOperation unload = SceneManager.UnloadSceneAsync(region);
+                        if (unload != null) yield return unload;
+                    }
+                }
+
+                if (selectedGameplayScene.IsValid() && selectedGameplayScene.isLoaded)
+                {
+                    AsyncOperation unload = SceneManager.UnloadSceneAsync(selectedGameplayScene);
+                    if (unload != null) yield return unload;
+                }
             }
 
             // Unloads by the fixed list of region names. The check against frontend means the
