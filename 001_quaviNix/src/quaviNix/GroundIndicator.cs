@@ -73,6 +73,8 @@ namespace quaviNix
             // _Surface 1 with the transparent keyword and queue makes the fill draw see-through;
             // ZWrite off keeps it from hiding what lies behind it.
             fillMaterial.SetFloat("_Surface", 1f);
+            fillMaterial.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+            fillMaterial.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             fillMaterial.SetFloat("_ZWrite", 0f);
             fillMaterial.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             fillMaterial.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
