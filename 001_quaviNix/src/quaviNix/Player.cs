@@ -495,7 +495,7 @@ namespace quaviNix
         [Command]
         public void CmdAllocateAttributes(int strengthPoints, int agilityPoints, int intelligencePoints, int vitalityPoints)
         {
-            int totalPoints = strengthPoints + agilityPoints + intelligencePoints + vitalityPoints;
+            long totalPoints = (long)strengthPoints + agilityPoints + intelligencePoints + vitalityPoints;
             // Each part must be zero or positive and at least one point must be spent. The player
             // must be alive, and the whole amount must fit the points still spendable. A rejected
             // request changes nothing and tells the client why.
