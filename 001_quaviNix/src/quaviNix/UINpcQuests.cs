@@ -127,9 +127,11 @@ namespace quaviNix
                 Utils.ClosestDistance(player, player.target) <= player.interactionRange)
             {
                 EnsureTransition();
-                // Returns while the panel is closing, so the slots are not rebuilt during the
-                // close.
+                // Returns while the panel is closed or closing, so the slots are not rebuilt
+                // then.
                 if (transition != null && transition.IsClosing)
+                    return;
+                if (panel != null && !panel.activeSelf)
                     return;
 
                 // A component implementing the override takes over the whole refresh, and the
