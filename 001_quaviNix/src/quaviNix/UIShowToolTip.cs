@@ -112,7 +112,7 @@ namespace quaviNix
             pointerPosition = eventData.position;
             // Kept for converting the screen pointer into canvas space later, including for the
             // comparison presenter.
-            pointerCamera = eventData.pressEventCamera;
+            pointerCamera = eventData.enterEventCamera;
             comparisonLayoutDirty = true;
             CreateToolTip();
         }

@@ -84,6 +84,7 @@ namespace UnityEngine.EventSystems
         public RaycastResult pointerPressRaycast { get; set; }
         // Console clicks are in screen space, seen by no camera.
         public Camera pressEventCamera => null;
+        public Camera enterEventCamera => null;
     }
 
     public interface IEventSystemHandler { }
