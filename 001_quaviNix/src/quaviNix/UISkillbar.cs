@@ -148,6 +148,9 @@ namespace quaviNix
                     int inventoryIndex = player.inventory.GetItemIndexByName(entry.reference);
                     int equipmentIndex = player.equipment.GetItemIndexByName(entry.reference);
 
+                    // Clickable by default; the skill branch or a custom presenter may turn it off.
+                    slot.button.interactable = true;
+
                     // valid skill?
                     if (skillIndex != -1)
                     {
