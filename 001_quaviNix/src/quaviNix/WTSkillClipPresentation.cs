@@ -798,6 +798,8 @@ namespace quaviNix
             bowStartClip = draw;
             bowAimClip = aim;
             bowEndClip = release;
+            lockFullBody = false;
+            ClearBackstepVisual();
             BeginOverlayBodyChoice();
             bowPhase = BowPhase.Draw;
             bowCharging = true;
