@@ -185,10 +185,10 @@ namespace quaviNix
             {
                 // The shield comes off before the swap. If the bag has no empty slot, the shield
                 // stays equipped.
-                if (EquipmentItem.IsTwoHandedWeaponCategory(rule.weaponCategory))
-                    UnequipShieldToInventory(equipment);
                 int inventoryIndex = FindNamed(equipment.inventory, rule.starterWeaponName);
                 int slotIndex = FindWeaponSlot(equipment);
+                if (inventoryIndex >= 0 && slotIndex >= 0 && EquipmentItem.IsTwoHandedWeaponCategory(rule.weaponCategory))
+                    UnequipShieldToInventory(equipment);
                 if (inventoryIndex >= 0 && slotIndex >= 0) equipment.SwapInventoryEquip(inventoryIndex, slotIndex);
             }
 
