@@ -441,6 +441,8 @@ namespace quaviNix
                 ClearMountChildren(WTHolsterMountId.RightHipClaw);
                 weaponItem = null;
                 offHandItem = null;
+                weaponFamily = WTTakeOutFamily.None;
+                offHandFamily = WTTakeOutFamily.None;
                 clawPair = null;
             }
             if (secondarySlot)
@@ -553,6 +555,7 @@ namespace quaviNix
                 clawPair = null;
                 offHandVisual = null;
                 offHandItem = null;
+                offHandFamily = WTTakeOutFamily.None;
                 return;
             }
 
