@@ -282,11 +282,11 @@ namespace quaviNix
         {
             if (visual == null)
                 return;
-            // Only position and rotation are written to the visual. The resolved scale is not
-            // applied here.
+            // Position, rotation and the resolved scale are written to the visual.
             ResolveSheathPose(item, mount, out Vector3 localPosition, out Vector3 localEuler, out Vector3 localScale);
             visual.localPosition = localPosition;
             visual.localEulerAngles = localEuler;
+            visual.localScale = localScale;
         }
 
         public static void DefaultSheathPose(string weaponCategory, WTHolsterMountId mount, out Vector3 localPosition, out Vector3 localEuler, out Vector3 localScale)
