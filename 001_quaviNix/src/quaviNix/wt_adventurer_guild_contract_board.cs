@@ -100,7 +100,8 @@ namespace quaviNix
                 Publish();
                 return;
             }
-            AssignCatalogue(pool);
+            if (intervalMs == 0L) AssignCatalogue(pool);
+            else RestoreOrCreate(pool, Now());
             Publish();
         }
 
@@ -136,12 +137,15 @@ namespace quaviNix
         }
 
         /// <summary>
-        /// The generation argument is not used: the result is every distinct contract ID, ordered
-        /// by catalogue level and then ordinally, so it is the same for every generation.
+        /// A pool offering fewer than its distinct contracts gets a deterministic selection for the
+        /// generation; otherwise the result is every distinct contract ID. Either way the IDs are
+        /// ordered by catalogue level and then ordinally.
         /// </summary>
         public static List<string> SelectContractIds(AdventurerGuildContractPool pool, long generation)
         {
             List<string> ids = UniqueContractIds(pool);
+            if (pool != null && pool.activeOfferCount > 0 && pool.activeOfferCount < ids.Count)
+                ids = Select(ids, pool.activeOfferCount, generation);
             // Re-sorts the ordinal list by catalogue level; IDs not found in the resolved pool
             // count as level 0.
             ids.Sort(CompareCatalogue);
