@@ -117,5 +117,25 @@ namespace Game.Tests
                 Assert.Equal(100, WTPvPRules.ApplyPlayerVersusPlayerDamage(Adventure.Wolf, rival, 100));
             }
         }
+
+        // A Priest with the holy staff aims Prayer at an enemy player in the PvP zone, instead of
+        // turning it into a heal around itself.
+        [Fact]
+        public void APriestsPrayerTakesAnEnemyPlayerAsItsTarget()
+        {
+            using (Frontend frontend = Adventure.Enter(4, rival: true))
+            {
+                Player hero = Player.localPlayer;
+                Assert.Equal(SpecializationId.Priest, hero.specialization);
+                Player rival = Adventure.SpawnRival(frontend, new Vector3(-30, 0, 1.5f));
+                hero.movement.Warp(new Vector3(-30, 0, 0));
+                frontend.Wait(0.1f);
+                frontend.Do("click Rival");
+                Assert.True(hero.CanAttack(rival));
+
+                Assert.True(ScriptableSkill.All["Prayer".GetStableHashCode()].CheckTarget(hero));
+                Assert.Equal(rival, hero.target);
+            }
+        }
     }
 }

@@ -38,7 +38,7 @@ namespace ElriTec
             if (selected.health==null || selected.health.current<=0) return false;
             // An ally of the same entity type, or a supportable training target, still casts
             // around the caster, not the ally.
-            if (selected.GetType()==caster.GetType() || WTTrainingTargetRules.IsHealingTrainingTarget(selected) && WTPvPRules.MaySupport(caster,selected)) { caster.SetTarget(caster); return true; }
+            if ((selected.GetType()==caster.GetType() || WTTrainingTargetRules.IsHealingTrainingTarget(selected)) && WTPvPRules.MaySupport(caster,selected)) { caster.SetTarget(caster); return true; }
             // Only a priest with a holy staff can aim Prayer at an attackable enemy.
             if (PriestHolyStaffHealConversion.IsPriestWithHolyStaff(caster) && caster.CanAttack(selected)) { caster.SetTarget(selected); return true; }
             return false;
