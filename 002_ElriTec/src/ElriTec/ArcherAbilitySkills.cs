@@ -113,11 +113,9 @@ namespace ElriTec
             if (forward.sqrMagnitude <= .001f) return;
             forward.Normalize();
             float range = ScoutAttackRange.Get(caster as Player, this, skillLevel);
-            Collider[] buffer = new Collider[32];
-            // Uses the whole attack range as the sphere radius, so the 32-slot buffer can fill
-            // with unrelated colliders. The count is ignored and every slot is checked, with null
-            // slots skipped.
-            Physics.OverlapSphereNonAlloc(origin, range, buffer, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            // Uses the whole attack range as the sphere radius and collects every collider in it.
+            // Every slot is checked, with null slots skipped.
+            Collider[] buffer = Physics.OverlapSphere(origin, range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             HashSet<Entity> unique = new HashSet<Entity>();
             foreach (Collider collider in buffer)
             {
