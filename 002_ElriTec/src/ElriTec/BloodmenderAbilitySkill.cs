@@ -82,9 +82,9 @@ namespace ElriTec
                 if(mode==BloodmenderAbilityMode.BloodLink || mode==BloodmenderAbilityMode.BloodWard) return false;
                 return Friendly(caster)!=null;
             }
-            // Other modes heal a friendly target, or fall back to a hostile hit when the target
-            // can be attacked.
-            return Friendly(caster)!=null || (caster?.target!=null && caster.CanAttack(caster.target));
+            // Other modes heal a friendly target. Only Single falls back to a hostile hit when the
+            // target can be attacked.
+            return Friendly(caster)!=null || (mode==BloodmenderAbilityMode.Single && caster?.target!=null && caster.CanAttack(caster.target));
         }
 
         public override bool CheckDistance(Entity caster,int level,out Vector3 destination)
@@ -419,6 +419,7 @@ namespace ElriTec
         {
             // A ward keeps the larger amount and the later end time. Stacking casts does not add
             // amounts together.
+            if(NetworkTime.time>=wardEnd) ward=0f;
             ward=Mathf.Max(ward,amount);
             wardEnd=System.Math.Max(wardEnd,NetworkTime.time+duration);
         }
