@@ -32,8 +32,10 @@ namespace ElriTec
             Vector3 destination = player.movement.NearestValidDestination(requested);
             // The line is cast at half height to check for walls. Hits on the caster's own
             // colliders don't count as walls.
-            bool walls = Physics.Linecast(start + Vector3.up * .5f, destination + Vector3.up * .5f, out RaycastHit hit, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) &&
-                         !hit.collider.transform.IsChildOf(caster.transform);
+            Vector3 lineFrom = start + Vector3.up * .5f, lineTo = destination + Vector3.up * .5f;
+            bool walls = false;
+            foreach (RaycastHit hit in Physics.RaycastAll(lineFrom, lineTo - lineFrom, Vector3.Distance(lineFrom, lineTo), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                if (!hit.collider.transform.IsChildOf(caster.transform)) { walls = true; break; }
             // The warp happens only if the snapped point is a valid spawn point and the racial
             // rules accept the dash.
             if (!player.movement.IsValidSpawnPoint(destination) ||
