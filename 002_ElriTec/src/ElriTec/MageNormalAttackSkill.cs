@@ -210,10 +210,10 @@ namespace ElriTec
             int finalDamage)
         {
             resolved = true;
-            // A hit on some other entity marks the projectile as resolved but does not complete
-            // the attack.
-            if (runtime != null && resolvedTarget == target)
-                runtime.CompleteEmpoweredNormalAttack(target, finalDamage);
+            // A hit on some other entity marks the projectile as resolved and completes the
+            // attack with zero damage.
+            if (runtime != null)
+                runtime.CompleteEmpoweredNormalAttack(target, resolvedTarget == target ? finalDamage : 0);
         }
     }
 
@@ -255,8 +255,8 @@ namespace ElriTec
             int finalDamage)
         {
             resolved = true;
-            if (runtime != null && resolvedTarget == target)
-                runtime.CompleteNormalAttack(target, finalDamage);
+            if (runtime != null)
+                runtime.CompleteNormalAttack(target, resolvedTarget == target ? finalDamage : 0);
         }
     }
 }
