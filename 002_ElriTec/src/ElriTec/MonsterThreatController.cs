@@ -81,8 +81,8 @@ namespace ElriTec
         private void ClaimFromResolvedDamage(Entity attacker)
         {
             // Only the first player, or the owner of a pet, to land resolved damage claims the
-            // monster. The claim holds until the monster gets home or the server stops, and no
-            // claim is made during a return.
+            // monster. The claim holds until the monster gets home, comes back to life after
+            // dying, or the server stops, and no claim is made during a return.
             if (claimOwner != null || returningHome || attacker == null) return;
             Player playerAttacker = attacker as Player;
             if (playerAttacker == null && attacker is Pet petAttacker) playerAttacker = petAttacker.owner;
@@ -142,7 +142,13 @@ namespace ElriTec
             if (monster.health.current <= 0)
             {
                 ClearCombatState();
+                claimResetPending = true;
                 return;
+            }
+            if (claimResetPending)
+            {
+                claimOwner = null;
+                claimResetPending = false;
             }
 
             // A sleeping monster does no scanning, leash checks or wandering; damage and aggro
@@ -615,6 +621,7 @@ namespace ElriTec
         private double lastPlayerStrikeAt;
         private bool struckByPlayer;
         private Player claimOwner;
+        private bool claimResetPending;
     }
 
     /// <summary>
