@@ -50,9 +50,10 @@ namespace ElriTec
             Vector3 end = validDestination + Vector3.up * 0.5f;
             // A hit on the caster's own colliders does not block the step; anything else in the
             // way does.
-            if (Physics.Linecast(start, end, out RaycastHit blocker, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) &&
-                !blocker.collider.transform.IsChildOf(caster.transform))
-                return;
+            Vector3 offset = end - start;
+            foreach (RaycastHit blocker in Physics.RaycastAll(start, offset.normalized, offset.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                if (!blocker.collider.transform.IsChildOf(caster.transform))
+                    return;
 
             // The effect uses the start position, so it must play before Warp moves the caster.
             WTAlphaCombatVfx.PlayMovement(name, player, caster.transform.position, validDestination);
