@@ -161,7 +161,7 @@ namespace ElriTec
             }
 
             Light regionSun = FindRegionDirectional();
-            Light recordedSun = managedSun != null ? managedSun : FindManagedSun();
+            Light recordedSun = managedSun != null && ownsSun ? managedSun : FindManagedSun();
 
             if (regionSun != null)
             {
