@@ -32,6 +32,7 @@ namespace ElriTec
         sealed class Tracked
         {
             public NetworkIdentity Identity;
+            public uint NetId;
             public Entity Entity;
             public AnimatorBinding[] Animators;
             public bool Asleep;
@@ -155,6 +156,7 @@ namespace ElriTec
                 var slot = new Tracked
                 {
                     Identity = identity,
+                    NetId = identity.netId,
                     Entity = entity,
                     Animators = Capture(identity)
                 };
@@ -166,8 +168,8 @@ namespace ElriTec
             for (int i = 0; i < tracked.Count; ++i)
             {
                 var slot = tracked[i];
-                // A destroyed identity has no usable netId, so 0 is queued instead.
-                uint netId = slot.Identity != null ? slot.Identity.netId : 0u;
+                // A destroyed identity has no usable netId, so the id recorded when it was tracked is queued.
+                uint netId = slot.NetId;
                 if (slot.Identity == null || !seen.Contains(netId))
                     removeScratch.Add(netId);
             }
