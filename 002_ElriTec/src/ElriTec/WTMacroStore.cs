@@ -57,7 +57,15 @@ namespace ElriTec
             if (string.IsNullOrEmpty(json))
                 return;
 
-            WTMacroSave save = JsonUtility.FromJson<WTMacroSave>(json);
+            WTMacroSave save;
+            try
+            {
+                save = JsonUtility.FromJson<WTMacroSave>(json);
+            }
+            catch (Exception)
+            {
+                save = null;
+            }
             if (save == null || save.version != SaveVersion || save.macros == null)
                 return;
 
