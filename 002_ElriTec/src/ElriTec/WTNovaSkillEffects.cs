@@ -32,6 +32,7 @@ namespace ElriTec
         public float extraLifetime = 0.35f;
 
         ParticleSystem[] systems;
+        bool offsetApplied;
 
         public override void OnStartServer()
         {
@@ -74,8 +75,12 @@ namespace ElriTec
             // untouched.
             if (uniformScale > 0f && !Mathf.Approximately(uniformScale, 1f))
                 transform.localScale = Vector3.one * uniformScale;
-            if (localEulerOffset.sqrMagnitude > 0f)
+            // The offset is applied once on the server; clients receive the already rotated pose.
+            if (isServer && !offsetApplied && localEulerOffset.sqrMagnitude > 0f)
+            {
                 transform.rotation = transform.rotation * Quaternion.Euler(localEulerOffset);
+                offsetApplied = true;
+            }
             if (snapToGround) SnapToGround();
         }
 
@@ -255,6 +260,7 @@ namespace ElriTec
                 playback.netFollowWeapon = followWeapon;
                 playback.anchorFeet = anchorFeet;
                 playback.netAnchorFeet = anchorFeet;
+                playback.persistUntilDestroyed |= persist;
                 playback.Initialize(caster, follow);
             }
             // Non-networked prefabs exist only on the server, so they are destroyed after 8 s
