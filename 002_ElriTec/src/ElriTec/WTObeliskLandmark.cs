@@ -40,6 +40,11 @@ namespace ElriTec
         /// </summary>
         public void ApplySite(string id)
         {
+            if (obeliskId != id)
+            {
+                Player.RaiseObeliskUnavailable(obeliskId);
+                WTObeliskRegistry.Unregister(obeliskId);
+            }
             obeliskId = id;
             configured = false;
             Configure();
