@@ -388,7 +388,8 @@ namespace ElriTec
         {
             Matrix4x4 toLocal = transform.worldToLocalMatrix;
             // Bounds cover all anchors plus 0.25 units, enough for lift, arcs and escape lengths;
-            // worldPoints must be non-empty.
+            // with no anchors they sit at the local origin.
+            if (worldPoints.Length == 0) return new Bounds(Vector3.zero, Vector3.one * 0.25f);
             Bounds bounds = new Bounds(toLocal.MultiplyPoint3x4(worldPoints[0]), Vector3.zero);
             for (int i = 1; i < worldPoints.Length; i++) bounds.Encapsulate(toLocal.MultiplyPoint3x4(worldPoints[i]));
             bounds.Expand(0.25f); return bounds;
