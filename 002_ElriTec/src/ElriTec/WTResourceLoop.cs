@@ -192,8 +192,9 @@ namespace ElriTec
                         now = limitSeconds;
                         break;
                     }
-                    mana = Math.Min(maxMana, mana + regenPerSecond * (firstReady - now));
-                    now = firstReady;
+                    // Waiting for the first ready skill goes through the wait branch so regen and
+                    // potions advance together.
+                    castReady = Math.Max(castReady, firstReady);
                     continue;
                 }
 
