@@ -57,7 +57,8 @@ namespace ElriTec {
             if (initialized) return;
             // Works whether the controller sits on the Canvas itself or below it; without a canvas
             // rect nothing is built and LateUpdate keeps retrying every frame until one exists.
-            Canvas canvas = GetComponent<Canvas>() ?? GetComponentInParent<Canvas>();
+            Canvas canvas = GetComponent<Canvas>();
+            if (canvas == null) canvas = GetComponentInParent<Canvas>();
             canvasRect = canvas != null ? canvas.transform as RectTransform : null;
             if (canvasRect == null) return;
 
