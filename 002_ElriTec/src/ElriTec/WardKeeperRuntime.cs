@@ -58,7 +58,8 @@ namespace ElriTec
             if (p == null) return null;
             // The two ward runtimes are kept exclusive on one player.
             AcolyteSacredWardRuntime.RemoveFrom(p);
-            return p.GetComponent<WardKeeperRuntime>() ?? p.gameObject.AddComponent<WardKeeperRuntime>();
+            WardKeeperRuntime existing = p.GetComponent<WardKeeperRuntime>();
+            return existing != null ? existing : p.gameObject.AddComponent<WardKeeperRuntime>();
         }
         bool Active { get { return player != null && player.baseClass == PlayerBaseClass.Acolyte && player.specialization == SpecializationId.WardKeeper; } }
         void Awake()
