@@ -61,6 +61,8 @@ namespace quaviNix
         [Command]
         void CmdGrantTestBags()
         {
+            if (!Debug.isDebugBuild) return;
+
             Player player = GetComponent<Player>();
             if (player == null) return;
 

@@ -9,6 +9,12 @@ namespace UnityEngine
     public static class Debug
     {
         public static bool developerConsoleVisible { get; set; }
+        // A development build is this program built in its Debug configuration.
+#if DEBUG
+        public static bool isDebugBuild => true;
+#else
+        public static bool isDebugBuild => false;
+#endif
 
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
