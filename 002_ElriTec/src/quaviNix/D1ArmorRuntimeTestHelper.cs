@@ -60,6 +60,8 @@ namespace quaviNix
         [Command(requiresAuthority = false)]
         void CmdGrantArmourTier(int tier, NetworkConnectionToClient sender = null)
         {
+            // Test grants are only served by editor or development builds.
+            if (!Debug.isDebugBuild) return;
             if (sender?.identity == null) return;
             Player player = sender.identity.GetComponent<Player>();
             if (player == null) return;
