@@ -140,7 +140,7 @@ namespace quaviNix
                 viewportHeight = bodyHeight;
             }
             if(root != null)
-                root.sizeDelta = new Vector2(Width, 28f + (rowsVisible ? Mathf.Min(viewportHeight, MaxTrackerViewportHeight) : viewportHeight));
+                root.sizeDelta = new Vector2(Width, 28f + (!expanded ? 0f : rowsVisible ? Mathf.Min(viewportHeight, MaxTrackerViewportHeight) : viewportHeight));
         }
 
         /// <summary>
