@@ -35,6 +35,7 @@ namespace quaviNix
         sealed class VendorPageSet
         {
             public WTVendorUiProfile profile;
+            public Npc npc;
             public GameObject root;
             public readonly List<VendorPage> pages = new List<VendorPage>();
             public readonly List<GameObject> tabs = new List<GameObject>();
@@ -281,10 +282,14 @@ namespace quaviNix
         VendorPageSet GetOrCreatePageSet(WTVendorUiProfile profile, Npc npc)
         {
             VendorPageSet set;
-            // Page sets are cached per profile, not per merchant, so slots built for the first
-            // merchant using a profile are reused for later ones with the same profile.
-            if (pageSets.TryGetValue(profile, out set)) return set;
-            set = new VendorPageSet { profile = profile };
+            // Page sets are cached per profile; their slots are rebuilt when a different merchant
+            // uses the same profile, since merchants can have different sale lists.
+            if (pageSets.TryGetValue(profile, out set))
+            {
+                if (set.npc != npc) RebuildPageSlots(set, profile, npc);
+                return set;
+            }
+            set = new VendorPageSet { profile = profile, npc = npc };
             string pagesName = profile.categories.Contains(WTVendorUiCategory.Heavy) ? "ArmorPages" : "WeaponPages";
             set.root = new GameObject(pagesName, typeof(RectTransform));
             set.root.transform.SetParent(itemViewport, false);
@@ -300,6 +305,17 @@ namespace quaviNix
             BuildPageSlots(set, profile, npc);
             set.root.SetActive(false);
             return set;
+        }
+        void RebuildPageSlots(VendorPageSet set, WTVendorUiProfile profile, Npc npc)
+        {
+            foreach (var page in set.pages)
+            {
+                foreach (var slot in page.slots)
+                    if (slot != null) { slot.gameObject.SetActive(false); Destroy(slot.gameObject); }
+                page.slots.Clear();
+            }
+            set.npc = npc;
+            BuildPageSlots(set, profile, npc);
         }
         VendorPage CreatePage(VendorPageSet set, WTVendorUiCategory tabCategory)
         {
