@@ -58,11 +58,11 @@ namespace Game.Tests
                 Assert.Equal("Lv. 1  Demon-Marked Wolf", Overlay(wolf, "NameOverlay").text);
                 Assert.Contains("\"Demon-Marked Wolf - Lv. 1\"", frontend.Show());
 
-                // the Npcs' plates: the name, and the guild's line just above it
+                // the Npcs' plates: the name, and the guild's line just below it
                 Component receptionist = GameObject.Find("Guild Receptionist").transform;
                 Assert.Equal("Guild Receptionist", Overlay(receptionist, "NameOverlay").text);
                 Assert.Equal("<Adventurers' Guild>", Overlay(receptionist, "WT Secondary Nameplate").text);
-                Assert.InRange(Overlay(receptionist, "WT Secondary Nameplate").rectTransform.anchoredPosition.y, 0f, 5f);
+                Assert.InRange(Overlay(receptionist, "WT Secondary Nameplate").rectTransform.anchoredPosition.y, -5f, 0f);
 
                 // the falchion in hand, mirrored into the off hand
                 Assert.NotNull(hero.transform.Find("WeaponSocket_L/Warrior D1 Falchion_OffHand"));

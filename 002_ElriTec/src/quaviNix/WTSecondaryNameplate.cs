@@ -100,8 +100,8 @@ namespace quaviNix
             secondary.rectTransform.anchoredPosition = new Vector2(
                 0f,
                 placement == SecondaryNameplatePlacement.BelowName
-                    ? computedGap
-                    : -computedGap);
+                    ? -computedGap
+                    : computedGap);
             WTLocalization.UseReadableFont(secondary);
         }
 
