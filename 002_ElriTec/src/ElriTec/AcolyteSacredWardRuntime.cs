@@ -38,7 +38,8 @@ namespace ElriTec
                 return null;
             }
 
-            return value.GetComponent<AcolyteSacredWardRuntime>() ?? value.gameObject.AddComponent<AcolyteSacredWardRuntime>();
+            AcolyteSacredWardRuntime existing = value.GetComponent<AcolyteSacredWardRuntime>();
+            return existing != null ? existing : value.gameObject.AddComponent<AcolyteSacredWardRuntime>();
         }
 
         /// <summary>

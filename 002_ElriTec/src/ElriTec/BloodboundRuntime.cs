@@ -84,7 +84,7 @@ namespace ElriTec
         {
             if (player == null) return null;
             BloodboundRuntime runtime = player.GetComponent<BloodboundRuntime>();
-            return runtime ?? player.gameObject.AddComponent<BloodboundRuntime>();
+            return runtime != null ? runtime : player.gameObject.AddComponent<BloodboundRuntime>();
         }
 
         public float GetMaxHealthMultiplier()

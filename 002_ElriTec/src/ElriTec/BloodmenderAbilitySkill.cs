@@ -413,7 +413,9 @@ namespace ElriTec
         void Awake() { target=GetComponent<Player>(); }
         public static BloodmenderProtectionRuntime GetOrAdd(Player player)
         {
-            return player==null ? null : player.GetComponent<BloodmenderProtectionRuntime>() ?? player.gameObject.AddComponent<BloodmenderProtectionRuntime>();
+            if(player==null) return null;
+            var existing=player.GetComponent<BloodmenderProtectionRuntime>();
+            return existing!=null ? existing : player.gameObject.AddComponent<BloodmenderProtectionRuntime>();
         }
         public void SetWard(float amount,float duration)
         {

@@ -65,7 +65,8 @@ namespace ElriTec
         public static BoltmasterLockOnRuntime Ensure(Player player)
         {
             if (player == null) return null;
-            return player.GetComponent<BoltmasterLockOnRuntime>() ?? player.gameObject.AddComponent<BoltmasterLockOnRuntime>();
+            BoltmasterLockOnRuntime existing = player.GetComponent<BoltmasterLockOnRuntime>();
+            return existing != null ? existing : player.gameObject.AddComponent<BoltmasterLockOnRuntime>();
         }
 
         /// <summary>
@@ -115,8 +116,8 @@ namespace ElriTec
             if (effect == null || !CanUseLockOn(player, target)) return;
             BeginDirectProjectile(player, target, grantLockOnOnSuccess, calibratedBoltmasterAbility);
             GameObject impactObject = effect.gameObject;
-            BoltmasterLockOnProjectileImpact impact = impactObject.GetComponent<BoltmasterLockOnProjectileImpact>()
-                ?? impactObject.AddComponent<BoltmasterLockOnProjectileImpact>();
+            BoltmasterLockOnProjectileImpact impact = impactObject.GetComponent<BoltmasterLockOnProjectileImpact>();
+            if (impact == null) impact = impactObject.AddComponent<BoltmasterLockOnProjectileImpact>();
             impact.Initialize(player, target, effect);
         }
 

@@ -32,10 +32,12 @@ namespace ElriTec
 
         private void Awake() => owner = GetComponent<Entity>();
 
-        public static MageControlStatusRuntime GetOrAdd(Entity target) =>
-            target == null ? null
-            : target.GetComponent<MageControlStatusRuntime>() ??
-                target.gameObject.AddComponent<MageControlStatusRuntime>();
+        public static MageControlStatusRuntime GetOrAdd(Entity target)
+        {
+            if (target == null) return null;
+            MageControlStatusRuntime existing = target.GetComponent<MageControlStatusRuntime>();
+            return existing != null ? existing : target.gameObject.AddComponent<MageControlStatusRuntime>();
+        }
 
         public void ApplySlow(float multiplier, float duration)
         {

@@ -25,8 +25,8 @@ namespace ElriTec
         public static PriestTriageRuntime EnsureFor(Player value)
         {
             if (!IsPriest(value)) return null;
-            return value.GetComponent<PriestTriageRuntime>()
-                ?? value.gameObject.AddComponent<PriestTriageRuntime>();
+            PriestTriageRuntime existing = value.GetComponent<PriestTriageRuntime>();
+            return existing != null ? existing : value.gameObject.AddComponent<PriestTriageRuntime>();
         }
 
         public static bool IsCriticallyInjured(int current, int max)

@@ -33,9 +33,8 @@ namespace ElriTec
         {
             // Reuses one throw component per owner, so a second throw restarts the pending release
             // instead of stacking a second one.
-            ScoutSnareTrapThrow throwRuntime =
-                owner.GetComponent<ScoutSnareTrapThrow>() ??
-                owner.gameObject.AddComponent<ScoutSnareTrapThrow>();
+            ScoutSnareTrapThrow throwRuntime = owner.GetComponent<ScoutSnareTrapThrow>();
+            if (throwRuntime == null) throwRuntime = owner.gameObject.AddComponent<ScoutSnareTrapThrow>();
             throwRuntime.Begin(owner, skill, skillLevel, worldPoint);
         }
 
@@ -77,9 +76,9 @@ namespace ElriTec
                 true,
                 0f);
             owner.SetScoutSnareTrapVisual(true, worldPoint);
-            (owner.GetComponent<ScoutSnareTrapOwner>() ??
-                owner.gameObject.AddComponent<ScoutSnareTrapOwner>()).active =
-                runtime;
+            ScoutSnareTrapOwner trapOwner = owner.GetComponent<ScoutSnareTrapOwner>();
+            if (trapOwner == null) trapOwner = owner.gameObject.AddComponent<ScoutSnareTrapOwner>();
+            trapOwner.active = runtime;
         }
 
         /// <summary>
