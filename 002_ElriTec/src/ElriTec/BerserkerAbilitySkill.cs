@@ -186,10 +186,10 @@ namespace ElriTec
             Vector3 start = origin + Vector3.up * 0.5f;
             Vector3 end = destination + Vector3.up * 0.5f;
             // Hits on the caster or target themselves do not block the dash.
-            if (Physics.Linecast(start, end, out RaycastHit hit, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) &&
-                !hit.collider.transform.IsChildOf(caster.transform) &&
-                !hit.collider.transform.IsChildOf(caster.target.transform))
-                return false;
+            foreach (RaycastHit hit in Physics.RaycastAll(start, end - start, Vector3.Distance(start, end), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                if (!hit.collider.transform.IsChildOf(caster.transform) &&
+                    !hit.collider.transform.IsChildOf(caster.target.transform))
+                    return false;
 
             WTAlphaCombatVfx.PlayMovement(name, caster, origin, destination);
 

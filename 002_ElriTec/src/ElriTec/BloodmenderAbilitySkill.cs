@@ -383,15 +383,15 @@ namespace ElriTec
             // Walls between caster and the adjacent destination block the step.
             var from=caster.transform.position+Vector3.up*0.5f;
             var to=destination+Vector3.up*0.5f;
-            if(Physics.Linecast(
+            foreach(RaycastHit wall in Physics.RaycastAll(
                    from,
-                   to,
-                   out RaycastHit wall,
+                   to-from,
+                   Vector3.Distance(from,to),
                    ~(1 << 2),
-                   QueryTriggerInteraction.Ignore) &&
-               !wall.collider.transform.IsChildOf(caster.transform) &&
-               !wall.collider.transform.IsChildOf(ally.transform))
-                return false;
+                   QueryTriggerInteraction.Ignore))
+                if(!wall.collider.transform.IsChildOf(caster.transform) &&
+                   !wall.collider.transform.IsChildOf(ally.transform))
+                    return false;
 
             return true;
         }

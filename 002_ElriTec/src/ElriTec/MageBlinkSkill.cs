@@ -74,11 +74,10 @@ namespace ElriTec
             // Don't blink through colliders between origin and destination.
             Vector3 rayOrigin = from + Vector3.up * 0.5f;
             Vector3 rayEnd = resolved + Vector3.up * 0.5f;
-            RaycastHit blockedHit;
-            if (Physics.Linecast(rayOrigin, rayEnd, out blockedHit, Physics.DefaultRaycastLayers,
-                    QueryTriggerInteraction.Ignore)
-                && !blockedHit.collider.transform.IsChildOf(caster.transform))
-                return;
+            foreach (RaycastHit blockedHit in Physics.RaycastAll(rayOrigin, rayEnd - rayOrigin,
+                    Vector3.Distance(rayOrigin, rayEnd), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                if (!blockedHit.collider.transform.IsChildOf(caster.transform))
+                    return;
 
             WTAlphaCombatVfx.PlayTeleport(name, player, from, resolved);
 

@@ -54,8 +54,8 @@ namespace ElriTec
             // caster's own colliders are ignored.
             Vector3 head = origin + Vector3.up * 0.5f;
             Vector3 landing = desired + Vector3.up * 0.5f;
-            if (Physics.Linecast(head, landing, out RaycastHit blocker, ~(1 << 2), QueryTriggerInteraction.Ignore) &&
-                !blocker.collider.transform.IsChildOf(caster.transform)) return;
+            foreach (RaycastHit blocker in Physics.RaycastAll(head, landing - head, Vector3.Distance(head, landing), ~(1 << 2), QueryTriggerInteraction.Ignore))
+                if (!blocker.collider.transform.IsChildOf(caster.transform)) return;
 
             WTAlphaCombatVfx.PlayMovement(name, scout, origin, desired);
 

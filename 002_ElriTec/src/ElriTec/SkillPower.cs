@@ -91,12 +91,12 @@ namespace ElriTec
             // Colliders belonging to the caster or its target do not count as obstructions.
             Vector3 start = caster.transform.position + Vector3.up * 0.5f;
             Vector3 end = destination + Vector3.up * 0.5f;
-            // Only the first hit is checked, so a collider of the caster or target in front of a
-            // wall lets the charge through.
-            if (Physics.Linecast(start, end, out RaycastHit obstruction, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) &&
-                !obstruction.collider.transform.IsChildOf(caster.transform) &&
-                !obstruction.collider.transform.IsChildOf(caster.target.transform))
-                return;
+            // Every hit on the line is checked, so a collider of the caster or target in front of
+            // a wall does not let the charge through.
+            foreach (RaycastHit obstruction in Physics.RaycastAll(start, end - start, Vector3.Distance(start, end), Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                if (!obstruction.collider.transform.IsChildOf(caster.transform) &&
+                    !obstruction.collider.transform.IsChildOf(caster.target.transform))
+                    return;
 
             WTAlphaCombatVfx.PlayMovement(name, caster, caster.transform.position, destination);
             player.movement.Warp(destination);
