@@ -249,7 +249,9 @@ namespace quaviNix
                     slots[0].reference = player.skills.skills[0].name;
                 return;
             }
-            SavedSkillbar saved = JsonUtility.FromJson<SavedSkillbar>(json);
+            SavedSkillbar saved;
+            try { saved = JsonUtility.FromJson<SavedSkillbar>(json); }
+            catch (Exception) { saved = null; }
             if (saved == null) return;
             if (saved.references != null)
                 for (int i = 0; i < saved.references.Length && i < slots.Length; ++i)

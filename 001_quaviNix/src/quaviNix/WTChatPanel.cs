@@ -414,7 +414,8 @@ public static class WTChatIgnore {
         if(string.IsNullOrEmpty(data))return new WTIgnoreRoster();
         // Malformed JSON or missing fields fall back to an empty roster rather than failing the
         // load.
-        var result=JsonUtility.FromJson<WTIgnoreRoster>(data);
+        WTIgnoreRoster result;
+        try{result=JsonUtility.FromJson<WTIgnoreRoster>(data);}catch(System.Exception){result=null;}
         if(result==null)return new WTIgnoreRoster();
         if(result.characters==null)result.characters=new System.Collections.Generic.List<WTIgnoreCharacter>();
         return result;

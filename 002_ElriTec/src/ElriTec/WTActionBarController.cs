@@ -498,7 +498,9 @@ namespace ElriTec
         {
             string json = PlayerPrefs.GetString(SettingsKey(), "");
             if (string.IsNullOrWhiteSpace(json)) return;
-            WTActionBarSettings settings = JsonUtility.FromJson<WTActionBarSettings>(json);
+            WTActionBarSettings settings;
+            try { settings = JsonUtility.FromJson<WTActionBarSettings>(json); }
+            catch (Exception) { settings = null; }
             // Saves with another version or a different bar count are ignored, and the current
             // definitions are kept.
             if (settings == null || settings.version != 1 || settings.bars == null || settings.bars.Count != 5) return;

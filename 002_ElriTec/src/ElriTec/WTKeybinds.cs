@@ -107,9 +107,10 @@ namespace ElriTec
             current = Defaults();
             string raw = PlayerPrefs.GetString(PrefsKey, "");
             if (string.IsNullOrEmpty(raw)) return;
-            // Malformed JSON makes JsonUtility throw; only a null, wrong-version or empty result
-            // is turned back to defaults here.
-            var save = JsonUtility.FromJson<WTKeybindSave>(raw);
+            // Malformed JSON, a null, wrong-version or empty result all keep the defaults.
+            WTKeybindSave save;
+            try { save = JsonUtility.FromJson<WTKeybindSave>(raw); }
+            catch (Exception) { save = null; }
             if (save == null || save.version != SaveVersion || save.binds == null) return;
             for (int i = 0; i < current.Length; ++i)
             {

@@ -40,7 +40,9 @@ namespace ElriTec
             string json = PlayerPrefs.GetString(Key(player.name), "");
             if (string.IsNullOrEmpty(json))
                 return new WTMacroUiSave();
-            WTMacroUiSave save = JsonUtility.FromJson<WTMacroUiSave>(json);
+            WTMacroUiSave save;
+            try { save = JsonUtility.FromJson<WTMacroUiSave>(json); }
+            catch (Exception) { save = null; }
             return save != null && save.version == SaveVersion ? save : new WTMacroUiSave();
         }
 

@@ -108,7 +108,9 @@ public static class WTSkillUnlockFeedback
         loadedCharacter = character; pending.Clear();
         string json = PlayerPrefs.GetString(Key(character), "");
         if (string.IsNullOrEmpty(json)) return;
-        var save = JsonUtility.FromJson<WTSkillNewSave>(json);
+        WTSkillNewSave save;
+        try { save = JsonUtility.FromJson<WTSkillNewSave>(json); }
+        catch (Exception) { save = null; }
         // A save with a different version is ignored and the set stays empty; bumping SaveVersion
         // also changes the key, so older entries are not read.
         if (save == null || save.version != SaveVersion || save.names == null) return;

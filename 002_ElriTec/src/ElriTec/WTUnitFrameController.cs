@@ -347,7 +347,9 @@ namespace ElriTec {
         private void LoadSettings() {
             string json = PlayerPrefs.GetString(SettingsKey(), "");
             if (string.IsNullOrWhiteSpace(json)) return;
-            WTUnitFrameSettings saved = JsonUtility.FromJson<WTUnitFrameSettings>(json);
+            WTUnitFrameSettings saved;
+            try { saved = JsonUtility.FromJson<WTUnitFrameSettings>(json); }
+            catch (System.Exception) { saved = null; }
             // Any mismatch in version or missing player/target layout discards the whole save and
             // keeps the defaults set by the caller.
             if (saved == null || saved.version != SettingsVersion || saved.player == null || saved.target == null) return;

@@ -249,7 +249,9 @@ namespace ElriTec
             string raw = PlayerPrefs.GetString(loadedKey, "");
             if (!string.IsNullOrWhiteSpace(raw))
             {
-                WTPartyFrameSettingsSave save = JsonUtility.FromJson<WTPartyFrameSettingsSave>(raw);
+                WTPartyFrameSettingsSave save;
+                try { save = JsonUtility.FromJson<WTPartyFrameSettingsSave>(raw); }
+                catch (System.Exception) { save = null; }
                 // A parse that fails, or a different version, keeps the current values. The scale
                 // is clamped in case the saved value was edited by hand.
                 if (save != null && save.version == 1)
