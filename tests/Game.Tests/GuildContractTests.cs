@@ -40,14 +40,14 @@ namespace Game.Tests
             using (Frontend frontend = Company.Enter("bob"))
             {
                 Player hero = Player.localPlayer;
-                // G1: a character stored unregistered registers in the receptionist's dialogue.
+                // A character stored unregistered registers in the receptionist's dialogue.
                 hero.associationMember = false;
                 Talk(frontend, "Guild Receptionist");
                 Assert.Contains("Register as Adventurer", frontend.Show());
                 frontend.Do("click Offer(Clone)");
                 Assert.True(hero.associationMember);
 
-                // G2: the board, started by the server, lists the contract; accept it.
+                // The board, started by the server, lists the contract; accept it.
                 Talk(frontend, "Contract Board");
                 frontend.Do("click Entry(Clone): [Lv 1 · " + Contract + "]");
                 // its details show what each tier pays, and no reward it does not pay
@@ -57,14 +57,14 @@ namespace Game.Tests
                 frontend.Do("click Contract Action");
                 Assert.True(hero.quests.HasActive(Contract));
 
-                // G4: fifteen wolves reach the Maximum, and the tracker under the minimap says so.
+                // Fifteen wolves reach the Maximum, and the tracker under the minimap says so.
                 KillWolves(frontend, hero, 15);
                 Assert.Equal(15, hero.quests.quests[hero.quests.GetIndexByName(Contract)].progress);
                 string screen = frontend.Show();
                 Assert.Contains("\"15/15\"", screen);
                 Assert.Contains("Ready to turn in", screen);
 
-                // G3: report it at the reception; the Maximum tier pays, the first Maximum adds
+                // Report it at the reception; the Maximum tier pays, the first Maximum adds
                 // tokens, and enough reputation with one completion at F makes the rank E.
                 frontend.Do("click Close");
                 hero.experience.current = 0;

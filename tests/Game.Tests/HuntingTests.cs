@@ -9,7 +9,7 @@ namespace Game.Tests
     [Collection("Engine")]
     public class HuntingTests
     {
-        // D1: a click on a monster selects it; Tab picks the nearest attackable entity (never the
+        // A click on a monster selects it; Tab picks the nearest attackable entity (never the
         // merchant), then the next farther one, then the nearest again; Escape clears the target
         // and opens the game menu.
         [Fact]
@@ -37,7 +37,7 @@ namespace Game.Tests
             }
         }
 
-        // D2: the second click on the selected monster starts the auto-attack, one swing per
+        // The second click on the selected monster starts the auto-attack, one swing per
         // weapon interval; a skill starts the global cooldown, a press during it is refused, a
         // press inside the last 0.35 s is queued and cast when the cooldown ends.
         [Fact]
@@ -79,7 +79,7 @@ namespace Game.Tests
             }
         }
 
-        // D3: a kill pays experience and skill experience; the gold it drops lands beside the
+        // A kill pays experience and skill experience; the gold it drops lands beside the
         // corpse, is picked up by walking over it, and an item drop is picked up by a click.
         [Fact]
         public void KillAMonsterForExperienceGoldAndLoot()
@@ -119,7 +119,7 @@ namespace Game.Tests
             }
         }
 
-        // D3: the drop is the killer's for its protection time; another player cannot take it.
+        // The drop is the killer's for its protection time; another player cannot take it.
         [Fact]
         public void AnotherPlayerCannotTakeProtectedGold()
         {
@@ -141,7 +141,7 @@ namespace Game.Tests
             }
         }
 
-        // D4: killed by a monster, the equipment loses durability; the "You Died!" window's
+        // Killed by a monster, the equipment loses durability; the "You Died!" window's
         // Respawn brings the player back at the nearest start position with half health, and the
         // merchant repairs the gear.
         [Fact]
@@ -184,7 +184,7 @@ namespace Game.Tests
             }
         }
 
-        // D6: the pet item in the bag calls up the pet, which fights what its owner fights; a pet
+        // The pet item in the bag calls up the pet, which fights what its owner fights; a pet
         // that died stays in its item until the revive Npc restores it for the item's price.
         [Fact]
         public void SummonAPetThatFightsAndReviveIt()
@@ -232,7 +232,7 @@ namespace Game.Tests
             }
         }
 
-        // D6: the mount item calls up a mount that carries its rider (its speed is the rider's);
+        // The mount item calls up a mount that carries its rider (its speed is the rider's);
         // using the item again sends it away.
         [Fact]
         public void RideAMountAndDismissIt()
@@ -261,7 +261,7 @@ namespace Game.Tests
             }
         }
 
-        // D7: reading a monster scroll spawns its monsters around the reader and uses it up.
+        // Reading a monster scroll spawns its monsters around the reader and uses it up.
         [Fact]
         public void AMonsterScrollSpawnsMonsters()
         {
@@ -285,7 +285,7 @@ namespace Game.Tests
             }
         }
 
-        // D5: an Acolyte's Mend heals itself with nothing selected and the selected player
+        // An Acolyte's Mend heals itself with nothing selected and the selected player
         // otherwise; a player in the PvP zone may not be helped from outside a fight.
         [Fact]
         public void HealYourselfAndAnotherPlayerButNotAcrossAFight()

@@ -10,7 +10,7 @@ namespace Game.Tests
     [Collection("Engine")]
     public class ProgressionTests
     {
-        // C1: the character window's distribute popup spends the points a level gives; the
+        // The character window's distribute popup spends the points a level gives; the
         // server takes them and the sheet shows what is left.
         [Fact]
         public void SpendAttributePointsInTheCharacterSheet()
@@ -53,7 +53,7 @@ namespace Game.Tests
             }
         }
 
-        // C1 refusals: more points than the pool, negative parts, nothing at all, or a dead
+        // Refusals: more points than the pool, negative parts, nothing at all, or a dead
         // character change nothing and tell the client why.
         [Fact]
         public void AnAllocationBeyondThePoolIsRefused()
@@ -77,7 +77,7 @@ namespace Game.Tests
             }
         }
 
-        // C3: a kill pays the experience the reward rules compute; filling the requirement raises
+        // A kill pays the experience the reward rules compute; filling the requirement raises
         // the level (a new attribute point), and the level stops at the cap of 60.
         [Fact]
         public void KillsGiveExperienceAndLevelsStopAtTheCap()
@@ -103,7 +103,7 @@ namespace Game.Tests
             }
         }
 
-        // C2: at level 10 the skill book's specialization button changes the specialization: the
+        // At level 10 the skill book's specialization button changes the specialization: the
         // skills are rebuilt for it, and each specialization keeps its own spent points.
         [Fact]
         public void ChangeSpecializationInTheSkillBookAtLevelTen()
@@ -153,7 +153,7 @@ namespace Game.Tests
             frontend.Do("click Choices/Confirm");
         }
 
-        // C2 refusals: below level 10, a specialization of another class, or while dead.
+        // Refusals: below level 10, a specialization of another class, or while dead.
         [Fact]
         public void SpecializationChangesAreRefusedBelowLevelTenForOtherClassesAndWhenDead()
         {
@@ -172,7 +172,7 @@ namespace Game.Tests
             }
         }
 
-        // C4: kills pay skill experience (the monster's reward, balanced by level); an upgrade
+        // Kills pay skill experience (the monster's reward, balanced by level); an upgrade
         // spends it for the next level of a skill that has one. The class skills of the data are
         // all single-level and no window sends the upgrade, so a two-level skill stands in here.
         [Fact]
@@ -214,7 +214,7 @@ namespace Game.Tests
             }
         }
 
-        // C5: every race is given Rest and its own pair of racial skills; the active one, cast
+        // Every race is given Rest and its own pair of racial skills; the active one, cast
         // from the skill book, works and starts its cooldown.
         [Theory]
         [InlineData(0, "Rally", "Haggler")]
@@ -254,7 +254,7 @@ namespace Game.Tests
             }
         }
 
-        // C5: Rest, out of combat, channels back 60% of health over its 15 s; moving breaks it
+        // Rest, out of combat, channels back 60% of health over its 15 s; moving breaks it
         // off, and its cooldown began with the cast.
         [Fact]
         public void RestRecoversHealthOutOfCombatAndMovingBreaksIt()

@@ -9,7 +9,7 @@ namespace Game.Tests
     [Collection("Engine")]
     public class PvPTests
     {
-        // E1: a selected player nearby is challenged with the HUD's Duel button; once accepted, a
+        // A selected player nearby is challenged with the HUD's Duel button; once accepted, a
         // 3 s countdown keeps both safe, then they may fight; the blow that would kill ends the
         // duel and leaves the loser a quarter of its health.
         [Fact]
@@ -46,7 +46,7 @@ namespace Game.Tests
             }
         }
 
-        // E1 refusals: a challenge from beyond 15 m, or to a player in a PvP zone, goes nowhere;
+        // Refusals: a challenge from beyond 15 m, or to a player in a PvP zone, goes nowhere;
         // a challenge left unanswered expires after 20 s; a forfeit ends it.
         [Fact]
         public void DuelChallengesNeedRangeAndAnAnswer()
@@ -80,7 +80,7 @@ namespace Game.Tests
             }
         }
 
-        // E2: inside the PvP zone players may fight (the HUD says so); hits between players are
+        // Inside the PvP zone players may fight (the HUD says so); hits between players are
         // softened, and a death there costs no durability. Outside, neither may hurt the other.
         [Fact]
         public void FightInsideThePvPZoneOnly()

@@ -21,7 +21,7 @@ namespace Game.Tests
             return wolf;
         }
 
-        // D2 ground target: the Scout's Snare Trap opens the ground marker, a click on the ground
+        // A ground target: the Scout's Snare Trap opens the ground marker, a click on the ground
         // (at the wolf's feet) places it, and the wolf it catches is stunned and slowed.
         [Fact]
         public void AGroundTargetedTrapCatchesAMonster()

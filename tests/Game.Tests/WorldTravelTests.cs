@@ -40,7 +40,7 @@ namespace Game.Tests
         {
             InCityA((frontend, hero) =>
             {
-                // I4: the world and its regions, the character at City A's start.
+                // The world and its regions, the character at City A's start.
                 Assert.Equal(DevelopmentWorldSelection.CityAScenePath, hero.gameObject.scene.path);
                 foreach (string region in SceneBuilder.AlphaRegions.Keys)
                     Assert.True(SceneManager.GetSceneByPath(region).isLoaded, region);
@@ -50,7 +50,7 @@ namespace Game.Tests
                 Assert.True(PresentationTests.Music("Autumn Village").isPlaying);
                 hero.gold = 5000;
 
-                // I1: City A's obelisk opens the travel map; Plains is still locked.
+                // City A's obelisk opens the travel map; Plains is still locked.
                 frontend.Do("click WT_Obelisk_city-a");
                 frontend.Do("click Obelisk r1-c2");
                 Assert.Contains("Plains is locked. Visit it to attune.", frontend.Show());
@@ -146,7 +146,7 @@ namespace Game.Tests
                 Assert.True(invasion.PortalOpen);
                 Assert.Equal(1, invasion.CurrentWave);
 
-                // I3: the world map asks for the invasions and marks this one with its countdown.
+                // The world map asks for the invasions and marks this one with its countdown.
                 frontend.Do("click WorldMapButton");
                 frontend.Do("wait 1.5");
                 WTInvasionMapEntry marker = Assert.Single(WTInvasionMapClient.Entries);
