@@ -147,7 +147,7 @@ namespace quaviNix
                     1f + (levelDifference + 3) * 0.15f);
             }
             // RoundToInt works in int range, so a larger product does not keep its value here.
-            long rewarded = Math.Max(0L, (long)Mathf.RoundToInt(intrinsic * multiplier));
+            long rewarded = Math.Max(0L, Mathf.RoundToInt(intrinsic * multiplier));
 
             var runtimeTier = GetRuntimeSpawnTier(monster);
             bool normalTier = runtimeTier == MonsterSpawnRewardTier.Normal;
@@ -161,7 +161,7 @@ namespace quaviNix
                 // For example, a requirement of 1000 with a fraction of 0.1 caps the reward at
                 // 100.
                 rewarded = Math.Min(rewarded,
-                    (long)Mathf.FloorToInt(requirement * curve.normalMonsterKillCapFraction));
+                    Mathf.FloorToInt(requirement * curve.normalMonsterKillCapFraction));
             }
             return rewarded;
         }

@@ -143,7 +143,7 @@ namespace ElriTec
                     targets.Add(m);
             // Sorted by missing health fraction, most injured first. Trimming then keeps the
             // neediest up to maximumTargets.
-            targets.Sort((a,b)=>((float)(b.health.max-b.health.current)/(float)b.health.max).CompareTo((float)(a.health.max-a.health.current)/(float)a.health.max));
+            targets.Sort((a,b)=>((float)(b.health.max-b.health.current)/b.health.max).CompareTo((float)(a.health.max-a.health.current)/a.health.max));
             if(targets.Count>maximumTargets) targets.RemoveRange(maximumTargets,targets.Count-maximumTargets);
             return targets;
         }

@@ -471,7 +471,7 @@ namespace ElriTec
                 maximum);
             float availability = Mathf.Clamp01(
                 (float)CountLivingMonsters()
-                / (float)Mathf.Max(1, adaptiveTargetPopulation));
+                / Mathf.Max(1, adaptiveTargetPopulation));
             double now = NetworkTime.time;
 
             if (availability <= starvationAvailabilityFraction)
