@@ -82,9 +82,9 @@ namespace ElriTec
                 if(mode==BloodmenderAbilityMode.BloodLink || mode==BloodmenderAbilityMode.BloodWard) return false;
                 return Friendly(caster)!=null;
             }
-            // Other modes heal a friendly target, or fall back to a hostile hit when the target
-            // can be attacked.
-            return Friendly(caster)!=null || (caster?.target!=null && caster.CanAttack(caster.target));
+            // Other modes heal a friendly target. Only Single falls back to a hostile hit when the
+            // target can be attacked.
+            return Friendly(caster)!=null || (mode==BloodmenderAbilityMode.Single && caster?.target!=null && caster.CanAttack(caster.target));
         }
 
         public override bool CheckDistance(Entity caster,int level,out Vector3 destination)
@@ -143,7 +143,7 @@ namespace ElriTec
                     targets.Add(m);
             // Sorted by missing health fraction, most injured first. Trimming then keeps the
             // neediest up to maximumTargets.
-            targets.Sort((a,b)=>((float)(b.health.max-b.health.current)/(float)b.health.max).CompareTo((float)(a.health.max-a.health.current)/(float)a.health.max));
+            targets.Sort((a,b)=>((float)(b.health.max-b.health.current)/b.health.max).CompareTo((float)(a.health.max-a.health.current)/a.health.max));
             if(targets.Count>maximumTargets) targets.RemoveRange(maximumTargets,targets.Count-maximumTargets);
             return targets;
         }
@@ -383,15 +383,15 @@ namespace ElriTec
             // Walls between caster and the adjacent destination block the step.
             var from=caster.transform.position+Vector3.up*0.5f;
             var to=destination+Vector3.up*0.5f;
-            if(Physics.Linecast(
+            foreach(RaycastHit wall in Physics.RaycastAll(
                    from,
-                   to,
-                   out RaycastHit wall,
+                   to-from,
+                   Vector3.Distance(from,to),
                    ~(1 << 2),
-                   QueryTriggerInteraction.Ignore) &&
-               !wall.collider.transform.IsChildOf(caster.transform) &&
-               !wall.collider.transform.IsChildOf(ally.transform))
-                return false;
+                   QueryTriggerInteraction.Ignore))
+                if(!wall.collider.transform.IsChildOf(caster.transform) &&
+                   !wall.collider.transform.IsChildOf(ally.transform))
+                    return false;
 
             return true;
         }
@@ -413,12 +413,15 @@ namespace ElriTec
         void Awake() { target=GetComponent<Player>(); }
         public static BloodmenderProtectionRuntime GetOrAdd(Player player)
         {
-            return player==null ? null : player.GetComponent<BloodmenderProtectionRuntime>() ?? player.gameObject.AddComponent<BloodmenderProtectionRuntime>();
+            if(player==null) return null;
+            var existing=player.GetComponent<BloodmenderProtectionRuntime>();
+            return existing!=null ? existing : player.gameObject.AddComponent<BloodmenderProtectionRuntime>();
         }
         public void SetWard(float amount,float duration)
         {
             // A ward keeps the larger amount and the later end time. Stacking casts does not add
             // amounts together.
+            if(NetworkTime.time>=wardEnd) ward=0f;
             ward=Mathf.Max(ward,amount);
             wardEnd=System.Math.Max(wardEnd,NetworkTime.time+duration);
         }

@@ -57,7 +57,8 @@ namespace ElriTec {
             if (initialized) return;
             // Works whether the controller sits on the Canvas itself or below it; without a canvas
             // rect nothing is built and LateUpdate keeps retrying every frame until one exists.
-            Canvas canvas = GetComponent<Canvas>() ?? GetComponentInParent<Canvas>();
+            Canvas canvas = GetComponent<Canvas>();
+            if (canvas == null) canvas = GetComponentInParent<Canvas>();
             canvasRect = canvas != null ? canvas.transform as RectTransform : null;
             if (canvasRect == null) return;
 
@@ -346,7 +347,9 @@ namespace ElriTec {
         private void LoadSettings() {
             string json = PlayerPrefs.GetString(SettingsKey(), "");
             if (string.IsNullOrWhiteSpace(json)) return;
-            WTUnitFrameSettings saved = JsonUtility.FromJson<WTUnitFrameSettings>(json);
+            WTUnitFrameSettings saved;
+            try { saved = JsonUtility.FromJson<WTUnitFrameSettings>(json); }
+            catch (System.Exception) { saved = null; }
             // Any mismatch in version or missing player/target layout discards the whole save and
             // keeps the defaults set by the caller.
             if (saved == null || saved.version != SettingsVersion || saved.player == null || saved.target == null) return;
