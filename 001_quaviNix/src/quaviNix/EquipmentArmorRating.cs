@@ -46,15 +46,18 @@ namespace quaviNix
         {
             if (!IsStructuredArmor(equipment)) return 0;
 
-            // D8 reads serialized balance values, and D1 Heavy uses fixed per-slot values. Every
+            // D8 reads serialized balance values, and D1 Heavy uses its fixed per-slot values. Every
             // other case scales the light-chest table by category, then slot. Example D3 Heavy
             // Legs: 58 * 150% = 87, then * 90% = 78; at Rare, 78 * 110% = 86. upgradeLevel does
             // not affect armor.
+            int d1HeavyArmor = equipment.division == 1 &&
+                               equipment.armorCategory == EquipmentArmorCategory.Heavy
+                ? GetD1HeavyArmor(equipment.category)
+                : 0;
             int chestBaseArmor = equipment.division == 8
                 ? GetSerializedD8Armor(equipment.armorCategory, equipment.category)
-                : equipment.division == 1 &&
-                  equipment.armorCategory == EquipmentArmorCategory.Heavy
-                    ? GetD1HeavyArmor(equipment.category)
+                : d1HeavyArmor > 0
+                    ? d1HeavyArmor
                     : ApplyPercent(
                         ApplyPercent(
                             GetLightChestBaseArmor(equipment.division),
@@ -104,13 +107,7 @@ namespace quaviNix
             if (category.StartsWith("Legs") || category.StartsWith("Pants")) return D1HeavyLegsArmor;
             if (category.StartsWith("Shoulders")) return D1HeavyShouldersArmor;
             if (category.StartsWith("Feet") || category.StartsWith("Boots")) return D1HeavyFeetArmor;
-            // Head has no fixed D1 heavy value, so a D1 Heavy helmet uses the scaled light-chest table.
-            if (category.StartsWith("Head") || category.StartsWith("Helmet"))
-                return ApplyPercent(
-                    ApplyPercent(
-                        GetLightChestBaseArmor(1),
-                        GetCategoryPercent(EquipmentArmorCategory.Heavy)),
-                    GetSlotPercent(category));
+            // Head has no fixed D1 heavy value; ResolveArmor then uses the scaled light-chest table.
             if (category.StartsWith("Hands") || category.StartsWith("Gloves")) return D1HeavyHandsArmor;
             return 0;
         }
