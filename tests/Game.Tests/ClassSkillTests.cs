@@ -1,3 +1,4 @@
+using System.Linq;
 using ElriTec;
 using Mirror;
 using quaviNix;
@@ -70,6 +71,25 @@ namespace Game.Tests
                 frontend.Do("wait 0.2");
                 Assert.InRange(hero.health.current, health, health + 2);
                 Assert.Contains("Not enough mana", frontend.Show());
+            }
+        }
+
+        // An Archer's Titan Arrow is a shot at the selected enemy: cast from the skill book it asks
+        // for no ground point and hurts the wolf at once.
+        [Fact]
+        public void AnArchersTitanArrowHitsTheSelectedTarget()
+        {
+            using (Frontend frontend = Adventure.Enter(2))
+            {
+                Player hero = Player.localPlayer;
+                Assert.Equal(SpecializationId.Archer, hero.specialization);
+                Monster wolf = Adventure.Wolf;
+                Adventure.Approach(frontend, hero, wolf);
+                int health = wolf.health.current;
+                Adventure.CastFromSkillBook(frontend, "Titan Arrow");
+                Assert.False(WTGroundTargetingController.IsActive);
+                frontend.Wait(0.5f);
+                Assert.True(wolf.health.current < health);
             }
         }
 

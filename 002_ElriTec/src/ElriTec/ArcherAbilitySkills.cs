@@ -28,7 +28,7 @@ namespace ElriTec
 
         public override bool CheckSelf(Entity caster, int skillLevel) => caster is Player player && player.baseClass == PlayerBaseClass.Scout && player.specialization == SpecializationId.Archer && HasArcherBow(caster) && base.CheckSelf(caster, skillLevel);
 
-        public override bool RequiresGroundTarget => mode == ArcherAbilityMode.TitanArrow || mode == ArcherAbilityMode.StormOfArrows;
+        public override bool RequiresGroundTarget => mode == ArcherAbilityMode.StormOfArrows;
         public override float GetGroundIndicatorRadius(int skillLevel) => radius;
         public override float GetGroundPlacementRange(Entity caster, int skillLevel) => ScoutAttackRange.Get(caster as Player, this, skillLevel);
 
@@ -139,8 +139,8 @@ namespace ElriTec
 
         public override void Apply(Entity caster, int skillLevel)
         {
-            // TitanArrow returns here, so the ground-target branch below only runs for
-            // StormOfArrows even though TitanArrow also requires a ground point.
+            // TitanArrow and PiercingShot return here, so the ground-target branch below only
+            // runs for StormOfArrows.
             if (mode == ArcherAbilityMode.TitanArrow) { DealProjectileOrDirectDamage(caster, caster.target, skillLevel, titanArrowProjectileOverride); return; }
             if (mode == ArcherAbilityMode.PiercingShot) { ApplyPiercingShot(caster, skillLevel); return; }
             // The ground point is read on the server; without one nothing is spawned and no pulses
