@@ -93,6 +93,32 @@ namespace Game.Tests
             }
         }
 
+        // Predator Rhythm counts up while a Frenzy Claws Rogue keeps gaining it; once its five
+        // seconds have passed the next gain starts again at one.
+        [Fact]
+        public void FrenzyRhythmStartsAgainAfterItsWindow()
+        {
+            using (Frontend frontend = Adventure.Enter(1, spec: "B"))
+            {
+                Player hero = Player.localPlayer;
+                frontend.Do("key I");
+                frontend.Do("click InventorySlot(Clone)/" + Enumerable.Range(0, hero.inventory.slots.Count).First(i => hero.inventory.slots[i].amount > 0 && hero.inventory.slots[i].item.name == "Warrior D1 Claws"));
+                frontend.Do("key I");
+                for (int cast = 0; cast < 3; ++cast)
+                {
+                    Adventure.CastFromSkillBook(frontend, "Predator Rhythm");
+                    frontend.Wait(1.5f);
+                }
+                int rhythm = hero.skills.GetBuffIndexByName("Predator Rhythm");
+                Assert.Equal(3, hero.skills.buffs[rhythm].level);
+                frontend.Wait(6);
+                Adventure.CastFromSkillBook(frontend, "Predator Rhythm");
+                frontend.Wait(0.5f);
+                rhythm = hero.skills.GetBuffIndexByName("Predator Rhythm");
+                Assert.Equal(1, hero.skills.buffs[rhythm].level);
+            }
+        }
+
         // The training dummy of the practice ground: a monster the target dummy keeps alive.
         internal static Monster SpawnTrainingDummy(Vector3 position)
         {
