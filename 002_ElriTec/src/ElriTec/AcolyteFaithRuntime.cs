@@ -51,13 +51,13 @@ namespace ElriTec
         private void Gain(int frame, bool healing)
         {
             if (!IsEligible(player)) { Clear(); return; }
+            // Expired stacks are cleared before the frame is recorded and the count incremented, so
+            // a gain after expiry restarts from 1 instead of continuing the old count.
+            if (stacks>0 && NetworkTime.time>=expiry) Clear();
             // Damage and healing are capped separately at one gain per frame, so an area heal or
             // multi-hit in one frame adds at most one stack of each kind.
             if (healing) { if (lastHealingGainFrame==frame) return; lastHealingGainFrame=frame; }
             else { if (lastDamageGainFrame==frame) return; lastDamageGainFrame=frame; }
-            // Expired stacks are cleared before incrementing, so a gain after expiry restarts from
-            // 1 instead of continuing the old count.
-            if (stacks>0 && NetworkTime.time>=expiry) Clear();
             stacks=Mathf.Min(MaximumStacks,stacks+1); expiry=NetworkTime.time+DurationSeconds;
         }
         public void GainFromSuccessfulDirectDamage() { Gain(Time.frameCount, false); }
