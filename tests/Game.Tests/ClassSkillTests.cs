@@ -1,4 +1,3 @@
-using System.Linq;
 using ElriTec;
 using Mirror;
 using quaviNix;
@@ -102,7 +101,7 @@ namespace Game.Tests
             {
                 Player hero = Player.localPlayer;
                 frontend.Do("key I");
-                frontend.Do("click InventorySlot(Clone)/" + Enumerable.Range(0, hero.inventory.slots.Count).First(i => hero.inventory.slots[i].amount > 0 && hero.inventory.slots[i].item.name == "Warrior D1 Claws"));
+                frontend.Do("click InventorySlot(Clone)/" + InWorld.SlotOf(hero, "Warrior D1 Claws"));
                 frontend.Do("key I");
                 for (int cast = 0; cast < 3; ++cast)
                 {

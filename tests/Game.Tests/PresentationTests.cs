@@ -96,7 +96,7 @@ namespace Game.Tests
             {
                 Player hero = Player.localPlayer;
                 frontend.Do("key I");
-                frontend.Do("click InventorySlot(Clone)/" + Enumerable.Range(0, hero.inventory.slots.Count).First(i => hero.inventory.slots[i].amount > 0 && hero.inventory.slots[i].item.name == "Warrior D1 Claws"));
+                frontend.Do("click InventorySlot(Clone)/" + InWorld.SlotOf(hero, "Warrior D1 Claws"));
                 frontend.Do("wait 0.5");
                 PairedClawPresentation claws = hero.GetComponentInChildren<PairedClawPresentation>();
                 Assert.True(claws.HasBoth);
